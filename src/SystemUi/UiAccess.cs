@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BasicFunction;
+using ILRuntime.CLR.TypeSystem;
+using ILRuntime.Runtime.Intepreter;
+using IL = Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase;
+using ILArray = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Il2CppSystem.Object>;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using BelbeMex.ModInterface;
+using BelbeMex.Story;
+
+namespace BelbeMex.SystemUi;
+
+internal static class UiAccess
+{
+    /// <summary>
+    /// Cache keyed by ILRuntime type pointer and field name, so two script types with the same
+    /// field name never share an entry.
+    /// </summary>
+    private static readonly Dictionary<(nint Type, string Name), Il2CppSystem.Reflection.FieldInfo> Fields = new();
+
+    /// <summary>
+    /// Strips every "HotFix_Project." occurrence, so "HotFix_Project.BagPanel" compares as
+    /// "BagPanel"; a null script name gives an empty string.
+    /// </summary>
+    internal static string Script(BaseView view) => view.HotFixScriptName?.Replace("HotFix_Project.", string.Empty) ?? string.Empty;
+    internal static bool Active(BaseView view) => view && view.gameObject.activeInHierarchy;
+
+    /// <summary>
+    /// Returns null when the view has no bindings, no Unity-object binding has this name, or the
+    /// bound object is not a T.
+    /// </summary>
+    internal static T? Binding<T>(BaseView view, string name) where T : IL
+    {
+        if (view.customVariables is null) return null;
+        for (var i = 0; i < view.customVariables.Count; i++)
+        {
+            var variable = view.customVariables[i];
+            if (variable.isUnityObj && variable.name == name) return variable.unityObject?.TryCast<T>();
+        }
+        return null;
+    }
+
+    internal static Il2CppSystem.Object Value(BaseView view, string name) =>
+        Value(view.viewModel ?? throw new InvalidOperationException(Script(view) + " has no model"), name);
+
+    internal static Il2CppSystem.Object Value(Il2CppSystem.Object instance, string name)
+    {
+        // Only ILRuntime script instances are supported; any other object throws instead of
+        // returning null.
+        var owner = instance.TryCast<ILTypeInstance>() ?? throw new InvalidOperationException("UI value owner is not an ILRuntime instance");
+        var key = (owner.Type.Pointer, name);
+        if (Fields.TryGetValue(key, out var cached)) return cached.GetValue(owner);
+        var flags = Il2CppSystem.Reflection.BindingFlags.Instance | Il2CppSystem.Reflection.BindingFlags.Public | Il2CppSystem.Reflection.BindingFlags.NonPublic;
+        // Walks up the base types so inherited private fields are found; the first declaring type
+        // that matches is cached.
+        for (var type = owner.Type.ReflectionType; type is not null; type = type.BaseType)
+        {
+            var field = type.GetField(name, flags);
+            if (field is null) continue;
+            Fields[key] = field;
+            return field.GetValue(owner);
+        }
+        // A field missing on every base type throws, so a renamed game field fails loudly instead
+        // of reading as empty.
+        throw new MissingFieldException(owner.Type.FullName, name);
+    }
+
+    internal static bool HasInput(BaseView view)
+    {
+        if (!Active(view) || view.viewModel is null) return false;
+        var manager = StaticValue("HotFix_Project.UserInput.UserInputManager", "_instance"); if (manager == null) return false;
+        var stack = Members(Value(manager, "exclusiveListenerGroupStack"));
+        // Only the top exclusive group can take input, and the view owns it only if its own model
+        // is among that group's listeners, compared by pointer.
+        return stack.Count > 0 && Members(Value(stack[^1], "listeners")).Any(listener => listener.Pointer == view.viewModel.Pointer);
+    }
+
+    internal static Il2CppSystem.Object? StaticValue(string owner, string field)
+    {
+        // Null when the script domain is not loaded yet or the type is unknown; a known type
+        // without the field throws.
+        if (MainEnter.Instance.appdomain is not { } appdomain || !appdomain.LoadedTypes.TryGetValue(owner, out var type)) return null;
+        var flags = Il2CppSystem.Reflection.BindingFlags.Static | Il2CppSystem.Reflection.BindingFlags.Public | Il2CppSystem.Reflection.BindingFlags.NonPublic;
+        return (type.ReflectionType.GetField(field, flags) ?? throw new MissingFieldException(owner, field)).GetValue(null);
+    }
+
+    internal static bool HasNonexclusiveInput(BaseView view) => NonexclusiveInputBlockReason(view) is null;
+
+    /// <summary>
+    /// Returns a short reason code, or null when the view may receive non-exclusive input.
+    /// </summary>
+    internal static string? NonexclusiveInputBlockReason(BaseView view)
+    {
+        if (!Active(view) || view.viewModel is null) return "input_owner_inactive";
+        var manager = StaticValue("HotFix_Project.UserInput.UserInputManager", "_instance"); if (manager == null) return "input_manager_missing";
+        // Any visible exclusive listener in any group blocks non-exclusive input; a missing
+        // visibility result throws rather than counting as hidden.
+        foreach (var group in Members(Value(manager, "exclusiveListenerGroupStack")))
+            foreach (var listener in Members(Value(group, "listeners")))
+                if (MainEnter.Instance.appdomain.Invoke("HotFix_Project.UserInput.UserInputManager", "IsVisible", manager, new ILArray(new Il2CppSystem.Object[] { listener })) is not { } visibleResult) throw new InvalidOperationException("Missing native input listener visibility result");
+                else if (visibleResult.Unbox<bool>()) return "exclusive_listener_visible";
+        if (Value(manager, "<CanDispatchNonExclusive>k__BackingField") is not { } known) throw new InvalidOperationException("Missing nonexclusive dispatch state");
+        if (!known.Unbox<bool>()) return "nonexclusive_frame_blocked";
+        if (!Members(Value(manager, "nonexclusiveListenerList")).Any(listener => listener.Pointer == view.viewModel.Pointer)) return "nonexclusive_listener_missing";
+        return null;
+    }
+
+    internal static BaseView? Parent(BaseView view, string script) => Parent(view.transform.parent, script);
+    internal static BaseView? Parent(Transform? node, string script)
+    {
+        while (node)
+        {
+            var view = node.GetComponent<BaseView>();
+            if (view && Script(view) == script) return view;
+            node = node.parent;
+        }
+        return null;
+    }
+
+    internal static BaseView? ModelView(Il2CppSystem.Object? model, bool activeOnly = true)
+    {
+        if (model is null) return null;
+        var view = Value(model, "baseView")?.TryCast<BaseView>();
+        // The view must still point back to this same model, so a view already rebound to another
+        // model is not returned.
+        return view && (!activeOnly || Active(view)) && view.viewModel?.Pointer == model.Pointer ? view : null;
+    }
+
+    internal static List<Il2CppSystem.Object> DictionaryValues(Il2CppSystem.Object value)
+    {
+        var dictionary = value.TryCast<Il2CppSystem.Collections.IDictionary>() ?? throw new InvalidOperationException("UI registry is not IDictionary");
+        var collection = dictionary.Values;
+        var values = new ILArray(collection.Count);
+        // Values are copied into a managed array first, then null entries are dropped.
+        collection.CopyTo(values.Cast<Il2CppSystem.Array>(), 0);
+        return values.Where(item => item is not null).ToList();
+    }
+
+    internal static bool KeyReserved(KeyCode key, HashSet<string>? inputs)
+    {
+        var native = ModRuntime.Keys?.Resolve(key);
+        // While a skip confirm or keypad action is pending, Enter stands for that action's
+        // physical key.
+        if ((key == KeyCode.Return || key == KeyCode.KeypadEnter) && ModRuntime.Keys?.CurrentAction is "skipConfirm" or "skipKeypad") native = ModRuntime.Keys.Physical(ModRuntime.Keys.CurrentAction);
+        // With a key map loaded, a key it cannot resolve counts as reserved so the add-on never
+        // takes it.
+        if (ModRuntime.Keys is not null && native is null) return true;
+        return NativeKeyReserved(native ?? key, inputs);
+    }
+
+    internal static bool NativeKeyReserved(KeyCode key, HashSet<string>? inputs)
+    {
+        // Without a loaded key config, every key counts as reserved.
+        var config = VirtualControllerManager.Ins?.KeyConfig; if (!config || config.Params is null) return true;
+        foreach (var arrows in new[] { config.BLeft, config.BRight, config.BRunWalk })
+            if (arrows?.Any(value => value == key) == true) return true;
+        for (var i = 0; i < config.Params.Length; i++)
+        {
+            // A null input set checks every operation; otherwise only the listed operations count.
+            var param = config.Params[i]; if (param is null || inputs is not null && !inputs.Contains(param.Operate)) continue;
+            if (param.BKey?.Any(value => value == key) == true) return true;
+        }
+        return false;
+    }
+
+    internal static List<Il2CppSystem.Object> Members(Il2CppSystem.Object? value)
+    {
+        if (value is null) return new();
+        var list = value.TryCast<Il2CppSystem.Collections.IList>() ?? throw new InvalidOperationException("UI members are not IList");
+        var collection = value.TryCast<Il2CppSystem.Collections.ICollection>() ?? throw new InvalidOperationException("UI members are not ICollection");
+        var members = new List<Il2CppSystem.Object>();
+        // Count comes from ICollection and items from the IList indexer; null items are skipped,
+        // so indices in the result can shift.
+        for (var i = 0; i < collection.Count; i++) if (list[i] is { } item) members.Add(item);
+        return members;
+    }
+
+    /// <summary>
+    /// Hidden texts read as empty, so they drop out of joined labels.
+    /// </summary>
+    internal static string Label(TMP_Text? text) =>
+        text && Shown(text.transform) ? StoryText.Clean(text.text) : string.Empty;
+
+    internal static string Label(BaseView view, string name) => Label(Binding<TMP_Text>(view, name));
+    internal static string ButtonText(Button button) =>
+        StoryText.Join(button.GetComponentsInChildren<TextMeshProUGUI>(false).Select(text => Label(text)), " ");
+
+    internal static bool Shown(Transform? transform)
+    {
+        // An inactive object or a zero-alpha CanvasGroup anywhere up the chain hides the node;
+        // partial alpha still counts as shown.
+        for (var node = transform; node; node = node.parent)
+        {
+            if (!node.gameObject.activeInHierarchy) return false;
+            var group = node.GetComponent<CanvasGroup>();
+            if (group && group.alpha <= 0f) return false;
+        }
+        return true;
+    }
+
+    internal static bool AtOriginalPosition(BaseView view, Transform body, string field) =>
+        body.localPosition == (Value(view, field) ?? throw new InvalidOperationException("UI origin is unavailable")).Unbox<Vector3>();
+
+    internal static string GameText(string tag)
+    {
+        // The second argument is passed as null; a null result cleans to the same text as an empty
+        // one.
+        return StoryText.Clean(MainEnter.Instance.appdomain.Invoke("HotFix_Project.Util", "GetUIText", null, new ILArray(new Il2CppSystem.Object[] { (Il2CppSystem.String)tag, null }))?.ToString());
+    }
+}
