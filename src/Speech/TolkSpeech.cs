@@ -98,7 +98,7 @@ internal sealed class TolkSpeech : IDisposable
         }
     }
 
-    internal bool Speak(string text, bool interrupt)
+    internal bool Speak(string text, bool interrupt = false)
     {
         RequireOwner();
         // Setup speech is spoken even while disabled, and interface speech even while suppressed.

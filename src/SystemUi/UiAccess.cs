@@ -26,14 +26,14 @@ internal static class UiAccess
     /// Strips every "HotFix_Project." occurrence, so "HotFix_Project.BagPanel" compares as
     /// "BagPanel"; a null script name gives an empty string.
     /// </summary>
-    internal static string Script(BaseView view) => view.HotFixScriptName?.Replace("HotFix_Project.", string.Empty) ?? string.Empty;
-    internal static bool Active(BaseView view) => view && view.gameObject.activeInHierarchy;
+    internal static string Script(this BaseView view) => view.HotFixScriptName?.Replace("HotFix_Project.", string.Empty) ?? string.Empty;
+    internal static bool Active(this BaseView view) => view && view.gameObject.activeInHierarchy;
 
     /// <summary>
     /// Returns null when the view has no bindings, no Unity-object binding has this name, or the
     /// bound object is not a T.
     /// </summary>
-    internal static T? Binding<T>(BaseView view, string name) where T : IL
+    internal static T? Binding<T>(this BaseView view, string name) where T : IL
     {
         if (view.customVariables is null) return null;
         for (var i = 0; i < view.customVariables.Count; i++)
@@ -44,10 +44,10 @@ internal static class UiAccess
         return null;
     }
 
-    internal static Il2CppSystem.Object Value(BaseView view, string name) =>
+    internal static Il2CppSystem.Object Value(this BaseView view, string name) =>
         Value(view.viewModel ?? throw new InvalidOperationException(Script(view) + " has no model"), name);
 
-    internal static Il2CppSystem.Object Value(Il2CppSystem.Object instance, string name)
+    internal static Il2CppSystem.Object Value(this Il2CppSystem.Object instance, string name)
     {
         // Only ILRuntime script instances are supported; any other object throws instead of
         // returning null.
@@ -69,7 +69,7 @@ internal static class UiAccess
         throw new MissingFieldException(owner.Type.FullName, name);
     }
 
-    internal static bool HasInput(BaseView view)
+    internal static bool HasInput(this BaseView view)
     {
         if (!Active(view) || view.viewModel is null) return false;
         var manager = StaticValue("HotFix_Project.UserInput.UserInputManager", "_instance"); if (manager == null) return false;
@@ -109,8 +109,8 @@ internal static class UiAccess
         return null;
     }
 
-    internal static BaseView? Parent(BaseView view, string script) => Parent(view.transform.parent, script);
-    internal static BaseView? Parent(Transform? node, string script)
+    internal static BaseView? Parent(this BaseView view, string script) => Parent(view.transform.parent, script);
+    internal static BaseView? Parent(this Transform? node, string script)
     {
         while (node)
         {
@@ -140,7 +140,7 @@ internal static class UiAccess
         return values.Where(item => item is not null).ToList();
     }
 
-    internal static bool KeyReserved(KeyCode key, HashSet<string>? inputs)
+    internal static bool KeyReserved(KeyCode key, HashSet<string>? inputs = null)
     {
         var native = ModRuntime.Keys?.Resolve(key);
         // While a skip confirm or keypad action is pending, Enter stands for that action's
@@ -152,7 +152,7 @@ internal static class UiAccess
         return NativeKeyReserved(native ?? key, inputs);
     }
 
-    internal static bool NativeKeyReserved(KeyCode key, HashSet<string>? inputs)
+    internal static bool NativeKeyReserved(KeyCode key, HashSet<string>? inputs = null)
     {
         // Without a loaded key config, every key counts as reserved.
         var config = VirtualControllerManager.Ins?.KeyConfig; if (!config || config.Params is null) return true;
@@ -167,7 +167,7 @@ internal static class UiAccess
         return false;
     }
 
-    internal static List<Il2CppSystem.Object> Members(Il2CppSystem.Object? value)
+    internal static List<Il2CppSystem.Object> Members(this Il2CppSystem.Object? value)
     {
         if (value is null) return new();
         var list = value.TryCast<Il2CppSystem.Collections.IList>() ?? throw new InvalidOperationException("UI members are not IList");
@@ -182,14 +182,14 @@ internal static class UiAccess
     /// <summary>
     /// Hidden texts read as empty, so they drop out of joined labels.
     /// </summary>
-    internal static string Label(TMP_Text? text) =>
+    internal static string Label(this TMP_Text? text) =>
         text && Shown(text.transform) ? StoryText.Clean(text.text) : string.Empty;
 
-    internal static string Label(BaseView view, string name) => Label(Binding<TMP_Text>(view, name));
+    internal static string Label(this BaseView view, string name) => Label(Binding<TMP_Text>(view, name));
     internal static string ButtonText(Button button) =>
         StoryText.Join(button.GetComponentsInChildren<TextMeshProUGUI>(false).Select(text => Label(text)), " ");
 
-    internal static bool Shown(Transform? transform)
+    internal static bool Shown(this Transform? transform)
     {
         // An inactive object or a zero-alpha CanvasGroup anywhere up the chain hides the node;
         // partial alpha still counts as shown.

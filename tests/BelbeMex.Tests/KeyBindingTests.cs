@@ -1,0 +1,85 @@
+using BelbeMex.ModInterface;
+using UnityEngine;
+
+namespace BelbeMex.Tests;
+
+public sealed class KeyBindingTests : IDisposable
+{
+    private readonly GameObject _controller = new("VirtualController");
+    private readonly string _path = Path.Combine(Support.TempDir(), "prefs.json");
+    private readonly List<string> _log = new();
+
+    public KeyBindingTests()
+    {
+        // The game's own key config: M opens its menu, A and D walk.
+        var manager = _controller.AddComponent<VirtualControllerManager>();
+        manager.KeyConfig = new KeyConfig
+        {
+            Params = new KeyParam[] { new() { Operate = "Menu", BKey = new[] { KeyCode.M } } },
+            BLeft = new[] { KeyCode.A }, BRight = new[] { KeyCode.D }, BRunWalk = new[] { KeyCode.LeftShift },
+        };
+        ModRuntime.DebugEnabled = false;
+    }
+
+    public void Dispose() => UnityEngine.Object.Destroy(_controller);
+
+    [Fact]
+    public void AssignRefusesEscAltF4ClashesGameKeysAndALoneCtrl()
+    {
+        var keys = new ModKeyBindings(new ModPreferenceStore(_path, true, 0, _log.Add), _log.Add);
+        Assert.StartsWith("不支持该按键", keys.Assign("repeat", "Escape"));
+        Assert.StartsWith("不支持该按键", keys.Assign("repeat", "Alt+F4"));
+        Assert.StartsWith("已被另一个模组功能使用", keys.Assign("repeat", "F6"));
+        Assert.StartsWith("这个键已用于游戏操作", keys.Assign("repeat", "M"));
+        Assert.StartsWith("单独的Ctrl键保留给停止朗读", keys.Assign("repeat", "LeftControl"));
+        Assert.Null(keys.Assign("guide", null));
+        Assert.StartsWith("至少保留一个帮助入口", keys.Assign("help", null));
+        Assert.Equal(KeyCode.R, keys.Physical("repeat"));
+    }
+
+    [Fact]
+    public void ARebindingIsSavedAndRestoredOneOrAll()
+    {
+        var store = new ModPreferenceStore(_path, true, 0, _log.Add);
+        var keys = new ModKeyBindings(store, _log.Add);
+        Assert.Null(keys.Assign("repeat", "Shift+T"));
+        Assert.Equal("Shift 加 T", keys.Label("repeat"));
+        var restarted = new ModKeyBindings(new ModPreferenceStore(_path, true, 0, _log.Add), _log.Add);
+        Assert.Equal("Shift 加 T", restarted.Label("repeat"));
+
+        // R is free now; once another command takes it, restoring repeat alone is refused.
+        Assert.Null(keys.Assign("historyPrevious", "R"));
+        Assert.StartsWith("默认键已被另一个模组命令使用", keys.RestoreOne("repeat"));
+        Assert.True(keys.RestoreDefaults());
+        Assert.Equal(KeyCode.R, keys.Physical("repeat"));
+        Assert.Equal(KeyCode.J, keys.Physical("historyPrevious"));
+    }
+
+    [Fact]
+    public void ADuplicateChordInTheFileIsLoggedAndTheEarlierCommandKeepsIt()
+    {
+        var store = new ModPreferenceStore(_path, true, 0, _log.Add);
+        store.Update(v => v.Bindings["health"] = "R");
+        var keys = new ModKeyBindings(store, _log.Add);
+        Assert.Contains("MOD_KEY_INVALID_OR_DUPLICATE id=health", _log);
+        Assert.Equal(KeyCode.R, keys.Physical("repeat"));
+        Assert.Null(keys.Physical("health"));
+    }
+
+    [Fact]
+    public void AFullerChordPressedWithCtrlWinsOverThePlainCtrlStop()
+    {
+        var keys = new ModKeyBindings(new ModPreferenceStore(_path, true, 0, _log.Add), _log.Add);
+        StandIn.Engine.Step();
+        StandIn.Engine.Step(KeyCode.LeftControl, KeyCode.Semicolon);
+        keys.Snapshot();
+        Assert.True(keys.Pressed("speechPrevious10"));
+        Assert.False(keys.Pressed("stop"));
+        Assert.False(keys.Pressed("speechPrevious"));
+        StandIn.Engine.Step();
+        StandIn.Engine.Step(KeyCode.RightControl);
+        keys.Snapshot();
+        Assert.True(keys.Pressed("stop"));
+        StandIn.Engine.Step();
+    }
+}
