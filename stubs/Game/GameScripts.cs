@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
-namespace BasicFunction { internal static class BasicFunctionNamespace { } }
 
 // The game's own script classes carry no namespace.
 public partial class MainEnter : MonoBehaviour
@@ -45,29 +44,32 @@ public partial class BaseView : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
 }
 
-public partial class KeyParam : Il2CppSystem.Object
+namespace BasicFunction
 {
-    public string Operate = string.Empty;
-    public Il2CppStructArray<KeyCode>? BKey;
-}
+    public partial class KeyParam : Il2CppSystem.Object
+    {
+        public string Operate = string.Empty;
+        public Il2CppStructArray<KeyCode>? BKey;
+    }
 
-public partial class KeyConfig : ScriptableObject
-{
-    public KeyConfig(nint pointer) : base(pointer) { }
-    public KeyConfig() { }
-    public Il2CppReferenceArray<KeyParam>? Params;
-    public Il2CppStructArray<KeyCode>? BLeft, BRight, BRunWalk;
-}
+    public partial class KeyConfig : ScriptableObject
+    {
+        public KeyConfig(nint pointer) : base(pointer) { }
+        public KeyConfig() { }
+        public Il2CppReferenceArray<KeyParam>? Params;
+        public Il2CppStructArray<KeyCode>? BLeft, BRight, BRunWalk;
+    }
 
-public partial class VirtualControllerManager : MonoBehaviour
-{
-    public VirtualControllerManager(nint pointer) : base(pointer) { }
-    public static VirtualControllerManager? Ins { get; private set; }
-    public KeyConfig? KeyConfig;
-    public bool InputActivated = true;
-    private void Awake() => Ins = this;
-    private void OnDestroy() => Ins = null;
-    public static void ResetVCState() { }
+    public partial class VirtualControllerManager : MonoBehaviour
+    {
+        public VirtualControllerManager(nint pointer) : base(pointer) { }
+        public static VirtualControllerManager? Ins { get; private set; }
+        public KeyConfig? KeyConfig;
+        public bool InputActivated = true;
+        private void Awake() => Ins = this;
+        private void OnDestroy() => Ins = null;
+        public static void ResetVCState() { }
+    }
 }
 
 namespace Player

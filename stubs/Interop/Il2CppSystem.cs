@@ -143,3 +143,9 @@ namespace Il2CppSystem.Collections.Generic
         IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>>.GetEnumerator() => _items.GetEnumerator();
     }
 }
+
+namespace Il2CppSystem
+{
+    public partial class Action : Object { }
+    public partial class Action<T> : Object { }
+}
