@@ -57,6 +57,18 @@ internal sealed partial class CreditsHandler
     internal void OnAlphaChanged(CanvasGroup group)
     { if (IsActive && group && (group.transform.IsChildOf(_view!.transform) || _view.transform.IsChildOf(group.transform))) _pending = true; }
 
+    /// <summary>
+    /// The staff roll scrolls its content by anchored position; a move of that content queues a
+    /// read of the rows now inside the viewport.
+    /// </summary>
+    internal void OnPositionChanged(RectTransform rect)
+    { if (IsActive && rect && rect.Pointer == _contentPointer) _pending = true; }
+
+    /// <summary>
+    /// Reads wait for the focused window and the roll's body and viewport to be shown.
+    /// </summary>
+    private bool Ready() => IsActive && Application.isFocused && _body && _body!.transform.Shown() && _scroll && _scroll!.viewport && _scroll.viewport!.Shown();
+
     private static bool Shown(TMP_Text? text) => text && text!.isActiveAndEnabled && text.alpha > 0 && text.color.a > 0 &&
         text.canvasRenderer.GetInheritedAlpha() > 0 && text.transform.Shown();
 

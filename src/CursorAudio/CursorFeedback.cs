@@ -17,7 +17,7 @@ namespace BelbeMex.CursorAudio
   readonly Action<string>_log;readonly bool _diagnostics;Selection?_pending,_playing;BaseView?_virtualOwner;bool _failed;int _traceCount;
   readonly CursorFocusState _focus=new CursorFocusState();readonly CursorFocusState _semantic=new CursorFocusState();
   readonly CursorSound _sound;
-  internal CursorFeedback(Action<string>log,bool diagnostics){_log=log;_diagnostics=diagnostics;_sound=new CursorSound(log,diagnostics);}
+  internal CursorFeedback(Action<string>log,bool diagnosticsEnabled){_log=log;_diagnostics=diagnosticsEnabled;_sound=new CursorSound(log,diagnosticsEnabled);}
   internal void OnEnabled(BaseView view)=>Guard(()=>{if(!view||!CursorPolicy.Known(UiAccess.Script(view)))return;Clear();});
   internal void OnDisabled(BaseView view)=>Guard(()=>{if(view&&CursorPolicy.Known(UiAccess.Script(view)))Clear();});
   /// <summary>
@@ -77,6 +77,12 @@ namespace BelbeMex.CursorAudio
    }
    return null;
   }
+  /// <summary>
+  /// The control must still be live, enabled and shown, and its owner must still be active with the
+  /// same view model it had when the selection was found.
+  /// </summary>
+  static bool Displayed(Selection?selection)=>selection is not null&&selection.Control&&selection.Control.isActiveAndEnabled&&
+   UiAccess.Shown(selection.Control.transform)&&UiAccess.Active(selection.Owner)&&selection.Owner.viewModel?.Pointer==selection.Model;
   static bool Ready(Selection?selection)
   {
    if(!Displayed(selection))return false;

@@ -4,8 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using BepInEx;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using UI = Il2CppTSV.UI;
-using BaseView = Il2CppTSV.UI.BaseView;
 using UnityEngine;
 using UnityEngine.UI;
 using BelbeMex.Exploration;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BaseView = Il2CppTSV.UI.BaseView;
-using UI = Il2CppTSV.UI;
 using BelbeMex.Exploration;
 using BelbeMex.Localization;
 using BelbeMex.Speech;

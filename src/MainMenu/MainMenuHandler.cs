@@ -91,6 +91,7 @@ internal sealed partial class MainMenuHandler
             }
             else if (IsTitle(page))
             {
+                RegisterMenuArtwork(page);
                 _title = page;
                 _titleGroup = Binding<CanvasGroup>(page, "mainGroup");
                 var menu = Binding<GameObject>(page, "menuPanel");
@@ -414,6 +415,17 @@ internal sealed partial class MainMenuHandler
         ReadMenuIntroduction();
     }
 
+    /// <summary>
+    /// A title button without any text of its own shows only a picture, the age rating mark; it is
+    /// named while that picture is drawn.
+    /// </summary>
+    private static string AgePictureLabel(BaseView page, Button button)
+    {
+        var pictures = button.GetComponentsInChildren<Image>(false);
+        return button.transform.IsChildOf(page.transform) && pictures.Any(picture => picture && picture.isActiveAndEnabled && picture.sprite && picture.color.a > 0f)
+            ? Loc.Get("AgePicture") : string.Empty;
+    }
+
     private static void AddLabel(List<string> parts, TMP_Text text)
     {
         if (!text) return;
@@ -570,6 +582,7 @@ internal sealed partial class MainMenuHandler
     internal bool IsMainPresentationReady => Application.isFocused && !Blocked && Visible(_title) && _titleGroup is { alpha: >= 1f } && !TitleMenuOpen() && UiAccess.HasInput(_title);
     internal void OnPresentationText(TMP_Text text) => PresentationGuard(() =>
     {
+        if (!_startupBar && text) AttachStartup(text);
         if (_startupBar && text && _startupBar.tipText && text.GetInstanceID() == _startupBar.tipText.GetInstanceID()) ReadStartup(false);
     });
     internal void OnPresentationActive(GameObject target, bool active) => PresentationGuard(() =>
@@ -592,6 +605,21 @@ internal sealed partial class MainMenuHandler
             _startupPending = true;
         }
     });
+
+    /// <summary>
+    /// The start-up bar is found from a text inside it: the nearest progress bar above the text,
+    /// owned by the nearest asset updater above that bar, both shown. Finding it queues a read.
+    /// </summary>
+    private void AttachStartup(TMP_Text text)
+    {
+        var bar = PresentationAncestor<ProgressBar>(text);
+        var owner = bar ? PresentationAncestor<UpdateAssets>(bar) : null;
+        if (!owner || owner.progressBar?.Pointer != bar.Pointer || !bar.isActiveAndEnabled || !UiAccess.Shown(bar.transform)) return;
+        _startupBar = bar;
+        _startupOwner = owner;
+        _startupState.Reset();
+        _startupPending = true;
+    }
 
     /// <summary>
     /// Progress is read only while this bar is still the owner's progressBar and no alert panel
@@ -667,6 +695,19 @@ internal sealed partial class MainMenuHandler
             _menuShip = ship;
             break;
         }
+    });
+
+    /// <summary>
+    /// Runs once per registered title, after a focus on it has been read: the first-launch setup
+    /// opens when it is due, otherwise the title artwork is described. While the setup is open the
+    /// introduction waits, so it follows once focus is back on the title.
+    /// </summary>
+    private void ReadMenuIntroduction() => PresentationGuard(() =>
+    {
+        if (_introductionRead || !IsMainPresentationReady) return;
+        if (Plugin.Instance?.Panel?.TryOpenFirstRun() == true) return;
+        _introductionRead = true;
+        ReadMenuArtwork();
     });
 
     private void ReadMenuArtwork() => PresentationGuard(() =>

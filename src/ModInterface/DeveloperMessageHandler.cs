@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using BelbeMex.Localization;
 using BelbeMex.Speech;
 using BelbeMex.SystemUi;
-using BelbeMex.Windows;
 namespace BelbeMex.ModInterface;
 // This test lookup deliberately does not call FileUtil.HasModFile. That method
 // mutates its file-list cache when a file is absent, and that cache is shared by
@@ -24,6 +23,15 @@ internal sealed class DeveloperMessageHandler
     private int _line;
     internal DeveloperMessageHandler(TolkSpeech speech, Action<string> log){_speech=speech;_log=log;}
     internal bool Active=>UiAccess.Active(_view);
+    internal void OnEnabled(BaseView view)
+    {
+        if(UiAccess.Script(view)!="DeveloperMessage")return;
+        Reset();_view=view;_model=view.viewModel?.Pointer??0;
+        // The picture may already be bound before the page shows; each image goes through the same
+        // identity check as a later change.
+        foreach(var image in view.GetComponentsInChildren<Image>(true))OnImageChanged(image);
+        _pending=true;
+    }
     internal void OnDisabled(BaseView view){if(_view?.Pointer==view.Pointer)Reset();}
     internal void OnImageChanged(Image image)
     {

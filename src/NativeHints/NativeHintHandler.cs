@@ -12,7 +12,6 @@ using UnityEngine.UI;
 using BelbeMex;
 using BelbeMex.ModInterface;
 using BelbeMex.Localization;
-using BelbeMex.Spatial.Field;
 using BelbeMex.Speech;
 using BelbeMex.Story;
 using BelbeMex.SystemUi;
@@ -134,6 +133,18 @@ internal sealed partial class NativeHintHandler
         _rendered[text.GetInstanceID()] = new Rendered(text, text.text ?? string.Empty);
         _pending = true;
     });
+    /// <summary>
+    /// Tracks the hint group that holds this node: the nearest input hint or exit hint at or above
+    /// it, else the node itself, owned by its nearest page with a model. Adding a known group again
+    /// refreshes its owner and model.
+    /// </summary>
+    private void Add(Transform node)
+    {
+        var root = node.GetComponentInParent<InputHint>()?.transform ?? node.GetComponentInParent<ExitInputHint>()?.transform ?? node;
+        var owner = Owner(root);
+        if (!owner || owner!.viewModel is null) return;
+        _groups[root.GetInstanceID()] = new Group(root, owner, owner.viewModel.Pointer);
+    }
     private bool Contains(Transform node) => _groups.Values.Any(group => group.Root && node.IsChildOf(group.Root));
     internal void OnActiveChanged(GameObject obj) => Guard(() =>
     {
@@ -219,6 +230,67 @@ internal sealed partial class NativeHintHandler
             }
         }
         return (root, exclusive, privilegedPopup, interactive);
+    }
+    /// <summary>
+    /// Whether a group belongs to the UI that holds input. The shared hint panel follows whatever
+    /// page holds input; a privileged popup or the menu button counts only while it is a visible
+    /// listener of its own kind. Otherwise, with no visible exclusive listener every shown page
+    /// counts, and with one the group's page or a page above it must be among them.
+    /// </summary>
+    private static bool Foreground(Group group, HashSet<IntPtr> exclusive, HashSet<IntPtr> privilegedPopup,
+        HashSet<IntPtr> interactive)
+    {
+        var script = UiAccess.Script(group.Owner);
+        if (script == "InputHintPanel") return true;
+        if (PrivilegedPage(script)) return privilegedPopup.Contains(group.Model);
+        if (script == "MenuButton") return interactive.Contains(group.Model);
+        if (exclusive.Count == 0) return true;
+        for (Transform? node = group.Owner.transform; node; node = node.parent)
+        {
+            var view = node.GetComponent<BaseView>();
+            if (view && view.viewModel is not null && exclusive.Contains(view.viewModel.Pointer)) return true;
+        }
+        return false;
+    }
+    /// <summary>
+    /// Reads one hint group: each shown text with its key icons named, then each known picture's
+    /// label. A group that shows keys only gets the page's name for the action; an action button
+    /// also gets its bound caption when no text of the group already says it. A sprite that cannot
+    /// be resolved yet makes the whole group read as empty, so a half-drawn hint waits.
+    /// </summary>
+    private string Read(Group group, bool action)
+    {
+        var parts = new List<string>();
+        var keysOnly = true;
+        foreach (var text in group.Root.GetComponentsInChildren<TextMeshProUGUI>(false))
+        {
+            if (string.IsNullOrWhiteSpace(text.text) || !TextShown(text)) continue;
+            var value = HintIcons.Text(text, out var complete);
+            if (!complete) return string.Empty;
+            if (value.Length == 0) continue;
+            parts.Add(value);
+            keysOnly &= NativeHintFunctions.OnlyKeys(value);
+        }
+        foreach (var image in group.Root.GetComponentsInChildren<Image>(false))
+        {
+            if (!image.isActiveAndEnabled || image.color.a <= 0f || !UiAccess.Shown(image.transform)) continue;
+            var label = HintIcons.Image(image.sprite, out var functional);
+            if (label.Length == 0) continue;
+            parts.Add(label);
+            keysOnly &= functional;
+        }
+        if (parts.Count == 0) return string.Empty;
+        if (action)
+            foreach (var (button, field) in ActionBindings(group.Owner))
+            {
+                var caption = UiAccess.Binding<Button>(group.Owner, button)?.transform.Pointer == group.Root.Pointer
+                    ? UiAccess.Label(group.Owner, field) : string.Empty;
+                if (caption.Length == 0 || parts.Contains(caption, StringComparer.Ordinal)) continue;
+                parts.Add(caption);
+                keysOnly = false;
+            }
+        if (keysOnly) parts.Add(NativeHintFunctions.Supplement(group.Owner, group.Root));
+        return StoryText.Join(parts.Distinct(StringComparer.Ordinal), " ");
     }
     private static bool PrivilegedPage(string script) => script is "HintSystem.HintSystemButton" or "MiniGames.UIMiniGameSkip";
     /// <summary>

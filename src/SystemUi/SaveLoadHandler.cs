@@ -96,6 +96,27 @@ internal sealed partial class SaveLoadHandler
         }
     });
 
+    /// <summary>
+    /// The save slot holding this object: the nearest view between it and the page that binds a
+    /// slot button. Null outside the page or outside any slot.
+    /// </summary>
+    private BaseView? ItemView(GameObject target)
+    {
+        if (!IsActive || !target || !target.transform.IsChildOf(_page!.transform))
+        {
+            return null;
+        }
+        for (var node = target.transform; node && node.Pointer != _page.transform.Pointer; node = node.parent)
+        {
+            var view = node.GetComponent<BaseView>();
+            if (view)
+            {
+                return UiAccess.Binding<Button>(view, "itemBtn") ? view : null;
+            }
+        }
+        return null;
+    }
+
     private string Description(BaseView item)
     {
         // SlotKeys index 0 is the auto-save slot, and the slot range is checked against that

@@ -86,7 +86,8 @@ namespace Il2CppSystem.Collections
     {
         public abstract int Count { get; }
         public abstract void CopyTo(Array array, int index);
-        public abstract System.Collections.IEnumerator GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => Enumerate();
+        protected abstract System.Collections.IEnumerator Enumerate();
     }
 
     public abstract partial class IList : ICollection
@@ -120,8 +121,8 @@ namespace Il2CppSystem.Collections.Generic
         {
             for (var i = 0; i < _items.Count; i++) array.SetItem(index + i, _items[i]);
         }
-        public override System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
-        IEnumerator<T> IEnumerable<T>.GetEnumerator() => _items.GetEnumerator();
+        protected override System.Collections.IEnumerator Enumerate() => _items.GetEnumerator();
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
     }
 
     public partial class Dictionary<TKey, TValue> : IDictionary, IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>> where TKey : notnull
@@ -139,8 +140,8 @@ namespace Il2CppSystem.Collections.Generic
             var i = index;
             foreach (var pair in _items) array.SetItem(i++, pair.Value);
         }
-        public override System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
-        IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>>.GetEnumerator() => _items.GetEnumerator();
+        protected override System.Collections.IEnumerator Enumerate() => _items.GetEnumerator();
+        public IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> GetEnumerator() => _items.GetEnumerator();
     }
 }
 
