@@ -18,6 +18,14 @@ internal sealed class BookCompletionFeedback:IDisposable
         // A successful close lets the cue finish, while any other close cuts it off.
         if(!successful){Stop();}
     }
+    /// <summary>
+    /// A read that follows input on the page cuts a cue that has already played; before the cue
+    /// has played there is nothing to cut.
+    /// </summary>
+    internal void InterruptForInput(bool input)
+    {
+        if(input&&_played){Stop();}
+    }
     internal void Stop(){_audio.Stop();}
     public void Dispose(){_audio.Dispose();_played=false;}
 }

@@ -80,16 +80,16 @@ internal sealed partial class WeaponComparisonHandler(TolkSpeech speech, Action<
             _model = view.viewModel?.Pointer ?? nint.Zero;
             // Required members throw so Guard disables the handler instead of reading a half-built
             // page; optional ones below stay null and are checked where used.
-            _setting = Value(view, "setting")?.TryCast<LittleGames.LittleGame_MurderWeapon_Setting>() ?? throw new InvalidOperationException("Missing current comparison settings");
-            _root = Value(view, "rt_weapons")?.TryCast<RectTransform>() ?? throw new InvalidOperationException("Missing comparison list");
-            RectTransform picture = Value(view, "rt_mainImage")?.TryCast<RectTransform>() ?? throw new InvalidOperationException("Missing comparison picture area");
+            _setting = UiAccess.Value(view, "setting")?.TryCast<LittleGames.LittleGame_MurderWeapon_Setting>() ?? throw new InvalidOperationException("Missing current comparison settings");
+            _root = UiAccess.Value(view, "rt_weapons")?.TryCast<RectTransform>() ?? throw new InvalidOperationException("Missing comparison list");
+            RectTransform picture = UiAccess.Value(view, "rt_mainImage")?.TryCast<RectTransform>() ?? throw new InvalidOperationException("Missing comparison picture area");
             _body = picture.GetComponent<Image>();
-            _marks = Value(view, "referenceMarks")?.TryCast<Image>();
-            _selectedMarks = Value(view, "curSelectMarks")?.TryCast<Image>();
-            _weapon = Value(view, "murderWeaponImage")?.TryCast<Image>();
-            _title = Value(view, "titleText")?.TryCast<TMP_Text>();
-            _match = Value(view, "matchAnimRt")?.TryCast<RectTransform>();
-            _unmatch = Value(view, "unMatchAnimRt")?.TryCast<RectTransform>();
+            _marks = UiAccess.Value(view, "referenceMarks")?.TryCast<Image>();
+            _selectedMarks = UiAccess.Value(view, "curSelectMarks")?.TryCast<Image>();
+            _weapon = UiAccess.Value(view, "murderWeaponImage")?.TryCast<Image>();
+            _title = UiAccess.Value(view, "titleText")?.TryCast<TMP_Text>();
+            _match = UiAccess.Value(view, "matchAnimRt")?.TryCast<RectTransform>();
+            _unmatch = UiAccess.Value(view, "unMatchAnimRt")?.TryCast<RectTransform>();
             _matchText = _match ? _match.GetComponentInChildren<TextMeshProUGUI>(true) : null;
             _unmatchText = _unmatch ? _unmatch.GetComponentInChildren<TextMeshProUGUI>(true) : null;
             _controller = VirtualControllerManager.Ins ?? throw new InvalidOperationException("Missing comparison input controller");
@@ -204,7 +204,7 @@ internal sealed partial class WeaponComparisonHandler(TolkSpeech speech, Action<
     {
         // A proof counts as compared only when both the selected marks and the weapon image show
         // that proof's own sprites, so a stale index from an earlier comparison yields null.
-        if (Value(_page!, "curSelectWeaponIndex")?.ToString() is not { Length: > 0 } id) return null;
+        if (UiAccess.Value(_page!, "curSelectWeaponIndex")?.ToString() is not { Length: > 0 } id) return null;
         Candidate? proof = items.SingleOrDefault(c => c.Data.curProofIndex == id);
         return proof is null || !_selectedMarks!.overrideSprite || !proof.Data.marks ||
             _selectedMarks.overrideSprite.Pointer != proof.Data.marks.Pointer ||
@@ -225,9 +225,9 @@ internal sealed partial class WeaponComparisonHandler(TolkSpeech speech, Action<
         int addingID = 0;
         Il2CppSystem.Object? data = InvokeStatic("HotFix_Project.BagDataUtil", "get_DataProxy");
         Il2CppSystem.Object? caseData = data is null ? null : InvestigationAccess.Invoke(data, "get_CurrentCase");
-        if (caseData is not null && Value(caseData, "caseIndex")?.ToString() == current.Data.curCaseIndex)
+        if (caseData is not null && UiAccess.Value(caseData, "caseIndex")?.ToString() == current.Data.curCaseIndex)
         {
-            Il2CppSystem.Object? proof = Members(InvestigationAccess.Invoke(caseData, "GetReadOnlyCurrentVisibleProof")).SingleOrDefault(p => Value(p, "proofIndex")?.ToString() == current.Data.curProofIndex);
+            Il2CppSystem.Object? proof = UiAccess.Members(InvestigationAccess.Invoke(caseData, "GetReadOnlyCurrentVisibleProof")).SingleOrDefault(p => UiAccess.Value(p, "proofIndex")?.ToString() == current.Data.curProofIndex);
             if (proof is not null) addingID = InvestigationAccess.Int(proof, "proof_AddingNameKey");
         }
         string name = StoryText.Clean(InvestigationAccess.Invoke(controller, "GetCaseLocalLanguage", (Il2CppSystem.String)current.Data.curCaseIndex,
@@ -329,7 +329,7 @@ internal sealed partial class WeaponComparisonHandler(TolkSpeech speech, Action<
             string selection = current is null ? Loc.Get("WeaponComparisonKeyboardMode") : Name(current);
             string proofName = compared is null ? string.Empty : Name(compared);
             string result = ResultText(compared);
-            Il2CppSystem.Object handler = Value(_page!, "m_ogbHandler")
+            Il2CppSystem.Object handler = UiAccess.Value(_page!, "m_ogbHandler")
                 ?? throw new InvalidOperationException("Missing comparison operation owner");
             bool ready = InvestigationAccess.ResultBool(handler, "get_CanOperate");
             bool animating = compared is not null && !ready && (Visible(_weapon) || Visible(_selectedMarks));

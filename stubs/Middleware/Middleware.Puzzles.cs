@@ -1,0 +1,9 @@
+// Stand-in for the tweening library's (DG.Tweening) members that the puzzle mini-games read: the
+// object a tween animates.
+namespace DG.Tweening
+{
+    public partial class Tween
+    {
+        public Il2CppSystem.Object? target { get; set; }
+    }
+}
