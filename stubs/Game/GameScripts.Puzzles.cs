@@ -12,9 +12,7 @@ namespace BasicFunction
 {
     public partial class VirtualControllerManager
     {
-        /// <summary>Raised with the operation's name when one of its keys goes down, is tapped or goes up.</summary>
-        public Il2CppSystem.Action<string>? EventCommonOperateTap, EventCommonOperateDown, EventCommonOperateUp;
-
+        /// <summary>Raises the common operations (declared with the menus' stand-ins) from the keys of the key config.</summary>
         private void Update()
         {
             if (!InputActivated || KeyConfig?.Params is not { } operations) return;
@@ -30,16 +28,6 @@ namespace BasicFunction
             }
         }
     }
-}
-
-/// <summary>The game's named events: listeners added and removed by name.</summary>
-public partial class EventManager
-{
-    public static EventManager? Ins { get; set; } = new();
-    private readonly Dictionary<string, Il2CppSystem.Action<EventParam>?> _listeners = new(StringComparer.Ordinal);
-    public void AddListener(string name, Il2CppSystem.Action<EventParam>? listener) => _listeners[name] = _listeners.GetValueOrDefault(name) + listener;
-    public void RemoveListener(string name, Il2CppSystem.Action<EventParam>? listener) => _listeners[name] = _listeners.GetValueOrDefault(name) - listener;
-    internal void Raise(string name, EventParam? param) => _listeners.GetValueOrDefault(name)?.Invoke(param!);
 }
 
 public partial class MiNiGameBaseController
