@@ -379,6 +379,19 @@ internal sealed partial class NoticeHandler
         return text && !text.havePropertiesChanged && text.textInfo?.characterCount > 0
             && text.mesh && text.mesh.vertexCount > 0 ? text.text : null;
     }
+    /// <summary>
+    /// The age panel is read only once TextMeshPro has drawn the text it holds now: the body, and
+    /// the title when it has one.
+    /// </summary>
+    private static bool AgeReady(Page page) => page.BodyMeshText is { Length: > 0 } body && body == Text(page.Body)
+        && (page.TitleMeshText ?? string.Empty) == Text(page.Title!);
+    /// <summary>
+    /// Names the collection pop-up a native hint belongs to, so its hints are read anew for each
+    /// collected item: the view and the order of its current text. Empty for anything else.
+    /// </summary>
+    internal string CollectionHintCue(BaseView owner) => !_failed && owner
+        && _pages.TryGetValue(owner.GetInstanceID(), out var page) && page.Script == "UIGetCollectPopView"
+            ? $"{owner.GetInstanceID()}:{page.Order}" : string.Empty;
     private bool Ready(Page page)
     {
         if (!Application.isFocused || !UiAccess.Active(page.View)

@@ -922,6 +922,11 @@ namespace BelbeMex.Story
                 {
                     return;
                 }
+                // A started opening video is registered, so its first frame is used as well.
+                if(kind==RenderHeads.Media.AVProVideo.MediaPlayerEvent.EventType.Started)
+                {
+                    _openingVideos.Add(owner.GetInstanceID());
+                }
                 if((kind==RenderHeads.Media.AVProVideo.MediaPlayerEvent.EventType.FirstFrameReady && !_openingVideos.Contains(owner.GetInstanceID()))
                     || !VerifyCaptionAsset(caption))
                 {
@@ -961,7 +966,9 @@ namespace BelbeMex.Story
                     RemoveArtwork(image ? image.GetInstanceID() : 0);
                     return;
                 }
-                var caption=StoryMediaText.ForImage(image.gameObject.scene.name, ((UnityEngine.Object)image).name, image.sprite.name);
+                var texture=image.sprite.texture;
+                var caption=texture ? StoryMediaText.Title(image.sprite.name, texture.name, texture.width, texture.height,
+                    OMAdapter.Language.GetCurrentLanguage().ToString()) : null;
                 if(caption==null)
                 {
                     return;
@@ -1186,9 +1193,14 @@ namespace BelbeMex.Story
                 }
                 foreach(var cue in _wordCues.Values.ToArray())
                 {
-                    StoryText.Meaning(cue.optionText && cue.optionText.gameObject.activeInHierarchy
+                    var meaning=StoryText.Meaning(cue.optionText && cue.optionText.gameObject.activeInHierarchy
                         ? cue.optionText.text : string.Empty,
                         cue.custText && cue.custText.gameObject.activeInHierarchy ? cue.custText.text : string.Empty);
+                    if(meaning.Length>0)
+                    {
+                        Trace($"STORY_WORD_INTERLUDE owner={cue.GetInstanceID()} length={meaning.Length}");
+                        _hasSpeech=_speech.Speak(meaning, false) || _hasSpeech;
+                    }
                     _wordCues.Remove(cue.Pointer);
                 }
                 _pending=false;

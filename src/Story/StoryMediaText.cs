@@ -22,6 +22,11 @@ internal static StoryAssetCaption? Opening(string path)=>Path.GetFileName(path) 
 "videoasset_assets_videoasset_pv_en_mp4.mp4" => new StoryAssetCaption("OpeningHeadphonesEN",Videos+"videoasset_assets_videoasset_pv_en_mp4.mp4","625B9431B49BFA90B0D54674E7162E6FE497B0136C64A2D19591B3245AA1B96A"),
 _=>null};
 /// <summary>
+/// The opening caption applies only while the player plays the controller's own video, streamed or
+/// offline; the file names are compared.
+/// </summary>
+internal static StoryAssetCaption? ForVideo(string scene,string owner,string playing,string offline,string online)=>!string.IsNullOrEmpty(playing)&&(Path.GetFileName(playing)==Path.GetFileName(offline)||Path.GetFileName(playing)==Path.GetFileName(online))?Opening(playing):null;
+/// <summary>
 /// Returns null unless the sprite and texture names are equal and the size matches exactly.
 /// Languages other than Simplified or Traditional Chinese get null. For title3, both Chinese
 /// variants return the same CN entry.

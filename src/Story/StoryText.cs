@@ -91,8 +91,16 @@ internal static class StoryText {
         }));
     }
 
-    internal static string Join(IEnumerable<string?> parts, string separator = "\n") {
+    internal static string Join(this IEnumerable<string?> parts, string separator = "\n") {
         return string.Join(separator, parts.Select(Clean).Where(part => part.Length > 0));
+    }
+
+    /// <summary>
+    /// A word interlude shows a word and, beside it, what it means; either may be hidden, and a
+    /// hidden one adds nothing.
+    /// </summary>
+    internal static string Meaning(string? word, string? meaning) {
+        return Join(new[] { word, meaning }, "：");
     }
 
     /// <summary>

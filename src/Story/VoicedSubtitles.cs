@@ -22,6 +22,19 @@ internal static class VoicedSubtitlePolicy {
         // null in full mode.
         return full ? fullText! : mode == VoicedSubtitleMode.Speaker ? StoryText.Clean(speaker) : string.Empty;
     }
+
+    /// <summary>
+    /// Reads the voice of a dialogue item from its VoiceParam: no parameter means an unvoiced line,
+    /// a parameter with a cue name a voiced one. Evidence says what was read, for the capture.
+    /// </summary>
+    internal static (bool? Voiced, string Chapter, string Cue, string Evidence) Voice(Il2CppSystem.Object? item) {
+        if (item is null) return (null, string.Empty, string.Empty, "curItem=null");
+        var param = UiAccess.Value(item, "VoiceParam");
+        if (param is null) return (false, string.Empty, string.Empty, "VoiceParam=null");
+        var chapter = UiAccess.Value(param, "chapter")?.ToString() ?? string.Empty;
+        var cue = UiAccess.Value(param, "cueName")?.ToString() ?? string.Empty;
+        return (cue.Length > 0, chapter, cue, "VoiceParam chapter=" + chapter + " cueName=" + cue);
+    }
 }
 
 /// <summary>
@@ -43,7 +56,7 @@ internal sealed class VoicedSubtitleController {
         _set = set;
     }
 
-    internal string Filter(bool? voiced, string? speaker, string? fullText, bool manual)
+    internal string Filter(bool? voiced, string? speaker, string? fullText, bool manual = false)
         => VoicedSubtitlePolicy.Filter(_get(), voiced, manual, speaker, fullText);
 
     internal void Cycle() {
@@ -68,6 +81,22 @@ internal sealed class VoicedSubtitleController {
             VoicedSubtitleMode.Full => Loc.Get("ControlVoicedAll"),
             _ => Loc.Get("ControlVoicedName")
         }, true);
+    }
+
+    /// <summary>
+    /// The voice of the line a dialogue view is showing: the view's own text effect must be the one
+    /// playing, and the line is its dialogue info's current item. Anything unreadable gives null.
+    /// </summary>
+    internal bool? DialogueVoice(BaseView view, DialogTextEffect effect) {
+        try {
+            if (!view || view.viewModel is null || !effect) return Unknown("view_unavailable");
+            if (UiAccess.Value(view, "textEffect")?.Pointer != effect.Pointer) return Unknown("text_effect_mismatch");
+            var info = UiAccess.Value(view, "basicDialogInfo");
+            if (info is null) return Unknown("dialog_info_missing");
+            return VoicedSubtitlePolicy.Voice(UiAccess.Value(info, "curItem")).Voiced ?? Unknown("dialog_item_missing");
+        } catch (Exception exception) when (exception is MissingFieldException or InvalidOperationException) {
+            return Unknown(exception.GetType().Name + " " + exception.Message);
+        }
     }
 
     private bool? Unknown(string reason) {

@@ -34,12 +34,12 @@ internal sealed partial class StoryMediaHandler
     private int _videoSessions;
     private long _nextVideoPoll;
 
-    internal StoryMediaHandler(TolkSpeech speech, Action<string> log, bool diagnostics, bool pollVideos = false)
+    internal StoryMediaHandler(TolkSpeech speech, Action<string> log, bool diagnostics, bool startupHooks = false)
     {
         _speech = speech;
         _log = log;
         _diagnostics = diagnostics;
-        _pollVideos = pollVideos;
+        _pollVideos = startupHooks;
         using var resource = typeof(StoryMediaHandler).Assembly
             .GetManifestResourceStream(typeof(StoryMediaHandler).Namespace + ".Descriptions.json") ??
             throw new InvalidOperationException("Missing reviewed media descriptions");

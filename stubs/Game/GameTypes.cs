@@ -16,7 +16,7 @@ public partial class PrevVideoCtrl : MonoBehaviour { public PrevVideoCtrl(nint p
 public partial class ProgressBar : MonoBehaviour { public ProgressBar(nint pointer) : base(pointer) { } }
 public partial class SelectedFrame : MonoBehaviour { public SelectedFrame(nint pointer) : base(pointer) { } }
 public partial class SkinConfig : Il2CppSystem.Object { }
-public partial class TipButton : MonoBehaviour { public TipButton(nint pointer) : base(pointer) { } }
+public partial class TipButton : UnityEngine.UI.Button { public TipButton(nint pointer) : base(pointer) { } }
 public partial class UIBook : MonoBehaviour { public UIBook(nint pointer) : base(pointer) { } }
 public partial class UILineRenderer : UnityEngine.UI.MaskableGraphic { public UILineRenderer(nint pointer) : base(pointer) { } }
 public partial class UiAutoBgText : MonoBehaviour { public UiAutoBgText(nint pointer) : base(pointer) { } }

@@ -34,7 +34,7 @@ namespace RenderHeads.Media.AVProVideo
 {
     public partial class MediaPlayerEvent : UnityEngine.Events.UnityEvent
     {
-        public enum EventType { MetaDataReady, ReadyToPlay, Started, FirstFrameReady, FinishedPlaying, Closing, Error }
+        public enum EventType { MetaDataReady, ReadyToPlay, Started, FirstFrameReady, FinishedPlaying, Closing, Error, Stalled, Unstalled, StartedSeeking, FinishedSeeking }
     }
     public enum ErrorCode { None = 0, LoadFailed = 100, DecodeFailed = 200 }
 }
