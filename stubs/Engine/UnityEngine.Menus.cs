@@ -40,8 +40,6 @@ namespace UnityEngine
 
     public sealed partial class GameObject
     {
-        /// <summary>The stand-in engine has one scene, which holds every object.</summary>
-        public SceneManagement.Scene scene => default;
 
         public T? GetComponentInParent<T>() where T : class => transform.GetComponentInParent<T>();
     }

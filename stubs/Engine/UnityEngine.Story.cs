@@ -53,7 +53,6 @@ namespace UnityEngine
                 return new SceneManagement.Scene(root.gameObject.SceneName ?? string.Empty);
             }
         }
-        public T? GetComponentInParent<T>() where T : class => transform.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) where T : class
         {
             var found = new List<T>();
@@ -65,16 +64,6 @@ namespace UnityEngine
 
     public partial class Transform
     {
-        public Vector3 lossyScale
-        {
-            get
-            {
-                var scale = localScale;
-                for (var node = parent; node is not null; node = node.parent)
-                    scale = new Vector3(scale.x * node.localScale.x, scale.y * node.localScale.y, scale.z * node.localScale.z);
-                return scale;
-            }
-        }
     }
 
     public partial class ScriptableObject
@@ -84,22 +73,13 @@ namespace UnityEngine
 
     public partial class Mesh
     {
-        public int vertexCount { get; set; }
     }
 
     /// <summary>Draws a UI element: its culling, the alpha it inherits from canvas groups above, and the mesh submitted to it.</summary>
     public partial class CanvasRenderer
     {
-        public bool cull { get; set; }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetMesh(Mesh mesh) { }
-        public float GetInheritedAlpha()
-        {
-            var alpha = 1f;
-            for (Transform? node = transform; node; node = node!.parent)
-                if (node!.GetComponent<CanvasGroup>() is { } group) alpha *= group.alpha;
-            return alpha;
-        }
     }
 
     public partial class Canvas
@@ -119,26 +99,19 @@ namespace UnityEngine
 
     public partial class Texture
     {
-        public int width { get; set; }
-        public int height { get; set; }
     }
 
     public partial class Sprite
     {
-        public Texture2D? texture { get; set; }
-        public Rect rect { get; set; }
     }
 
     public partial class Renderer
     {
-        public bool enabled { get; set; } = true;
         public Material? sharedMaterial { get; set; }
     }
 
     public partial class SpriteRenderer
     {
-        public Sprite? sprite { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public partial class MeshRenderer : Renderer { public MeshRenderer() { } public MeshRenderer(nint pointer) : base(pointer) { } }
@@ -253,7 +226,6 @@ namespace TMPro
 
 namespace UnityEngine.Playables
 {
-    public enum PlayState { Paused = 0, Playing = 1 }
     public enum DirectorWrapMode { Hold = 0, Loop = 1, None = 2 }
     public enum NotificationFlags { None = 0, TriggerInEditMode = 1, Retroactive = 2, TriggerOnce = 4 }
 
@@ -267,7 +239,6 @@ namespace UnityEngine.Playables
     {
         private double _time;
         public PlayableAsset? playableAsset { get; set; }
-        public PlayState state { get; set; }
         public PlayableGraph playableGraph { get; private set; }
         public double duration { get; set; }
         public DirectorWrapMode extrapolationMode { get; set; }

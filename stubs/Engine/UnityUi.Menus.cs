@@ -34,9 +34,6 @@ namespace UnityEngine.Events
 {
     public partial class UnityEvent
     {
-        private UnityAction? _listeners;
-        public void AddListener(UnityAction call) => _listeners += call;
-        public void Invoke() => _listeners?.Invoke();
     }
 }
 
@@ -44,14 +41,10 @@ namespace UnityEngine.UI
 {
     public partial class Graphic
     {
-        /// <summary>Every UI graphic draws through the canvas renderer on its object.</summary>
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
     }
 
     public partial class Image
     {
-        private Sprite? _sprite;
-        public Sprite? sprite { get => _sprite; [MethodImpl(MethodImplOptions.NoInlining)] set => _sprite = value; }
         /// <summary>The sprite drawn: the override when one is set, else the sprite.</summary>
         public Sprite? overrideSprite { get => _override ?? _sprite; set => _override = value; }
         private Sprite? _override;
@@ -59,22 +52,11 @@ namespace UnityEngine.UI
 
     public partial class Selectable
     {
-        /// <summary>Interactable, and no canvas group above it forbids interaction.</summary>
-        public bool IsInteractable()
-        {
-            if (!interactable) return false;
-            for (var node = transform; node is not null; node = node.parent)
-                if (node.GetComponent<CanvasGroup>() is { } group && group && !group.interactable) return false;
-            return true;
-        }
 
-        /// <summary>Makes this control the event system's selection.</summary>
-        public void Select() => EventSystem.current?.SetSelectedGameObject(gameObject, null);
     }
 
     public partial class Button
     {
-        public ButtonClickedEvent onClick { get; set; } = new();
     }
 
     public partial class Slider
@@ -92,7 +74,6 @@ namespace UnityEngine.UI
     public partial class Toggle
     {
         private bool _isOn;
-        public bool isOn { get => _isOn; set => Set(value, true); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Set(bool value, bool sendCallback) => _isOn = value;
@@ -106,8 +87,6 @@ namespace UnityEngine.UI
 
     public partial class InputField : Selectable
     {
-        public InputField() { }
-        public InputField(nint pointer) : base(pointer) { }
     }
 }
 
@@ -136,7 +115,6 @@ namespace TMPro
     {
         public TMP_CharacterInfo[]? characterInfo;
         public TMP_LineInfo[]? lineInfo;
-        public int characterCount, lineCount;
     }
 
     public partial class TMP_SpriteCharacter : Il2CppSystem.Object
@@ -155,12 +133,6 @@ namespace TMPro
 
     public partial class TMP_Text
     {
-        private float _alpha = 1f;
-        public float alpha { get => _alpha; [MethodImpl(MethodImplOptions.NoInlining)] set => _alpha = value; }
-        public TMP_TextInfo? textInfo { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public bool havePropertiesChanged { get; set; }
-        public Mesh? mesh { get; set; }
     }
 
     public partial class TMP_Dropdown
@@ -209,7 +181,5 @@ namespace TMPro
 
     public partial class TMP_InputField : Selectable
     {
-        public TMP_InputField() { }
-        public TMP_InputField(nint pointer) : base(pointer) { }
     }
 }

@@ -13,7 +13,6 @@ using UnityEngine;
 public partial class DialogTextEffect
 {
     public string dialogContent = string.Empty;
-    public TMP_Text? detailText;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ContentPrepare(string content)
@@ -76,11 +75,6 @@ public partial class LanguageContent : BaseView
 /// <summary>The game's event bus: listeners are kept per event name.</summary>
 public partial class EventManager
 {
-    private readonly Dictionary<string, Il2CppSystem.Action<EventParam>?> _listeners = new(StringComparer.Ordinal);
-    public static EventManager Ins { get; } = new();
-    public void AddListener(string name, Il2CppSystem.Action<EventParam> listener) => _listeners[name] = _listeners.GetValueOrDefault(name) + listener;
-    public void RemoveListener(string name, Il2CppSystem.Action<EventParam> listener) => _listeners[name] = _listeners.GetValueOrDefault(name) - listener;
-    internal void Raise(string name, EventParam param) => _listeners.GetValueOrDefault(name)?.Invoke(param);
 }
 
 namespace Interaction
@@ -96,8 +90,6 @@ namespace BasicFunction
 {
     public partial class VirtualControllerManager
     {
-        /// <summary>Raised with the input's operation name ("Confirm", "Up", ...) on press, release and tap.</summary>
-        public Il2CppSystem.Action<string>? EventCommonOperateDown, EventCommonOperateUp, EventCommonOperateTap;
     }
 }
 
@@ -117,8 +109,6 @@ namespace UI.InputHint
     /// <summary>A key hint shown beside a control.</summary>
     public partial class InputHint : MonoBehaviour
     {
-        public InputHint(nint pointer) : base(pointer) { }
-        public bool IsShowing = true;
     }
 }
 

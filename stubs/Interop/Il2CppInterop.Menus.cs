@@ -21,22 +21,6 @@ namespace Il2CppInterop.Runtime
 
 namespace Il2CppSystem
 {
-    public partial class Object
-    {
-        private static readonly Dictionary<System.Type, Type> Types = new();
-
-        /// <summary>The object's type as the core library names it.</summary>
-        public Type GetIl2CppType()
-        {
-            lock (Types)
-            {
-                var type = GetType();
-                if (!Types.TryGetValue(type, out var known)) Types[type] = known = new Type(type.FullName ?? type.Name);
-                return known;
-            }
-        }
-    }
-
     public partial class Action<T>
     {
         private readonly System.Action<T>? _invoke;

@@ -4,7 +4,5 @@ namespace Il2CppSystem
 {
     public partial struct Int32
     {
-        public int m_value;
-        public readonly Object BoxIl2CppObject() => new BoxedValue(m_value);
     }
 }
