@@ -9,11 +9,9 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BelbeMex.Localization;
-using BelbeMex.Options;
 using BelbeMex.Speech;
 using BelbeMex.Story;
 using BelbeMex.SystemUi;
-using BelbeMex.Viewports;
 
 namespace BelbeMex.Character
 {
@@ -252,6 +250,19 @@ namespace BelbeMex.Character
             _details = details;
             Trace($"CHARACTER_READ owner={_page.GetInstanceID()} generation={_generation} item={current.GetInstanceID()} automatic={!_manual} full={_repeat} length={body.Length}");
             Speak(WithHeader(actor, body), !_manual);
+        }
+
+        /// <summary>
+        /// The character item the selection is on: a CharacterItem view inside the page whose
+        /// button is the selected object and whose model the page still lists; null otherwise.
+        /// </summary>
+        private BaseView? CurrentItem(GameObject? selected)
+        {
+            if (!selected || !IsActive) return null;
+            var item = selected!.transform.Parent("CharacterItem");
+            return item && item!.Active() && item.transform.IsChildOf(_page!.transform) &&
+                item.Binding<Button>("characterBtn")?.gameObject.Pointer == selected.Pointer &&
+                _page.Value("items").Members().Any(model => model.Pointer == item.viewModel?.Pointer) ? item : null;
         }
 
         internal bool OnShortcut(bool repeat, bool stop)

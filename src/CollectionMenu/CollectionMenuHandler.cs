@@ -148,6 +148,19 @@ internal sealed partial class CollectionMenuHandler
         _repeat = false;
     });
 
+    /// <summary>
+    /// The menu button the selection is on, with its binding name; null when the selection is on
+    /// none of them.
+    /// </summary>
+    private KeyValuePair<string, Button>? CurrentButton()
+    {
+        GameObject? selected = EventSystem.current?.currentSelectedGameObject;
+        if (!selected) return null;
+        foreach (KeyValuePair<string, Button> pair in _buttons)
+            if (pair.Value && pair.Value.isActiveAndEnabled && selected!.transform.IsChildOf(pair.Value.transform)) return pair;
+        return null;
+    }
+
     private void Read()
     {
         KeyValuePair<string, Button>? selection = CurrentButton();

@@ -83,6 +83,43 @@ namespace BelbeMex.Ending
             });
         }
 
+        /// <summary>
+        /// Takes a list view only when the collection root above it binds it as "gameEndPanel";
+        /// a list under another root is refused. A new root drops everything held for the old one.
+        /// The list's heading, its item grid and the browse input are taken with it.
+        /// </summary>
+        private bool CaptureList(BaseView view)
+        {
+            var root = view.Parent("AchievementMainPanel");
+            if (!root || root!.Binding<GameObject>("gameEndPanel")?.Pointer != view.gameObject.Pointer) return false;
+            if (_root?.Pointer != root.Pointer) Reset();
+            _root = root;
+            _list = view;
+            _heading = view.Binding<TMP_Text>("titleText");
+            _grid = view.GetComponentInChildren<UnityEngine.UI.LayoutGroup>(true)?.GetComponent<RectTransform>()
+                ?? throw new InvalidOperationException("Missing ending grid");
+            if (!_controller)
+            {
+                _controller = VirtualControllerManager.Ins ?? throw new InvalidOperationException("Missing ending input controller");
+                // Kept in a field so Reset removes the same delegate that was added.
+                _tap = new Action<string>(OnNativeInput);
+                _controller.EventCommonOperateTap += _tap;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The ending the selection is on: the item on the selected object or above it, inside the
+        /// grid; null for any other selection.
+        /// </summary>
+        private GameEndItem? CurrentItem()
+        {
+            var selected = EventSystem.current?.currentSelectedGameObject;
+            if (!selected || !_grid || !selected!.transform.IsChildOf(_grid!.transform)) return null;
+            var item = selected.transform.GetComponentInParent<GameEndItem>();
+            return item && item!.isActiveAndEnabled ? item : null;
+        }
+
         internal void OnStarted(BaseView view) => Guard(() =>
         {
             if (view.Pointer == _list?.Pointer || view.Pointer == _detail?.Pointer) Schedule();

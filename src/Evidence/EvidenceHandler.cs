@@ -340,6 +340,19 @@ internal sealed partial class EvidenceHandler
             }
         });
 
+    /// <summary>
+    /// The evidence item the selection is on: an EvidenceItem view inside the evidence page whose
+    /// item button is the selected object; null for any other selection.
+    /// </summary>
+    private BaseView? CurrentItem(GameObject? selected)
+    {
+        if (!selected || _page?.Active() != true)
+            return null;
+        var item = selected!.transform.Parent("EvidenceItem");
+        return item is not null && item.Active() && item.transform.IsChildOf(_page.transform)
+            && item.Binding<UnityEngine.UI.Button>("evidenceItemBtn")?.gameObject.Pointer == selected.Pointer ? item : null;
+    }
+
     private void OnNativeBrowse(string input)
         => Guard(() =>
         {
@@ -786,4 +799,24 @@ internal sealed partial class EvidenceHandler
             _speech.Speak(Loc.Get("EvidenceFailed"), false);
         }
     }
+}
+
+/// <summary>
+/// Calls into the script half of a view, as the evidence page needs when focus moves without the
+/// game's own click.
+/// </summary>
+internal static class EvidenceScript
+{
+    /// <summary>Runs a method of the view's script model through the interpreter.</summary>
+    internal static Il2CppSystem.Object Call(this BaseView view, string method, params Il2CppSystem.Object[] args)
+        => Investigation.InvestigationAccess.Invoke(view.viewModel
+            ?? throw new InvalidOperationException(view.Script() + " has no model"), method, args);
+
+    /// <summary>
+    /// The script object that stands for the view on the given side; "ModelView" is the model the
+    /// view is bound to, the one a page method takes for its item.
+    /// </summary>
+    internal static Il2CppSystem.Object Il2CppCast(this BaseView view, string side)
+        => side == "ModelView" ? view.viewModel ?? throw new InvalidOperationException(view.Script() + " has no model")
+            : throw new ArgumentOutOfRangeException(nameof(side), side, "Unknown view side");
 }

@@ -101,12 +101,41 @@ internal sealed partial class FavoritesHandler
             return false;
         }
     }
+    /// <summary>
+    /// A detail opened from the list counts once it is shown and takes input over a bag or
+    /// collection that is itself ready.
+    /// </summary>
+    private bool DetailReady => UiAccess.Active(_detail) && UiAccess.Shown(_detail.transform) && UiAccess.HasInput(_detail) && BagReady;
+    /// <summary>
+    /// The collection page now on screen, or null while the favourites are reached from the bag.
+    /// </summary>
+    private static BaseView CurrentCollection() => UnityEngine.Object.FindObjectsOfType<BaseView>()
+        .FirstOrDefault(view => UiAccess.Script(view) == "CollectionPanel" && UiAccess.Active(view));
+    /// <summary>
+    /// The log list the favourites panel shows: the tracked one while it is active, else the item
+    /// or historical-fact log that is active under the panel. With activeOnly an inactive list
+    /// counts as none. A newly found list is tracked with its fade group.
+    /// </summary>
+    private BaseView CurrentMatrix(bool activeOnly)
+    {
+        var matrix = _matrix;
+        if (!UiAccess.Active(matrix) && _panel)
+            matrix = _panel.GetComponentsInChildren<BaseView>(false)
+                .FirstOrDefault(view => UiAccess.Script(view) is "ItemLogPanel" or "HistoricalFactLogPanel") ?? matrix;
+        if (!matrix || activeOnly && !UiAccess.Active(matrix)) return null;
+        if (matrix.Pointer != _matrix?.Pointer || !_matrixGroup)
+        {
+            _matrix = matrix;
+            _matrixGroup = matrix.GetComponent<CanvasGroup>();
+        }
+        return matrix;
+    }
     internal void OnEnabled(BaseView view) => Guard(() =>
     {
         // Unsubscribes from the previous controller first, so re-enabling never stacks duplicate
         // handlers.
         if ((bool)_controller && _keep is not null) _controller.EventCommonOperate -= _keep;
-        _controller = Singleton<VirtualControllerManager>.Instance;
+        _controller = VirtualControllerManager.Ins;
         _keep = new Action<string>(OnNativeBrowse);
         if ((bool)_controller) _controller.EventCommonOperate += _keep;
         if (UiAccess.Script(view) == "BagView")
@@ -244,7 +273,7 @@ internal sealed partial class FavoritesHandler
         // Skips selection changes caused by keyboard navigation; those are read through
         // OnNativeBrowse instead.
         if (!current || UiAccess.KeyboardNavigationActive(system)
-              && InputControlResolver.Changed(system?.m_FirstSelected, current)) return;
+              && VirtualControllerManager.Ins.Changed(system?.m_FirstSelected, current)) return;
         Schedule();
     });
     private void OnNativeBrowse(string input) => Guard(() =>

@@ -219,6 +219,32 @@ internal sealed partial class GameOverHandler
             Available(UiAccess.Binding<Button>(view, "hideBtn"));
     }
 
+    /// <summary>
+    /// The bad ending's retry prompt: the case-end page takes input, nothing covers it, and its
+    /// retry button is on screen. Seeing it marks the page as a bad ending.
+    /// </summary>
+    private bool RetryReady()
+    {
+        if (!Active(_retry) || !UiAccess.HasInput(_retry.View) ||
+            Plugin.Instance?.Popups?.IsActive == true || Plugin.Instance?.Saves?.IsActive == true ||
+            !Available(UiAccess.Binding<Button>(_retry.View, "beReButton"))) return false;
+        _retry.BadEnding = true;
+        return true;
+    }
+
+    /// <summary>
+    /// The good ending's case names: the case-end page is not covered and one of its tracked names
+    /// is written and drawn on screen. Seeing them marks the page as a good ending.
+    /// </summary>
+    private bool SuccessReady()
+    {
+        if (!Active(_retry) || _retry.BadEnding ||
+            Plugin.Instance?.Popups?.IsActive == true || Plugin.Instance?.Saves?.IsActive == true ||
+            !SuccessParts(_retry).Any()) return false;
+        _retry.GoodEnding = true;
+        return true;
+    }
+
     private static bool Available(Button button) => button && button.isActiveAndEnabled && button.IsInteractable() && UiAccess.Shown(button.transform);
 
     private IEnumerable<string> SuccessParts(Page page)

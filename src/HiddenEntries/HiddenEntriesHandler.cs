@@ -8,7 +8,6 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BelbeMex.Localization;
-using BelbeMex.Il2Cpp;
 using BelbeMex.Speech;
 using BelbeMex.Story;
 using BelbeMex.SystemUi;
@@ -413,6 +412,18 @@ internal sealed partial class HiddenEntriesHandler
         });
 
         return handled;
+    }
+    /// <summary>
+    /// The special stamp on a ready achievement detail. It stays unavailable unless the detail's
+    /// asset bundles passed their check (VerifyStampAssets).
+    /// </summary>
+    private Button? StampButton()
+    {
+        if (_stampAssets != true || !DetailReady)
+            return null;
+
+        var button = _detail!.Binding<Button>("stampBtn");
+        return Usable(button) ? button : null;
     }
     private string StampCount()
         => string.Format(Loc.Get("SecretStampCount"), (_detail!.Value("count") ?? throw new InvalidOperationException("Missing native stamp count")).Unbox<int>());

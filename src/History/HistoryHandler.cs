@@ -44,6 +44,24 @@ internal sealed partial class HistoryHandler
         UiAccess.HasInput(_page);
     internal void OnEnabled(BaseView view) => Guard(view, () =>
     {
+        // The backlog is the view its bag binds as "dialogPanel"; taking it joins the page, its bag,
+        // its row container and scroll view, and the browse input.
+        var bag = UiAccess.Parent(view, "BagPanel");
+        if (bag && UiAccess.Binding<GameObject>(bag, "dialogPanel")?.Pointer == view.gameObject.Pointer && _page?.Pointer != view.Pointer)
+        {
+            Reset();
+            _page = view;
+            _bag = bag;
+            // The rows sit in the layout that the page's scroll view scrolls.
+            _scroll = view.GetComponentInChildren<ScrollRect>(true) ??
+                throw new InvalidOperationException("Missing history scroll view");
+            _container = _scroll.content?.GetComponent<VerticalLayoutGroup>() ??
+                throw new InvalidOperationException("Missing history row container");
+            _controller = VirtualControllerManager.Ins ?? throw new InvalidOperationException("Missing history input controller");
+            _keep = new Action<string>(OnNativeBrowse);
+            _controller.EventCommonOperate += _keep;
+            Trace($"HISTORY_ENABLED owner={view.GetInstanceID()} generation={_generation}");
+        }
         if (_page?.Pointer == view.Pointer) Schedule();
     });
     internal void OnStarted(BaseView view) => Guard(view, () => { if (IsActive && _bag?.Pointer == view.Pointer) Schedule(); });
@@ -132,6 +150,18 @@ internal sealed partial class HistoryHandler
         // it moves to the newest (last) entry, or to empty when no rows remain.
         if (!_rows.Any(row => row.Key == _cursor))
             _cursor = _rows.LastOrDefault()?.Key ?? string.Empty;
+    }
+    /// <summary>
+    /// A row is a shown backlog entry with its data. Its key is the entry's data object, so a view
+    /// reused for another entry reads as another row; its text is the speaker and the line as the
+    /// dialogue reads them.
+    /// </summary>
+    private Row ReadRow(BaseView view)
+    {
+        if (UiAccess.Script(view) != "BagDialogItem" || !UiAccess.Active(view) || view.viewModel is null) return null;
+        if (UiAccess.Value(view, "data") is not { } data) return null;
+        var text = HistoryText.Record(Label(view, "nameText"), Label(view, "contentText"));
+        return text.Length == 0 ? null : new Row(view, $"{data.Pointer}", text);
     }
     private Row CurrentRow()
     {
@@ -316,7 +346,12 @@ internal sealed partial class HistoryHandler
         if (!_diagnostics || _traceCount++ >= 160) return;
         _log(text);
     }
-    private void Guard(Action action)
+    private void Guard(Action action) => Guard(null, action);
+    /// <summary>
+    /// The object whose event is handled, when there is one, names the source of a failure in the
+    /// log.
+    /// </summary>
+    private void Guard(UnityEngine.Object source, Action action)
     {
         // After the first exception the handler stays disabled for good; every later call is
         // ignored.
@@ -327,7 +362,7 @@ internal sealed partial class HistoryHandler
             _failed = true;
             // Reset unhooks the controller event before the failure is announced.
             Reset();
-            _log($"HISTORY_DISABLED_AFTER_ERROR {exception}");
+            _log(source ? $"HISTORY_DISABLED_AFTER_ERROR source={source.name} {exception}" : $"HISTORY_DISABLED_AFTER_ERROR {exception}");
             _speech.Speak(Localization.Loc.Get("HistoryFailed"), false);
         }
     }

@@ -158,6 +158,60 @@ namespace BelbeMex.Identification
             return repeat;
         }
 
+        /// <summary>
+        /// Whether the page can be browsed or read: it is active, shown and takes input, and its
+        /// suspect list and the list's scroll view are there. For a read, a stop holds while the
+        /// suspect is still the one it was made on. Each refusal is traced once with its reason.
+        /// </summary>
+        private bool Prepare(bool read)
+        {
+            if (!IsActive || !Application.isFocused) return Wait("inactive");
+            if (!UiAccess.Active(_list) || !_list.transform.IsChildOf(_page.transform))
+            {
+                _list = _page.GetComponentsInChildren<BaseView>(false).FirstOrDefault(view => UiAccess.Script(view) == "SuspectList");
+                _loop = null;
+            }
+            if (!_list) return Wait("list");
+            if (!_loop) _loop = _list.GetComponentInChildren<SuperScrollView.LoopListView3>(true);
+            if (!_loop || !_loop.isActiveAndEnabled) return Wait("scroll");
+            if (!UiAccess.Shown(_page.transform)) return Wait("hidden");
+            if (!UiAccess.HasInput(_page)) { _inputReady = false; return Wait("input"); }
+            // Input coming back, as when a covering page closes, reads the screen again.
+            if (!_inputReady) { _inputReady = true; _snapshot = string.Empty; }
+            if (read && _stopped)
+            {
+                if ((UiAccess.Value(_list, "curCharaData")?.Pointer ?? IntPtr.Zero) == _selection) return Wait("stopped");
+                _stopped = false;
+            }
+            _waitReason = string.Empty;
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the selected suspect. The page title leads whenever it changed, and then, as on a
+        /// repeat, the help follows; browsing gives the name, or the whole entry when the same
+        /// suspect's text changed. False while the suspect's text is not there yet.
+        /// </summary>
+        private bool Read(bool repeat)
+        {
+            Il2CppSystem.Object data = UiAccess.Value(_list, "curCharaData");
+            string name = Visible(UiAccess.Binding<TMP_Text>(_list, "nameText"));
+            if (data is null || name.Length == 0) return Missing(repeat);
+            string description = Visible(UiAccess.Binding<TMP_Text>(_list, "descText"));
+            string header = Visible(UiAccess.Binding<TMP_Text>(_page, "titleText"));
+            string details = StoryText.Paragraphs(StoryText.Join(new[] { name, description }, "\n"));
+            string snapshot = StoryText.Join(new[] { data.Pointer.ToString(), details }, "\n");
+            if (snapshot == _snapshot && header == _header && !repeat) return true;
+            bool full = repeat || header != _header;
+            bool same = _snapshot.StartsWith(data.Pointer + "\n", StringComparison.Ordinal);
+            string text = full ? StoryText.Join(new[] { header, details, Help() }, "\n") : same ? details : name;
+            _header = header;
+            _snapshot = snapshot;
+            Trace($"IDENTIFY_READ owner={_page.GetInstanceID()} generation={_generation} manual={_manual} repeat={repeat} full={full} length={text.Length}");
+            _hasSpeech = _speech.Speak(text, _manual || repeat) || _hasSpeech;
+            return true;
+        }
+
         internal void CompletePendingRead()
         {
             // Checked outside Guard so the common idle call costs nothing.

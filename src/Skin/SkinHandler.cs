@@ -78,7 +78,7 @@ internal sealed partial class SkinHandler
 
     internal void OnEnabled(BaseView view) => Guard(() =>
     {
-        if (view.ScriptName == "Y_SkinPage")
+        if (view.HotFixScriptName == "Y_SkinPage")
         {
             _page = view;
             GameObject? bagEntity = UiAccess.Binding<GameObject>(view, "bagObj");
@@ -93,7 +93,7 @@ internal sealed partial class SkinHandler
             _entered = true;
             Schedule();
         }
-        else if (view.ScriptName == "Y_BagPage") Schedule();
+        else if (view.HotFixScriptName == "Y_BagPage") Schedule();
     });
 
     internal void OnStarted(BaseView view) => Guard(() =>
@@ -167,6 +167,56 @@ internal sealed partial class SkinHandler
         // The repeat flag applies to one read only and is cleared even when nothing was read.
         _repeat = false;
     });
+
+    /// <summary>
+    /// Remembers the selection when the player browses; the read that follows a move from it is
+    /// the player's own and interrupts speech.
+    /// </summary>
+    private void RememberBrowseTarget()
+    {
+        _manualData = SelectedData()?.Pointer ?? IntPtr.Zero;
+        _manualCharacter = SelectedCharacter();
+    }
+
+    private void Read()
+    {
+        SkinConfig.SkinData? data = SelectedData();
+        string character = SelectedCharacter();
+        // Both texts must have been written for the current selection, so text left from the
+        // previous skin is never read as this one's.
+        if (data is null || !CharacterShown(character) || _nameData != data.Pointer || _descriptionData != data.Pointer)
+        {
+            if (_repeat) Speak(Loc.Get("MissingSkinText"), false);
+            return;
+        }
+        string name = Label(_name);
+        if (name.Length == 0) name = Loc.Get("MissingControlLabel");
+        string state = ActionState();
+        string description = Label(_description);
+        string hint = Label(UiAccess.Binding<TMP_Text>(_page!, "lockTipText"));
+        string chapter = Label(UiAccess.Binding<TMP_Text>(_page!, "chapterText"));
+        string details = SkinText.Details(name, description, state, hint, chapter);
+        string key = $"{_generation}:{character}:{data.Pointer}";
+        string snapshot = StoryText.Join(new[] { key, details }, "\n");
+        if (snapshot == _snapshot && !_repeat) return;
+        // A read after a browse is the player's when the selection moved from the remembered one,
+        // or when the remembered one is already the new selection.
+        bool remembered = _manualData != IntPtr.Zero || _manualCharacter.Length > 0;
+        bool manual = _repeat || remembered && (data.Pointer != _manualData || character != _manualCharacter || key != _key);
+        bool other = data.Pointer != _spokenData || character != _character;
+        // Entry, the first read once visible and a repeat give everything; another skin gives its
+        // name and state; the same skin gives its new state alone, or everything when other text
+        // changed.
+        string text = _repeat || _entered || _waitingVisible || _key.Length == 0 ? details
+            : other ? SkinText.Brief(name, state)
+            : _state != state && _details == SkinText.Details(name, description, _state, hint, chapter) ? state : details;
+        _entered = _waitingVisible = false;
+        _key = key; _snapshot = snapshot; _details = details; _state = state;
+        _character = character; _spokenData = data.Pointer;
+        if (manual) { _manualData = IntPtr.Zero; _manualCharacter = string.Empty; }
+        Trace($"SKIN_READ owner={_page!.GetInstanceID()} generation={_generation} automatic={!manual} repeat={_repeat} length={text.Length}");
+        Speak(text, !manual);
+    }
 
     private string ActionState()
     {

@@ -63,6 +63,7 @@ namespace BelbeMex.Submission
                         // child panel outside a submit screen is ignored.
                         if (IsActive)
                         {
+                            _page = view;
                             ObserveInput();
                             Schedule();
                         }
@@ -189,6 +190,39 @@ namespace BelbeMex.Submission
                 _stopped = false;
                 Schedule();
             });
+        }
+
+        /// <summary>
+        /// Whether the submit page can be read: the owner is active and a submit list under it is
+        /// shown (a list that went away is looked up again among the owner's views). With input,
+        /// the list must also take the game's input, which it gives up while a detail page is open.
+        /// </summary>
+        private bool Prepare(bool input)
+        {
+            if (!IsActive) return false;
+            if (!UiAccess.Active(_page) || !_page!.transform.IsChildOf(_owner!.transform))
+            {
+                _page = null;
+                foreach (BaseView view in _owner!.GetComponentsInChildren<BaseView>(false))
+                    if (UiAccess.Script(view) is "SubmitEvidencePanel" or "SubmitCharacterPanel") { _page = view; break; }
+                if (!_page) return false;
+            }
+            return UiAccess.Shown(_page!.transform) && (!input || UiAccess.HasInput(_page));
+        }
+
+        /// <summary>
+        /// The item the selection is on: an evidence or character item of the current list whose
+        /// button is the selected object and whose model the list still holds; null otherwise.
+        /// </summary>
+        private BaseView? CurrentItem(GameObject? selected)
+        {
+            if (!selected || !_page) return null;
+            BaseView? item = UiAccess.Parent(selected!.transform, IsEvidence ? "EvidenceItem" : "CharacterItem");
+            if (!item || !UiAccess.Active(item) || !item!.transform.IsChildOf(_page!.transform)) return null;
+            if (UiAccess.Binding<Button>(item, IsEvidence ? "evidenceItemBtn" : "characterBtn")?.gameObject.Pointer != selected.Pointer) return null;
+            foreach (Il2CppSystem.Object model in UiAccess.Members(UiAccess.Value(_page, "items")))
+                if (model.Pointer == item.viewModel?.Pointer) return item;
+            return null;
         }
 
         internal bool OwnsDetail(BaseView detail)

@@ -121,7 +121,7 @@ internal static class UiAccess
         return null;
     }
 
-    internal static BaseView? ModelView(Il2CppSystem.Object? model, bool activeOnly = true)
+    internal static BaseView? ModelView(this Il2CppSystem.Object? model, bool activeOnly = true)
     {
         if (model is null) return null;
         var view = Value(model, "baseView")?.TryCast<BaseView>();
@@ -140,7 +140,7 @@ internal static class UiAccess
         return values.Where(item => item is not null).ToList();
     }
 
-    internal static bool KeyReserved(KeyCode key, HashSet<string>? inputs = null)
+    internal static bool KeyReserved(this KeyCode key, HashSet<string>? inputs = null)
     {
         var native = ModRuntime.Keys?.Resolve(key);
         // While a skip confirm or keypad action is pending, Enter stands for that action's
@@ -201,6 +201,44 @@ internal static class UiAccess
         }
         return true;
     }
+
+    /// <summary>
+    /// A selection that lies under a "SelectedFrame" view inside this view is the frame that
+    /// follows the cursor, not an entry of the view.
+    /// </summary>
+    internal static bool IsFollower(this BaseView view, GameObject selection)
+    {
+        for (var node = selection.transform; node && node.Pointer != view.transform.Pointer; node = node.parent)
+            if (node.GetComponent<BaseView>() is { } owner && owner && Script(owner) == "SelectedFrame") return true;
+        return false;
+    }
+
+    /// <summary>
+    /// Whether a move along the given direction is the named input's direction on this view: Right
+    /// and Up point along the positive axes, Left and Down along the negative ones, and a view
+    /// mirrored by a negative scale turns its axis round.
+    /// </summary>
+    internal static bool RelativeDirection(this BaseView view, string input, Vector2 direction)
+    {
+        var expected = input switch
+        {
+            "Right" => new Vector2(1f, 0f),
+            "Left" => new Vector2(-1f, 0f),
+            "Up" => new Vector2(0f, 1f),
+            "Down" => new Vector2(0f, -1f),
+            _ => Vector2.zero
+        };
+        var scale = view.transform.lossyScale;
+        expected = new Vector2(scale.x < 0f ? -expected.x : expected.x, scale.y < 0f ? -expected.y : expected.y);
+        return expected.x * direction.x + expected.y * direction.y > 0f;
+    }
+
+    /// <summary>
+    /// Keyboard or pad navigation drives the selection: the event system sends navigation events,
+    /// the game's controller takes input and no mouse button is held.
+    /// </summary>
+    internal static bool KeyboardNavigationActive(UnityEngine.EventSystems.EventSystem? system) =>
+        system && system.sendNavigationEvents && VirtualControllerManager.Ins is { InputActivated: true } && !Input.GetMouseButton(0);
 
     internal static bool AtOriginalPosition(BaseView view, Transform body, string field) =>
         body.localPosition == (Value(view, field) ?? throw new InvalidOperationException("UI origin is unavailable")).Unbox<Vector3>();

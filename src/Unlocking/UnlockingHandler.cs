@@ -6,7 +6,6 @@ using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using TMPro;
 using BelbeMex.CursorAudio;
-using BelbeMex.Inventory;
 using BelbeMex.Investigation;
 using BelbeMex.Localization;
 using BelbeMex.Story;
@@ -217,6 +216,82 @@ internal sealed partial class UnlockingHandler(TolkSpeech speech, Action<string>
         // as "1.5" or "1,5" and 2 reads as "2".
         Speak(StoryText.Join([text, string.Format(Loc.Culture, Loc.Get("UnlockingSkipHelp"), seconds.ToString("0.##", Loc.Culture))]), _repeat);
         Trace($"UNLOCKING_SKIP_READ owner={_skip!.GetInstanceID()} chars={text.Length} explicit={_repeat}");
+    }
+
+    /// <summary>
+    /// Reads the lock. Its cylinders are the LockCylinder views under the root, in order; the
+    /// page's current index picks the selected one, read by number with the symbol it shows. The
+    /// number of opened cylinders follows on entry, on a repeat, after a covering prompt and when
+    /// it changed, as after an attempt, which is read once its animation block is gone.
+    /// </summary>
+    private void ReadLock() {
+        if (_block && _block.activeInHierarchy) return;
+        var cylinders = new List<BaseView>();
+        for (var i = 0; i < _root!.childCount; i++)
+            if (_root.GetChild(i).GetComponent<BaseView>() is { } cylinder && UiAccess.Active(cylinder) && UiAccess.Script(cylinder) == "LockCylinder")
+                cylinders.Add(cylinder);
+        var index = InvestigationAccess.Int(_page!.viewModel, "curIndex");
+        if (index < 0 || index >= cylinders.Count) { Missing(); return; }
+        var symbol = Label(cylinders[index], "numText");
+        var opened = cylinders.Count(cylinder => InvestigationAccess.Bool(cylinder.viewModel, "isUnlock"));
+        var current = StoryText.Join([Name(index + 1), symbol], "，");
+        var progress = string.Format(Loc.Culture, Loc.Get("UnlockingProgress"), opened, cylinders.Count);
+        // Moving to another cylinder or turning one sounds the mini-game cue when the player did it.
+        _uiSound.Observe($"{_page.GetInstanceID()}:{_generation}", $"{index}:{symbol}", _manual);
+        var attempt = _attempt;
+        _attempt = false;
+        var snapshot = $"{_generation}:{index}:{symbol}:{opened}";
+        if (snapshot == _snapshot && !_repeat && !_restore && !attempt) return;
+        var text = !_entered || _repeat || _restore ? StoryText.Join([_entered ? string.Empty : Loc.Get("UnlockingPage"), current, progress])
+            : attempt || opened != _completed ? StoryText.Join([current, progress]) : current;
+        _entered = true;
+        _restore = false;
+        _snapshot = snapshot;
+        _completed = opened;
+        Trace($"UNLOCKING_READ owner={_page.GetInstanceID()} generation={_generation} cylinder={index} opened={opened} explicit={_manual || _repeat} chars={text.Length}");
+        Speak(text, _manual || _repeat);
+    }
+
+    /// <summary>
+    /// Press and release edges of the add-on's hold-to-skip keys (Return and keypad Enter). While
+    /// the skip prompt is ready, the game's own confirm key is not held and the key is free of the
+    /// prompt's confirm and cancel bindings, a press starts the prompt's confirm hold through the
+    /// game controller's own operate events, so the game routes it to whoever owns input; the
+    /// release of the last held key ends it.
+    /// </summary>
+    internal void OnSkipConfirmEdge(KeyCode key, bool pressed, bool released) => Guard(() => {
+        if (released && _skipConfirmKeys.Remove(key) && _skipConfirmKeys.Count == 0) CancelSkipConfirm();
+        if (!pressed || _skipConfirmFailed || !Application.isFocused || !SkipReady() || NativeSkipConfirmPressed()
+            || UiAccess.KeyReserved(key, SkipConfirmInputs)) return;
+        if (!_skipConfirmKeys.Add(key) || _skipConfirmOwner) return;
+        if (VirtualControllerManager.Ins is not { EventCommonOperateTap: { } tap } controller) {
+            // Nothing in the game listens, so the hold cannot reach the prompt; it is not tried again.
+            _skipConfirmFailed = true;
+            _skipConfirmKeys.Clear();
+            _log("UNLOCKING_SKIP_CONFIRM_UNAVAILABLE");
+            return;
+        }
+        _skipConfirmOwner = _skip;
+        _skipConfirmModel = _skip!.viewModel?.Pointer ?? 0;
+        tap.Invoke("SkipPageConfirm");
+        controller.EventCommonOperate?.Invoke("SkipPageConfirm");
+        Trace($"UNLOCKING_SKIP_CONFIRM_HOLD owner={_skip.GetInstanceID()} key={key}");
+    });
+
+    /// <summary>
+    /// Ends a confirm hold the add-on started: the game's controller gets the release while the
+    /// prompt it began on is still there with the same model. The held keys are forgotten either way.
+    /// </summary>
+    private void CancelSkipConfirm() {
+        var owner = _skipConfirmOwner;
+        var model = _skipConfirmModel;
+        _skipConfirmOwner = null;
+        _skipConfirmModel = 0;
+        _skipConfirmKeys.Clear();
+        if (owner && owner!.viewModel?.Pointer == model && VirtualControllerManager.Ins?.EventCommonOperateUp is { } up) {
+            up.Invoke("SkipPageConfirm");
+            Trace($"UNLOCKING_SKIP_CONFIRM_RELEASE owner={owner.GetInstanceID()}");
+        }
     }
 
     private static string Name(int index) => string.Format(Loc.Culture, Loc.Get("UnlockingCylinder"), index);
