@@ -10,17 +10,6 @@ namespace UnityEngine
 {
     public partial class Transform
     {
-        /// <summary>The product of the local scales from the root down to this transform.</summary>
-        public Vector3 lossyScale
-        {
-            get
-            {
-                var scale = localScale;
-                for (var node = parent; node is not null; node = node.parent)
-                    scale = new Vector3(scale.x * node.localScale.x, scale.y * node.localScale.y, scale.z * node.localScale.z);
-                return scale;
-            }
-        }
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -71,21 +60,11 @@ namespace UnityEngine
 
     public partial class CanvasRenderer
     {
-        public bool cull { get; set; }
 
-        /// <summary>The product of the canvas group alphas from this object up to the root.</summary>
-        public float GetInheritedAlpha()
-        {
-            var alpha = 1f;
-            for (var node = transform; node is not null; node = node.parent)
-                if (node.GetComponent<CanvasGroup>() is { } group && group) alpha *= group.alpha;
-            return alpha;
-        }
     }
 
     public partial class Mesh
     {
-        public int vertexCount { get; set; }
     }
 
     public partial struct Rect

@@ -9,41 +9,15 @@ namespace UnityEngine.Events
 {
     public partial class UnityEvent
     {
-        private readonly List<UnityAction> _listeners = new();
-        public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void Invoke()
-        {
-            foreach (var call in _listeners.ToArray()) call.Invoke();
-        }
+        public void RemoveListener(UnityAction call) => _listeners -= call;
     }
 }
 
 namespace UnityEngine.UI
 {
-    public partial class Graphic
-    {
-        /// <summary>The renderer on the graphic's own object; the engine adds one with every graphic.</summary>
-        public CanvasRenderer canvasRenderer => gameObject.GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
-    }
-
     public partial class Selectable
     {
         public Image? image { get; set; }
-        /// <summary>Interactable itself and under no canvas group that forbids interaction.</summary>
-        public bool IsInteractable()
-        {
-            if (!interactable) return false;
-            for (var node = transform; node; node = node.parent!)
-                if (node.GetComponent<CanvasGroup>() is { } group && !group.interactable) return false;
-            return true;
-        }
-        public void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
-    }
-
-    public partial class Button
-    {
-        public ButtonClickedEvent onClick { get; } = new();
     }
 
     public partial class ScrollRect
@@ -75,11 +49,5 @@ namespace TMPro
 {
     public partial class TMP_Text
     {
-        /// <summary>The text's own opacity, its color's alpha.</summary>
-        public float alpha
-        {
-            get => color.a;
-            set { var tint = color; tint.a = value; color = tint; }
-        }
     }
 }

@@ -81,8 +81,6 @@ namespace UnityEngine.UI
 
     public partial class ScrollRect
     {
-        public RectTransform? content { get; set; }
-        public RectTransform? viewport { get; set; }
     }
 
     public partial class InputField : Selectable

@@ -13,30 +13,9 @@ namespace BasicFunction
     {
         /// <summary>Raised with the operation name when one of its keys goes down (and, in the game, while it repeats).</summary>
         public Il2CppSystem.Action<string>? EventCommonOperate;
-        /// <summary>Raised with the operation name when one of its keys goes down.</summary>
-        public Il2CppSystem.Action<string>? EventCommonOperateTap;
-        /// <summary>Raised with the operation name when one of its keys comes up.</summary>
-        public Il2CppSystem.Action<string>? EventCommonOperateUp;
 
         /// <summary>Whether the selection now differs from the one given (the one the page started on).</summary>
         public bool Changed(GameObject? first, GameObject? current) => first != current;
-
-        /// <summary>Turns the held keys of the key config into operate events, as the game does each frame.</summary>
-        private void Update()
-        {
-            if (!InputActivated || KeyConfig?.Params is not { } operations) return;
-            foreach (var operation in operations)
-            {
-                if (operation?.BKey is not { } keys) continue;
-                if (keys.Any(key => key != KeyCode.None && Input.GetKeyDown(key)))
-                {
-                    EventCommonOperateTap?.Invoke(operation.Operate);
-                    EventCommonOperate?.Invoke(operation.Operate);
-                }
-                if (keys.Any(key => key != KeyCode.None && Input.GetKeyUp(key)))
-                    EventCommonOperateUp?.Invoke(operation.Operate);
-            }
-        }
     }
 }
 

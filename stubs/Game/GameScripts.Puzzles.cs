@@ -23,6 +23,7 @@ namespace BasicFunction
                 {
                     EventCommonOperateDown?.Invoke(operation.Operate);
                     EventCommonOperateTap?.Invoke(operation.Operate);
+                    EventCommonOperate?.Invoke(operation.Operate);
                 }
                 if (keys.Any(Input.GetKeyUp)) EventCommonOperateUp?.Invoke(operation.Operate);
             }
