@@ -10,7 +10,7 @@ using VisualStateMachine;
 
 namespace BelbeMex.Exploration
 {
-    internal sealed record BrowseTarget(nint Identity, Vector3 Position, Vector2 Delta, string Description, int Category, BaseView View = null);
+    internal sealed record BrowseTarget(nint Identity, Vector3 Position, Vector2 Delta, string Text, int Category, BaseView View = null);
 
     internal sealed class ExplorationAudio : IDisposable
     {
@@ -23,6 +23,7 @@ namespace BelbeMex.Exploration
         private CriAtomExWaveVoicePool _pool;
         private GCHandle _data;
         private uint _playbackId;
+        private Vector3? _last;
         private long _checkDue;
         private int _traceCount;
         private bool _failed;
@@ -33,9 +34,22 @@ namespace BelbeMex.Exploration
             _diagnostics = diagnostics;
         }
 
+        /// <summary>
+        /// True while the prompt is preparing or sounding.
+        /// </summary>
+        internal bool IsActive => !_failed && _player != null
+            && _player.GetStatus() is CriAtomExPlayer.Status.Prep or CriAtomExPlayer.Status.Playing;
+
+        /// <summary>
+        /// Plays the last prompt again at the position it was given; with no prompt played yet
+        /// there is nothing to repeat, which is not a failure.
+        /// </summary>
+        internal bool RepeatCopy() => _last is not { } position || Play(position);
+
         internal bool Play(Vector3 position)
         {
             if (_failed) return false;
+            _last = position;
             try
             {
                 var manager = APPAudioPlayer.Instance;
@@ -173,11 +187,11 @@ namespace BelbeMex.Exploration
         private bool _initialized;
 
         /// <summary>
-        /// Appeared is never true on the first scan after construction or Reset, so targets already
-        /// present are not announced. Updated is true when new content is present now but was
+        /// Added is never true on the first scan after construction or Reset, so targets already
+        /// present are not announced. NewContent is true when new content is present now but was
         /// absent or unseen before.
         /// </summary>
-        internal (bool Appeared, bool Updated) Observe(nint target, bool hasNewContent)
+        internal (bool Added, bool NewContent) Observe(nint target, bool hasNewContent)
         {
             bool hadPrevious = _previous.TryGetValue(target, out bool previous);
             _previous[target] = hasNewContent;

@@ -10,8 +10,9 @@ internal static class ExplorationText {
     /// <summary>
     /// Shifts native types 0 to 5 into slots 1 to 6 of CategoryKeys, leaving 0 for all targets;
     /// null, negative or larger values map to 7, the other slot. For example native 2 becomes 3.
+    /// A target with no native type (a guard, say) is left out and lands in the other slot.
     /// </summary>
-    internal static int Category(int? nativeType) =>
+    internal static int Category(int? nativeType = null) =>
         nativeType is >= 0 and <= 5
             ? nativeType.Value + 1 : 7;
 
@@ -61,6 +62,11 @@ internal static class ExplorationText {
         return StoryText.Paragraphs(StoryText.Join([title, .. values.Where(value => !value.EndsWith('*')),
             .. values.Any(value => value.EndsWith('*')) ? new[] { imageNotice } : Array.Empty<string>()], "\n"));
     }
+
+    /// <summary>
+    /// The resource key naming a category slot; slot 0 is every target.
+    /// </summary>
+    internal static string CategoryLabel(int category) => CategoryKeys[category];
 
     internal static readonly string[] CategoryKeys = ["TargetsAll", "TargetsTalk", "TargetsLeave",
         "TargetsInvestigate", "TargetsDoor", "TargetsPresentEvidence", "TargetsIdentify", "TargetsOther", "TargetsStory"];

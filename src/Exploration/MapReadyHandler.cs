@@ -1,5 +1,6 @@
 using BasicFunction;
 using Il2CppInterop.Runtime;
+using UnityEngine;
 using UnityEngine.SceneManagement;
 using BelbeMex.CursorAudio;
 using BelbeMex.SystemUi;

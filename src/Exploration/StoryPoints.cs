@@ -1,4 +1,5 @@
 using System.Collections;
+using UnityEngine.SceneManagement;
 using BelbeMex.Localization;
 using Il2CppInterop.Runtime;
 using BelbeMex.SystemUi;
@@ -37,5 +38,30 @@ internal static class StoryPoints
         var items = UiAccess.Value(destination, name)?.TryCast<Il2CppSystem.Collections.ICollection>()
             ?? throw new InvalidOperationException("Missing story point dialogue list");
         return items.Count > 0;
+    }
+
+    /// <summary>
+    /// The scene's story points: for every running state machine of the scene flow, the state it
+    /// waits in, when that state waits on an interaction block of this scene and leads into
+    /// dialogue. Each point is the block with the state as its registration.
+    /// </summary>
+    internal static List<(InteractionBlock, nint)> Read(Scene scene)
+    {
+        var points = new List<(InteractionBlock, nint)>();
+        var flow = UiAccess.StaticValue("HotFix_Project.VStateMachine.SceneVStateMachinableManager", "Ins");
+        if (flow is null) return points;
+        foreach (var machine in UiAccess.Members(UiAccess.Value(flow, "machines")))
+        {
+            // Status 1 is a machine that is running; a stopped or finished one offers no point.
+            if (RunningStatus(machine) != 1) continue;
+            var state = UiAccess.Value(machine, "<CurState>k__BackingField");
+            if (state is null || TypeName(state) is not { } type || !type.StartsWith(Namespace, StringComparison.Ordinal)
+                || !Flag(state, "waitInteraction")) continue;
+            var block = UiAccess.Value(state, "interactionBlock")?.TryCast<InteractionBlock>();
+            if (!block || block!.gameObject.scene.handle != scene.handle) continue;
+            if (UiAccess.Value(state, "nextState") is not { } destination || !HasDialogue(destination)) continue;
+            points.Add((block, state.Pointer));
+        }
+        return points;
     }
 }

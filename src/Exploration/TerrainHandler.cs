@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using UnityEngine;
 using BelbeMex.Localization;
 using BelbeMex.Speech;
 using BelbeMex.SystemUi;

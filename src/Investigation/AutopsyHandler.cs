@@ -637,7 +637,7 @@ internal sealed partial class AutopsyHandler
             {
                 void move()
                 {
-                    if (!UiAccess.Shown(_page))
+                    if (!UiAccess.Shown(_page ? _page!.transform : null))
                     {
                         Trace($"AUTOPSY_HOVER skip reason=hidden owner={_page!.GetInstanceID()}");
                         return;

@@ -96,4 +96,23 @@ internal static class InvestigationAccess
         position.x + size.x / 2.0, position.y + size.y / 2.0);
 
     internal static AreaBounds Bounds(Rect rect) => new(rect.xMin, rect.yMin, rect.xMax, rect.yMax);
+
+    /// <summary>
+    /// Why the game cannot take input on a mini-game page right now, or null when it can: the
+    /// page is gone, the add-on or the game is paused, a timeline plays or a temporary panel is
+    /// up. Missing game state throws rather than reading as free.
+    /// </summary>
+    internal static string? CurrentGameBlockReason(BaseView page)
+    {
+        if (!UiAccess.Active(page)) return "page_inactive";
+        if (Plugin.Instance?.Pause?.IsPaused == true) return "mod_paused";
+        var game = UiAccess.StaticValue("HotFix_Project.GameController", "Instance");
+        if (game is null || Bool(game, "paused")) return "game_paused_or_missing";
+        if (UiAccess.StaticValue("HotFix_Project.TimelineManager", "instance") is { } timeline
+            && ResultBool(timeline, "get_IsAnyTimelineShowing")) return "timeline_showing";
+        var temporary = MainEnter.Instance.appdomain.Invoke("HotFix_Project.UITemporaryManager", "get_AnyTemporaryUIShowing", null,
+            new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Il2CppSystem.Object>(0))
+            ?? throw new InvalidOperationException("Missing temporary UI state");
+        return temporary.Unbox<bool>() ? "temporary_ui_showing" : null;
+    }
 }

@@ -57,7 +57,7 @@ internal sealed partial class InvestigationHandler
     /// operation allowed.
     /// </summary>
     private bool Ready => Application.isFocused && UiAccess.Active(_page)
-            && UiAccess.Shown(_page!.transform) && UiAccess.CurrentGameBlockReason(_page) is null
+            && UiAccess.Shown(_page!.transform) && InvestigationAccess.CurrentGameBlockReason(_page) is null
             && UiAccess.HasNonexclusiveInput(_page) && InvestigationAccess.Bool(_page.viewModel, "isHasFocus")
             && !InvestigationAccess.Bool(_page.viewModel, "isSuccessed")
             && !(UiAccess.StaticValue("HotFix_Project.UIDialogBase", "<IsShowing>k__BackingField")

@@ -130,6 +130,13 @@ internal sealed class TolkSpeech : IDisposable
         }
     }
 
+    /// <summary>
+    /// Whether speech the caller started may still be sounding. The screen reader gives no
+    /// reliable answer, so it is taken to be sounding while output is loaded and on and the caller
+    /// says it spoke (hasSpeech) since it last stopped.
+    /// </summary>
+    internal bool IsSpeaking(bool hasSpeech) => hasSpeech && _loaded && _enabled;
+
     internal bool ReviewBuffer(int amount)
     {
         RequireOwner();

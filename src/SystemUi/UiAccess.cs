@@ -8,6 +8,7 @@ using IL = Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase;
 using ILArray = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Il2CppSystem.Object>;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BelbeMex.ModInterface;
 using BelbeMex.Story;
@@ -204,6 +205,98 @@ internal static class UiAccess
 
     internal static bool AtOriginalPosition(BaseView view, Transform body, string field) =>
         body.localPosition == (Value(view, field) ?? throw new InvalidOperationException("UI origin is unavailable")).Unbox<Vector3>();
+
+    /// <summary>
+    /// Failures already reported, by what was tried and on which object, so a repeating failure
+    /// is logged once.
+    /// </summary>
+    private static readonly HashSet<(string, ulong)> Failures = new();
+
+    private static void Failed(string what, ulong identity, Exception error)
+    {
+        if (Failures.Add((what, identity))) Plugin.Instance?.Log.LogWarning($"UI_ACCESS_FAILED what={what} identity={identity} {error}");
+    }
+
+    /// <summary>
+    /// Runs an optional step; a failure is logged once for this step and object and reported as
+    /// false instead of being thrown.
+    /// </summary>
+    internal static bool TryInvoke(Action action, string what, ulong identity)
+    {
+        try { action(); return true; }
+        catch (Exception error) { Failed(what, identity, error); return false; }
+    }
+
+    /// <summary>
+    /// Reads an optional value; a failure is logged once for this read and object and reported as
+    /// false with a default value.
+    /// </summary>
+    internal static bool TryGet<T>(Func<T> read, string what, nint identity, out T value)
+    {
+        try { value = read(); return true; }
+        catch (Exception error) { Failed(what, (ulong)identity, error); value = default!; return false; }
+    }
+
+    /// <summary>
+    /// True while something else holds the input this view listens to.
+    /// </summary>
+    internal static bool InputBlocked(BaseView view) => NonexclusiveInputBlockReason(view) is not null;
+
+    /// <summary>
+    /// The view model of the page that owns the selected object, or zero with no selection.
+    /// </summary>
+    internal static nint CurrentEventObject() =>
+        EventSystem.current?.currentSelectedGameObject is { } selected && selected
+            && selected.transform.GetComponentInParent<BaseView>() is { } view && view
+                ? view.viewModel?.Pointer ?? IntPtr.Zero : IntPtr.Zero;
+
+    /// <summary>
+    /// The nearest parent, the node itself included, that carries an active scroll view.
+    /// </summary>
+    internal static Transform? ActiveContainer(Transform node)
+    {
+        for (var current = node; current; current = current.parent!)
+            if (current.GetComponent<ScrollRect>() is { } scroll && scroll.isActiveAndEnabled) return current;
+        return null;
+    }
+
+    /// <summary>
+    /// The world centre of what the node draws: the middle of its rect, or its position when it
+    /// has no rect.
+    /// </summary>
+    internal static Vector3 RenderedCenter(Transform node)
+    {
+        if (node.TryCast<RectTransform>() is not { } rect) return node.position;
+        var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(4);
+        rect.GetWorldCorners(corners);
+        return (corners[0] + corners[2]) * 0.5f;
+    }
+
+    /// <summary>
+    /// True when a world point lies inside the rect as drawn on the canvas.
+    /// </summary>
+    internal static bool CanvasLineContains(this RectTransform rect, Vector3 world)
+    {
+        var local = rect.InverseTransformPoint(world);
+        var bounds = rect.rect;
+        return local.x >= bounds.xMin && local.x <= bounds.xMax && local.y >= bounds.yMin && local.y <= bounds.yMax;
+    }
+
+    /// <summary>
+    /// A command object the script keeps under this name, or null when it keeps none.
+    /// </summary>
+    internal static Il2CppSystem.Object? Command(Il2CppSystem.Object owner, string name) => Value(owner, name);
+
+    /// <summary>
+    /// Runs a script command with its argument; the result says whether the command ran, null
+    /// when it gave no answer.
+    /// </summary>
+    internal static bool? ExecuteCommand(Il2CppSystem.Object command, bool argument)
+    {
+        var typed = command.TryCast<ILTypeInstance>() ?? throw new InvalidOperationException("UI command is not an ILRuntime instance");
+        return MainEnter.Instance.appdomain.Invoke(typed.Type.FullName, "Execute", command,
+            new ILArray(new Il2CppSystem.Object[] { new Il2CppSystem.Boolean { m_value = argument }.BoxIl2CppObject() }))?.Unbox<bool>();
+    }
 
     internal static string GameText(string tag)
     {

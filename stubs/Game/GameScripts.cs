@@ -76,18 +76,19 @@ namespace Player
 {
     public partial class PlayerBasic : Il2CppSystem.Object
     {
-        public enum ExpandState { None = 0, Interact = 1 }
+        public enum ExpandState { None = 0, Interact = 1, LevelScenario = 2 }
         public ExpandState State;
         public bool HasExpandState(ExpandState state) => (State & state) == state;
     }
+}
 
-    public partial class PlayerMain : MonoBehaviour
-    {
-        public PlayerMain(nint pointer) : base(pointer) { }
-        public static PlayerMain? Ins { get; private set; }
-        public PlayerBasic? Basic = new();
-        private void Awake() => Ins = this;
-    }
+// The player is named bare by most of the add-on, so it carries no namespace.
+public partial class PlayerMain : MonoBehaviour
+{
+    public PlayerMain(nint pointer) : base(pointer) { }
+    public static PlayerMain? Ins { get; private set; }
+    public Player.PlayerBasic? Basic = new();
+    private void Awake() => Ins = this;
 }
 
 namespace VisualStateMachine

@@ -22,7 +22,7 @@ public partial class UILineRenderer : UnityEngine.UI.MaskableGraphic { public UI
 public partial class UiAutoBgText : MonoBehaviour { public UiAutoBgText(nint pointer) : base(pointer) { } }
 public partial class UpdateAssets : MonoBehaviour { public UpdateAssets(nint pointer) : base(pointer) { } }
 public partial class VCKeyData : Il2CppSystem.Object { }
-public partial class Collider2DListenerBaseView : MonoBehaviour { public Collider2DListenerBaseView(nint pointer) : base(pointer) { } }
+public partial class Collider2DListenerBaseView : BaseView { public Collider2DListenerBaseView(nint pointer) : base(pointer) { } }
 
 namespace Interaction
 {

@@ -104,11 +104,11 @@ namespace Il2CppSystem.Collections
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public partial class List<T> : IList, IEnumerable<T>
+    public partial class List<T> : IList, System.Collections.Generic.IEnumerable<T>
     {
         private readonly System.Collections.Generic.List<T> _items = new();
         public List() { }
-        public List(IEnumerable<T> items) => _items.AddRange(items);
+        public List(System.Collections.Generic.IEnumerable<T> items) => _items.AddRange(items);
         public override int Count => _items.Count;
         public new T this[int index] { get => _items[index]; set => _items[index] = value; }
         protected override Object? GetAt(int index) => _items[index] as Object;
@@ -121,10 +121,10 @@ namespace Il2CppSystem.Collections.Generic
             for (var i = 0; i < _items.Count; i++) array.SetItem(index + i, _items[i]);
         }
         public override System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
-        IEnumerator<T> IEnumerable<T>.GetEnumerator() => _items.GetEnumerator();
+        IEnumerator<T> System.Collections.Generic.IEnumerable<T>.GetEnumerator() => _items.GetEnumerator();
     }
 
-    public partial class Dictionary<TKey, TValue> : IDictionary, IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>> where TKey : notnull
+    public partial class Dictionary<TKey, TValue> : IDictionary, System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>> where TKey : notnull
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
         public override int Count => _items.Count;
@@ -140,7 +140,7 @@ namespace Il2CppSystem.Collections.Generic
             foreach (var pair in _items) array.SetItem(i++, pair.Value);
         }
         public override System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
-        IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>>.GetEnumerator() => _items.GetEnumerator();
+        IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<TKey, TValue>>.GetEnumerator() => _items.GetEnumerator();
     }
 }
 
