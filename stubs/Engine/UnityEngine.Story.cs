@@ -25,8 +25,8 @@ namespace UnityEngine.SceneManagement
 {
     public partial struct Scene
     {
-        public Scene(string name) => this.name = name;
-        public string name { get; }
+        /// <summary>A loaded scene by name; the same name gives the same handle.</summary>
+        public Scene(string name) { this.name = name; handle = name.Length == 0 ? 0 : name.GetHashCode() | 1; isLoaded = name.Length > 0; }
     }
 }
 
@@ -50,7 +50,7 @@ namespace UnityEngine
             {
                 var root = transform;
                 while (root.parent is { } parent) root = parent;
-                return new SceneManagement.Scene(root.gameObject.SceneName ?? string.Empty);
+                return root.gameObject.SceneName is { } name ? new SceneManagement.Scene(name) : SceneManagement.SceneManager.GetActiveScene();
             }
         }
         public T[] GetComponentsInParent<T>(bool includeInactive = false) where T : class
