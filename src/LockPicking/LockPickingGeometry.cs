@@ -37,6 +37,13 @@ internal static class LockPickingGeometry
             Math.Abs(Normalize(b - lastB)) >= 10);
     }
 
+    /// <summary>
+    /// True when both final angles are within 0.01 degrees of the ones last spoken, the same
+    /// threshold below which LockPickingFeedbackState counts no change.
+    /// </summary>
+    internal static bool FinalReadMatches(double a, double b, double lastA, double lastB) =>
+        Math.Abs(Normalize(a - lastA)) < 0.01 && Math.Abs(Normalize(b - lastB)) < 0.01;
+
     internal static bool ReadAngle(bool full, bool released, bool held, double seconds)
     {
         return full || released || !held || seconds >= NoticeInterval;

@@ -85,9 +85,9 @@ internal sealed class RunningFootstepAudio:IDisposable
         var angle=(Math.Clamp(pan,-1f,1f)+1f)*MathF.PI/4f;
         for (var source=0;source<2;source++)
         {
-            _player.SetSendLevel(source,CriWare.CriAtomEx.Speaker.Left,
+            _player.SetSendLevel(source,CriWare.CriAtomEx.Speaker.FrontLeft,
                 MathF.Cos(angle)*0.5f);
-            _player.SetSendLevel(source,CriWare.CriAtomEx.Speaker.Right,
+            _player.SetSendLevel(source,CriWare.CriAtomEx.Speaker.FrontRight,
                 MathF.Sin(angle)*0.5f);
         }
         // Applies the new send levels to the sound already playing.

@@ -69,10 +69,8 @@ internal sealed class RunningAudio : IDisposable {
         try {
             // Targets are copied before shifting, so the stored list stays in unshifted
             // coordinates and the shift is never applied twice.
-            var shifted = _targets.Select(t => {
-                var c = t with { };
-                c.Bounds = t.Bounds with { Left = t.Bounds.Left + _shift, Right = t.Bounds.Right + _shift };
-                return c;
+            var shifted = _targets.Select(t => t with {
+                Bounds = t.Bounds with { Left = t.Bounds.Left + _shift, Right = t.Bounds.Right + _shift }
             }).ToArray();
             // Each of the three lanes keeps at most its closest target; a lane with none drops
             // out.

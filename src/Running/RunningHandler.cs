@@ -15,7 +15,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using BelbeMex.Helpers;
 using BelbeMex.Investigation;
 using BelbeMex.Localization;
 using BelbeMex.ModInterface;

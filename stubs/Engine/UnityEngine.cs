@@ -177,7 +177,8 @@ namespace UnityEngine
         }
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        private Quaternion _localRotation = Quaternion.identity;
+        public Quaternion localRotation { get => _localRotation; [MethodImpl(MethodImplOptions.NoInlining)] set => _localRotation = value; }
         public Vector3 position
         {
             get => _parent is null ? localPosition : _parent.position + localPosition;

@@ -80,14 +80,14 @@ namespace Player
         public ExpandState State;
         public bool HasExpandState(ExpandState state) => (State & state) == state;
     }
+}
 
-    public partial class PlayerMain : MonoBehaviour
-    {
-        public PlayerMain(nint pointer) : base(pointer) { }
-        public static PlayerMain? Ins { get; private set; }
-        public PlayerBasic? Basic = new();
-        private void Awake() => Ins = this;
-    }
+public partial class PlayerMain : MonoBehaviour
+{
+    public PlayerMain(nint pointer) : base(pointer) { }
+    public static PlayerMain? Ins { get; private set; }
+    public Player.PlayerBasic? Basic = new();
+    private void Awake() => Ins = this;
 }
 
 namespace VisualStateMachine

@@ -10,7 +10,7 @@ public partial class EventParam : Il2CppSystem.Object { }
 public partial class GameTitle : MonoBehaviour { public GameTitle(nint pointer) : base(pointer) { } }
 public partial class InteractionBlock : MonoBehaviour { public InteractionBlock(nint pointer) : base(pointer) { } }
 public partial class LittleGame_Running_ColliderData : MonoBehaviour { public LittleGame_Running_ColliderData(nint pointer) : base(pointer) { } }
-public partial class MiNiGameBaseController : MonoBehaviour { public MiNiGameBaseController(nint pointer) : base(pointer) { } }
+public partial class MiNiGameBaseController : BaseView { public MiNiGameBaseController(nint pointer) : base(pointer) { } }
 public partial class Page : MonoBehaviour { public Page(nint pointer) : base(pointer) { } }
 public partial class PrevVideoCtrl : MonoBehaviour { public PrevVideoCtrl(nint pointer) : base(pointer) { } }
 public partial class ProgressBar : MonoBehaviour { public ProgressBar(nint pointer) : base(pointer) { } }
@@ -22,7 +22,7 @@ public partial class UILineRenderer : UnityEngine.UI.MaskableGraphic { public UI
 public partial class UiAutoBgText : MonoBehaviour { public UiAutoBgText(nint pointer) : base(pointer) { } }
 public partial class UpdateAssets : MonoBehaviour { public UpdateAssets(nint pointer) : base(pointer) { } }
 public partial class VCKeyData : Il2CppSystem.Object { }
-public partial class Collider2DListenerBaseView : MonoBehaviour { public Collider2DListenerBaseView(nint pointer) : base(pointer) { } }
+public partial class Collider2DListenerBaseView : BaseView { public Collider2DListenerBaseView(nint pointer) : base(pointer) { } }
 
 namespace Interaction
 {

@@ -17,7 +17,7 @@ namespace Spine.Unity { internal static class UnityNamespace { } }
 
 namespace SpinePlayables
 {
-    public partial class SpinePlayable : Il2CppSystem.Object { }
+    public partial class SpinePlayable : UnityEngine.MonoBehaviour { public SpinePlayable(nint pointer) : base(pointer) { } }
 }
 
 namespace Cinemachine { internal static class CinemachineNamespace { } }
