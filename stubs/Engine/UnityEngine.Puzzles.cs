@@ -11,7 +11,6 @@ namespace UnityEngine
 
     public static partial class RectTransformUtility
     {
-        public static Vector2 WorldToScreenPoint(Camera? cam, Vector3 worldPoint) => new(worldPoint.x, worldPoint.y);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
             rect.rect.Contains(rect.InverseTransformPoint(screenPoint));
     }

@@ -184,7 +184,7 @@ namespace TMPro
 {
     public partial class TMP_TextInfo : Il2CppSystem.Object
     {
-        public int characterCount;
+        public int characterCount, lineCount;
     }
 
     public partial class TMP_Text

@@ -85,6 +85,8 @@ namespace UnityEngine.UI
 
     public partial class InputField : Selectable
     {
+        /// <summary>True while the field takes typed text.</summary>
+        public bool isFocused { get; set; }
     }
 }
 
@@ -179,5 +181,7 @@ namespace TMPro
 
     public partial class TMP_InputField : Selectable
     {
+        /// <summary>True while the field takes typed text.</summary>
+        public bool isFocused { get; set; }
     }
 }

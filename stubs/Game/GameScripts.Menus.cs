@@ -81,7 +81,7 @@ namespace UI.InputHint
 namespace StandIn
 {
     /// <summary>Raises the game's events as the game would ("changeLanguageType", "LaunchComplete", ...).</summary>
-    public static class GameEvents
+    public static partial class GameEvents
     {
         public static void Raise(string name, EventParam? param = null) => EventManager.Ins.Raise(name, param ?? new EventParam());
     }

@@ -10,7 +10,7 @@ public partial class EventParam : Il2CppSystem.Object { }
 public partial class GameTitle : MonoBehaviour { public GameTitle(nint pointer) : base(pointer) { } }
 public partial class InteractionBlock : MonoBehaviour { public InteractionBlock(nint pointer) : base(pointer) { } }
 public partial class LittleGame_Running_ColliderData : MonoBehaviour { public LittleGame_Running_ColliderData(nint pointer) : base(pointer) { } }
-public partial class MiNiGameBaseController : MonoBehaviour { public MiNiGameBaseController(nint pointer) : base(pointer) { } }
+public partial class MiNiGameBaseController : BaseView { public MiNiGameBaseController(nint pointer) : base(pointer) { } }
 public partial class Page : MonoBehaviour { public Page(nint pointer) : base(pointer) { } }
 public partial class PrevVideoCtrl : MonoBehaviour { public PrevVideoCtrl(nint pointer) : base(pointer) { } }
 public partial class ProgressBar : MonoBehaviour { public ProgressBar(nint pointer) : base(pointer) { } }

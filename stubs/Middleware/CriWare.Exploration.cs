@@ -77,12 +77,3 @@ namespace CriWare
         public static bool IsPaused(int index) => Paused.Contains(index);
     }
 }
-
-namespace VisualStateMachine
-{
-    public partial class APPAudioPlayer
-    {
-        public CriWare.CriAtomListener? CriAtomListener;
-        public CriWare.CriAtomRegion? CriAtomRegion;
-    }
-}

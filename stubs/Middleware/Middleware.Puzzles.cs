@@ -4,6 +4,5 @@ namespace DG.Tweening
 {
     public partial class Tween
     {
-        public Il2CppSystem.Object? target { get; set; }
     }
 }
