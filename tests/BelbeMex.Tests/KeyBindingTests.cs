@@ -1,3 +1,4 @@
+using BasicFunction;
 using BelbeMex.ModInterface;
 using UnityEngine;
 
