@@ -40,9 +40,9 @@ public sealed class ModHost(nint pointer) : MonoBehaviour(pointer)
         keys.Snapshot();
         var pause = Plugin.Instance?.Pause;
         // Help and guide both open the panel, differing only in the flag passed to Open. They are
-        // suppressed while the game reserves F9.
-        if (keys.Pressed("help") && !UiAccess.KeyReserved(KeyCode.F9)) { panel?.Open(false); return; }
-        if (keys.Pressed("guide") && !UiAccess.KeyReserved(KeyCode.F9)) { panel?.Open(true); return; }
+        // suppressed while the game reserves the key that opened them.
+        if (keys.Pressed("help") && !UiAccess.KeyReserved(KeyCode.F1)) { panel?.Open(false); return; }
+        if (keys.Pressed("guide") && !UiAccess.KeyReserved(KeyCode.F1)) { panel?.Open(true); return; }
         if (keys.Pressed("speech"))
         {
             var key = keys.Physical("speech");
