@@ -1,28 +1,16 @@
-using BasicFunction;
 using BelbeMex.ModInterface;
 using UnityEngine;
 
 namespace BelbeMex.Tests;
 
-public sealed class KeyBindingTests : IDisposable
+[Collection("host")]
+public sealed class KeyBindingTests
 {
-    private readonly GameObject _controller = new("VirtualController");
+    // The stand-in game's key config (the start's): Return and Space confirm, Escape cancels.
     private readonly string _path = Path.Combine(Support.TempDir(), "prefs.json");
     private readonly List<string> _log = new();
 
-    public KeyBindingTests()
-    {
-        // The game's own key config: M opens its menu, A and D walk.
-        var manager = _controller.AddComponent<VirtualControllerManager>();
-        manager.KeyConfig = new KeyConfig
-        {
-            Params = new KeyParam[] { new() { Operate = "Menu", BKey = new[] { KeyCode.M } } },
-            BLeft = new[] { KeyCode.A }, BRight = new[] { KeyCode.D }, BRunWalk = new[] { KeyCode.LeftShift },
-        };
-        ModRuntime.DebugEnabled = false;
-    }
-
-    public void Dispose() => UnityEngine.Object.Destroy(_controller);
+    public KeyBindingTests() => ModRuntime.DebugEnabled = false;
 
     [Fact]
     public void AssignRefusesEscAltF4ClashesGameKeysAndALoneCtrl()
@@ -31,7 +19,7 @@ public sealed class KeyBindingTests : IDisposable
         Assert.StartsWith("不支持该按键", keys.Assign("repeat", "Escape"));
         Assert.StartsWith("不支持该按键", keys.Assign("repeat", "Alt+F4"));
         Assert.StartsWith("已被另一个模组功能使用", keys.Assign("repeat", "F6"));
-        Assert.StartsWith("这个键已用于游戏操作", keys.Assign("repeat", "M"));
+        Assert.StartsWith("这个键已用于游戏操作", keys.Assign("repeat", "Space"));
         Assert.StartsWith("单独的Ctrl键保留给停止朗读", keys.Assign("repeat", "LeftControl"));
         Assert.Null(keys.Assign("guide", null));
         Assert.StartsWith("至少保留一个帮助入口", keys.Assign("help", null));

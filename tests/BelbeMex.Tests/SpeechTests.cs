@@ -2,15 +2,17 @@ using BelbeMex.Speech;
 
 namespace BelbeMex.Tests;
 
-public class SpeechTests
+[Collection("host")]
+public class SpeechTests(Host host)
 {
     [Fact]
     public void ReviewingPastEitherEndSpeaksTheCueWithTheEntry()
     {
-        var log = Support.SpeechLog();
+        // A second speech object on the same screen reader, so its review buffer starts empty; it
+        // is not disposed, since that would unload the screen reader under the running add-on.
+        var log = host.SpeechLog;
         var speech = new TolkSpeech(_ => { });
         speech.Initialize(AppContext.BaseDirectory);
-        try
         {
             speech.ReviewBuffer(-1);
             Assert.Equal("SPEAK! 还没有可回顾的朗读。", Support.Lines(log)[^1]);
@@ -29,7 +31,6 @@ public class SpeechTests
             speech.ReviewBuffer(-1);
             Assert.Equal("SPEAK! 第二句", Support.Lines(log)[^1]);
         }
-        finally { speech.Dispose(); }
     }
 
     [Fact]

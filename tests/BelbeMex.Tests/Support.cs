@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+// One engine and one set of hooks: every test runs in turn on the one engine thread.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
 
 namespace BelbeMex.Tests;
 
