@@ -1,0 +1,705 @@
+using BasicFunction;
+using BelbeMex.Localization;
+using BelbeMex.Story;
+using ILRuntime.Runtime.Intepreter;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace BelbeMex.Tests;
+
+/// <summary>
+/// One puzzle screen built as the game builds it: its views under one root, their script models,
+/// the game's input manager giving the page its input, and the operations the controller raises
+/// from keys. Dispose takes all of it away again.
+/// </summary>
+internal sealed class PuzzleScreen : IDisposable
+{
+    private readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<KeyParam> _keys;
+    private readonly List<Il2CppSystem.Action<string>> _listeners = new();
+    private readonly List<Action> _undo = new();
+    private readonly ILTypeInstance _input;
+    private readonly Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object> _exclusive = new(), _nonexclusive = new();
+    internal readonly GameObject Root = new("PuzzleRoot");
+    internal static ILRuntime.Runtime.Enviorment.AppDomain Domain => MainEnter.Instance.appdomain;
+    internal static VirtualControllerManager Controller => VirtualControllerManager.Ins!;
+
+    /// <summary>Binds each game operation to a key, as the game's key config does.</summary>
+    internal PuzzleScreen(params (string Operate, KeyCode Key)[] operations)
+    {
+        Root.SetActive(false);
+        // An overlay canvas: world units are screen pixels, and the screen's middle is the root.
+        Root.transform.localPosition = new Vector3(960, 540);
+        _keys = Controller.KeyConfig!.Params!;
+        Controller.KeyConfig.Params = _keys.Concat(operations.Select(o => new KeyParam { Operate = o.Operate, BKey = new[] { o.Key } })).ToArray();
+        var manager = Domain.Declare("HotFix_Project.UserInput.UserInputManager")
+            .Fields("exclusiveListenerGroupStack", "nonexclusiveListenerList", "<CanDispatchNonExclusive>k__BackingField")
+            .Method("IsVisible", 1, (_, _) => new Il2CppSystem.BoxedValue(true));
+        _input = manager.Instantiate();
+        _input["exclusiveListenerGroupStack"] = new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>();
+        _input["nonexclusiveListenerList"] = _nonexclusive;
+        _input["<CanDispatchNonExclusive>k__BackingField"] = new Il2CppSystem.BoxedValue(true);
+        manager.Static("_instance", _input);
+    }
+
+    /// <summary>The page takes the game's nonexclusive input, or holds its exclusive input.</summary>
+    internal void Input(Il2CppSystem.Object model, bool exclusive = false)
+    {
+        if (!exclusive) { _nonexclusive.Add(model); return; }
+        var group = Domain.Declare("HotFix_Project.UserInput.ListenerGroup").Fields("listeners").Instantiate();
+        group["listeners"] = new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>(new[] { model });
+        ((Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>)_input["exclusiveListenerGroupStack"]!).Add(group);
+    }
+
+    /// <summary>The game's own reaction to an operation the controller raises.</summary>
+    internal void OnTap(Action<string> reaction)
+    {
+        Il2CppSystem.Action<string> listener = reaction;
+        _listeners.Add(listener);
+        Controller.EventCommonOperateTap += listener;
+    }
+
+    internal static ILTypeInstance Model(string type, params (string Field, object? Value)[] fields)
+    {
+        var declared = Domain.Declare(type).Fields(fields.Select(f => f.Field).ToArray());
+        var model = declared.Instantiate();
+        foreach (var (field, value) in fields) model[field] = Box(value);
+        return model;
+    }
+
+    internal static Il2CppSystem.Object? Box(object? value) => value switch
+    {
+        null => null,
+        Il2CppSystem.Object boxed => boxed,
+        string text => (Il2CppSystem.String)text,
+        _ => new Il2CppSystem.BoxedValue(value),
+    };
+
+    internal GameObject Node(string name, Transform? parent = null, Vector2 position = default, Vector2? size = null)
+    {
+        var node = new GameObject(name);
+        node.transform.SetParent(parent ?? Root.transform);
+        var rect = (RectTransform)node.transform;
+        rect.anchoredPosition = position;
+        if (size is { } s) rect.sizeDelta = s;
+        return node;
+    }
+
+    internal T Add<T>(string name, Transform? parent = null, Vector2 position = default, Vector2? size = null) where T : Component =>
+        Node(name, parent, position, size).AddComponent<T>();
+
+    internal TMP_Text Text(string name, string text, Transform? parent = null)
+    {
+        var label = Add<TextMeshProUGUI>(name, parent);
+        label.text = text;
+        return label;
+    }
+
+    /// <summary>A scripted view with its model; the caller binds its objects before the screen shows.</summary>
+    internal T View<T>(string script, Il2CppSystem.Object? model, Transform? parent = null, Vector2 position = default, Vector2? size = null) where T : BaseView
+    {
+        var view = Add<T>(script, parent, position, size);
+        view.HotFixScriptName = script;
+        view.viewModel = model;
+        return view;
+    }
+
+    /// <summary>
+    /// The game's virtual cursor indicator and the page's handler of cursor moves: a move the page
+    /// accepts puts the cursor there.
+    /// </summary>
+    internal static ILTypeInstance Indicator(ILTypeInstance model, RectTransform cursor, Vector2 corner = default)
+    {
+        var indicator = Model("HotFix_Project.MiniGameIndicatorController", ("keyLeft", 0f), ("keyRight", 0f), ("keyUp", 0f), ("keyDown", 0f),
+            ("isCalcCursorRange", true), ("virtualMousePosition", Vector3.zero));
+        indicator.Type.Method("get_IsActive", 0, (_, _) => new Il2CppSystem.BoxedValue(true));
+        model.Type.Method("OnVirtualCursorPositionChangeEvent", 1, (_, args) =>
+        {
+            cursor.anchoredPosition = (Vector2)args[0]!.Unbox<Vector3>() + corner;
+            return new Il2CppSystem.BoxedValue(true);
+        });
+        return indicator;
+    }
+
+    /// <summary>Sets a static value of a script type for this screen only.</summary>
+    internal void Static(string type, string field, Il2CppSystem.Object? value)
+    {
+        Domain.Declare(type).Static(field, value);
+        _undo.Add(() => Domain.Declare(type).Static(field, null));
+    }
+
+    /// <summary>Registers a static script method for this screen only; afterwards it answers nothing, as an unknown one does.</summary>
+    internal void Method(string type, string name, int count, Func<Il2CppSystem.Object?[], object?> body)
+    {
+        Domain.Declare(type).Method(name, count, (_, args) => Box(body(args)));
+        _undo.Add(() => Domain.Declare(type).Method(name, count, (_, _) => null));
+    }
+
+    /// <summary>Registers a parameterless method answering a value on the model's script type.</summary>
+    internal static void Answer(ILTypeInstance model, string method, Func<object> value) =>
+        model.Type.Method(method, 0, (_, _) => Box(value()));
+
+    internal static Sprite Sprite(string name, int width, int height) =>
+        new() { name = name, rect = new Rect(0, 0, width, height), texture = new Texture2D { name = name, width = width, height = height } };
+
+    /// <summary>Shows the screen: every view on it is enabled, then started on the next frame.</summary>
+    internal void Show() => Root.SetActive(true);
+
+    public void Dispose()
+    {
+        UnityEngine.Object.Destroy(Root);
+        foreach (var undo in _undo) undo();
+        foreach (var listener in _listeners) Controller.EventCommonOperateTap -= listener;
+        Controller.KeyConfig!.Params = _keys;
+        Domain.Declare("HotFix_Project.UserInput.UserInputManager").Static("_instance", null);
+        StandIn.Engine.Step();
+    }
+}
+
+/// <summary>The puzzle mini-games, each run from the start on the stand-in game.</summary>
+[Collection("host")]
+public class PuzzleTests(Host host)
+{
+    private static readonly (string, KeyCode)[] Arrows =
+        [("Left", KeyCode.LeftArrow), ("Right", KeyCode.RightArrow), ("Up", KeyCode.UpArrow), ("Down", KeyCode.DownArrow)];
+
+    private string[] Press(params KeyCode[] keys)
+    {
+        var mark = host.Mark();
+        host.Press(keys);
+        return host.SpokenSince(mark);
+    }
+
+    private string[] Frame()
+    {
+        var mark = host.Mark();
+        host.Frame();
+        return host.SpokenSince(mark);
+    }
+
+    /// <summary>A line as the screen-reader stand-in writes it for these parts.</summary>
+    private static string Said(bool interrupt, params string[] parts) =>
+        (interrupt ? "SPEAK! " : "SPEAK  ") + StoryText.ForSpeech(StoryText.Join(parts)).Replace("\n", "\\n");
+
+    private static string L(string key) => Loc.Get(key);
+    private static string F(string key, params object[] values) => string.Format(Loc.Culture, Loc.Get(key), values);
+
+    // ---- Deductive inference: the brain map ----
+
+    private sealed class Board
+    {
+        internal required BaseView View;
+        internal required ILTypeInstance Model;
+        internal required BaseView[] Nodes;
+        internal required GameObject Cannot, Scene;
+        internal required Button Think;
+    }
+
+    private static Board BuildBoard(PuzzleScreen screen)
+    {
+        var model = PuzzleScreen.Model("HotFix_Project.DeductiveInferenceMainModel", ("currentJumoButton", true), ("currentCloseButton", true));
+        var view = screen.View<BaseView>("HotFix_Project.DeductiveInferenceMain", model);
+        var scroll = screen.Add<ScrollRect>("Scroll", view.transform);
+        scroll.content = (RectTransform)screen.Node("Content", scroll.transform).transform;
+        var frames = new List<Image>();
+        var nodes = new[] { ("嫌疑人的动机", 0, "他需要钱"), ("密室的手法", 0, "绳子"), ("凶器", 1, "") }.Select(n =>
+        {
+            var node = screen.View<BaseView>("DeductiveNode", PuzzleScreen.Model("HotFix_Project.DeductiveNodeModel", ("type", n.Item2)), scroll.content);
+            var select = screen.Add<Image>("SelectImage", node.transform);
+            screen.Text("Text", n.Item3, select.transform);
+            select.gameObject.SetActive(false);
+            frames.Add(select);
+            var running = screen.Node("RunningState", node.transform);
+            running.SetActive(false);
+            node.Bind("SelectImage", select).Bind("ShowText", screen.Text("ShowText", n.Item1, node.transform))
+                .Bind("RunningState", running).Bind("RunningText", screen.Text("RunningText", "推理中", node.transform));
+            return node;
+        }).ToArray();
+        var scene = screen.Node("Scene", view.transform);
+        screen.Add<Image>("ImageScene", scene.transform);
+        scene.SetActive(false);
+        var cannot = screen.Node("Cannot", view.transform);
+        cannot.SetActive(false);
+        var slider = screen.Add<Slider>("Scale", view.transform);
+        slider.value = 0.5f;
+        var think = screen.Add<Button>("Think", view.transform);
+        var check = screen.Add<Button>("CheckScene", view.transform);
+        check.gameObject.SetActive(false);
+        view.Bind("scrollRect", scroll).Bind("scene", scene).Bind("cannotObj", cannot).Bind("scaleSlider", slider)
+            .Bind("jumpButton", think).Bind("checkSceneButton", check).Bind("closeButton", screen.Add<Button>("Close", view.transform))
+            .Bind("think", screen.Text("ThinkLabel", "推理", view.transform)).Bind("checkScene", screen.Text("CheckLabel", "查看现场", view.transform))
+            .Bind("unLock", screen.Text("UnLock", "需要更多线索", cannot.transform));
+        screen.Input(model, exclusive: true);
+        // The game moves the selection frame on the arrows.
+        var at = 0;
+        frames[0].gameObject.SetActive(true);
+        screen.OnTap(input =>
+        {
+            if (input is not ("Down" or "Up")) return;
+            frames[at].gameObject.SetActive(false);
+            at = Math.Clamp(at + (input == "Down" ? 1 : -1), 0, frames.Count - 1);
+            frames[at].gameObject.SetActive(true);
+        });
+        return new Board { View = view, Model = model, Nodes = nodes, Cannot = cannot, Scene = scene, Think = think };
+    }
+
+    [Fact]
+    public void TheBrainMapReadsTheSelectedNodeItsStateTheButtonsAndZoom()
+    {
+        using var screen = new PuzzleScreen(Arrows);
+        var board = BuildBoard(screen);
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        var opened = host.SpokenSince(mark);
+        Assert.Equal(Said(false, L("DeductiveIntroduction"), "嫌疑人的动机", L("DeductiveUnlocked"), "他需要钱", L("DeductiveCanThink"),
+            "推理", L("DeductiveCanClose"), F("DeductiveScale", "50"),
+            L("DeductiveNativeHelp"), L("DeductiveRepeatHelp"), L("DeductiveStopHelp")), opened.Last());
+
+        Assert.Equal(Said(true, "密室的手法", L("DeductiveUnlocked"), "绳子", L("DeductiveCanThink")), Press(KeyCode.DownArrow).Last());
+        board.Cannot.SetActive(true);
+        Assert.Equal(Said(true, L("DeductiveLocked"), "需要更多线索", L("DeductiveCannotThink")), Press(KeyCode.DownArrow).Last());
+    }
+
+    // ---- Trick deduction, the red book and the fuse box: their art bundles refuse on the stand-in ----
+
+    /// <summary>The page's state machine: its flow (path and name), the entry state and the current state.</summary>
+    private static (ILTypeInstance Entry, ILTypeInstance Flow) Flow(string path, string name, string entry)
+    {
+        var flow = PuzzleScreen.Model("HotFix_Project.VSM.StateMachine", ("path", path), ("name", name), ("m_currentState", null));
+        var state = PuzzleScreen.Model("HotFix_Project.VSM.StateNode", ("GUID", entry), ("ParentVSM", flow));
+        flow["m_currentState"] = state;
+        return (state, flow);
+    }
+
+    private static ILTypeInstance State(string guid) => PuzzleScreen.Model("HotFix_Project.VSM.StateNode", ("GUID", guid), ("ParentVSM", null));
+
+    [Fact]
+    public void TrickDeductionFallsBackToUnavailableAndStillSpeaksTheResult()
+    {
+        using var screen = new PuzzleScreen([("TD_Sumbit", KeyCode.E)]);
+        var (entry, flow) = Flow("Chapter_0-2/C0推理", "C0一推阶段2（思维碰撞）", "62");
+        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.TrickDeductionModel", ("<CurState>k__BackingField", entry));
+        var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_TrickDeductionMananger", model);
+        view.gameObject.name = "诡计推演-哥哥的密室(Clone)";
+        screen.Input(model);
+        // Submitting the full board takes the flow to the page's success state.
+        screen.OnTap(input => { if (input == "TD_Sumbit") flow["m_currentState"] = State("103"); });
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        Assert.Equal([Said(false, L("TrickUnavailable"))], host.SpokenSince(mark));
+        Assert.Equal([Said(true, L("TrickUnavailable"))], Press(KeyCode.R));
+        Assert.Equal([Said(false, L("TrickSucceeded"))], Press(KeyCode.E));
+    }
+
+    [Fact]
+    public void TheRedBookFallsBackToUnavailableOnTheBracketsAndStillSpeaksItsCompletion()
+    {
+        using var screen = new PuzzleScreen();
+        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.PlayTimeLineModel", ("playableDirector", null), ("directlySuccessMiniGame", false));
+        var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_PlayTimeLine_Manager", model);
+        screen.Input(model);
+        screen.OnTap(input => { if (input == "Confirm") view.Success = true; });
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        Assert.Equal([Said(false, L("RedBookUnavailable"))], host.SpokenSince(mark));
+        Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.RightBracket));
+        Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.LeftBracket));
+        Assert.Equal([Said(false, L("RedBookCompleted"))], Press(KeyCode.Return));
+    }
+
+    [Fact]
+    public void TheFuseBoxFallsBackToUnavailableOnRepeatAndOverviewWithoutLinkCues()
+    {
+        using var screen = new PuzzleScreen(Arrows);
+        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.DianXiangModel");
+        screen.View<MiNiGameBaseController>("HotFix_Project.LittleGameDianXiang_Mananger", model);
+        screen.Input(model);
+        var played = StandIn.Audio.Played.Count;
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        Assert.Equal([Said(false, L("FuseUnavailable"))], host.SpokenSince(mark));
+        Assert.Empty(Press(KeyCode.RightArrow));
+        Assert.Equal([Said(true, L("FuseUnavailable"))], Press(KeyCode.R));
+        Assert.Equal([Said(true, L("FuseUnavailable"))], Press(KeyCode.F6));
+        Assert.Equal(played, StandIn.Audio.Played.Count);
+    }
+
+    // ---- Rubbing ----
+
+    [Fact]
+    public void RubbingReadsTheCursorOnTheGridDrawingCanFinishAndMovesWithTheBrackets()
+    {
+        using var screen = new PuzzleScreen([.. Arrows, ("XianYing", KeyCode.X)]);
+        var model = PuzzleScreen.Model("HotFix_Project.LittleGameXianYingModel", ("m_fogRT", null), ("m_cursor", null), ("showRawImage", null),
+            ("isSuccess", false), ("canFinishGame", false), ("m_isDrawing", false), ("indicatorController", null), ("m_progress", 0.6f));
+        var view = screen.View<BaseView>("HotFix_Project.LittleGameXianYing_Manager", model);
+        var fog = (RectTransform)screen.Node("Fog", view.transform, size: new Vector2(300, 300)).transform;
+        var cursor = (RectTransform)screen.Node("Cursor", view.transform).transform;
+        var show = screen.Add<RawImage>("Show", view.transform);
+        var difference = new Texture2D { width = 3, height = 3 };
+        difference.LoadRawTextureData([0, 0, 255, 0, 0, 0, 255, 0, 0]);
+        show.texture = difference;
+        model["m_fogRT"] = fog;
+        model["m_cursor"] = cursor;
+        model["showRawImage"] = show;
+        model["indicatorController"] = PuzzleScreen.Indicator(model, cursor);
+        PuzzleScreen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
+        screen.Input(model);
+        // The game moves the cursor on the arrows and draws while its rubbing key is held.
+        screen.OnTap(input =>
+        {
+            if (input == "Left") cursor.anchoredPosition -= new Vector2(100, 0);
+            if (input == "XianYing") model["m_isDrawing"] = new Il2CppSystem.BoxedValue(true);
+        });
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        Assert.Equal([Said(false, L("RubbingPage"), F("RubbingPosition", L("RubbingCenter"), "50", "50"), L("RubbingLifted"), L("RubbingHelp"))],
+            host.SpokenSince(mark));
+        Assert.Equal([Said(true, F("RubbingPosition", L("RubbingMiddleLeft"), "17", "50"))], Press(KeyCode.LeftArrow));
+        Assert.Equal([Said(true, L("RubbingCenter"))], Press(KeyCode.RightBracket));
+        Assert.Equal(new Vector2(0, 0), cursor.anchoredPosition);
+        Assert.Equal([Said(true, L("RubbingMiddleLeft"))], Press(KeyCode.LeftBracket));
+
+        mark = host.Mark();
+        host.Frame(KeyCode.X);
+        Assert.Equal([Said(false, L("RubbingDrawing"))], host.SpokenSince(mark));
+        model["m_isDrawing"] = new Il2CppSystem.BoxedValue(false);
+        model["canFinishGame"] = new Il2CppSystem.BoxedValue(true);
+        Assert.Equal([Said(false, L("RubbingCanFinish"))], Frame());
+        Assert.Equal([Said(true, L("RubbingPage"), F("RubbingProgress", 60), F("RubbingRemaining", L("RubbingUpperLeft") + L("RubbingSeparator") + L("RubbingLowerRight")),
+            F("RubbingPosition", L("RubbingMiddleLeft"), "10", "50"), L("RubbingCanFinish"))], Press(KeyCode.R));
+    }
+
+    // ---- Reagent mixing ----
+
+    /// <summary>A draggable reagent item: its script, its model with its drag handle, placed on the page.</summary>
+    private static BaseView Item(PuzzleScreen screen, string script, Transform parent, Vector2 position, params (string, object?)[] fields)
+    {
+        var drag = PuzzleScreen.Model("HotFix_Project.PeiYao_Drag", ("<CanOperate>k__BackingField", true), ("m_isDragging", false), ("m_target", null));
+        var model = PuzzleScreen.Model("HotFix_Project." + script + "Model", [.. fields, ("m_drag", drag), ("baseView", null)]);
+        var view = screen.View<BaseView>("HotFix_Project." + script, model, parent, position, new Vector2(40, 40));
+        model["baseView"] = view;
+        drag["m_target"] = view.gameObject;
+        return view;
+    }
+
+    private static BaseView Part(PuzzleScreen screen, BaseView page, string binding, Vector2 position, Vector2 size, params (string, object?)[] fields)
+    {
+        var view = screen.View<BaseView>("HotFix_Project.PeiYao_" + binding, PuzzleScreen.Model("HotFix_Project.PeiYao_" + binding + "Model", fields), page.transform, position, size);
+        page.Bind(binding, view);
+        return view;
+    }
+
+    private sealed class Lab
+    {
+        internal required ILTypeInstance Model, Operate, Recipe;
+        internal required RectTransform Cursor;
+        internal required Image Liquid;
+        internal required BaseView Page, Water;
+    }
+
+    private static Lab BuildLab(PuzzleScreen screen, int massType = 3, string drugName = "朱砂")
+    {
+        var model = PuzzleScreen.Model("HotFix_Project.LittleGamePeiYaoModel", ("indicatorController", null));
+        var page = screen.View<MiNiGameBaseController>("HotFix_Project.LittleGamePeiYao", model);
+        Part(screen, page, "m_server", new(0, -500), new(10, 10));
+        var operate = Part(screen, page, "m_operate", new(0, -500), new(10, 10), ("curDrag", null)).viewModel!;
+        var pad = Part(screen, page, "m_gamePad", new(0, -500), new(10, 10), ("cursor_halfW", 10f), ("cursor_halfH", 10f));
+        var cursor = (RectTransform)screen.Node("Cursor", page.transform, size: new Vector2(20, 20)).transform;
+        pad.Bind("m_cursor", cursor);
+        var rack = Part(screen, page, "m_weightArea", new(0, -300), new(300, 40));
+        var drugs = Part(screen, page, "m_drugArea", new(-300, 300), new(200, 40));
+        var liquids = Part(screen, page, "m_liquidArea", new(300, 300), new(200, 40));
+        Part(screen, page, "m_tubeArea", new(0, -450), new(200, 40));
+        var recipe = Part(screen, page, "m_recipe", new(0, 0), new(10, 10), ("<IsShow>k__BackingField", false));
+        recipe.Bind("m_recipeRT", screen.Add<Image>("Recipe", recipe.transform).transform);
+        var onLeft = new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>();
+        var left = Part(screen, page, "m_leftTray", new(-300, 0), new(200, 100), ("m_weights", onLeft), ("m_massType", massType));
+        onLeft.Add(Item(screen, "PeiYao_RealWeight", left.transform, new(0, 60), ("m_mass", 125)).viewModel!);
+        Part(screen, page, "m_rightTray", new(300, 0), new(200, 100), ("m_weights", new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>()));
+        var beaker = Part(screen, page, "m_beaker", new(0, 200), new(100, 100));
+        beaker.Bind("m_range", screen.Node("Range", beaker.transform, size: new Vector2(100, 100)).transform);
+        var style = screen.Add<LittleGame_PeiYao_AnsBottleStyle>("Style", beaker.transform);
+        var liquid = screen.Add<Image>("Liquid", style.transform);
+        style.m_drugSpaces = new[] { screen.Add<Image>("Powder", style.transform) };
+        style.m_liquidState = new[] { liquid };
+        beaker.Bind("m_style", style);
+        Item(screen, "PeiYao_DrugBottle", drugs.transform, new(0, 50), ("m_drugName", drugName));
+        var water = Item(screen, "PeiYao_LiquidBottle", liquids.transform, new(0, 50), ("m_liquidName", "蒸馏水"));
+        Item(screen, "PeiYao_RealWeight", rack.transform, new(-50, 40), ("m_mass", 50));
+        model["indicatorController"] = PuzzleScreen.Indicator(model, cursor, new Vector2(10, 10));
+        PuzzleScreen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
+        screen.Input(model);
+        return new Lab { Model = model, Operate = operate.TryCast<ILTypeInstance>()!, Recipe = recipe.viewModel!.TryCast<ILTypeInstance>()!,
+            Cursor = cursor, Liquid = liquid, Page = page, Water = water };
+    }
+
+    [Fact]
+    public void ReagentMixingReadsTraysBalanceBeakerTheHeldItemAndTheRecipeAndBrowsesWithTheBrackets()
+    {
+        using var screen = new PuzzleScreen([.. Arrows, ("PeiYao_Drag", KeyCode.Z), ("PeiYao_OpenRecipe", KeyCode.Q)]);
+        var lab = BuildLab(screen);
+        // The game picks up what is under the cursor while the drag key is held, and opens the recipe.
+        var waterDrag = lab.Water.viewModel!.TryCast<ILTypeInstance>()!["m_drag"]!.TryCast<ILTypeInstance>()!;
+        screen.OnTap(input =>
+        {
+            if (input == "PeiYao_Drag") { waterDrag["m_isDragging"] = new Il2CppSystem.BoxedValue(true); lab.Operate["curDrag"] = waterDrag; }
+            if (input == "PeiYao_OpenRecipe") lab.Recipe["<IsShow>k__BackingField"] = new Il2CppSystem.BoxedValue(true);
+        });
+
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        string[] trays = [F("ReagentTray", L("ReagentLeftTray"), F("ReagentWeight", "12.5")), F("ReagentTray", L("ReagentRightTray"), L("ReagentEmpty")), L("ReagentLeftHeavy")];
+        Assert.Equal([Said(false, [L("ReagentIntroduction"), .. trays, L("ReagentBeakerEmpty"), L("ReagentNotHolding"), L("ReagentNoTarget"),
+            L("ReagentNativeHelp"), L("ReagentBrowseHelp"), L("ReagentRepeatHelp"), L("ReagentStopHelp")])], host.SpokenSince(mark));
+        Assert.Equal([Said(true, F("ReagentDrugBottle", "朱砂"))], Press(KeyCode.RightBracket));
+        Assert.Equal([Said(true, F("ReagentLiquidBottle", "蒸馏水"))], Press(KeyCode.RightBracket));
+        Assert.Equal([Said(true, F("ReagentAt", F("ReagentWeight", "5"), L("ReagentWeightRack")))], Press(KeyCode.RightBracket));
+        Assert.Equal([Said(true, F("ReagentLiquidBottle", "蒸馏水"))], Press(KeyCode.LeftBracket));
+        Assert.Equal(new Vector2(300, 350), (Vector2)(lab.Cursor.position - lab.Page.transform.position));
+
+        host.Frame(KeyCode.Z);
+        mark = host.Mark();
+        host.Frame(KeyCode.Z, KeyCode.R);
+        Assert.Equal([Said(true, [.. trays, L("ReagentBeakerEmpty"), F("ReagentHolding", F("ReagentLiquidBottle", "蒸馏水")), L("ReagentNoTarget"),
+            L("ReagentNativeHelp"), L("ReagentBrowseHelp"), L("ReagentRepeatHelp"), L("ReagentStopHelp")])], host.SpokenSince(mark));
+        // Released over the beaker, the water is poured in.
+        waterDrag["m_isDragging"] = new Il2CppSystem.BoxedValue(false);
+        lab.Operate["curDrag"] = null;
+        lab.Liquid.sprite = PuzzleScreen.Sprite("water", 10, 10);
+        Assert.Equal([Said(true, [L("ReagentNotHolding"), .. trays, L("ReagentBeakerLiquid")])], Frame());
+
+        Assert.Equal([Said(true, L("ReagentRecipeOpened"), L("ReagentRecipeUnavailable"))], Press(KeyCode.Q));
+    }
+
+    // ---- Book sorting: the book art refuses on the stand-in, so every book is unknown and no ink tone sounds ----
+
+    [Fact]
+    public void BookSortingReadsTheOrderTheCarriedBookAndSuccessWithUnknownBooksAndNoCues()
+    {
+        using var screen = new PuzzleScreen(Arrows);
+        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.BooksSortingModel", ("booksAreaRt", null), ("successMask", null));
+        var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_BooksSorting_Mananger", model);
+        view.gameObject.AddComponent<CanvasGroup>();
+        var area = screen.Node("Books", view.transform, size: new Vector2(600, 300));
+        var success = screen.Add<Image>("Success", view.transform);
+        model["booksAreaRt"] = area.transform;
+        model["successMask"] = success;
+        var outlines = new Dictionary<BaseView, GameObject>();
+        var shelf = Enumerable.Range(0, 3).Select(i =>
+        {
+            var book = screen.View<BaseView>("HotFix_Project.BookItem", PuzzleScreen.Model("HotFix_Project.BookItemModel", ("curBookState", i == 0 ? 1 : 0)),
+                area.transform, new Vector2(-200 + 200 * i, 0), new Vector2(169, 300));
+            book.gameObject.AddComponent<Image>().sprite = PuzzleScreen.Sprite("sortgame_book" + (i + 1), 169, 300);
+            var outline = screen.Node("Outline", book.transform);
+            outline.SetActive(i == 0);
+            book.Bind("outline", outline);
+            outlines[book] = outline;
+            return book;
+        }).ToList();
+        screen.Input(model);
+        // The game moves the highlight, or the carried book, and picks up and puts down on Confirm;
+        // the last put-down solves the shelf.
+        int at = 0;
+        bool carrying = false;
+        void State(BaseView book, int state) => book.viewModel!.TryCast<ILTypeInstance>()!["curBookState"] = new Il2CppSystem.BoxedValue(state);
+        screen.OnTap(input =>
+        {
+            var book = shelf[at];
+            if (input == "Confirm")
+            {
+                carrying = !carrying;
+                State(book, carrying ? 2 : 1);
+                outlines[book].SetActive(!carrying);
+                if (!carrying) success.sprite = PuzzleScreen.Sprite("success", 10, 10);
+                return;
+            }
+            if (input != "Right" || at == shelf.Count - 1) return;
+            var next = shelf[at + 1];
+            if (carrying)
+            {
+                (book.transform.localPosition, next.transform.localPosition) = (next.transform.localPosition, book.transform.localPosition);
+                (shelf[at], shelf[at + 1]) = (next, book);
+            }
+            else
+            {
+                State(book, 0); outlines[book].SetActive(false);
+                State(next, 1); outlines[next].SetActive(true);
+            }
+            at++;
+        });
+        var played = StandIn.Audio.Played.Count;
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        var unknown = L("BookSortingUnknownBook");
+        var order = F("BookSortingOrder", string.Join(L("BookSortingSeparator"), unknown, unknown, unknown));
+        Assert.Equal([Said(false, L("BookSortingIntroduction"), L("BookSortingInkUnavailable"), order, F("BookSortingPosition", 1, unknown),
+            L("BookSortingNotCarrying"), L("BookSortingNativeHelp"), L("BookSortingRepeatHelp"), L("BookSortingOverviewHelp"), L("BookSortingStopHelp"))],
+            host.SpokenSince(mark));
+        Assert.Equal([Said(true, F("BookSortingPosition", 2, unknown))], Press(KeyCode.RightArrow));
+        Assert.Equal([Said(true, F("BookSortingPosition", 2, unknown), F("BookSortingPickedUp", unknown))], Press(KeyCode.Return));
+        Assert.Equal([Said(true, F("BookSortingPosition", 3, unknown), F("BookSortingCarrying", unknown))], Press(KeyCode.RightArrow));
+        Assert.Equal([Said(true, F("BookSortingPosition", 3, unknown), L("BookSortingPutDown"), order, L("BookSortingSuccess"))], Press(KeyCode.Return));
+        Assert.Equal(played, StandIn.Audio.Played.Count);
+    }
+
+    // ---- The exhibit book: its page art refuses on the stand-in, so each page is read as unavailable ----
+
+    [Fact]
+    public void TheExhibitBookReadsBothPagesPerSpreadAndTheDiaryLine()
+    {
+        using var screen = new PuzzleScreen(Arrows);
+        var model = PuzzleScreen.Model("HotFix_Project.ExhibitBookModel", ("_curIndex", 0));
+        var view = screen.View<BaseView>("HotFix_Project.ExhibitBook", model);
+        var book = screen.Add<UIBook>("Book", view.transform);
+        var sprites = new[] { "shupi", "shupi1", "C1_Icon_ZhiQiPu_Left_1", "C1_Icon_ZhiQiPu_Right_1" }
+            .Select(name => PuzzleScreen.Sprite(name, 810, 1023)).ToArray();
+        book.bookSprites = sprites;
+        Page Side(string name, int id)
+        {
+            var page = screen.Add<Page>(name, book.transform);
+            page.id = id;
+            page.rect = (RectTransform)page.transform;
+            page.img_Page = page.gameObject.AddComponent<Image>();
+            page.img_Page.sprite = sprites[id];
+            return page;
+        }
+        book.leftPage = Side("Left", 0);
+        book.rightPage = Side("Right", 1);
+        book.leftPageRt = book.leftPage.rect;
+        book.rightPageRt = book.rightPage.rect;
+        var diary = screen.Node("TextBase", view.transform);
+        var body = screen.Text("Detail", string.Empty, diary.transform);
+        var effect = screen.Add<DialogTextEffect>("Effect", diary.transform);
+        effect.detailText = body;
+        diary.SetActive(false);
+        view.Bind("uiBook", book).Bind("dialogTextEffect", effect).Bind("detailText", body)
+            .Bind("leftName", screen.Text("Name", "华生", diary.transform)).Bind("textBase", diary);
+        screen.Input(model, exclusive: true);
+        // The game starts turning the page on Right; the turn ends some frames later.
+        screen.OnTap(input => { if (input == "Right") book.isAutoTurnningPage = true; });
+
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        string[] pages = [F("BookLeftPage", L("BookImageUnavailable")), F("BookRightPage", L("BookImageUnavailable"))];
+        Assert.Equal([Said(false, [L("BookInstructions"), .. pages])], host.SpokenSince(mark));
+        Assert.Empty(Press(KeyCode.RightArrow));
+        model["_curIndex"] = new Il2CppSystem.BoxedValue(2);
+        book.currentLeftId = 2;
+        (book.leftPage.id, book.rightPage.id) = (2, 3);
+        book.leftPage.img_Page!.sprite = sprites[2];
+        book.rightPage.img_Page!.sprite = sprites[3];
+        book.isAutoTurnningPage = false;
+        Assert.Equal([Said(true, pages)], Frame());
+
+        diary.SetActive(true);
+        effect.playId = 7;
+        effect.ContentPrepare("今天又下雨了");
+        effect.ShowTextAnim(null);
+        Assert.Equal([Said(false, [.. pages, "华生：今天又下雨了。"])], Frame());
+        Assert.Equal([Said(true, [.. pages, "华生：今天又下雨了。"])], Press(KeyCode.R));
+    }
+
+    // ---- Weapon comparison: the wound art refuses on the stand-in, so the picture is read as unavailable ----
+
+    private sealed class Comparison
+    {
+        internal bool CanOperate = true;
+        internal required ILTypeInstance Model;
+        internal required RectTransform Unmatch;
+        internal required (LittleGames.WeaponItem Slot, SelectedFrame Frame)[] Weapons;
+        internal required Image SelectedMarks, Weapon;
+    }
+
+    private static Comparison BuildComparison(PuzzleScreen screen, string title, Dictionary<string, string> proofs)
+    {
+        var texts = new Dictionary<string, string> { ["hint_1"] = "找出与伤口吻合的凶器", ["fail_1"] = "不吻合", ["ok_1"] = "吻合" };
+        screen.Method("HotFix_Project.UIUtil", "GetMultiLanguageStr", 2, args => texts.GetValueOrDefault(args[1]!.ToString()!));
+        var names = PuzzleScreen.Model("HotFix_Project.LanguageManagerAbout.NewLanguageListManagerRuntime");
+        names.Type.Method("GetCaseLocalLanguage", 5, (_, args) => (Il2CppSystem.String)proofs[args[2]!.ToString()!]);
+        screen.Static("HotFix_Project.LanguageManagerAbout.NewLanguageListManagerRuntime", "ins", names);
+        screen.Static("HotFix_Project.SceneManager", "instance", PuzzleScreen.Model("HotFix_Project.SceneManager", ("IsChangeScene", false)));
+        var owner = PuzzleScreen.Model("HotFix_Project.OperationGroupHandler");
+        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.MurderWeaponModel", ("setting", new LittleGames.LittleGame_MurderWeapon_Setting
+            { hintLanguageID = "hint_1", matchSuccessID = "ok_1", matchFailID = "fail_1" }), ("curSelectWeaponIndex", string.Empty), ("m_ogbHandler", owner),
+            ("rt_weapons", null), ("rt_mainImage", null), ("referenceMarks", null), ("curSelectMarks", null), ("murderWeaponImage", null),
+            ("titleText", null), ("matchAnimRt", null), ("unMatchAnimRt", null));
+        PuzzleScreen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
+        var view = screen.View<BaseView>("HotFix_Project.MiniGames.LittleGameMurderWeapon_Manager", model);
+        var picture = screen.Add<Image>("Wound", view.transform);
+        picture.sprite = PuzzleScreen.Sprite("compare_game_ui_xiangao", 1396, 906);
+        var marks = screen.Add<Image>("Marks", view.transform);
+        marks.sprite = PuzzleScreen.Sprite("compare_game_ui_leihen", 391, 127);
+        var selectedMarks = screen.Add<Image>("SelectedMarks", view.transform);
+        var weapon = screen.Add<Image>("Weapon", view.transform);
+        weapon.gameObject.SetActive(false);
+        var list = screen.Node("Weapons", view.transform);
+        var weapons = proofs.Keys.Select(proof =>
+        {
+            var slot = screen.Add<LittleGames.WeaponItem>(proof, list.transform);
+            slot.curCaseIndex = "case_1";
+            slot.curProofIndex = proof;
+            slot.marks = PuzzleScreen.Sprite("marks_" + proof, 10, 10);
+            slot.dragImage = PuzzleScreen.Sprite("drag_" + proof, 10, 10);
+            slot.gameObject.AddComponent<Image>();
+            var frame = screen.Add<SelectedFrame>("Frame", slot.transform);
+            frame.gameObject.SetActive(proof == proofs.Keys.First());
+            return (slot, frame);
+        }).ToArray();
+        RectTransform Result(string name, string text)
+        {
+            var root = screen.Add<CanvasGroup>(name, view.transform);
+            screen.Text("Text", text, root.transform);
+            root.gameObject.SetActive(false);
+            return (RectTransform)root.transform;
+        }
+        var unmatch = Result("UnMatch", "不吻合");
+        foreach (var (field, value) in new (string, Il2CppSystem.Object)[] { ("rt_weapons", list.transform), ("rt_mainImage", picture.transform),
+            ("referenceMarks", marks), ("curSelectMarks", selectedMarks), ("murderWeaponImage", weapon),
+            ("titleText", screen.Text("Title", title, view.transform)), ("matchAnimRt", Result("Match", "吻合")), ("unMatchAnimRt", unmatch) })
+            model[field] = value;
+        screen.Input(model);
+        var comparison = new Comparison { Model = model, Unmatch = unmatch, Weapons = weapons, SelectedMarks = selectedMarks, Weapon = weapon };
+        PuzzleScreen.Answer(owner, "get_CanOperate", () => comparison.CanOperate);
+        return comparison;
+    }
+
+    [Fact]
+    public void WeaponComparisonReadsTheWoundTheSelectedWeaponTheComparedProofAndTheResult()
+    {
+        using var screen = new PuzzleScreen([.. Arrows, ("Submit_Item", KeyCode.E)]);
+        var game = BuildComparison(screen, "找出与伤口吻合的凶器", new() { ["p1"] = "匕首", ["p2"] = "擀面杖" });
+        // The game moves the frame on Down; submitting compares the framed weapon with the wound.
+        var at = 0;
+        screen.OnTap(input =>
+        {
+            if (input == "Down") { game.Weapons[at].Frame.gameObject.SetActive(false); at = 1; game.Weapons[at].Frame.gameObject.SetActive(true); }
+            if (input != "Submit_Item") return;
+            game.Model["curSelectWeaponIndex"] = (Il2CppSystem.String)game.Weapons[at].Slot.curProofIndex;
+            game.SelectedMarks.sprite = game.Weapons[at].Slot.marks;
+            game.Weapon.sprite = game.Weapons[at].Slot.dragImage;
+            game.CanOperate = false;
+            game.Weapon.gameObject.SetActive(true);
+        });
+
+        var mark = host.Mark();
+        screen.Show();
+        host.Frame();
+        Assert.Equal([Said(false, "找出与伤口吻合的凶器", L("WeaponComparisonMissingPicture"), F("WeaponComparisonSelection", "匕首"), L("WeaponComparisonHelp"))],
+            host.SpokenSince(mark));
+        Assert.Equal([Said(true, "擀面杖")], Press(KeyCode.DownArrow));
+        Assert.Equal([Said(false, F("WeaponComparisonBusy", "擀面杖"))], Press(KeyCode.E));
+        game.Unmatch.gameObject.SetActive(true);
+        game.CanOperate = true;
+        game.Unmatch.GetComponent<CanvasGroup>()!.alpha = 1f;
+        Assert.Equal([Said(false, "擀面杖，不吻合")], Frame());
+    }
+}
