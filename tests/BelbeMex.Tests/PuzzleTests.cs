@@ -19,7 +19,7 @@ internal sealed class PuzzleScreen : IDisposable
     private readonly List<Il2CppSystem.Action<string>> _listeners = new();
     private readonly List<Action> _undo = new();
     private readonly ILTypeInstance _input;
-    private readonly Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object> _exclusive = new(), _nonexclusive = new();
+    private readonly Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object> _nonexclusive = new();
     internal readonly GameObject Root = new("PuzzleRoot");
     internal static ILRuntime.Runtime.Enviorment.AppDomain Domain => MainEnter.Instance.appdomain;
     internal static VirtualControllerManager Controller => VirtualControllerManager.Ins!;
@@ -41,6 +41,10 @@ internal sealed class PuzzleScreen : IDisposable
         _input["<CanDispatchNonExclusive>k__BackingField"] = new Il2CppSystem.BoxedValue(true);
         manager.Static("_instance", _input);
     }
+
+    /// <summary>Binds one more game operation to a key.</summary>
+    internal void Bind(string operate, KeyCode key) =>
+        Controller.KeyConfig!.Params = Controller.KeyConfig.Params!.Append(new KeyParam { Operate = operate, BKey = new[] { key } }).ToArray();
 
     /// <summary>The page takes the game's nonexclusive input, or holds its exclusive input.</summary>
     internal void Input(Il2CppSystem.Object model, bool exclusive = false)
@@ -108,15 +112,15 @@ internal sealed class PuzzleScreen : IDisposable
     /// The game's virtual cursor indicator and the page's handler of cursor moves: a move the page
     /// accepts puts the cursor there.
     /// </summary>
-    internal static ILTypeInstance Indicator(ILTypeInstance model, RectTransform cursor, Vector2 corner = default)
+    internal ILTypeInstance Indicator(ILTypeInstance model, RectTransform cursor, Vector2 corner = default)
     {
         var indicator = Model("HotFix_Project.MiniGameIndicatorController", ("keyLeft", 0f), ("keyRight", 0f), ("keyUp", 0f), ("keyDown", 0f),
             ("isCalcCursorRange", true), ("virtualMousePosition", Vector3.zero));
-        indicator.Type.Method("get_IsActive", 0, (_, _) => new Il2CppSystem.BoxedValue(true));
-        model.Type.Method("OnVirtualCursorPositionChangeEvent", 1, (_, args) =>
+        Answer(indicator, "get_IsActive", () => true);
+        Method(model.Type.FullName, "OnVirtualCursorPositionChangeEvent", 1, args =>
         {
             cursor.anchoredPosition = (Vector2)args[0]!.Unbox<Vector3>() + corner;
-            return new Il2CppSystem.BoxedValue(true);
+            return true;
         });
         return indicator;
     }
@@ -128,7 +132,7 @@ internal sealed class PuzzleScreen : IDisposable
         _undo.Add(() => Domain.Declare(type).Static(field, null));
     }
 
-    /// <summary>Registers a static script method for this screen only; afterwards it answers nothing, as an unknown one does.</summary>
+    /// <summary>Registers a script method for this screen only; afterwards it answers nothing, as an unknown one does.</summary>
     internal void Method(string type, string name, int count, Func<Il2CppSystem.Object?[], object?> body)
     {
         Domain.Declare(type).Method(name, count, (_, args) => Box(body(args)));
@@ -136,8 +140,7 @@ internal sealed class PuzzleScreen : IDisposable
     }
 
     /// <summary>Registers a parameterless method answering a value on the model's script type.</summary>
-    internal static void Answer(ILTypeInstance model, string method, Func<object> value) =>
-        model.Type.Method(method, 0, (_, _) => Box(value()));
+    internal void Answer(ILTypeInstance model, string method, Func<object> value) => Method(model.Type.FullName, method, 0, _ => value());
 
     internal static Sprite Sprite(string name, int width, int height) =>
         new() { name = name, rect = new Rect(0, 0, width, height), texture = new Texture2D { name = name, width = width, height = height } };
@@ -188,11 +191,8 @@ public class PuzzleTests(Host host)
 
     private sealed class Board
     {
-        internal required BaseView View;
-        internal required ILTypeInstance Model;
-        internal required BaseView[] Nodes;
-        internal required GameObject Cannot, Scene;
-        internal required Button Think;
+        internal required GameObject Cannot;
+        internal required List<Image> Frames;
     }
 
     private static Board BuildBoard(PuzzleScreen screen)
@@ -202,7 +202,7 @@ public class PuzzleTests(Host host)
         var scroll = screen.Add<ScrollRect>("Scroll", view.transform);
         scroll.content = (RectTransform)screen.Node("Content", scroll.transform).transform;
         var frames = new List<Image>();
-        var nodes = new[] { ("嫌疑人的动机", 0, "他需要钱"), ("密室的手法", 0, "绳子"), ("凶器", 1, "") }.Select(n =>
+        foreach (var n in new[] { ("嫌疑人的动机", 0, "他需要钱"), ("密室的手法", 0, "绳子"), ("凶器", 1, "") })
         {
             var node = screen.View<BaseView>("DeductiveNode", PuzzleScreen.Model("HotFix_Project.DeductiveNodeModel", ("type", n.Item2)), scroll.content);
             var select = screen.Add<Image>("SelectImage", node.transform);
@@ -213,8 +213,7 @@ public class PuzzleTests(Host host)
             running.SetActive(false);
             node.Bind("SelectImage", select).Bind("ShowText", screen.Text("ShowText", n.Item1, node.transform))
                 .Bind("RunningState", running).Bind("RunningText", screen.Text("RunningText", "推理中", node.transform));
-            return node;
-        }).ToArray();
+        }
         var scene = screen.Node("Scene", view.transform);
         screen.Add<Image>("ImageScene", scene.transform);
         scene.SetActive(false);
@@ -224,7 +223,7 @@ public class PuzzleTests(Host host)
         slider.value = 0.5f;
         var think = screen.Add<Button>("Think", view.transform);
         var check = screen.Add<Button>("CheckScene", view.transform);
-        check.gameObject.SetActive(false);
+        check.interactable = false;
         view.Bind("scrollRect", scroll).Bind("scene", scene).Bind("cannotObj", cannot).Bind("scaleSlider", slider)
             .Bind("jumpButton", think).Bind("checkSceneButton", check).Bind("closeButton", screen.Add<Button>("Close", view.transform))
             .Bind("think", screen.Text("ThinkLabel", "推理", view.transform)).Bind("checkScene", screen.Text("CheckLabel", "查看现场", view.transform))
@@ -240,7 +239,7 @@ public class PuzzleTests(Host host)
             at = Math.Clamp(at + (input == "Down" ? 1 : -1), 0, frames.Count - 1);
             frames[at].gameObject.SetActive(true);
         });
-        return new Board { View = view, Model = model, Nodes = nodes, Cannot = cannot, Scene = scene, Think = think };
+        return new Board { Cannot = cannot, Frames = frames };
     }
 
     [Fact]
@@ -253,7 +252,7 @@ public class PuzzleTests(Host host)
         host.Frame();
         var opened = host.SpokenSince(mark);
         Assert.Equal(Said(false, L("DeductiveIntroduction"), "嫌疑人的动机", L("DeductiveUnlocked"), "他需要钱", L("DeductiveCanThink"),
-            "推理", L("DeductiveCanClose"), F("DeductiveScale", "50"),
+            "推理", "查看现场", L("DeductiveButtonDisabled"), L("DeductiveCanClose"), F("DeductiveScale", "50"),
             L("DeductiveNativeHelp"), L("DeductiveRepeatHelp"), L("DeductiveStopHelp")), opened.Last());
 
         Assert.Equal(Said(true, "密室的手法", L("DeductiveUnlocked"), "绳子", L("DeductiveCanThink")), Press(KeyCode.DownArrow).Last());
@@ -274,15 +273,22 @@ public class PuzzleTests(Host host)
 
     private static ILTypeInstance State(string guid) => PuzzleScreen.Model("HotFix_Project.VSM.StateNode", ("GUID", guid), ("ParentVSM", null));
 
-    [Fact]
-    public void TrickDeductionFallsBackToUnavailableAndStillSpeaksTheResult()
+    /// <summary>The first trick-deduction page, entered at its flow's entry state; the flow is returned.</summary>
+    private static ILTypeInstance BuildTrick(PuzzleScreen screen)
     {
-        using var screen = new PuzzleScreen([("TD_Sumbit", KeyCode.E)]);
         var (entry, flow) = Flow("Chapter_0-2/C0推理", "C0一推阶段2（思维碰撞）", "62");
         var model = PuzzleScreen.Model("HotFix_Project.MiniGames.TrickDeductionModel", ("<CurState>k__BackingField", entry));
         var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_TrickDeductionMananger", model);
         view.gameObject.name = "诡计推演-哥哥的密室(Clone)";
         screen.Input(model);
+        return flow;
+    }
+
+    [Fact]
+    public void TrickDeductionFallsBackToUnavailableAndStillSpeaksTheResult()
+    {
+        using var screen = new PuzzleScreen([("TD_Sumbit", KeyCode.E)]);
+        var flow = BuildTrick(screen);
         // Submitting the full board takes the flow to the page's success state.
         screen.OnTap(input => { if (input == "TD_Sumbit") flow["m_currentState"] = State("103"); });
         var mark = host.Mark();
@@ -346,8 +352,8 @@ public class PuzzleTests(Host host)
         model["m_fogRT"] = fog;
         model["m_cursor"] = cursor;
         model["showRawImage"] = show;
-        model["indicatorController"] = PuzzleScreen.Indicator(model, cursor);
-        PuzzleScreen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
+        model["indicatorController"] = screen.Indicator(model, cursor);
+        screen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
         screen.Input(model);
         // The game moves the cursor on the arrows and draws while its rubbing key is held.
         screen.OnTap(input =>
@@ -432,8 +438,8 @@ public class PuzzleTests(Host host)
         Item(screen, "PeiYao_DrugBottle", drugs.transform, new(0, 50), ("m_drugName", drugName));
         var water = Item(screen, "PeiYao_LiquidBottle", liquids.transform, new(0, 50), ("m_liquidName", "蒸馏水"));
         Item(screen, "PeiYao_RealWeight", rack.transform, new(-50, 40), ("m_mass", 50));
-        model["indicatorController"] = PuzzleScreen.Indicator(model, cursor, new Vector2(10, 10));
-        PuzzleScreen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
+        model["indicatorController"] = screen.Indicator(model, cursor, new Vector2(10, 10));
+        screen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
         screen.Input(model);
         return new Lab { Model = model, Operate = operate.TryCast<ILTypeInstance>()!, Recipe = recipe.viewModel!.TryCast<ILTypeInstance>()!,
             Cursor = cursor, Liquid = liquid, Page = page, Water = water };
@@ -552,29 +558,31 @@ public class PuzzleTests(Host host)
 
     // ---- The exhibit book: its page art refuses on the stand-in, so each page is read as unavailable ----
 
-    [Fact]
-    public void TheExhibitBookReadsBothPagesPerSpreadAndTheDiaryLine()
+    private sealed class Exhibit
     {
-        using var screen = new PuzzleScreen(Arrows);
+        internal required ILTypeInstance Model;
+        internal required UIBook Book;
+        internal required GameObject Diary;
+        internal required DialogTextEffect Effect;
+    }
+
+    /// <summary>The exhibit book open at its first spread, its diary text closed.</summary>
+    private static Exhibit BuildExhibit(PuzzleScreen screen)
+    {
         var model = PuzzleScreen.Model("HotFix_Project.ExhibitBookModel", ("_curIndex", 0));
         var view = screen.View<BaseView>("HotFix_Project.ExhibitBook", model);
         var book = screen.Add<UIBook>("Book", view.transform);
-        var sprites = new[] { "shupi", "shupi1", "C1_Icon_ZhiQiPu_Left_1", "C1_Icon_ZhiQiPu_Right_1" }
+        book.bookSprites = new[] { "shupi", "shupi1", "C1_Icon_ZhiQiPu_Left_1", "C1_Icon_ZhiQiPu_Right_1" }
             .Select(name => PuzzleScreen.Sprite(name, 810, 1023)).ToArray();
-        book.bookSprites = sprites;
         Page Side(string name, int id)
         {
             var page = screen.Add<Page>(name, book.transform);
-            page.id = id;
-            page.rect = (RectTransform)page.transform;
-            page.img_Page = page.gameObject.AddComponent<Image>();
-            page.img_Page.sprite = sprites[id];
+            (page.id, page.rect, page.img_Page) = (id, (RectTransform)page.transform, page.gameObject.AddComponent<Image>());
+            page.img_Page.sprite = book.bookSprites[id];
             return page;
         }
-        book.leftPage = Side("Left", 0);
-        book.rightPage = Side("Right", 1);
-        book.leftPageRt = book.leftPage.rect;
-        book.rightPageRt = book.rightPage.rect;
+        (book.leftPage, book.rightPage) = (Side("Left", 0), Side("Right", 1));
+        (book.leftPageRt, book.rightPageRt) = (book.leftPage.rect, book.rightPage.rect);
         var diary = screen.Node("TextBase", view.transform);
         var body = screen.Text("Detail", string.Empty, diary.transform);
         var effect = screen.Add<DialogTextEffect>("Effect", diary.transform);
@@ -583,6 +591,24 @@ public class PuzzleTests(Host host)
         view.Bind("uiBook", book).Bind("dialogTextEffect", effect).Bind("detailText", body)
             .Bind("leftName", screen.Text("Name", "华生", diary.transform)).Bind("textBase", diary);
         screen.Input(model, exclusive: true);
+        return new Exhibit { Model = model, Book = book, Diary = diary, Effect = effect };
+    }
+
+    /// <summary>The diary opens and the game types a line into it.</summary>
+    private static void Write(Exhibit exhibit, long play, string line)
+    {
+        exhibit.Diary.SetActive(true);
+        exhibit.Effect.playId = play;
+        exhibit.Effect.ContentPrepare(line);
+        exhibit.Effect.ShowTextAnim(null);
+    }
+
+    [Fact]
+    public void TheExhibitBookReadsBothPagesPerSpreadAndTheDiaryLine()
+    {
+        using var screen = new PuzzleScreen(Arrows);
+        var exhibit = BuildExhibit(screen);
+        var (model, book, sprites) = (exhibit.Model, exhibit.Book, exhibit.Book.bookSprites!);
         // The game starts turning the page on Right; the turn ends some frames later.
         screen.OnTap(input => { if (input == "Right") book.isAutoTurnningPage = true; });
 
@@ -600,10 +626,7 @@ public class PuzzleTests(Host host)
         book.isAutoTurnningPage = false;
         Assert.Equal([Said(true, pages)], Frame());
 
-        diary.SetActive(true);
-        effect.playId = 7;
-        effect.ContentPrepare("今天又下雨了");
-        effect.ShowTextAnim(null);
+        Write(exhibit, 7, "今天又下雨了");
         Assert.Equal([Said(false, [.. pages, "华生：今天又下雨了。"])], Frame());
         Assert.Equal([Said(true, [.. pages, "华生：今天又下雨了。"])], Press(KeyCode.R));
     }
@@ -624,7 +647,7 @@ public class PuzzleTests(Host host)
         var texts = new Dictionary<string, string> { ["hint_1"] = "找出与伤口吻合的凶器", ["fail_1"] = "不吻合", ["ok_1"] = "吻合" };
         screen.Method("HotFix_Project.UIUtil", "GetMultiLanguageStr", 2, args => texts.GetValueOrDefault(args[1]!.ToString()!));
         var names = PuzzleScreen.Model("HotFix_Project.LanguageManagerAbout.NewLanguageListManagerRuntime");
-        names.Type.Method("GetCaseLocalLanguage", 5, (_, args) => (Il2CppSystem.String)proofs[args[2]!.ToString()!]);
+        screen.Method(names.Type.FullName, "GetCaseLocalLanguage", 5, args => proofs[args[2]!.ToString()!]);
         screen.Static("HotFix_Project.LanguageManagerAbout.NewLanguageListManagerRuntime", "ins", names);
         screen.Static("HotFix_Project.SceneManager", "instance", PuzzleScreen.Model("HotFix_Project.SceneManager", ("IsChangeScene", false)));
         var owner = PuzzleScreen.Model("HotFix_Project.OperationGroupHandler");
@@ -632,7 +655,7 @@ public class PuzzleTests(Host host)
             { hintLanguageID = "hint_1", matchSuccessID = "ok_1", matchFailID = "fail_1" }), ("curSelectWeaponIndex", string.Empty), ("m_ogbHandler", owner),
             ("rt_weapons", null), ("rt_mainImage", null), ("referenceMarks", null), ("curSelectMarks", null), ("murderWeaponImage", null),
             ("titleText", null), ("matchAnimRt", null), ("unMatchAnimRt", null));
-        PuzzleScreen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
+        screen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
         var view = screen.View<BaseView>("HotFix_Project.MiniGames.LittleGameMurderWeapon_Manager", model);
         var picture = screen.Add<Image>("Wound", view.transform);
         picture.sprite = PuzzleScreen.Sprite("compare_game_ui_xiangao", 1396, 906);
@@ -668,7 +691,7 @@ public class PuzzleTests(Host host)
             model[field] = value;
         screen.Input(model);
         var comparison = new Comparison { Model = model, Unmatch = unmatch, Weapons = weapons, SelectedMarks = selectedMarks, Weapon = weapon };
-        PuzzleScreen.Answer(owner, "get_CanOperate", () => comparison.CanOperate);
+        screen.Answer(owner, "get_CanOperate", () => comparison.CanOperate);
         return comparison;
     }
 
@@ -701,5 +724,134 @@ public class PuzzleTests(Host host)
         game.CanOperate = true;
         game.Unmatch.GetComponent<CanvasGroup>()!.alpha = 1f;
         Assert.Equal([Said(false, "擀面杖，不吻合")], Frame());
+    }
+
+    // ---- The rules the jobs rest on ----
+
+    private static readonly string[] BoardOpening = [L("DeductiveIntroduction"), "嫌疑人的动机", L("DeductiveUnlocked"), "他需要钱", L("DeductiveCanThink"),
+        "推理", "查看现场", L("DeductiveButtonDisabled"), L("DeductiveCanClose"), F("DeductiveScale", "50")];
+
+    [Fact]
+    public void ShortcutKeysTheGameBindsStayWithTheGameAndLeaveTheHelp()
+    {
+        // The brain map checks F6 against every game key: bound, the repeat line is left out of the help and F6 does nothing.
+        using (var screen = new PuzzleScreen([.. Arrows, ("Mystery", KeyCode.F6)]))
+        {
+            BuildBoard(screen);
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            Assert.Equal(Said(false, [.. BoardOpening, L("DeductiveNativeHelp"), L("DeductiveStopHelp")]), host.SpokenSince(mark).Last());
+            Assert.Empty(Press(KeyCode.F6));
+        }
+        // Trick deduction checks R against its own inputs only: a key of another game input still repeats, one of its own stays with the game.
+        using (var screen = new PuzzleScreen([("Jump", KeyCode.R)]))
+        {
+            BuildTrick(screen);
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(true, L("TrickUnavailable"))], Press(KeyCode.R));
+            screen.Bind("Confirm", KeyCode.R);
+            Assert.Empty(Press(KeyCode.R));
+        }
+    }
+
+    [Fact]
+    public void MissingSelectionsNamesAndTitlesAreReadAsMissing()
+    {
+        // No node is framed yet on the brain map.
+        using (var screen = new PuzzleScreen(Arrows))
+        {
+            BuildBoard(screen).Frames[0].gameObject.SetActive(false);
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            Assert.Equal(Said(false, L("DeductiveIntroduction"), L("DeductiveNoSelection"), "推理", "查看现场", L("DeductiveButtonDisabled"), L("DeductiveCanClose"), F("DeductiveScale", "50"),
+                L("DeductiveNativeHelp"), L("DeductiveRepeatHelp"), L("DeductiveStopHelp")), host.SpokenSince(mark).Last());
+        }
+        // A reagent without a name.
+        using (var screen = new PuzzleScreen())
+        {
+            BuildLab(screen, drugName: string.Empty);
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(true, F("ReagentDrugBottle", L("ReagentNameUnavailable")))], Press(KeyCode.RightBracket));
+        }
+        // A comparison whose title is not yet the hint waits, and says so on repeat; a weapon the game cannot name ("...") is read as unnamed.
+        using (var screen = new PuzzleScreen())
+        {
+            BuildComparison(screen, "...", new() { ["p1"] = "..." });
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            Assert.Empty(host.SpokenSince(mark));
+            Assert.Equal([Said(true, L("WeaponComparisonMissingText"))], Press(KeyCode.R));
+            screen.Root.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name == "Title").text = "找出与伤口吻合的凶器";
+            Assert.Equal([Said(false, "找出与伤口吻合的凶器", L("WeaponComparisonMissingPicture"),
+                F("WeaponComparisonSelection", L("WeaponComparisonMissingName")), L("WeaponComparisonHelp"))], Frame());
+        }
+    }
+
+    [Fact]
+    public void AnInvalidGameValueSwitchesTheMiniGameOffUntilTheNextStart()
+    {
+        try
+        {
+            // The balance reports a mass state outside 1 to 3.
+            using (var screen = new PuzzleScreen(Arrows))
+            {
+                BuildLab(screen, massType: 0);
+                var log = host.LogMark();
+                var mark = host.Mark();
+                screen.Show();
+                host.Frame();
+                Assert.Equal([Said(false, L("ReagentFailed"))], host.SpokenSince(mark));
+                Assert.Contains(host.LogSince(log), line => line.Contains("REAGENT_DISABLED_AFTER_ERROR"));
+                Assert.Empty(Press(KeyCode.LeftArrow));
+            }
+            // The rubbing page has no rubbing area.
+            using (var screen = new PuzzleScreen(Arrows))
+            {
+                var model = PuzzleScreen.Model("HotFix_Project.LittleGameXianYingModel", ("m_fogRT", null), ("m_cursor", null), ("showRawImage", null));
+                screen.View<BaseView>("HotFix_Project.LittleGameXianYing_Manager", model);
+                screen.Input(model);
+                var mark = host.Mark();
+                screen.Show();
+                host.Frame();
+                Assert.Equal([Said(false, L("RubbingFailed"))], host.SpokenSince(mark));
+                Assert.Empty(Press(KeyCode.LeftArrow));
+            }
+        }
+        finally { host.Restart(); }
+    }
+
+    [Fact]
+    public void StopSilencesAMiniGameUntilTheNextInput()
+    {
+        // The brain map drops what changes behind a stop, and speaks again on the next move.
+        using (var screen = new PuzzleScreen(Arrows))
+        {
+            var board = BuildBoard(screen);
+            screen.Show();
+            host.Frame();
+            var stopped = Press(KeyCode.LeftControl);
+            Assert.NotEmpty(stopped);
+            Assert.All(stopped, line => Assert.Equal("SILENCE", line));
+            board.Cannot.SetActive(true);
+            Assert.Empty(Frame());
+            Assert.Equal([Said(true, "密室的手法", L("DeductiveUnlocked"), "绳子", L("DeductiveCannotThink"), "需要更多线索")], Press(KeyCode.DownArrow));
+        }
+        // The exhibit book keeps a stopped spread silent, even as its diary writes, until R asks for it again.
+        using (var screen = new PuzzleScreen(Arrows))
+        {
+            var exhibit = BuildExhibit(screen);
+            screen.Show();
+            host.Frame();
+            Assert.Contains("SILENCE", Press(KeyCode.LeftControl));
+            Write(exhibit, 8, "门是锁着的");
+            Assert.Empty(Frame());
+            Assert.Equal([Said(true, F("BookLeftPage", L("BookImageUnavailable")), F("BookRightPage", L("BookImageUnavailable")), "华生：门是锁着的。")],
+                Press(KeyCode.R));
+        }
     }
 }
