@@ -220,7 +220,7 @@ namespace BelbeMex.Ending
             }
             var name = Label(item!.titleText);
             if (name.Length == 0) name = Loc.Get("MissingControlLabel");
-            var state = Loc.Get(item!._isLock ? "EndingUnlocked" : "EndingLocked");
+            var state = Loc.Get(item!._isLock ? "EndingLocked" : "EndingUnlocked");
             var brief = EndingText.Brief(name, state);
             // The generation, item pointer, ID and spoken text together decide whether anything
             // changed. Text events that leave all four the same are not re-announced.

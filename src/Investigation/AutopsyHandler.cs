@@ -599,6 +599,11 @@ internal sealed partial class AutopsyHandler
         var handled = false;
         Guard(() =>
         {
+            // With no autopsy page or detail tracked there is nothing to act on.
+            if (!_page && !_detail)
+            {
+                return;
+            }
             // Shortcuts are never handled while a report is presented, so the method returns false
             // and the game keeps the keys.
             if (Report(out _) is not null)
@@ -740,7 +745,7 @@ internal sealed partial class AutopsyHandler
         // A report presented by either the page or the detail panel is only taken from the detail
         // panel while that panel is active, and the detail's own report is then returned,
         // preferring m_shiGe over m_shiGeEn.
-        if (((UiAccess.Value(_page, "m_shiGe") is { } page && ReportPresented(page)) ||
+        if (((_page && UiAccess.Value(_page!, "m_shiGe") is { } page && ReportPresented(page)) ||
              (UiAccess.Value(_detail, "m_shiGe") ?? UiAccess.Value(_detail, "m_shiGeEn")) is { } direct && ReportPresented(direct))
             && UiAccess.Active(_detail))
         {

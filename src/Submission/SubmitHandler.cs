@@ -46,6 +46,7 @@ namespace BelbeMex.Submission
                     case "SubmitPanel":
                         Reset();
                         _owner = view;
+                        _initial = true;
                         ObserveInput();
                         Schedule();
                         Trace($"SUBMIT_ENABLED owner={view.GetInstanceID()} generation={_generation}");
