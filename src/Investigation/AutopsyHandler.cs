@@ -742,7 +742,7 @@ internal sealed partial class AutopsyHandler
         // A report presented by either the page or the detail panel is only taken from the detail
         // panel while that panel is active, and the detail's own report is then returned,
         // preferring m_shiGe over m_shiGeEn.
-        if (((UiAccess.Value(_page, "m_shiGe") is { } page && ReportPresented(page)) ||
+        if (((_page && UiAccess.Value(_page!, "m_shiGe") is { } page && ReportPresented(page)) ||
              (UiAccess.Value(_detail, "m_shiGe") ?? UiAccess.Value(_detail, "m_shiGeEn")) is { } direct && ReportPresented(direct))
             && UiAccess.Active(_detail))
         {
