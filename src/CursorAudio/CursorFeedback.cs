@@ -43,7 +43,7 @@ namespace BelbeMex.CursorAudio
     candidate.Control.GetInstanceID(),"\0",candidate.Context)))return;
    _playing=candidate;
    Trace($"CURSOR_F script={(candidate==null?"<none>":UiAccess.Script(candidate.Owner))} owner={(candidate==null?-1:candidate.Owner.GetInstanceID())} selected={selected!.GetInstanceID()}");
-   if(candidate is not null)_sound.Play();
+   if(candidate is {Native:true})_sound.Play();
   });
   static Selection?Find(GameObject selected)
   {

@@ -599,6 +599,8 @@ internal sealed partial class AutopsyHandler
         var handled = false;
         Guard(() =>
         {
+            // Without an autopsy page there is nothing to handle, and no view to read.
+            if (_page is null) return;
             // Shortcuts are never handled while a report is presented, so the method returns false
             // and the game keeps the keys.
             if (Report(out _) is not null)

@@ -153,7 +153,7 @@ namespace UnityEngine.UI
 
     public partial class Toggle
     {
-        public bool isOn { get; set; }
+        public bool isOn { get => _isOn; set => Set(value, true); }
     }
 
     public partial class Text

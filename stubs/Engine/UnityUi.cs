@@ -20,7 +20,7 @@ namespace UnityEngine.EventSystems
         private GameObject? _selected;
         public GameObject? currentSelectedGameObject => _selected;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetSelectedGameObject(GameObject? selected) => _selected = selected;
+        public void SetSelectedGameObject(GameObject? selected) => SetSelectedGameObject(selected, null);
         private void Awake() => current ??= this;
     }
 }
