@@ -187,7 +187,7 @@ internal sealed partial class ExplorationHandler
         Guard(() =>
         {
             var registered = _container == null ? Array.Empty<Il2CppSystem.Object>()
-                : UiAccess.Members(UiAccess.Value(_panel!, "allItem") ?? throw new InvalidOperationException()).ToArray();
+                : UiAccess.DictionaryValues(UiAccess.Value(_panel!, "allItem") ?? throw new InvalidOperationException()).ToArray();
             if (_controller is not { InputActivated: true, State: "Normal" }
                 || _panel?.open != true
                 || _container?.gameObject.activeInHierarchy != true
@@ -269,7 +269,7 @@ internal sealed partial class ExplorationHandler
                 reason = "focus_not_activated_item";
                 return;
             }
-            _selected = view.Pointer;
+            _selected = block.Pointer;
             allowed = true;
         });
         if (_diagnostics)
@@ -819,17 +819,12 @@ internal sealed partial class ExplorationHandler
                 TraceAuto("EXPLORATION_REPEAT_TAP mode=" + (_audio.IsActive ? "playback" : "speech"));
                 return;
             }
-            if (candidates.Count == 0)
-            {
-                Speak(Loc.Get("ExplorationNoCategoryTargets"), false);
-                return;
-            }
             var moving = _category != 0 || previous;
             if (moving)
             {
                 _audio.Stop();
-                _category = _category == 0 ? 8 : _category == 8 ? 1 : _category - (previous ? 1 : -1);
-                if (_category == 0) _category = previous ? 7 : 1;
+                _category = _category == 0 ? 8 : _category == 8 && !previous ? 1 : _category - (previous ? 1 : -1);
+                if (_category == 0) _category = previous ? 8 : 1;
             }
             candidates = targets!.Where(target => _category == 0 || target.Category == _category).ToList();
             if (candidates.Count == 0)

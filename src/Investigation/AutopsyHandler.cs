@@ -631,6 +631,8 @@ internal sealed partial class AutopsyHandler
                 }
                 return;
             }
+            // Moving the lens and checking need the body page; without it the keys go on.
+            if (!_page) return;
             // Precedence makes this previous || (next && !Left held), so next is ignored while
             // Left is down.
             if (previous || next && !BelbeMex.Localization.InputCatalog.IsDown(BelbeMex.Localization.InputCatalog.Left))
@@ -740,8 +742,8 @@ internal sealed partial class AutopsyHandler
         // A report presented by either the page or the detail panel is only taken from the detail
         // panel while that panel is active, and the detail's own report is then returned,
         // preferring m_shiGe over m_shiGeEn.
-        if (((UiAccess.Value(_page, "m_shiGe") is { } page && ReportPresented(page)) ||
-             (UiAccess.Value(_detail, "m_shiGe") ?? UiAccess.Value(_detail, "m_shiGeEn")) is { } direct && ReportPresented(direct))
+        if (((_page && UiAccess.Value(_page!, "m_shiGe") is { } page && ReportPresented(page)) ||
+             _detail && (UiAccess.Value(_detail!, "m_shiGe") ?? UiAccess.Value(_detail!, "m_shiGeEn")) is { } direct && ReportPresented(direct))
             && UiAccess.Active(_detail))
         {
             detail = _detail;

@@ -58,7 +58,7 @@ namespace CriWare
             _status = Status.Playing;
             var left = _sends[0, 0] + _sends[1, 0];
             var right = _sends[0, 1] + _sends[1, 1];
-            Audio.Record(new Audio.Playback(id, _dataLength, _volume, _pitch, _pan != 0 ? _pan : right - left));
+            Audio.Record(new Audio.Playback(id, _dataLength, _volume, _pitch, _pan != 0 ? _pan : right - left) { Position = Source?.Position });
             return new CriAtomExPlayback { id = id };
         }
         public Status GetStatus() => _status;
@@ -73,7 +73,7 @@ namespace StandIn
     /// <summary>What the audio stand-in was asked to play, in order.</summary>
     public static class Audio
     {
-        public sealed record Playback(uint Id, int DataLength, float Volume, float Pitch, float Pan);
+        public sealed record Playback(uint Id, int DataLength, float Volume, float Pitch, float Pan) { public UnityEngine.Vector3? Position { get; init; } }
         private static readonly List<Playback> Started = new();
         internal static void Record(Playback playback) { lock (Started) Started.Add(playback); }
         public static IReadOnlyList<Playback> Played { get { lock (Started) return Started.ToArray(); } }
