@@ -64,7 +64,7 @@ public static class StandInGame
         new UnityEngine.GameObject("MainEnter").AddComponent<MainEnter>();
         new UnityEngine.GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         var controller = new UnityEngine.GameObject("VirtualController").AddComponent<BasicFunction.VirtualControllerManager>();
-        controller.KeyConfig = new BasicFunction.KeyConfig
+        controller.KeyConfig = new BasicFunction.VCKeyData
         {
             Params = new BasicFunction.KeyParam[]
             {

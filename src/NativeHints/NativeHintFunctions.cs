@@ -48,7 +48,7 @@ internal static class NativeHintFunctions
         // key label. A prompt showing two labels, such as "Q E", therefore matches no binding
         // here.
         string onlyKeys = string.Join(" ", root.GetComponentsInChildren<TextMeshProUGUI>(false).Select(UiAccess.Label)).Trim();
-        KeyConfig config = VirtualControllerManager.Ins?.KeyConfig;
+        VCKeyData config = VirtualControllerManager.Ins?.KeyConfig;
         if (config && config.Params is not null)
             foreach (var pair in bindings)
                 if (config.Params.Where(p => p != null && p.Operate == pair.Key).Any(p => p.BKey is { } keys && keys.Any(key => key != KeyCode.None && ModChord.KeyLabel(key) == onlyKeys)))
@@ -98,7 +98,7 @@ internal static class NativeHintFunctions
         // Only the fuse mini-game gets a reset hint, and only while nothing covers it, nothing is
         // pending and the fuse connection reports a reset control; any other case yields an empty
         // string.
-        KeyConfig config = VirtualControllerManager.Ins?.KeyConfig;
+        VCKeyData config = VirtualControllerManager.Ins?.KeyConfig;
         if (!config || config.Params is null) return string.Empty;
         KeyCode[] keys = config.Params.Where(item => item != null && item.Operate == "MiniGame_Reset").SelectMany(item => item.BKey ?? new(0)).Where(key => key != KeyCode.None).Distinct().ToArray();
         return keys.Length > 0 ? string.Format(Loc.Culture, Loc.Get("ControlFuseReset"), NavigationText.Keys(keys)) : string.Empty;
@@ -106,7 +106,7 @@ internal static class NativeHintFunctions
 
     internal static string BookMovement()
     {
-        KeyConfig config = VirtualControllerManager.Ins?.KeyConfig;
+        VCKeyData config = VirtualControllerManager.Ins?.KeyConfig;
         if (!config || config.Params is null) return string.Empty;
         KeyCode[] left = HotKeys(config, "Left"), right = HotKeys(config, "Right");
         // Both directions need at least one bound key, otherwise a half-complete movement hint
@@ -116,7 +116,7 @@ internal static class NativeHintFunctions
 
     internal static string MapInteractionNavigation()
     {
-        KeyConfig config = VirtualControllerManager.Ins?.KeyConfig;
+        VCKeyData config = VirtualControllerManager.Ins?.KeyConfig;
         if (!config || config.Params is null) return string.Empty;
         KeyCode[] up = HotKeys(config, "Up"), down = HotKeys(config, "Down");
         return up.Length > 0 && down.Length > 0 ? string.Format(Loc.Culture, Loc.Get("ControlNearbyNavigation"), NavigationText.Keys(up.Concat(down))) : string.Empty;
@@ -127,7 +127,7 @@ internal static class NativeHintFunctions
     internal static string Navigation(BaseView view, IEnumerable<string> displayed, bool pending = false)
     {
         string script = UiAccess.Script(view);
-        KeyConfig config = VirtualControllerManager.Ins?.KeyConfig;
+        VCKeyData config = VirtualControllerManager.Ins?.KeyConfig;
         if (!config || config.Params is null) return string.Empty;
         if (script == "AgeLimitPanel")
         {
@@ -209,7 +209,7 @@ internal static class NativeHintFunctions
         return NavigationText.Describe(actions.SelectMany(hotkeys), confirmKeys, "浏览");
     }
 
-    private static KeyCode[] HotKeys(KeyConfig config, string action) => config.Params.Where(item => item != null && item.Operate == action).SelectMany(item => item.BKey ?? new(0)).Where(key => key != KeyCode.None).Distinct().ToArray();
+    private static KeyCode[] HotKeys(VCKeyData config, string action) => config.Params.Where(item => item != null && item.Operate == action).SelectMany(item => item.BKey ?? new(0)).Where(key => key != KeyCode.None).Distinct().ToArray();
 
     /// <summary>
     /// Arrow keys are matched by their Chinese names, with the combined left-right name covering

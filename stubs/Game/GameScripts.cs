@@ -52,10 +52,10 @@ namespace BasicFunction
         public Il2CppStructArray<KeyCode>? BKey;
     }
 
-    public partial class KeyConfig : ScriptableObject
+    public partial class VCKeyData : ScriptableObject
     {
-        public KeyConfig(nint pointer) : base(pointer) { }
-        public KeyConfig() { }
+        public VCKeyData(nint pointer) : base(pointer) { }
+        public VCKeyData() { }
         public Il2CppReferenceArray<KeyParam>? Params;
         public Il2CppStructArray<KeyCode>? BLeft, BRight, BRunWalk;
     }
@@ -64,7 +64,7 @@ namespace BasicFunction
     {
         public VirtualControllerManager(nint pointer) : base(pointer) { }
         public static VirtualControllerManager? Ins { get; private set; }
-        public KeyConfig? KeyConfig;
+        public VCKeyData? KeyConfig;
         public bool InputActivated = true;
         private void Awake() => Ins = this;
         private void OnDestroy() => Ins = null;

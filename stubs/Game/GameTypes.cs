@@ -21,7 +21,6 @@ public partial class UIBook : MonoBehaviour { public UIBook(nint pointer) : base
 public partial class UILineRenderer : UnityEngine.UI.MaskableGraphic { public UILineRenderer(nint pointer) : base(pointer) { } }
 public partial class UiAutoBgText : MonoBehaviour { public UiAutoBgText(nint pointer) : base(pointer) { } }
 public partial class UpdateAssets : MonoBehaviour { public UpdateAssets(nint pointer) : base(pointer) { } }
-public partial class VCKeyData : Il2CppSystem.Object { }
 public partial class Collider2DListenerBaseView : BaseView { public Collider2DListenerBaseView(nint pointer) : base(pointer) { } }
 
 namespace Interaction

@@ -207,11 +207,11 @@ internal sealed class Screens : IDisposable
     /// <summary>The game's key config with more operations bound, restored on dispose.</summary>
     internal sealed class Keys : IDisposable
     {
-        private readonly KeyConfig? _keys = VirtualControllerManager.Ins!.KeyConfig;
+        private readonly VCKeyData? _keys = VirtualControllerManager.Ins!.KeyConfig;
 
         internal Keys(params (string Operate, KeyCode Key)[] bound)
         {
-            VirtualControllerManager.Ins!.KeyConfig = new KeyConfig
+            VirtualControllerManager.Ins!.KeyConfig = new VCKeyData
             {
                 Params = _keys!.Params!.Concat(bound.Select(b => new KeyParam { Operate = b.Operate, BKey = new[] { b.Key } })).ToArray(),
                 BLeft = _keys.BLeft, BRight = _keys.BRight, BRunWalk = _keys.BRunWalk,
