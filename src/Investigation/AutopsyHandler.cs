@@ -599,6 +599,8 @@ internal sealed partial class AutopsyHandler
         var handled = false;
         Guard(() =>
         {
+            // With no autopsy page or detail panel there is nothing to read, and no view to ask.
+            if (!_page && !_detail) return;
             // Shortcuts are never handled while a report is presented, so the method returns false
             // and the game keeps the keys.
             if (Report(out _) is not null)

@@ -33,6 +33,8 @@ internal sealed partial class StealthFailureHandler
 
     internal void OnEnabled(BaseView view) => Guard(() =>
     {
+        // Any other page opening only asks the failure screen, while shown, to be read again.
+        if (UiAccess.Script(view) != "StealthGameFailurePanel") { Request(); return; }
         _view = view;
         // The view pointer is kept as owner until OnStarted replaces it with the view model
         // pointer, or zero when there is none.
@@ -180,6 +182,8 @@ internal sealed partial class StealthFailureHandler
 
     internal void Stop()
     {
+        // Only a shown screen is stopped, so a stop pressed elsewhere does not silence it when it opens.
+        if (!IsActive) return;
         _stopped = true;
         Suspend();
     }

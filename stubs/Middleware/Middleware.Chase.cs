@@ -56,6 +56,20 @@ namespace Spine
             Start?.Invoke(entry);
             return entry;
         }
+
+        /// <summary>The track plays to its end: a clip that does not loop sends the complete notice.</summary>
+        internal void Finish(int trackIndex)
+        {
+            if (GetCurrent(trackIndex) is not { } entry) return;
+            entry.TrackTime = entry.AnimationEnd;
+            Complete?.Invoke(entry);
+        }
+
+        /// <summary>The track reaches a keyed event of its clip and sends the event notice.</summary>
+        internal void Reach(int trackIndex, string eventName)
+        {
+            if (GetCurrent(trackIndex) is { } entry) Event?.Invoke(entry, new Event(new EventData(eventName)));
+        }
     }
 }
 
@@ -202,7 +216,7 @@ namespace CriWare
 
 namespace StandIn
 {
-    /// <summary>Loads cue sheets and starts or ends tweens, as the game's middleware would.</summary>
+    /// <summary>Loads and unloads cue sheets, starts or ends tweens and moves skeleton tracks on, as the game's middleware would.</summary>
     public static class Middleware
     {
         public static CriWare.CriAtomExAcb LoadCueSheet(string name) =>
@@ -216,5 +230,13 @@ namespace StandIn
         }
 
         public static void EndTween(DG.Tweening.Tween tween) => DG.Tweening.Core.TweenManager.Despawn(tween);
+
+        public static void UnloadCueSheet(string name) => CriWare.CriAtom.Sheets.Remove(name);
+
+        /// <summary>Plays a track of a skeleton to the end of its clip, as the runtime's update does.</summary>
+        public static void FinishTrack(Spine.AnimationState state, int trackIndex) => state.Finish(trackIndex);
+
+        /// <summary>Plays a track of a skeleton up to a keyed event of its clip ("walk", a footstep).</summary>
+        public static void ReachEvent(Spine.AnimationState state, int trackIndex, string eventName) => state.Reach(trackIndex, eventName);
     }
 }
