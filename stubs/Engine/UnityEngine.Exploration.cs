@@ -24,7 +24,6 @@ namespace UnityEngine
         }
     }
 
-
     public partial struct Rect
     {
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
@@ -174,7 +173,6 @@ namespace UnityEngine
             return new Vector3(local.x + Screen.width / 2f, local.y + Screen.height / 2f, local.z);
         }
     }
-
 }
 
 namespace UnityEngine.SceneManagement
@@ -194,10 +192,6 @@ namespace UnityEngine.SceneManagement
         /// <summary>Makes a loaded scene the active one; objects made afterwards belong to it.</summary>
         public static void SetActiveScene(Scene scene) => _active = scene;
     }
-}
-
-namespace UnityEngine.Events
-{
 }
 
 namespace UnityEngine.UI

@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public partial class Transform
     {
-
         public Vector3 TransformPoint(Vector3 point)
         {
             var scale = lossyScale;
@@ -29,7 +28,6 @@ namespace UnityEngine
 
     public sealed partial class GameObject
     {
-
         public T? GetComponentInParent<T>() where T : class => transform.GetComponentInParent<T>();
     }
 
@@ -56,15 +54,6 @@ namespace UnityEngine
     {
         public Sprite? sprite { get; set; }
         public Color color { get; set; } = Color.white;
-    }
-
-    public partial class CanvasRenderer
-    {
-
-    }
-
-    public partial class Mesh
-    {
     }
 
     public partial struct Rect

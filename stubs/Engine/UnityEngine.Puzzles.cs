@@ -8,15 +8,11 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-
     public static partial class RectTransformUtility
     {
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
             rect.rect.Contains(rect.InverseTransformPoint(screenPoint));
     }
-
-
-
 }
 
 namespace UnityEngine.Playables
@@ -31,22 +27,11 @@ namespace UnityEngine.Playables
 
 namespace UnityEngine.UI
 {
-
     public partial class Image
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
         public Type type { get; set; }
     }
-
-
-}
-
-namespace TMPro
-{
-}
-
-namespace UnityEngine
-{
 }
 
 namespace UnityEngine
@@ -66,5 +51,4 @@ namespace UnityEngine.UI
     {
         public Texture? texture { get; set; }
     }
-
 }

@@ -62,17 +62,9 @@ namespace UnityEngine
         }
     }
 
-    public partial class Transform
-    {
-    }
-
     public partial class ScriptableObject
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true)!;
-    }
-
-    public partial class Mesh
-    {
     }
 
     /// <summary>Draws a UI element: its culling, the alpha it inherits from canvas groups above, and the mesh submitted to it.</summary>
@@ -97,21 +89,9 @@ namespace UnityEngine
         }
     }
 
-    public partial class Texture
-    {
-    }
-
-    public partial class Sprite
-    {
-    }
-
     public partial class Renderer
     {
         public Material? sharedMaterial { get; set; }
-    }
-
-    public partial class SpriteRenderer
-    {
     }
 
     public partial class MeshRenderer : Renderer { public MeshRenderer() { } public MeshRenderer(nint pointer) : base(pointer) { } }

@@ -45,9 +45,3 @@ namespace UnityEngine.EventSystems
     }
 }
 
-namespace TMPro
-{
-    public partial class TMP_Text
-    {
-    }
-}

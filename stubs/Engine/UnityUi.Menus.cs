@@ -30,33 +30,13 @@ namespace UnityEngine.EventSystems
     }
 }
 
-namespace UnityEngine.Events
-{
-    public partial class UnityEvent
-    {
-    }
-}
-
 namespace UnityEngine.UI
 {
-    public partial class Graphic
-    {
-    }
-
     public partial class Image
     {
         /// <summary>The sprite drawn: the override when one is set, else the sprite.</summary>
         public Sprite? overrideSprite { get => _override ?? _sprite; set => _override = value; }
         private Sprite? _override;
-    }
-
-    public partial class Selectable
-    {
-
-    }
-
-    public partial class Button
-    {
     }
 
     public partial class Slider
@@ -77,10 +57,6 @@ namespace UnityEngine.UI
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Set(bool value, bool sendCallback) => _isOn = value;
-    }
-
-    public partial class ScrollRect
-    {
     }
 
     public partial class InputField : Selectable
@@ -129,10 +105,6 @@ namespace TMPro
         public TMP_SpriteAsset(nint pointer) : base(pointer) { }
         public Texture? spriteSheet;
         public Il2CppSystem.Collections.Generic.List<TMP_SpriteCharacter>? spriteCharacterTable;
-    }
-
-    public partial class TMP_Text
-    {
     }
 
     public partial class TMP_Dropdown

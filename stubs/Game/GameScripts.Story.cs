@@ -72,24 +72,12 @@ public partial class LanguageContent : BaseView
     public string textTag = string.Empty;
 }
 
-/// <summary>The game's event bus: listeners are kept per event name.</summary>
-public partial class EventManager
-{
-}
-
 namespace Interaction
 {
     public partial class InteractObject
     {
         public string objNameTag = string.Empty;
         public string FolderName = string.Empty;
-    }
-}
-
-namespace BasicFunction
-{
-    public partial class VirtualControllerManager
-    {
     }
 }
 

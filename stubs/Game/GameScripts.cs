@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
-
 // The game's own script classes carry no namespace.
 public partial class MainEnter : MonoBehaviour
 {

@@ -8,10 +8,6 @@ using UnityEngine;
 public partial class LittleGame_Running_ColliderData
 {
     public enum PlayerStatus { Normal = 1, Fall = 2, Stagger = 3 }
-}
-
-public partial class LittleGame_Running_ColliderData
-{
     public int colliderType;
     public PlayerStatus playerEffect;
     public Vector2 posChange;

@@ -48,7 +48,7 @@ namespace ILRuntime.CLR.TypeSystem
         /// <summary>Registers a method body under its name and parameter count.</summary>
         public ILType Method(string name, int paramCount, Func<Il2CppSystem.Object?, Il2CppSystem.Object?[], Il2CppSystem.Object?> body)
         {
-            Methods[(name, paramCount)] = new IMethod(this, name, paramCount, body);
+            Methods[(name, paramCount)] = new IMethod(name, paramCount, body);
             return this;
         }
 
@@ -77,14 +77,12 @@ namespace ILRuntime.CLR.Method
 {
     public sealed partial class IMethod : Il2CppSystem.Object
     {
-        internal IMethod(ILType declaringType, string name, int paramCount, Func<Il2CppSystem.Object?, Il2CppSystem.Object?[], Il2CppSystem.Object?> body)
+        internal IMethod(string name, int paramCount, Func<Il2CppSystem.Object?, Il2CppSystem.Object?[], Il2CppSystem.Object?> body)
         {
-            DeclearingType = declaringType;
             Name = name;
             ParameterCount = paramCount;
             Body = body;
         }
-        public ILType DeclearingType { get; }
         public string Name { get; }
         public int ParameterCount { get; }
         internal Func<Il2CppSystem.Object?, Il2CppSystem.Object?[], Il2CppSystem.Object?> Body { get; }
