@@ -31,13 +31,6 @@ public partial class BaseView : MonoBehaviour
     public Il2CppSystem.Object? viewModel;
     public Il2CppSystem.Collections.Generic.List<CustomVariable>? customVariables = new();
 
-    /// <summary>Binds an object under a name, as the editor does.</summary>
-    public BaseView Bind(string name, UnityEngine.Object value)
-    {
-        customVariables!.Add(new CustomVariable { name = name, isUnityObj = true, unityObject = value });
-        return this;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnEnable() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnDisable() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
@@ -97,5 +90,18 @@ namespace VisualStateMachine
         public APPAudioPlayer(nint pointer) : base(pointer) { }
         public static APPAudioPlayer? Instance { get; private set; }
         private void Awake() => Instance = this;
+    }
+}
+
+namespace StandIn
+{
+    public static class Views
+    {
+        /// <summary>Binds an object on a view under a name, as the game's editor does.</summary>
+        public static BaseView Bind(this BaseView view, string name, UnityEngine.Object value)
+        {
+            view.customVariables!.Add(new CustomVariable { name = name, isUnityObj = true, unityObject = value });
+            return view;
+        }
     }
 }
