@@ -28,3 +28,38 @@ internal static class Support
 
     internal static string[] Lines(string path) => File.Exists(path) ? File.ReadAllLines(path) : [];
 }
+
+/// <summary>
+/// A test's own pass of an asset fingerprint check, so that the job behind it runs as the start
+/// begins behind Plugin.Load's check. Nothing outside the tests passes a check; each pass is
+/// undone when disposed.
+/// </summary>
+internal static class Checks
+{
+    private static readonly HarmonyLib.Harmony Patcher = new("BelbeMex.Tests.Checks");
+
+    /// <summary>Makes the check method answer true (a Harmony prefix) until disposed.</summary>
+    internal static IDisposable Pass(Type type, string method, Type[]? parameters = null)
+    {
+        var target = HarmonyLib.AccessTools.Method(type, method, parameters);
+        Patcher.Patch(target, prefix: new HarmonyLib.HarmonyMethod(typeof(Checks), nameof(Passed)));
+        return new Undo(() => Patcher.Unpatch(target, HarmonyLib.HarmonyPatchType.Prefix, Patcher.Id));
+    }
+
+    private static bool Passed(ref bool __result) { __result = true; return false; }
+
+    /// <summary>Sets a check's cached result, on an instance or (given a Type) a static field, until disposed.</summary>
+    internal static IDisposable Cache(object owner, string field, object? value)
+    {
+        var target = owner is Type ? null : owner;
+        var info = HarmonyLib.AccessTools.Field(owner as Type ?? owner.GetType(), field);
+        var before = info.GetValue(target);
+        info.SetValue(target, value);
+        return new Undo(() => info.SetValue(target, before));
+    }
+
+    private sealed class Undo(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
+}
