@@ -56,6 +56,19 @@ public sealed class Host : IDisposable
         File.WriteAllLines(ConfigFile, lines);
     }
 
+    /// <summary>
+    /// Writes picture and video descriptions into the description file as a user would, and starts
+    /// again to take them up; call it before laying out the screen.
+    /// </summary>
+    public void Describe(params (string Key, string Text)[] texts)
+    {
+        var path = Path.Combine(ModFolder, "图片与动画描述.zh-CN.json");
+        var file = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))!;
+        foreach (var (key, text) in texts) file[key] = text;
+        File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(file));
+        Restart();
+    }
+
     public void Frame(params KeyCode[] keys) => StandIn.Engine.Step(keys);
 
     /// <summary>Holds the keys for one frame, then releases them for one.</summary>
