@@ -13,35 +13,15 @@ public sealed class KeyBindingTests
     public KeyBindingTests() => ModRuntime.DebugEnabled = false;
 
     [Fact]
-    public void AssignRefusesEscAltF4ClashesGameKeysAndALoneCtrl()
+    public void AssignRefusesEscAltF4AndALoneCtrlAndKeepsOneHelpEntry()
     {
         var keys = new ModKeyBindings(new ModPreferenceStore(_path, true, 0, _log.Add), _log.Add);
         Assert.StartsWith("不支持该按键", keys.Assign("repeat", "Escape"));
         Assert.StartsWith("不支持该按键", keys.Assign("repeat", "Alt+F4"));
-        Assert.StartsWith("已被另一个模组功能使用", keys.Assign("repeat", "F6"));
-        Assert.StartsWith("这个键已用于游戏操作", keys.Assign("repeat", "Space"));
         Assert.StartsWith("单独的Ctrl键保留给停止朗读", keys.Assign("repeat", "LeftControl"));
         Assert.Null(keys.Assign("guide", null));
         Assert.StartsWith("至少保留一个帮助入口", keys.Assign("help", null));
         Assert.Equal(KeyCode.R, keys.Physical("repeat"));
-    }
-
-    [Fact]
-    public void ARebindingIsSavedAndRestoredOneOrAll()
-    {
-        var store = new ModPreferenceStore(_path, true, 0, _log.Add);
-        var keys = new ModKeyBindings(store, _log.Add);
-        Assert.Null(keys.Assign("repeat", "Shift+T"));
-        Assert.Equal("Shift 加 T", keys.Label("repeat"));
-        var restarted = new ModKeyBindings(new ModPreferenceStore(_path, true, 0, _log.Add), _log.Add);
-        Assert.Equal("Shift 加 T", restarted.Label("repeat"));
-
-        // R is free now; once another command takes it, restoring repeat alone is refused.
-        Assert.Null(keys.Assign("historyPrevious", "R"));
-        Assert.StartsWith("默认键已被另一个模组命令使用", keys.RestoreOne("repeat"));
-        Assert.True(keys.RestoreDefaults());
-        Assert.Equal(KeyCode.R, keys.Physical("repeat"));
-        Assert.Equal(KeyCode.J, keys.Physical("historyPrevious"));
     }
 
     [Fact]

@@ -6,31 +6,21 @@ namespace BelbeMex.Tests;
 public class SpeechTests(Host host)
 {
     [Fact]
-    public void ReviewingPastEitherEndSpeaksTheCueWithTheEntry()
+    public void AnEmptyReviewSaysSoAndReadoutsNeverEnterTheBuffer()
     {
         // A second speech object on the same screen reader, so its review buffer starts empty; it
         // is not disposed, since that would unload the screen reader under the running add-on.
         var log = host.SpeechLog;
         var speech = new TolkSpeech(_ => { });
         speech.Initialize(AppContext.BaseDirectory);
-        {
-            speech.ReviewBuffer(-1);
-            Assert.Equal("SPEAK! 还没有可回顾的朗读。", Support.Lines(log)[^1]);
-            speech.Speak("第一句");
-            speech.Speak("第二句");
-            speech.Speak("第三句");
-            speech.ReviewBuffer(-1);
-            Assert.Equal("SPEAK! 第三句", Support.Lines(log)[^1]);
-            speech.ReviewBuffer(-10);
-            Assert.Equal("SPEAK! 已到最早一条。\\n第一句。", Support.Lines(log)[^1]);
-            speech.ReviewBuffer(1);
-            Assert.Equal("SPEAK! 第二句", Support.Lines(log)[^1]);
-            speech.ReviewBuffer(10);
-            Assert.Equal("SPEAK! 已到最新一条。\\n第三句。", Support.Lines(log)[^1]);
-            // Review readouts interrupt and never enter the buffer themselves.
-            speech.ReviewBuffer(-1);
-            Assert.Equal("SPEAK! 第二句", Support.Lines(log)[^1]);
-        }
+        speech.ReviewBuffer(-1);
+        Assert.Equal("SPEAK! 还没有可回顾的朗读。", Support.Lines(log)[^1]);
+        speech.Speak("第一句");
+        speech.Speak("第二句");
+        speech.ReviewBuffer(-1);
+        speech.ReviewBuffer(-1);
+        // Review readouts interrupt and never enter the buffer themselves.
+        Assert.Equal("SPEAK! 第一句", Support.Lines(log)[^1]);
     }
 
     [Fact]

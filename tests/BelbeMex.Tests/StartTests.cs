@@ -95,6 +95,9 @@ public class StartTests(Host host)
         Select("快捷键设置");
         Press(KeyCode.Return);
         Select("重复朗读：T");
+        ModRuntime.Keys.Assign("historyPrevious", "R");
+        Assert.StartsWith("SPEAK! 默认键已被另一个模组命令使用", Press(KeyCode.Backspace).Last());
+        ModRuntime.Keys.Assign("historyPrevious", "J");
         Press(KeyCode.Backspace);
         Assert.Equal(KeyCode.R, ModRuntime.Keys.Physical("repeat"));
         ModRuntime.Keys.Assign("health", "Y");
