@@ -1,4 +1,8 @@
+using System.Collections;
+using System.Globalization;
+using System.Resources;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using BelbeMex.Localization;
 
 namespace BelbeMex.Tests;
@@ -40,5 +44,24 @@ public class LocalizationTests
         File.WriteAllText(path, "{ \"UnlockingSkipHelp\": \"按住 {1} 秒\" }");
         Assert.False(Loc.InitializeInstructions(path, log.Add));
         Assert.Contains(log, line => line.StartsWith("INSTRUCTION_TEXT_FAILED"));
+    }
+
+    [Fact]
+    public void EachLanguageHoldsOnlyTheSpokenKeysOfTheNeutralFileWithTheirPlaceholdersAndLineBreaks()
+    {
+        var resources = new ResourceManager("BelbeMex.Localization.ModText", typeof(Loc).Assembly);
+        var neutral = resources.GetResourceSet(CultureInfo.InvariantCulture, true, false)!.Cast<DictionaryEntry>()
+            .ToDictionary(entry => (string)entry.Key, entry => (string)entry.Value!);
+        static string Marks(string text) => string.Join(" ", Regex.Matches(text, @"\{+\d+[^{}]*\}+|\n").Select(match => match.Value).Order());
+        foreach (var culture in new[] { "en", "zh-TW", "ja", "ko" })
+        {
+            var texts = resources.GetResourceSet(CultureInfo.GetCultureInfo(culture), true, false)!.Cast<DictionaryEntry>().ToList();
+            Assert.NotEmpty(texts);
+            foreach (var (key, text) in texts.Select(entry => ((string)entry.Key, (string)entry.Value!)))
+            {
+                Assert.False(DescriptionCatalog.IsDescriptionKey(key) || InstructionCatalog.IsInstructionKey(key), culture + " " + key);
+                Assert.Equal(Marks(neutral[key]), Marks(text));
+            }
+        }
     }
 }

@@ -161,7 +161,7 @@ public class StartTests(Host host)
     }
 
     [Fact]
-    public void ThePromptLanguageFollowsTheGameUnlessSetExplicitly()
+    public void ThePromptLanguageFollowsTheGameInItsOwnWordsUnlessSetExplicitly()
     {
         var language = "EN";
         var domain = MainEnter.Instance.appdomain;
@@ -169,9 +169,14 @@ public class StartTests(Host host)
         type.Static("ins", type.Instantiate());
         StandIn.GameEvents.Raise("changeLanguageType");
         Assert.Equal("en", Loc.Culture.Name);
+        Assert.Contains("SPEAK! Voiced lines: not read.", Press(KeyCode.F8));
+        language = "JP";
+        StandIn.GameEvents.Raise("changeLanguageType");
+        Assert.Contains("SPEAK! ボイス付きの台詞：話者の名前だけ読み上げます。", Press(KeyCode.F8));
         language = "CN";
         StandIn.GameEvents.Raise("changeLanguageType");
         Assert.Equal("zh-CN", Loc.Culture.Name);
+        Assert.Contains("SPEAK! 配音台词：全部朗读。", Press(KeyCode.F8));
 
         host.Restart(() => host.Configure("Speech", "PromptLanguage", "ja"));
         language = "EN";
