@@ -379,6 +379,7 @@ public class PuzzleTests(Host host)
         Assert.Equal([Said(false, L("RubbingCanFinish"))], Frame());
         Assert.Equal([Said(true, L("RubbingPage"), F("RubbingProgress", 60), F("RubbingRemaining", L("RubbingUpperLeft") + L("RubbingSeparator") + L("RubbingLowerRight")),
             F("RubbingPosition", L("RubbingMiddleLeft"), "10", "50"), L("RubbingCanFinish"))], Press(KeyCode.R));
+        Assert.Equal([Said(true, "光标在拓印区外，在左侧。")], Press(KeyCode.LeftArrow));
     }
 
     // ---- Reagent mixing ----
