@@ -191,7 +191,7 @@ public class PuzzleTests(Host host)
 
     private sealed class Board
     {
-        internal required GameObject Cannot;
+        internal required GameObject Cannot, Scene;
         internal required List<Image> Frames;
     }
 
@@ -215,7 +215,7 @@ public class PuzzleTests(Host host)
                 .Bind("RunningState", running).Bind("RunningText", screen.Text("RunningText", "推理中", node.transform));
         }
         var scene = screen.Node("Scene", view.transform);
-        screen.Add<Image>("ImageScene", scene.transform);
+        screen.Add<Image>("ImageScene", scene.transform).sprite = PuzzleScreen.Sprite("C0_Icon_Game_AnFaXianChang", 2048, 922);
         scene.SetActive(false);
         var cannot = screen.Node("Cannot", view.transform);
         cannot.SetActive(false);
@@ -239,12 +239,14 @@ public class PuzzleTests(Host host)
             at = Math.Clamp(at + (input == "Down" ? 1 : -1), 0, frames.Count - 1);
             frames[at].gameObject.SetActive(true);
         });
-        return new Board { Cannot = cannot, Frames = frames };
+        return new Board { Cannot = cannot, Scene = scene, Frames = frames };
     }
 
     [Fact]
-    public void TheBrainMapReadsTheSelectedNodeItsStateTheButtonsAndZoom()
+    public void TheBrainMapReadsTheSelectedNodeItsStateTheButtonsZoomAndTheScenePicture()
     {
+        host.Describe(("TrickScenePicture", "密室的俯视图。"));
+        using var pass = Checks.Pass(typeof(BelbeMex.DeductiveInference.DeductiveInferenceHandler), "VerifySources");
         using var screen = new PuzzleScreen(Arrows);
         var board = BuildBoard(screen);
         var mark = host.Mark();
@@ -258,9 +260,11 @@ public class PuzzleTests(Host host)
         Assert.Equal(Said(true, "密室的手法", L("DeductiveUnlocked"), "绳子", L("DeductiveCanThink")), Press(KeyCode.DownArrow).Last());
         board.Cannot.SetActive(true);
         Assert.Equal(Said(true, L("DeductiveLocked"), "需要更多线索", L("DeductiveCannotThink")), Press(KeyCode.DownArrow).Last());
+        board.Scene.SetActive(true);
+        Assert.Equal([Said(false, "密室的俯视图。")], Frame());
     }
 
-    // ---- Trick deduction, the red book and the fuse box: their art bundles refuse on the stand-in ----
+    // ---- Trick deduction, the red book and the fuse box ----
 
     /// <summary>The page's state machine: its flow (path and name), the entry state and the current state.</summary>
     private static (ILTypeInstance Entry, ILTypeInstance Flow) Flow(string path, string name, string entry)
@@ -273,47 +277,137 @@ public class PuzzleTests(Host host)
 
     private static ILTypeInstance State(string guid) => PuzzleScreen.Model("HotFix_Project.VSM.StateNode", ("GUID", guid), ("ParentVSM", null));
 
-    /// <summary>The first trick-deduction page, entered at its flow's entry state; the flow is returned.</summary>
-    private static ILTypeInstance BuildTrick(PuzzleScreen screen)
+    private sealed class Trick
+    {
+        internal required ILTypeInstance Flow;
+        internal required GameObject Scene;
+    }
+
+    /// <summary>The first trick-deduction page at its flow's entry state: its diagram, six empty cells with the first framed, its closed panels.</summary>
+    private static Trick BuildTrick(PuzzleScreen screen)
     {
         var (entry, flow) = Flow("Chapter_0-2/C0推理", "C0一推阶段2（思维碰撞）", "62");
-        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.TrickDeductionModel", ("<CurState>k__BackingField", entry));
-        var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_TrickDeductionMananger", model);
+        var owner = PuzzleScreen.Model("HotFix_Project.OperationGroupHandler");
+        var keyboard = PuzzleScreen.Model("HotFix_Project.MiniGames.TrickDeductionKeyboardMode",
+            ("IsInScrollAnimation", false), ("selectedTransform", null), ("selectedGoType", 0), ("selectedProofItem", null));
+        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.TrickDeductionModel", ("<CurState>k__BackingField", entry), ("m_ogbHandler", owner),
+            ("_curModeCtrl", keyboard), ("proofItemList", null), ("languageConfigFileName", "TrickDeduction"),
+            ("multilingual_TitleKey", "title_1"), ("multilingual_ContentKey", "content_1"));
+        var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_TrickDeductionMananger", model, size: new Vector2(1000, 500));
         view.gameObject.name = "诡计推演-哥哥的密室(Clone)";
+        var lines = screen.Node("LineLayer", screen.Node("DeduceArea", view.transform).transform);
+        screen.Add<Image>("LineGroupImg", lines.transform).sprite = PuzzleScreen.Sprite("tygame_line1_icon", 2048, 922);
+        var box = screen.Node("DeduceBox", view.transform);
+        for (var i = 0; i < 6; i++)
+            screen.View<BaseView>("HotFix_Project.MiniGames.DeduceCell", PuzzleScreen.Model("HotFix_Project.MiniGames.DeduceCellModel", ("data", null), ("isLocked", false)),
+                box.transform, new Vector2(-400 + 160 * i, 100));
+        keyboard["selectedTransform"] = box.transform.GetChild(0);
+        GameObject Panel(string name)
+        {
+            var panel = screen.Add<CanvasGroup>(name, view.transform).gameObject;
+            panel.SetActive(false);
+            view.Bind(name, panel);
+            return panel;
+        }
+        Panel("reviewProblemPanel");
+        Panel("ItemDescPanel");
+        var scene = Panel("viewScenePanel");
+        screen.Add<Image>("SceneImage", scene.transform).sprite = PuzzleScreen.Sprite("C0_Icon_Game_AnFaXianChang", 2048, 922);
+        view.Bind("deduceBoxRt", box.transform);
+        screen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
+        screen.Answer(model, "CheckDeduceCellIsFull", () => false);
+        screen.Answer(owner, "get_CanOperate", () => true);
+        var texts = new Dictionary<string, string> { ["title_1"] = "哥哥的密室", ["content_1"] = "凶手怎样离开了密室？" };
+        screen.Method("HotFix_Project.UIUtil", "GetMultiLanguageStr", 2, args => texts[args[1]!.ToString()!]);
         screen.Input(model);
-        return flow;
+        return new Trick { Flow = flow, Scene = scene };
     }
 
     [Fact]
-    public void TrickDeductionFallsBackToUnavailableAndStillSpeaksTheResult()
+    public void TrickDeductionReadsTheBoardTheDiagramOnOverviewTheScenePictureAndTheResult()
     {
-        using var screen = new PuzzleScreen([("TD_Sumbit", KeyCode.E)]);
-        var flow = BuildTrick(screen);
-        // Submitting the full board takes the flow to the page's success state.
-        screen.OnTap(input => { if (input == "TD_Sumbit") flow["m_currentState"] = State("103"); });
+        host.Describe(("TrickDiagram1Picture", "六个空格连成三条线。"), ("TrickScenePicture", "密室的俯视图。"));
+        using var pass = Checks.Pass(typeof(BelbeMex.TrickDeduction.TrickDeductionHandler), "VerifySources");
+        using var screen = new PuzzleScreen([("TD_ViewScene", KeyCode.V), ("TD_Sumbit", KeyCode.E)]);
+        var trick = BuildTrick(screen);
+        // The game opens the scene panel, and submitting the full board takes the flow to the page's success state.
+        screen.OnTap(input =>
+        {
+            if (input == "TD_ViewScene") trick.Scene.SetActive(true);
+            if (input == "TD_Sumbit") trick.Flow["m_currentState"] = State("103");
+        });
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        Assert.Equal([Said(false, L("TrickUnavailable"))], host.SpokenSince(mark));
-        Assert.Equal([Said(true, L("TrickUnavailable"))], Press(KeyCode.R));
+        string Cell(int n, string x) => StoryText.Join([F("TrickSlot", n, F("TrickPosition", x, "30")), L("TrickEmpty")]);
+        string[] board = [Cell(1, "10"), L("TrickNothingCarried"), L("TrickCanOperate"), L("TrickCannotSubmit")];
+        string[] question = ["哥哥的密室", "凶手怎样离开了密室？"];
+        Assert.Equal([Said(false, [L("TrickIntroduction"), .. question, .. board])], host.SpokenSince(mark));
+        Assert.Equal([Said(true, [.. question, "六个空格连成三条线。", .. new[] { "10", "26", "42", "58", "74", "90" }.Select((x, i) => Cell(i + 1, x)), .. board])],
+            Press(KeyCode.F6));
+        Assert.Equal([Said(false, "密室的俯视图。")], Press(KeyCode.V));
         Assert.Equal([Said(false, L("TrickSucceeded"))], Press(KeyCode.E));
     }
 
-    [Fact]
-    public void TheRedBookFallsBackToUnavailableOnTheBracketsAndStillSpeaksItsCompletion()
+    /// <summary>The red book: its picture, its button off the cursor, and the game's cursor; Confirm completes it.</summary>
+    private static void BuildRedBook(PuzzleScreen screen)
     {
-        using var screen = new PuzzleScreen();
-        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.PlayTimeLineModel", ("playableDirector", null), ("directlySuccessMiniGame", false));
-        var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_PlayTimeLine_Manager", model);
+        var owner = PuzzleScreen.Model("HotFix_Project.OperationGroupHandler");
+        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.PlayTimeLineModel", ("playableDirector", null), ("directlySuccessMiniGame", false),
+            ("<CurState>k__BackingField", null), ("m_ogbHandler", owner), ("animationFinished", false), ("indicatorController", null));
+        var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_PlayTimeLine_Manager", model, size: new Vector2(1000, 500));
+        screen.Add<Image>("BG", view.transform).sprite = PuzzleScreen.Sprite("C4_RedBook", 1920, 1080);
+        var cursor = (RectTransform)screen.Node("VirCursor", view.transform).transform;
+        view.Bind("btn", screen.Add<Button>("Btn", view.transform, new Vector2(200, -100))).Bind("virCursor", cursor)
+            .Bind("timeLineRoot", screen.Node("TimeLineRoot", view.transform).transform);
+        model["indicatorController"] = screen.Indicator(model, cursor);
+        screen.Answer(model, "get_IsGamePadKeyboardMode", () => true);
+        screen.Answer(owner, "get_CanOperate", () => true);
         screen.Input(model);
         screen.OnTap(input => { if (input == "Confirm") view.Success = true; });
+    }
+
+    [Fact]
+    public void TheRedBookReadsTheButtonPlacesTheCursorOnItDescribesThePictureOnOverviewAndSpeaksItsCompletion()
+    {
+        host.Describe(("RedBookPicture", "一本摊开的红色书。"));
+        using var pass = Checks.Pass(typeof(BelbeMex.RedBook.RedBookHandler), "VerifySources");
+        using var screen = new PuzzleScreen();
+        BuildRedBook(screen);
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        Assert.Equal([Said(false, L("RedBookUnavailable"))], host.SpokenSince(mark));
-        Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.RightBracket));
-        Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.LeftBracket));
+        var position = F("RedBookPosition", "70", "70");
+        Assert.Equal([Said(false, L("RedBookIntroduction"), position, L("RedBookReady"), L("RedBookMiss"))], host.SpokenSince(mark));
+        Assert.Equal([Said(true, L("RedBookReady"), L("RedBookHit"))], Press(KeyCode.RightBracket));
+        Assert.Equal([Said(true, "一本摊开的红色书。", position, L("RedBookReady"), L("RedBookHit"))], Press(KeyCode.F6));
         Assert.Equal([Said(false, L("RedBookCompleted"))], Press(KeyCode.Return));
+    }
+
+    [Fact]
+    public void ARefusedAssetCheckSpeaksTheFallbackAndDescribesNothing()
+    {
+        host.Describe(("RedBookPicture", "一本摊开的红色书。"), ("ReagentRecipeText", "朱砂五钱，蒸馏水一杯。"));
+        // The red book's check guards the whole page: opening, the brackets and the overview fall back.
+        using (var screen = new PuzzleScreen())
+        {
+            BuildRedBook(screen);
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(false, L("RedBookUnavailable"))], host.SpokenSince(mark));
+            Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.RightBracket));
+            Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.F6));
+        }
+        // The reagent page's check guards the recipe picture alone: the opened recipe falls back.
+        using (var screen = new PuzzleScreen([("PeiYao_OpenRecipe", KeyCode.Q)]))
+        {
+            var lab = BuildLab(screen);
+            screen.OnTap(input => { if (input == "PeiYao_OpenRecipe") lab.Recipe["<IsShow>k__BackingField"] = new Il2CppSystem.BoxedValue(true); });
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(true, L("ReagentRecipeOpened"), L("ReagentRecipeUnavailable"))], Press(KeyCode.Q));
+        }
     }
 
     [Fact]
@@ -424,7 +518,9 @@ public class PuzzleTests(Host host)
         var liquids = Part(screen, page, "m_liquidArea", new(300, 300), new(200, 40));
         Part(screen, page, "m_tubeArea", new(0, -450), new(200, 40));
         var recipe = Part(screen, page, "m_recipe", new(0, 0), new(10, 10), ("<IsShow>k__BackingField", false));
-        recipe.Bind("m_recipeRT", screen.Add<Image>("Recipe", recipe.transform).transform);
+        var sheet = screen.Add<Image>("Recipe", recipe.transform);
+        sheet.sprite = PuzzleScreen.Sprite("配方展开", 747, 931);
+        recipe.Bind("m_recipeRT", sheet.transform);
         var onLeft = new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>();
         var left = Part(screen, page, "m_leftTray", new(-300, 0), new(200, 100), ("m_weights", onLeft), ("m_massType", massType));
         onLeft.Add(Item(screen, "PeiYao_RealWeight", left.transform, new(0, 60), ("m_mass", 125)).viewModel!);
@@ -449,6 +545,8 @@ public class PuzzleTests(Host host)
     [Fact]
     public void ReagentMixingReadsTraysBalanceBeakerTheHeldItemAndTheRecipeAndBrowsesWithTheBrackets()
     {
+        host.Describe(("ReagentRecipeText", "朱砂五钱，蒸馏水一杯。"));
+        using var pass = Checks.Pass(typeof(BelbeMex.ReagentMixing.ReagentMixingHandler), "VerifyArtwork");
         using var screen = new PuzzleScreen([.. Arrows, ("PeiYao_Drag", KeyCode.Z), ("PeiYao_OpenRecipe", KeyCode.Q)]);
         var lab = BuildLab(screen);
         // The game picks up what is under the cursor while the drag key is held, and opens the recipe.
@@ -482,7 +580,7 @@ public class PuzzleTests(Host host)
         lab.Liquid.sprite = PuzzleScreen.Sprite("water", 10, 10);
         Assert.Equal([Said(true, [L("ReagentNotHolding"), .. trays, L("ReagentBeakerLiquid")])], Frame());
 
-        Assert.Equal([Said(true, L("ReagentRecipeOpened"), L("ReagentRecipeUnavailable"))], Press(KeyCode.Q));
+        Assert.Equal([Said(true, L("ReagentRecipeOpened"), "朱砂五钱，蒸馏水一杯。")], Press(KeyCode.Q));
     }
 
     // ---- Book sorting: the book art refuses on the stand-in, so every book is unknown and no ink tone sounds ----
