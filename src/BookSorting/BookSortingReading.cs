@@ -155,7 +155,7 @@ internal sealed partial class BookSortingHandler
         if (changed)
         {
             string text = StoryText.Join(parts, "\n");
-            if (text.Length > 0) Say(text, explicitInput);
+            if (text.Length > 0) Say(text, explicitInput || _overview);
             Trace($"BOOK_SORTING_READ owner={_view.GetInstanceID()} reason={reason} focus={focus?.Position ?? 0} carried={carried?.Position ?? 0} success={success}");
         }
         if (_inkVerified == true && focus is not null && focus.Art is not null) _ink.Commit(owner, focus.Art, explicitInput, _repeat);
