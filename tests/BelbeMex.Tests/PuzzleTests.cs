@@ -316,22 +316,105 @@ public class PuzzleTests(Host host)
         Assert.Equal([Said(false, L("RedBookCompleted"))], Press(KeyCode.Return));
     }
 
-    [Fact]
-    public void TheFuseBoxFallsBackToUnavailableOnRepeatAndOverviewWithoutLinkCues()
+    // ---- The fuse box ----
+
+    /// <summary>The fuse box's points as the game places them: position and polarity.</summary>
+    private static readonly (float X, float Y, bool Positive)[] FusePoints = [(-467.2f, 202.9f, true), (-20.6f, 230.6f, true), (427.6f, 202.9f, true),
+        (-348.7f, 11.2f, false), (-20.6f, 11.2f, true), (309.9f, 11.2f, false), (-535.3f, -200.3f, false), (-185.0f, -200.3f, false), (158.3f, -200.3f, true), (489.0f, -200.3f, false)];
+
+    private static readonly string[] FuseImages = ["img_point", "img_hover", "img_select", "img_fail", "img_light"];
+
+    private sealed class FuseBox
     {
-        using var screen = new PuzzleScreen(Arrows);
-        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.DianXiangModel");
-        screen.View<MiNiGameBaseController>("HotFix_Project.LittleGameDianXiang_Mananger", model);
+        internal required ILTypeInstance Points, Lines;
+        internal required ILTypeInstance[] Models;
+        internal required Image[] Hovers;
+
+        /// <summary>The game puts the cursor on a point: its hover mark shows.</summary>
+        internal void Focus(int at)
+        {
+            foreach (var hover in Hovers) hover.gameObject.SetActive(false);
+            Hovers[at].gameObject.SetActive(true);
+            Points["m_curPoint"] = Models[at];
+        }
+
+        /// <summary>The game draws a line between two points and records the link on both.</summary>
+        internal void Link(int a, int b)
+        {
+            Vector2 At(int i) => new(FusePoints[i].X, FusePoints[i].Y);
+            ((Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>)Lines["list_Lines"]!).Add(
+                PuzzleScreen.Model("HotFix_Project.MiniGames.DianXiangLine", ("pos1", At(a)), ("pos2", At(b))));
+            Points["linkCount"] = new Il2CppSystem.BoxedValue(Points["linkCount"]!.Unbox<int>() + 1);
+            foreach (var (from, to) in new[] { (a, b), (b, a) }) Models[from][Models[from]["LinkPoint1"] is null ? "LinkPoint1" : "LinkPoint2"] = Models[to];
+        }
+    }
+
+    private static FuseBox BuildFuseBox(PuzzleScreen screen)
+    {
+        var lines = PuzzleScreen.Model("HotFix_Project.MiniGames.DianXiangLineManager", ("list_Lines", new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>()));
+        var points = PuzzleScreen.Model("HotFix_Project.MiniGames.DianXiangPointManager", ("list_Points", new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>()),
+            ("linkCount", 0), ("m_curPoint", null));
+        var model = PuzzleScreen.Model("HotFix_Project.MiniGames.DianXiangModel", ("pointManager", points), ("lineManager", lines));
+        var view = screen.View<MiNiGameBaseController>("HotFix_Project.LittleGameDianXiang_Mananger", model);
+        var hovers = new List<Image>();
+        var models = FusePoints.Select(p =>
+        {
+            var point = PuzzleScreen.Model("HotFix_Project.MiniGames.DianXiangPointModel",
+                [("baseView", null), ("LinkPoint1", null), ("LinkPoint2", null), ("showState", 0), .. FuseImages.Select(field => (field, (object?)null))]);
+            var node = screen.View<BaseView>("HotFix_Project.MiniGames.DianXiangPoint", point, view.transform, new Vector2(p.X, p.Y));
+            point["baseView"] = node;
+            Image Mark(string field, Sprite? sprite)
+            {
+                var image = screen.Add<Image>(field, node.transform);
+                (image.sprite, point[field]) = (sprite, image);
+                image.gameObject.SetActive(field == "img_point");
+                return image;
+            }
+            Mark("img_point", p.Positive ? PuzzleScreen.Sprite("Circuit_Zheng", 174, 72) : PuzzleScreen.Sprite("Circuit_Fu", 173, 73));
+            hovers.Add(Mark("img_hover", PuzzleScreen.Sprite("hover", 10, 10)));
+            foreach (var field in FuseImages[2..]) Mark(field, null);
+            ((Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object>)points["list_Points"]!).Add(point);
+            return point;
+        }).ToArray();
         screen.Input(model);
-        var played = StandIn.Audio.Played.Count;
+        return new FuseBox { Points = points, Lines = lines, Models = models, Hovers = hovers.ToArray() };
+    }
+
+    [Fact]
+    public void TheFuseBoxReadsThePointItsLinksAndNewLinksAndSoundsTheLinkCountCue()
+    {
+        using var pass = Checks.Cache(Host.Plugin!.FuseConnection!, "_sourcesVerified", true);
+        using var screen = new PuzzleScreen(Arrows);
+        var box = BuildFuseBox(screen);
+        box.Link(0, 1);
+        box.Focus(2);
+        // The game moves the cursor along the top row and links the top middle and right points on Confirm.
+        var at = 2;
+        screen.OnTap(input =>
+        {
+            if (input is "Left" or "Right") box.Focus(at += input == "Left" ? -1 : 1);
+            if (input == "Confirm") box.Link(1, 2);
+        });
+        string Name(string place, bool positive = true) => F("FuseName", L(place), L(positive ? "FusePositive" : "FuseNegative"));
+        string[] Cues(Action act)
+        {
+            var (played, log) = (StandIn.Audio.Played.Count, host.LogMark());
+            act();
+            Assert.Equal(played + 1, StandIn.Audio.Played.Count);
+            return host.LogSince(log).Where(line => line.Contains("_AUDIO_START")).ToArray();
+        }
+
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        Assert.Equal([Said(false, L("FuseUnavailable"))], host.SpokenSince(mark));
-        Assert.Empty(Press(KeyCode.RightArrow));
-        Assert.Equal([Said(true, L("FuseUnavailable"))], Press(KeyCode.R));
-        Assert.Equal([Said(true, L("FuseUnavailable"))], Press(KeyCode.F6));
-        Assert.Equal(played, StandIn.Audio.Played.Count);
+        Assert.Equal([Said(false, L("FuseIntroduction"), F("FuseLinkCount", 1), Name("FuseTopRight"), L("FuseNoLinks"))], host.SpokenSince(mark));
+        string[] spoken = [];
+        Assert.Contains("FUSE_ONE_LINK_AUDIO_START", Assert.Single(Cues(() => spoken = Press(KeyCode.LeftArrow))));
+        Assert.Equal([Said(true, Name("FuseTopMiddle"), F("FuseLinkedTo", 1, Name("FuseTopLeft")))], spoken);
+        Assert.Equal([Said(true, Name("FuseTopMiddle"), F("FuseLinkedTo", 2, Name("FuseTopLeft") + L("FuseSeparator") + Name("FuseTopRight")),
+            F("FuseLinked", F("FusePair", Name("FuseTopMiddle"), Name("FuseTopRight"))))], Press(KeyCode.Return));
+        Assert.Equal([Said(true, Name("FuseTopRight"), F("FuseLinkedTo", 1, Name("FuseTopMiddle")))], Press(KeyCode.RightArrow));
+        Assert.Contains("FUSE_TWO_LINKS_AUDIO_START", Assert.Single(Cues(() => Press(KeyCode.LeftArrow))));
     }
 
     // ---- Rubbing ----
@@ -484,25 +567,27 @@ public class PuzzleTests(Host host)
         Assert.Equal([Said(true, L("ReagentRecipeOpened"), L("ReagentRecipeUnavailable"))], Press(KeyCode.Q));
     }
 
-    // ---- Book sorting: the book art refuses on the stand-in, so every book is unknown and no ink tone sounds ----
+    // ---- Book sorting ----
 
-    [Fact]
-    public void BookSortingReadsTheOrderTheCarriedBookAndSuccessWithUnknownBooksAndNoCues()
+    /// <summary>
+    /// The shelf with its books left to right, each showing its book sprite at its own size, the first highlighted. The game
+    /// moves the highlight, or the carried book, on Right, picks up and puts down on Confirm, and the last put-down solves it.
+    /// </summary>
+    private static void BuildShelf(PuzzleScreen screen, params (string Sprite, int Height)[] books)
     {
-        using var screen = new PuzzleScreen(Arrows);
         var model = PuzzleScreen.Model("HotFix_Project.MiniGames.BooksSortingModel", ("booksAreaRt", null), ("successMask", null));
         var view = screen.View<MiNiGameBaseController>("HotFix_Project.MiniGames.LittleGame_BooksSorting_Mananger", model);
         view.gameObject.AddComponent<CanvasGroup>();
-        var area = screen.Node("Books", view.transform, size: new Vector2(600, 300));
+        var area = screen.Node("Books", view.transform, size: new Vector2(600, 800));
         var success = screen.Add<Image>("Success", view.transform);
         model["booksAreaRt"] = area.transform;
         model["successMask"] = success;
         var outlines = new Dictionary<BaseView, GameObject>();
-        var shelf = Enumerable.Range(0, 3).Select(i =>
+        var shelf = books.Select((art, i) =>
         {
             var book = screen.View<BaseView>("HotFix_Project.BookItem", PuzzleScreen.Model("HotFix_Project.BookItemModel", ("curBookState", i == 0 ? 1 : 0)),
-                area.transform, new Vector2(-200 + 200 * i, 0), new Vector2(169, 300));
-            book.gameObject.AddComponent<Image>().sprite = PuzzleScreen.Sprite("sortgame_book" + (i + 1), 169, 300);
+                area.transform, new Vector2(-200 + 200 * i, 0), new Vector2(169, art.Height));
+            book.gameObject.AddComponent<Image>().sprite = PuzzleScreen.Sprite(art.Sprite, 169, art.Height);
             var outline = screen.Node("Outline", book.transform);
             outline.SetActive(i == 0);
             book.Bind("outline", outline);
@@ -510,8 +595,6 @@ public class PuzzleTests(Host host)
             return book;
         }).ToList();
         screen.Input(model);
-        // The game moves the highlight, or the carried book, and picks up and puts down on Confirm;
-        // the last put-down solves the shelf.
         int at = 0;
         bool carrying = false;
         void State(BaseView book, int state) => book.viewModel!.TryCast<ILTypeInstance>()!["curBookState"] = new Il2CppSystem.BoxedValue(state);
@@ -540,23 +623,41 @@ public class PuzzleTests(Host host)
             }
             at++;
         });
+    }
+
+    private static readonly (string, int)[] Books = [("sortgame_book2", 728), ("sortgame_book1", 666), ("sortgame_book4", 729)];
+    private static readonly (string, string)[] BookNames = [("BookSortingArt1Name", "红皮日记"), ("BookSortingArt2Name", "蓝皮账簿"), ("BookSortingArt4Name", "黑皮诗集")];
+
+    [Fact]
+    public void BookSortingNamesTheBooksSoundsTheirInkToneAndReadsTheCarriedBookAndSuccess()
+    {
+        host.Describe([.. BookNames, ("BookSortingArt1Clue", "书脊上有三道划痕"), ("BookSortingArt2Clue", "封面写着甲"), ("BookSortingArt4Clue", "封底写着丙")]);
+        var handler = Host.Plugin!.BookSorting!;
+        using var art = Checks.Cache(handler, "_artVerified", true);
+        using var ink = Checks.Cache(handler, "_inkVerified", true);
+        using var screen = new PuzzleScreen(Arrows);
+        BuildShelf(screen, Books);
         var played = StandIn.Audio.Played.Count;
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        var unknown = L("BookSortingUnknownBook");
-        var order = F("BookSortingOrder", string.Join(L("BookSortingSeparator"), unknown, unknown, unknown));
-        Assert.Equal([Said(false, L("BookSortingIntroduction"), L("BookSortingInkUnavailable"), order, F("BookSortingPosition", 1, unknown),
-            L("BookSortingNotCarrying"), L("BookSortingNativeHelp"), L("BookSortingRepeatHelp"), L("BookSortingOverviewHelp"), L("BookSortingStopHelp"))],
-            host.SpokenSince(mark));
-        Assert.Equal([Said(true, F("BookSortingPosition", 2, unknown))], Press(KeyCode.RightArrow));
-        Assert.Equal([Said(true, F("BookSortingPosition", 2, unknown), F("BookSortingPickedUp", unknown))], Press(KeyCode.Return));
-        Assert.Equal([Said(true, F("BookSortingPosition", 3, unknown), F("BookSortingCarrying", unknown))], Press(KeyCode.RightArrow));
-        Assert.Equal([Said(true, F("BookSortingPosition", 3, unknown), L("BookSortingPutDown"), order, L("BookSortingSuccess"))], Press(KeyCode.Return));
+        var order = F("BookSortingOrder", string.Join(L("BookSortingSeparator"), "蓝皮账簿", "红皮日记", "黑皮诗集"));
+        Assert.Equal([Said(false, L("BookSortingIntroduction"), order, F("BookSortingPosition", 1, "蓝皮账簿"), L("BookSortingNotCarrying"))], host.SpokenSince(mark));
+        Assert.Equal([Said(true, F("BookSortingPosition", 1, "蓝皮账簿"), "封面写着甲", F("BookSortingPosition", 2, "红皮日记"), "书脊上有三道划痕",
+            F("BookSortingPosition", 3, "黑皮诗集"), "封底写着丙", F("BookSortingPosition", 1, "蓝皮账簿"), L("BookSortingNotCarrying"))], Press(KeyCode.F6));
         Assert.Equal(played, StandIn.Audio.Played.Count);
+        // The highlighted book's ink tone sounds on a move: the first book in the sorted order, lowest and far left.
+        Assert.Equal([Said(true, F("BookSortingPosition", 2, "红皮日记"))], Press(KeyCode.RightArrow));
+        Assert.Equal((-400f, -1f), StandIn.Audio.Played.Skip(played).Select(cue => (cue.Pitch, cue.Pan)).Single());
+        Assert.Equal([Said(true, F("BookSortingPosition", 2, "红皮日记"), F("BookSortingPickedUp", "红皮日记"))], Press(KeyCode.Return));
+        Assert.Equal([Said(true, F("BookSortingPosition", 3, "红皮日记"), F("BookSortingCarrying", "红皮日记"))], Press(KeyCode.RightArrow));
+        order = F("BookSortingOrder", string.Join(L("BookSortingSeparator"), "蓝皮账簿", "黑皮诗集", "红皮日记"));
+        Assert.Equal([Said(true, F("BookSortingPosition", 3, "红皮日记"), L("BookSortingPutDown"), order, L("BookSortingSuccess"))], Press(KeyCode.Return));
+        // The solved shelf plays the completion cue, centred and unpitched.
+        Assert.Equal((0f, 0f), StandIn.Audio.Played.Skip(played + 1).Select(cue => (cue.Pitch, cue.Pan)).Single());
     }
 
-    // ---- The exhibit book: its page art refuses on the stand-in, so each page is read as unavailable ----
+    // ---- The exhibit book ----
 
     private sealed class Exhibit
     {
@@ -572,8 +673,8 @@ public class PuzzleTests(Host host)
         var model = PuzzleScreen.Model("HotFix_Project.ExhibitBookModel", ("_curIndex", 0));
         var view = screen.View<BaseView>("HotFix_Project.ExhibitBook", model);
         var book = screen.Add<UIBook>("Book", view.transform);
-        book.bookSprites = new[] { "shupi", "shupi1", "C1_Icon_ZhiQiPu_Left_1", "C1_Icon_ZhiQiPu_Right_1" }
-            .Select(name => PuzzleScreen.Sprite(name, 810, 1023)).ToArray();
+        book.bookSprites = new[] { ("shupi", 813, 1008), ("shupi1", 810, 1023), ("C1_Icon_ZhiQiPu_Left_1", 839, 1022), ("C1_Icon_ZhiQiPu_Right_1", 810, 1023) }
+            .Select(page => PuzzleScreen.Sprite(page.Item1, page.Item2, page.Item3)).ToArray();
         Page Side(string name, int id)
         {
             var page = screen.Add<Page>(name, book.transform);
@@ -603,9 +704,14 @@ public class PuzzleTests(Host host)
         exhibit.Effect.ShowTextAnim(null);
     }
 
+    private static readonly (string, string)[] BookPages = [("BookCover", "蓝布封面，题着兵器谱"), ("BookBambooKnifeLeft", "一把竹刀的图样"), ("BookBambooKnifeRight", "竹刀长三尺")];
+
     [Fact]
-    public void TheExhibitBookReadsBothPagesPerSpreadAndTheDiaryLine()
+    public void TheExhibitBookDescribesBothPagesPerSpreadAndReadsTheDiaryLine()
     {
+        host.Describe(BookPages);
+        // The check's exception filter keeps Harmony from patching it, so its cached result is set.
+        using var pass = Checks.Cache(Host.Plugin!.Books!, "_artworkVerified", true);
         using var screen = new PuzzleScreen(Arrows);
         var exhibit = BuildExhibit(screen);
         var (model, book, sprites) = (exhibit.Model, exhibit.Book, exhibit.Book.bookSprites!);
@@ -615,8 +721,7 @@ public class PuzzleTests(Host host)
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        string[] pages = [F("BookLeftPage", L("BookImageUnavailable")), F("BookRightPage", L("BookImageUnavailable"))];
-        Assert.Equal([Said(false, [L("BookInstructions"), .. pages])], host.SpokenSince(mark));
+        Assert.Equal([Said(false, F("BookLeftPage", "蓝布封面，题着兵器谱。"), F("BookRightPage", L("BookPageNoText")))], host.SpokenSince(mark));
         Assert.Empty(Press(KeyCode.RightArrow));
         model["_curIndex"] = new Il2CppSystem.BoxedValue(2);
         book.currentLeftId = 2;
@@ -624,6 +729,7 @@ public class PuzzleTests(Host host)
         book.leftPage.img_Page!.sprite = sprites[2];
         book.rightPage.img_Page!.sprite = sprites[3];
         book.isAutoTurnningPage = false;
+        string[] pages = [F("BookLeftPage", "一把竹刀的图样。"), F("BookRightPage", "竹刀长三尺。")];
         Assert.Equal([Said(true, pages)], Frame());
 
         Write(exhibit, 7, "今天又下雨了");
@@ -631,7 +737,7 @@ public class PuzzleTests(Host host)
         Assert.Equal([Said(true, [.. pages, "华生：今天又下雨了。"])], Press(KeyCode.R));
     }
 
-    // ---- Weapon comparison: the wound art refuses on the stand-in, so the picture is read as unavailable ----
+    // ---- Weapon comparison ----
 
     private sealed class Comparison
     {
@@ -696,8 +802,10 @@ public class PuzzleTests(Host host)
     }
 
     [Fact]
-    public void WeaponComparisonReadsTheWoundTheSelectedWeaponTheComparedProofAndTheResult()
+    public void WeaponComparisonDescribesTheWoundAndReadsTheSelectedWeaponTheComparedProofAndTheResult()
     {
+        host.Describe(("WeaponComparisonWound", "伤口细长，边缘整齐"));
+        using var pass = Checks.Cache(Host.Plugin!.WeaponComparison!, "_artVerified", true);
         using var screen = new PuzzleScreen([.. Arrows, ("Submit_Item", KeyCode.E)]);
         var game = BuildComparison(screen, "找出与伤口吻合的凶器", new() { ["p1"] = "匕首", ["p2"] = "擀面杖" });
         // The game moves the frame on Down; submitting compares the framed weapon with the wound.
@@ -716,14 +824,65 @@ public class PuzzleTests(Host host)
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        Assert.Equal([Said(false, "找出与伤口吻合的凶器", L("WeaponComparisonMissingPicture"), F("WeaponComparisonSelection", "匕首"), L("WeaponComparisonHelp"))],
-            host.SpokenSince(mark));
+        Assert.Equal([Said(false, "找出与伤口吻合的凶器", "伤口细长，边缘整齐", F("WeaponComparisonSelection", "匕首"))], host.SpokenSince(mark));
         Assert.Equal([Said(true, "擀面杖")], Press(KeyCode.DownArrow));
         Assert.Equal([Said(false, F("WeaponComparisonBusy", "擀面杖"))], Press(KeyCode.E));
         game.Unmatch.gameObject.SetActive(true);
         game.CanOperate = true;
         game.Unmatch.GetComponent<CanvasGroup>()!.alpha = 1f;
         Assert.Equal([Said(false, "擀面杖，不吻合")], Frame());
+    }
+
+    [Fact]
+    public void ARefusedArtCheckIsHeardAsTheFallbackAndNothingIsDescribed()
+    {
+        host.Describe([.. BookNames, .. BookPages, ("WeaponComparisonWound", "伤口细长，边缘整齐")]);
+        var played = StandIn.Audio.Played.Count;
+        // The fuse box is unavailable on opening, repeat and overview; a move says nothing and sounds no link cue.
+        using (var screen = new PuzzleScreen(Arrows))
+        {
+            var box = BuildFuseBox(screen);
+            box.Link(0, 1);
+            box.Focus(0);
+            screen.OnTap(input => { if (input == "Right") box.Focus(1); });
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(false, L("FuseUnavailable"))], host.SpokenSince(mark));
+            Assert.Empty(Press(KeyCode.RightArrow));
+            Assert.Equal([Said(true, L("FuseUnavailable"))], Press(KeyCode.R));
+            Assert.Equal([Said(true, L("FuseUnavailable"))], Press(KeyCode.F6));
+        }
+        // Book sorting says its ink tones are unavailable, every book is unknown, and a move sounds no tone.
+        using (var screen = new PuzzleScreen(Arrows))
+        {
+            BuildShelf(screen, Books);
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            var unknown = L("BookSortingUnknownBook");
+            Assert.Equal([Said(false, L("BookSortingIntroduction"), L("BookSortingInkUnavailable"), F("BookSortingOrder", string.Join(L("BookSortingSeparator"), unknown, unknown, unknown)),
+                F("BookSortingPosition", 1, unknown), L("BookSortingNotCarrying"))], host.SpokenSince(mark));
+            Assert.Equal([Said(true, F("BookSortingPosition", 2, unknown))], Press(KeyCode.RightArrow));
+        }
+        Assert.Equal(played, StandIn.Audio.Played.Count);
+        // The exhibit book's pages and the weapon comparison's wound are unavailable pictures.
+        using (var screen = new PuzzleScreen(Arrows))
+        {
+            BuildExhibit(screen);
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(false, F("BookLeftPage", L("BookImageUnavailable")), F("BookRightPage", L("BookImageUnavailable")))], host.SpokenSince(mark));
+        }
+        using (var screen = new PuzzleScreen())
+        {
+            BuildComparison(screen, "找出与伤口吻合的凶器", new() { ["p1"] = "匕首" });
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(false, "找出与伤口吻合的凶器", L("WeaponComparisonMissingPicture"), F("WeaponComparisonSelection", "匕首"))], host.SpokenSince(mark));
+        }
     }
 
     // ---- The rules the jobs rest on ----
