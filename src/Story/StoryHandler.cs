@@ -909,8 +909,8 @@ namespace BelbeMex.Story
         }
 
         /// <summary>
-        /// A video caption is spoken only if the caption file matches its hash. The first-frame
-        /// event is only used for owners in _openingVideos.
+        /// A video caption is spoken only if the caption file matches its hash, and only at the
+        /// first frame of an owner in _openingVideos; the player's other events read nothing.
         /// </summary>
         internal void OnVideoEvent(PrevVideoCtrl owner, RenderHeads.Media.AVProVideo.MediaPlayer player, RenderHeads.Media.AVProVideo.MediaPlayerEvent.EventType kind)
         {
@@ -922,12 +922,12 @@ namespace BelbeMex.Story
                 {
                     return;
                 }
-                // A started opening video is registered, so its first frame is used as well.
+                // A started opening video is registered; its caption is read once, at its first frame.
                 if(kind==RenderHeads.Media.AVProVideo.MediaPlayerEvent.EventType.Started)
                 {
                     _openingVideos.Add(owner.GetInstanceID());
                 }
-                if((kind==RenderHeads.Media.AVProVideo.MediaPlayerEvent.EventType.FirstFrameReady && !_openingVideos.Contains(owner.GetInstanceID()))
+                if(kind!=RenderHeads.Media.AVProVideo.MediaPlayerEvent.EventType.FirstFrameReady || !_openingVideos.Remove(owner.GetInstanceID())
                     || !VerifyCaptionAsset(caption))
                 {
                     return;
