@@ -378,9 +378,11 @@ public class MenuTests(Host host)
     }
 
     [Fact]
-    public void TheMenusReadStartUpProgressThenTheTitleAndSystemMenusFocusTheEnvelopeAndTheArtworkFallback()
+    public void TheMenusReadStartUpProgressThenTheTitleWithItsArtworkAndSystemMenusAndFocusTheEnvelope()
     {
+        host.Describe(("MainMenuArtworkDescription", "主菜单背景画面。\n一艘帆船驶向港口。"));
         using var s = new MenuScreen(host);
+        using var pass = Checks.Cache(Plugin.Instance!.Menu!, "_menuArtVerified", true);
         // The game starts with its start-up progress, then hides it.
         var progress = s.StartUp(out var bar);
         Assert.Equal(["正在检查更新。\\n35%"], progress("正在检查更新", "35%"));
@@ -395,11 +397,9 @@ public class MenuTests(Host host)
         // The title fades in, then the game makes its main group interactable.
         Assert.DoesNotContain("开始游戏", s.Show(t.Page));
         var focused = s.After(() => t.Main.interactable = true);
-        // The envelope's help follows the first focus on the closed title, once.
-        Assert.Equal("开始游戏。" + Loc.Get("SecretEnvelopeHelp"), focused.First());
+        // The envelope's help follows the first focus on the closed title, once, then the artwork's description.
+        Assert.Equal(["开始游戏。" + Loc.Get("SecretEnvelopeHelp"), "主菜单背景画面。\\n一艘帆船驶向港口。"], focused.Take(2));
         Assert.Equal(t.Start.gameObject, EventSystem.current!.currentSelectedGameObject);
-        // The artwork's asset hash refuses on the stand-in: no description follows.
-        Assert.DoesNotContain(focused, l => l.StartsWith("主菜单背景画面"));
         Assert.Equal("设置", s.Select(t.Setting).First());
         Assert.Equal(Loc.Get("SecretEnvelope"), s.Select(t.Envelope).First());
         Assert.Equal("开始游戏", s.Select(t.Start).First());
@@ -572,7 +572,7 @@ public class MenuTests(Host host)
     }
 
     [Fact]
-    public void AHintPageReadsItsHintAndWarningThenTheAnswerOnceUncoveredWithTheDiagramsFallback()
+    public void AHintPageReadsItsHintAndWarningThenTheAnswerOnceUncoveredAndItsClueDiagramOnlyWhereTheDiagramsCheckPasses()
     {
         using var s = new MenuScreen(host);
         var h = s.Hint(["线索在书房", "留意钟表"], ["凶手是管家", "c3cecf1c90672d74ba705058da5cf153*"], "查看答案会影响评价");
@@ -585,6 +585,30 @@ public class MenuTests(Host host)
         // The diagram's asset hash refuses on the stand-in: the answer says a picture was not read.
         Assert.Equal(["答案。\\n凶手是管家。\\n" + Loc.Get("ImagesNotRead")], s.After(() => h.Cover.gameObject.SetActive(false)));
         Assert.Equal(["提示。\\n线索在书房。\\n留意钟表。\\n答案。\\n凶手是管家。\\n" + Loc.Get("ImagesNotRead")], s.Step(KeyCode.R));
+        // Passed, the diagram is read as its linked clues by the game's names.
+        using var pass = Checks.Pass(typeof(BelbeMex.Hint.HintAnswerDiagramAccess), "Sources");
+        Assert.Equal(["提示。\\n线索在书房。\\n留意钟表。\\n答案。\\n凶手是管家。\\n线索关联图。\\n线索4经由线索5关联到线索14。\\n线索14经由线索3关联到线索17。\\n" +
+            "线索17经由线索1关联到线索20。\\n线索20经由线索6关联到线索22。\\n线索2经由线索9关联到线索15。\\n线索15经由线索8关联到线索21。\\n" +
+            "线索22经由线索21关联到线索23。\\n线索23经由线索10关联到线索24。\\n线索24经由线索7关联到线索25。"], s.Step(KeyCode.R));
+    }
+
+    [Fact]
+    public void TheDeveloperMessageReadsItsPictureOnceAndTheBracketsStepThroughItsLines()
+    {
+        host.Describe(("DeveloperMessagePicture", "开发者留言图片。\n感谢游玩。\n\n我们下次再见。"));
+        using var s = new MenuScreen(host);
+        using var pass = Checks.Cache(Plugin.Instance!.DeveloperMessage!, "_verified", true);
+        var page = s.View("DeveloperMessage", MenuScreen.Model("HotFix_Project.DeveloperMessage"));
+        var image = s.Add<Image>("message", page.transform);
+        image.sprite = new Sprite { name = "message_cn", rect = new Rect(0, 0, 2048, 922) };
+        s.Input(page.viewModel!);
+        Assert.Equal("开发者留言图片。\\n感谢游玩。\\n我们下次再见。", s.Show(page).Last());
+        Assert.DoesNotContain(s.After(() => image.color = Color.white), l => l.StartsWith("开发者留言图片"));
+        Assert.Equal(["感谢游玩。"], s.Step(KeyCode.RightBracket));
+        Assert.Equal(["我们下次再见。"], s.Step(KeyCode.RightBracket));
+        Assert.Equal(["开发者留言图片。"], s.Step(KeyCode.RightBracket));
+        Assert.Equal(["我们下次再见。"], s.Step(KeyCode.LeftBracket));
+        Assert.Equal(["开发者留言图片。\\n感谢游玩。\\n我们下次再见。"], s.Step(KeyCode.R));
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Il2CppObject = Il2CppSystem.Object;
+using VideoEvent = RenderHeads.Media.AVProVideo.MediaPlayerEvent.EventType;
 
 namespace BelbeMex.Tests;
 
@@ -263,6 +264,27 @@ public class StoryTests(Host host)
         }
     }
 
+    /// <summary>A chapter title picture: its sprite covering its whole texture of the same name.</summary>
+    private static Image TitlePicture(StoryStage stage, GameObject parent, string name, int width, int height)
+    {
+        var image = stage.Add<Image>(name, parent);
+        image.sprite = new Sprite { name = name, texture = new Texture2D { name = name, width = width, height = height }, rect = new Rect(0, 0, width, height) };
+        return image;
+    }
+
+    /// <summary>The 44AFuChiBaoZi timeline: its director under its root, and its first bubble picture (0.75 s to 2.5 s).</summary>
+    private static UnityEngine.Playables.PlayableDirector BubbleTimeline(StoryStage stage)
+    {
+        var root = stage.Node("44AFuChiBaoZi");
+        var director = stage.Add<UnityEngine.Playables.PlayableDirector>("Director", root);
+        var asset = ScriptableObject.CreateInstance<UnityEngine.Playables.PlayableAsset>();
+        asset.name = "44AFuChiBaoZi";
+        director.playableAsset = asset;
+        var bubble = stage.Add<SpriteRenderer>("DHK-31.1", stage.Node("01", stage.Node("GameObject", root)));
+        bubble.sprite = new Sprite { name = "DHK-31.1", texture = new Texture2D { name = "DHK-31.1", width = 663, height = 58 }, rect = new Rect(0, 0, 663, 58) };
+        return director;
+    }
+
     [Fact]
     public void ADialogueLineIsSpokenAsSpeakerAndLineWhenItPlaysAndGRepeatsIt()
     {
@@ -376,18 +398,23 @@ public class StoryTests(Host host)
     }
 
     [Fact]
-    public void TheOpeningVideoAsksForItsCaptionWhichTheStandInFileRefuses()
+    public void TheOpeningVideoReadsItsCaptionOnceAtItsFirstFrameAndF6ReadsItAgain()
     {
+        host.Describe(("OpeningHeadphonesCN", "开场视频：戴上耳机。"));
+        using var pass = Checks.Pass(typeof(Story.StoryHandler), "VerifyCaptionAsset", [typeof(string), typeof(string)]);
         using var stage = new StoryStage();
         var video = stage.Add<PrevVideoCtrl>("Opening");
         video.mplayer = stage.Add<RenderHeads.Media.AVProVideo.MediaPlayer>("Player", video.gameObject);
         video.OfflinePath = "Video/videoasset_assets_videoasset_pv_mp4.mp4";
         video.mplayer.m_VideoPath = "file:///cache/videoasset_assets_videoasset_pv_mp4.mp4";
         stage.Show();
-        var log = host.LogMark();
-        Assert.Equal(["SPEAK  " + Loc.Get("MissingMediaCaption")], Frame(() =>
-            video.OnVideoEvent(video.mplayer, RenderHeads.Media.AVProVideo.MediaPlayerEvent.EventType.Started, RenderHeads.Media.AVProVideo.ErrorCode.None)));
-        Assert.Contains(host.LogSince(log), line => line.Contains("STORY_CAPTION_ASSET_MISMATCH asset=shanhelvtan_Data/StreamingAssets/yoo/VideoAsset/videoasset_assets_videoasset_pv_mp4.mp4"));
+        // The player raises its events as it opens, plays and ends the video.
+        string[] Events(params VideoEvent[] kinds) =>
+            Frame(() => { foreach (var kind in kinds) video.OnVideoEvent(video.mplayer, kind, RenderHeads.Media.AVProVideo.ErrorCode.None); });
+        Assert.Empty(Events(VideoEvent.MetaDataReady, VideoEvent.ReadyToPlay, VideoEvent.Started));
+        Assert.Equal(["SPEAK  开场视频：戴上耳机。"], Events(VideoEvent.FirstFrameReady));
+        Assert.Equal(["SPEAK! 开场视频：戴上耳机。"], Press(KeyCode.F6));
+        Assert.Empty(Events(VideoEvent.FinishedPlaying, VideoEvent.Closing));
     }
 
     [Fact]
@@ -610,21 +637,19 @@ public class StoryTests(Host host)
     }
 
     [Fact]
-    public void ASpeechBubblePictureOnATimelineAsksForItsDescriptionWhichTheStandInBundleRefuses()
+    public void ASpeechBubblePictureOnATimelineIsDescribedOnceWhenTheTimelineReachesItAndF6ReadsItAgain()
     {
+        host.Describe(("BubbleArtwork29", "气泡：阿福说包子真香。"));
+        using var pass = Checks.Pass(typeof(BubbleArtwork.BubbleArtworkHandler), "Verify");
         using var stage = new StoryStage();
-        var director = stage.Add<UnityEngine.Playables.PlayableDirector>("Director", stage.Node("44AFuChiBaoZi"));
-        var asset = ScriptableObject.CreateInstance<UnityEngine.Playables.PlayableAsset>();
-        asset.name = "44AFuChiBaoZi";
-        director.playableAsset = asset;
+        var director = BubbleTimeline(stage);
         stage.Show();
-        var log = host.LogMark();
         try
         {
-            Assert.Equal(["SPEAK  " + Loc.Get("MissingMediaCaption")], Frame(director.Play));
-            Assert.Contains(host.LogSince(log), line => line.Contains("BUBBLE_ARTWORK_ASSET_MISMATCH asset=shanhelvtan_Data/StreamingAssets/yoo/MainAsset/mainasset_assets_scene_chapter_1_2_c1_scene_cangshi.bundle"));
-            // No description is read when the timeline reaches the first bubble.
-            Assert.Empty(Frame(() => director.time = 1.0));
+            Assert.Empty(Frame(director.Play));
+            Assert.Equal(["SPEAK  气泡：阿福说包子真香。"], Frame(() => director.time = 1.0));
+            Assert.Empty(Frame(() => director.time = 1.5));
+            Assert.Equal(["SPEAK! 气泡：阿福说包子真香。"], Press(KeyCode.F6));
         }
         finally { director.Stop(); }
     }
@@ -689,21 +714,39 @@ public class StoryTests(Host host)
     }
 
     [Fact]
-    public void AChapterTitlePictureAsksForItsDescriptionOnceForItsBundleWhichTheStandInRefuses()
+    public void AChapterTitlePictureIsDescribedOnceItFadesInAndF6ReadsItAgain()
+    {
+        host.Describe(("ArtworkChapterOneCN", "第一章标题：雾中港口。"));
+        using var pass = Checks.Pass(typeof(Story.StoryHandler), "VerifyCaptionAsset", [typeof(string), typeof(string)]);
+        using var stage = new StoryStage();
+        var group = stage.Add<CanvasGroup>("TitleGroup");
+        group.alpha = 0;
+        TitlePicture(stage, group.gameObject, "title1", 1130, 429);
+        Assert.Empty(Frame(stage.Show));
+        Assert.Equal(["SPEAK  第一章标题：雾中港口。"], Frame(() => group.alpha = 1));
+        Assert.Empty(Frame(() => { group.alpha = 0; group.alpha = 1; }));
+        Assert.Equal(["SPEAK! 第一章标题：雾中港口。"], Press(KeyCode.F6));
+    }
+
+    [Fact]
+    public void ARefusedCaptionCheckSaysTheCaptionIsMissingOncePerBundleAndDescribesNothing()
     {
         using var stage = new StoryStage();
-        Image Picture(string name, int width, int height)
-        {
-            var texture = new Texture2D { name = name, width = width, height = height };
-            var image = stage.Add<Image>(name);
-            image.sprite = new Sprite { name = name, texture = texture, rect = new Rect(0, 0, width, height) };
-            return image;
-        }
-        Picture("title1", 1130, 429);
+        var group = stage.Add<CanvasGroup>("TitleGroup");
+        TitlePicture(stage, group.gameObject, "title1", 1130, 429);
         var log = host.LogMark();
         Assert.Equal(["SPEAK  " + Loc.Get("MissingMediaCaption")], Frame(stage.Show));
         Assert.Contains(host.LogSince(log), line => line.Contains("STORY_CAPTION_ASSET_MISMATCH asset=shanhelvtan_Data/StreamingAssets/yoo/MainAsset/mainasset_assets_art_amu_timeline.bundle"));
-        // Another title from the same bundle is not checked or announced again.
-        Assert.Empty(Frame(() => Picture("title3", 1134, 475)));
+        // Another title from the same bundle is not checked or announced again; neither is described as it fades in.
+        Assert.Empty(Frame(() => { TitlePicture(stage, group.gameObject, "title3", 1134, 475); group.alpha = 0; group.alpha = 1; }));
+        // A bubble timeline's bundle refuses alike: its bubble is not described when the timeline reaches it.
+        var director = BubbleTimeline(stage);
+        try
+        {
+            Assert.Equal(["SPEAK  " + Loc.Get("MissingMediaCaption")], Frame(director.Play));
+            Assert.Contains(host.LogSince(log), line => line.Contains("BUBBLE_ARTWORK_ASSET_MISMATCH asset=shanhelvtan_Data/StreamingAssets/yoo/MainAsset/mainasset_assets_scene_chapter_1_2_c1_scene_cangshi.bundle"));
+            Assert.Empty(Frame(() => director.time = 1.0));
+        }
+        finally { director.Stop(); }
     }
 }
