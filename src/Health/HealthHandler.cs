@@ -25,6 +25,7 @@ namespace BelbeMex.Health
         internal HealthHandler(TolkSpeech speech, Action<string> log, bool diagnostics) { _speech = speech; _log = log; _diagnostics = diagnostics; }
         internal void OnEnabled(BaseView page) => Guard(() =>
         {
+            if (page.viewModel == null || UiAccess.StaticValue("HotFix_Project.UIHPManager", "healthBar")?.Pointer != page.viewModel.Pointer) return;
             _page = page; _group = page.bgGroup; _heads = UiAccess.StaticValue("HotFix_Project.UIHPManager", "healHeadRoot")?.TryCast<CanvasGroup>();
         });
         internal void OnDisabled(BaseView page) { if (_page?.Pointer == page.Pointer) Reset(); }

@@ -946,6 +946,10 @@ public class BagTests(Host host) : IDisposable
         Assert.Equal("SPEAK  体力 2/5", After(() => { health.Health(2); health.Bar.bgGroup!.alpha = 1f; }).Last());
         health.Model["preHealEffectIE"] = Model("HealPreview", ("preCount", 1));
         Assert.Equal("SPEAK! 体力 2/5；将消耗 1 点体力", Press(KeyCode.H).Last());
+        var other = screen.View("BagPanel", Model("BagPanel", ("isTempHidden", false)));
+        Assert.Equal("SPEAK! 体力 2/5；将消耗 1 点体力", Press(KeyCode.H).Last());
+        other.gameObject.SetActive(false);
+        Assert.Equal("SPEAK! 体力 2/5；将消耗 1 点体力", Press(KeyCode.H).Last());
         health.Health(4, slots: false);
         Assert.Equal("SPEAK! 体力暂时无法读取。", Press(KeyCode.H).Last());
     }
