@@ -273,7 +273,7 @@ internal sealed partial class FavoritesHandler
         // Skips selection changes caused by keyboard navigation; those are read through
         // OnNativeBrowse instead.
         if (!current || UiAccess.KeyboardNavigationActive(system)
-              && VirtualControllerManager.Ins.Changed(system?.m_FirstSelected, current)) return;
+              && InputControlResolver.Changed(system?.m_FirstSelected, current)) return;
         Schedule();
     });
     private void OnNativeBrowse(string input) => Guard(() =>

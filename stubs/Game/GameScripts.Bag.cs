@@ -13,9 +13,6 @@ namespace BasicFunction
     {
         /// <summary>Raised with the operation name when one of its keys goes down (and, in the game, while it repeats).</summary>
         public Il2CppSystem.Action<string>? EventCommonOperate;
-
-        /// <summary>Whether the selection now differs from the one given (the one the page started on).</summary>
-        public bool Changed(GameObject? first, GameObject? current) => first != current;
     }
 }
 

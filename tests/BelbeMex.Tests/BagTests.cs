@@ -745,6 +745,10 @@ public class BagTests(Host host) : IDisposable
         Assert.Equal("SPEAK  怀表。\\n停在三点的怀表。", After(() => log.Open(screen, "怀表", "停在三点的怀表", false)).Last());
         Assert.Equal("SPEAK  怀表", After(() => { log.Detail.gameObject.SetActive(false); screen.Input(log.Bag, log.Window, log.Log); }).Last());
         Assert.Equal("SPEAK! 未解锁", Press(KeyCode.DownArrow).Last());
+        UnityEngine.EventSystems.EventSystem.current!.m_FirstSelected = log.Entries[0].gameObject;
+        Assert.Equal("SPEAK  怀表", After(() => log.Entries[0].Select()).Last());
+        Assert.Empty(After(() => log.Entries[1].Select()));
+        UnityEngine.EventSystems.EventSystem.current.m_FirstSelected = null;
         Assert.Equal("SPEAK  史实。\\n旧报纸。", After(() => { log.Log.gameObject.SetActive(false); screen.Input(log.Bag, log.Window); log.Facts[0].Select(); }).Last());
     }
 
