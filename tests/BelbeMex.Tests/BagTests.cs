@@ -452,12 +452,22 @@ internal sealed class BagScreen : IDisposable
         }
 
         /// <summary>A detail page opening beside the collection over its hidden list.</summary>
-        public static BaseView Detail(BagScreen screen, string script)
+        public static BaseView Detail(BagScreen screen, string script, params (string Name, object? Value)[] fields)
         {
-            var detail = screen.View(script, Model(script), active: false);
+            var detail = screen.View(script, Model(script, fields), active: false);
             Text(detail, "titleText", string.Empty);
             Text(detail, "detailText", string.Empty);
             return detail;
+        }
+
+        /// <summary>The game opening a detail over its hidden list and writing its title and text.</summary>
+        public static void Open(BagScreen screen, BaseView list, BaseView detail, string title, string text)
+        {
+            list.gameObject.SetActive(false);
+            detail.gameObject.SetActive(true);
+            screen.Input(detail);
+            detail.Binding<TMP_Text>("titleText")!.text = title;
+            detail.Binding<TMP_Text>("detailText")!.text = text;
         }
     }
 
@@ -832,14 +842,7 @@ public class BagTests(Host host) : IDisposable
 
         Assert.Contains("SPEAK  结局一览。\\n真相大白，已达成。", Show(screen));
         Assert.Equal("SPEAK! 迷雾未散，未达成", Press(KeyCode.DownArrow).Last());
-        Assert.Equal("SPEAK  迷雾未散。\\n雾中的真相无人知晓。", After(() =>
-        {
-            list.gameObject.SetActive(false);
-            detail.gameObject.SetActive(true);
-            screen.Input(detail);
-            detail.Binding<TMP_Text>("titleText")!.text = "迷雾未散";
-            detail.Binding<TMP_Text>("detailText")!.text = "雾中的真相无人知晓";
-        }).Last());
+        Assert.Equal("SPEAK  迷雾未散。\\n雾中的真相无人知晓。", After(() => Collection.Open(screen, list, detail, "迷雾未散", "雾中的真相无人知晓")).Last());
     }
 
     [Fact]
@@ -856,14 +859,29 @@ public class BagTests(Host host) : IDisposable
 
         Assert.Contains("SPEAK  成就。\\n初次见面，已解锁。", Show(screen));
         Assert.Equal("SPEAK! 名侦探，未解锁", Press(KeyCode.DownArrow).Last());
-        Assert.Equal("SPEAK  名侦探。\\n解开所有案件。", After(() =>
-        {
-            list.gameObject.SetActive(false);
-            detail.gameObject.SetActive(true);
-            screen.Input(detail);
-            detail.Binding<TMP_Text>("titleText")!.text = "名侦探";
-            detail.Binding<TMP_Text>("detailText")!.text = "解开所有案件";
-        }).Last());
+        Assert.Equal("SPEAK  名侦探。\\n解开所有案件。", After(() => Collection.Open(screen, list, detail, "名侦探", "解开所有案件")).Last());
+    }
+
+    /// <summary>An achievement's detail opened over the hidden list, with its stamp and the count the game keeps.</summary>
+    private BaseView Stamped(BagScreen screen, int count)
+    {
+        var collection = new Collection(screen);
+        var list = collection.Open(screen, "achievementPanel", "AchievementPanel");
+        var detail = Collection.Detail(screen, "AchievementDetailPanel", ("count", count));
+        Button(detail, "stampBtn").onClick.AddListener(() => detail.viewModel!.TryCast<ILTypeInstance>()!["count"] = Box(count + 1));
+        Show(screen);
+        After(() => Collection.Open(screen, list, detail, "名侦探", "解开所有案件"));
+        return detail;
+    }
+
+    [Fact]
+    public void TheStampOnAnAchievementsDetailSaysItsCountOnF6AndIsPressedWithF4()
+    {
+        using var screen = new BagScreen();
+        using var pass = Checks.Cache(Host.Plugin!.HiddenEntries!, "_stampAssets", true);
+        Stamped(screen, 2);
+        Assert.Equal("SPEAK! 已盖章 2 次", Press(KeyCode.F6).Last());
+        Assert.Equal("SPEAK! 已盖章 3 次", Press(KeyCode.F4).Last());
     }
     /// <summary>The ending-obtained notice, closed, with its title and detail still to be written.</summary>
     private static (BaseView View, TMP_Text Title, TMP_Text Detail) Notice(BagScreen screen)
@@ -1174,22 +1192,11 @@ public class BagTests(Host host) : IDisposable
     public void TheStampStaysUnavailableWhileTheGamesAssetCheckRefuses()
     {
         using var screen = new BagScreen();
-        var collection = new Collection(screen);
-        var list = collection.Open(screen, "achievementPanel", "AchievementPanel");
-        var detail = Collection.Detail(screen, "AchievementDetailPanel");
-        Button(detail, "stampBtn");
-        Show(screen);
-        After(() =>
-        {
-            list.gameObject.SetActive(false);
-            detail.gameObject.SetActive(true);
-            screen.Input(detail);
-            detail.Binding<TMP_Text>("titleText")!.text = "名侦探";
-            detail.Binding<TMP_Text>("detailText")!.text = "解开所有案件";
-        });
+        var detail = Stamped(screen, 2);
         Assert.Contains(host.LogSince(0), l => l.Contains("SECRET_STAMP_ASSET_MISMATCH"));
         Assert.Equal("SPEAK! 当前无法使用。", Press(KeyCode.F4).Last());
         Assert.Equal("SPEAK! 当前无法使用。", Press(KeyCode.F6).Last());
+        Assert.Equal(2, detail.Value("count").Unbox<int>());
     }
 
     [Fact]
