@@ -160,7 +160,7 @@ public sealed class ModHost(nint pointer) : MonoBehaviour(pointer)
         // flags are set, the first in this chain wins, so stop beats coordinates, coordinates
         // beats target browsing, and overview comes last.
         var explorationKey = stop ? KeyCode.F7 : coordinates ? KeyCode.V : targetPrevious ? KeyCode.LeftBracket
-            : targetNext ? KeyCode.RightBracket : targetRepeat ? KeyCode.Backslash : overview ? KeyCode.F8 : KeyCode.None;
+            : targetNext ? KeyCode.RightBracket : targetRepeat ? KeyCode.Backslash : overview ? KeyCode.F6 : KeyCode.None;
         if (Plugin.Instance?.Exploration?.OnShortcut(explorationKey, false) == true) return;
         if (Plugin.Instance?.Testimony?.OnShortcut(overview, stop) == true) return;
         if (Plugin.Instance?.BubbleArtwork?.OnShortcut(overview, stop) == true) return;

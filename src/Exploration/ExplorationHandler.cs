@@ -797,6 +797,7 @@ internal sealed partial class ExplorationHandler
                 && UiAccess.Binding<Text>(_panel!, "text") is { } label)
             {
                 Speak(StoryText.Clean(label.text), false);
+                if (Plugin.Instance?.Terrain?.Current() is { Length: > 0 } terrain) Speak(terrain, true);
                 handled = true;
                 return;
             }
@@ -819,7 +820,7 @@ internal sealed partial class ExplorationHandler
                 TraceAuto("EXPLORATION_REPEAT_TAP mode=" + (_audio.IsActive ? "playback" : "speech"));
                 return;
             }
-            var moving = _category != 0 || previous;
+            var moving = categories;
             if (moving)
             {
                 _audio.Stop();
@@ -832,23 +833,11 @@ internal sealed partial class ExplorationHandler
                 Speak(Loc.Get("ExplorationNoCategoryTargets"), false);
                 return;
             }
-            var current = _category == 0
-                ? UiAccess.Active(_panel)
-                    ? candidates.FirstOrDefault(target => target.Identity == _selected)
-                    : null
-                : candidates[(candidates.FindIndex(target => target.Identity == _selected) + 1 + candidates.Count)
-                    % candidates.Count];
+            var index = candidates.FindIndex(target => target.Identity == _selected);
+            var current = candidates[moving ? (index + 1) % candidates.Count : ExplorationText.Next(index, candidates.Count, previous)];
+            _selected = current.Identity;
             if (moving)
-            {
                 Speak(string.Format(Loc.Get("ExplorationCategory"), Loc.Get(ExplorationText.CategoryLabel(_category))), false);
-                if (current == null)
-                    return;
-            }
-            else if (current == null)
-            {
-                Speak(Loc.Get("ExplorationSelectionLost"), false);
-                return;
-            }
             Speak(current.Text, false);
             ReportAudioFailure(_audio.Play(current.Position));
         });

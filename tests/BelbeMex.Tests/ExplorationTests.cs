@@ -611,25 +611,29 @@ public class ExplorationTests(Host host)
         var audio = StandIn.Audio.Played.Count;
         EventSystem.current!.SetSelectedGameObject(butler.gameObject, null);
         Assert.Equal(["SPEAK! 管家，未对话，右侧，距离 10"], Press(KeyCode.DownArrow));
-        Assert.Equal(["SPEAK! 管家，未对话，右侧，距离 10"], Press(KeyCode.RightBracket));
+        // The brackets step from the selected target, nearest first, and keep the one read.
+        Assert.Equal(["SPEAK! 书架，未调查，左侧，距离 20"], Press(KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! 管家，未对话，右侧，距离 10"], Press(KeyCode.LeftBracket));
         var cues = PlayedSince(audio);
-        Assert.Equal(2, cues.Length);
-        Assert.All(cues, cue => Assert.Equal((Prompt, new Vector3(10, 0)), (cue.DataLength, cue.Position!.Value)));
+        Assert.All(cues, cue => Assert.Equal(Prompt, cue.DataLength));
+        Assert.Equal([new Vector3(10, 0), new Vector3(-20, 0), new Vector3(10, 0)], cues.Select(cue => cue.Position!.Value));
 
         // The categories, previous from all targets: the story points (none here), the others;
-        // then next: the story points again and, past them, the talks after the selected one.
+        // then next: the story points again and, past them, the talks; a bracket steps within one.
         var none = "SPEAK! " + Localization.Loc.Get("ExplorationNoCategoryTargets");
         Assert.Equal([none], Press(KeyCode.LeftControl, KeyCode.LeftBracket));
         Assert.Equal(["SPEAK! 分类：其他", "SPEAK! 木箱，左侧，距离 5"], Press(KeyCode.LeftControl, KeyCode.LeftBracket));
         Assert.Equal([none], Press(KeyCode.LeftControl, KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! 分类：对话", "SPEAK! 管家，未对话，右侧，距离 10"], Press(KeyCode.LeftControl, KeyCode.RightBracket));
         audio = StandIn.Audio.Played.Count;
-        Assert.Equal(["SPEAK! 分类：对话", "SPEAK! 花匠，未对话，左侧，距离 30"], Press(KeyCode.LeftControl, KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! 花匠，未对话，左侧，距离 30"], Press(KeyCode.RightBracket));
         Assert.Equal(new Vector3(-30, 0), PlayedSince(audio).Single().Position);
 
-        // Backslash sounds the last cue again; V reads the coordinates the list shows.
+        // Backslash and the overview key sound the last cue again; V reads the coordinates the list shows.
         audio = StandIn.Audio.Played.Count;
         Assert.Empty(Press(KeyCode.Backslash));
-        Assert.Equal(new Vector3(-30, 0), PlayedSince(audio).Single().Position);
+        Assert.Empty(Press(KeyCode.F6));
+        Assert.Equal([new Vector3(-30, 0), new Vector3(-30, 0)], PlayedSince(audio).Select(cue => cue.Position!.Value));
         Assert.Equal(["SPEAK! 坐标 12, 30"], Press(KeyCode.V));
     }
 
@@ -671,10 +675,10 @@ public class ExplorationTests(Host host)
     }
 
     [Fact]
-    public void TheTerrainUnderThePlayerIsSpokenWhenItChanges()
+    public void TheTerrainUnderThePlayerIsSpokenWhenItChangesAndAgainAfterAStopOnceThePositionIsRead()
     {
-        using var world = new Screens();
-        var player = world.Player(Vector2.zero);
+        using var map = new Screens.Map();
+        var (world, player) = (map.World, PlayerMain.Ins!);
         player.Basic!.m_mainSpine = world.Node("Spine", player.transform);
         var spine = Model("HotFix_Project.CRISceneSpine", ("skeletonAnimation", player.Basic.m_mainSpine.AddComponent<SpriteRenderer>()),
             ("CRILandType", Box((CRILandType)4)));
@@ -686,6 +690,14 @@ public class ExplorationTests(Host host)
         // A type without a name says nothing; the known one after it is spoken again.
         spine["CRILandType"] = Box((CRILandType)1);
         Assert.Empty(Poll());
+        spine["CRILandType"] = Box((CRILandType)2);
+        Assert.Equal(["SPEAK  泥土地"], Poll());
+
+        // The stop key silences the changes until V reads the position with the terrain.
+        host.Press(KeyCode.LeftControl);
+        spine["CRILandType"] = Box((CRILandType)4);
+        Assert.Empty(Poll());
+        Assert.Equal(["SPEAK! 坐标 12, 30", "SPEAK  石板地"], Press(KeyCode.V));
         spine["CRILandType"] = Box((CRILandType)2);
         Assert.Equal(["SPEAK  泥土地"], Poll());
     }
@@ -939,7 +951,6 @@ public class ExplorationTests(Host host)
         gardener.Binding<Button>("button")!.onClick.AddListener(() => clicked.Add("花匠"));
         map.Show();
         host.Frame();
-        Assert.Equal(["SPEAK! " + Say("ExplorationSelectionLost")], Press(KeyCode.RightBracket));
 
         // The game submits the selected item's button: out of range it is held back, in range it goes through.
         EventSystem.current!.SetSelectedGameObject(gardener.gameObject, null);
@@ -947,6 +958,6 @@ public class ExplorationTests(Host host)
         EventSystem.current.SetSelectedGameObject(butler.gameObject, null);
         butler.Binding<Button>("button")!.onClick.Invoke();
         Assert.Equal(["管家"], clicked);
-        Assert.Equal(["SPEAK! 管家，未对话，右侧，距离 10"], Press(KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! 花匠，未对话，左侧，距离 30"], Press(KeyCode.RightBracket));
     }
 }
