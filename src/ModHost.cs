@@ -125,7 +125,7 @@ public sealed class ModHost(nint pointer) : MonoBehaviour(pointer)
         if (Plugin.Instance?.Unlocking?.OnShortcut(repeat, stop) == true) return;
         if (Plugin.Instance?.DeductiveInference?.OnShortcut(overview, stop) == true) return;
         if (Plugin.Instance?.Stealth?.OnShortcut(overview, stop) == true) return;
-        if (Plugin.Instance?.ClueRelevance?.OnShortcut(repeat, overview, stop, targetPrevious, targetNext, selectedContext: false, currentOnly: targetRepeat) == true) return;
+        if (Plugin.Instance?.ClueRelevance?.OnShortcut(repeat, overview, stop, targetPrevious, targetNext, browseRepeat: false, activate: targetRepeat) == true) return;
         if (Plugin.Instance?.LockPicking?.OnShortcut(repeat, overview, stop) == true) return;
         if (Plugin.Instance?.TrickDeduction?.OnShortcut(repeat, overview, stop) == true) return;
         if (Plugin.Instance?.Running?.OnShortcut(repeat, overview, stop) == true) return;

@@ -589,25 +589,25 @@ internal sealed partial class ClueRelevanceHandler
         Reserved(KeyCode.F7) ? "" : Loc.Get("ClueRelevanceStopHelp")
     ], "\n");
 
-    internal bool OnShortcut(bool repeat, bool overview, bool stop, bool previous = false, bool next = false, bool selectedContext = false, bool currentOnly = false)
+    internal bool OnShortcut(bool repeat, bool overview, bool stop, bool previous = false, bool next = false, bool browseRepeat = false, bool activate = false)
     {
         var handled = false;
         Guard(() =>
         {
-            if (!(repeat || overview || stop || previous || next || selectedContext || currentOnly)) return;
-            if (currentOnly) SelectionTrace("selection_key_received");
-            if (!Foreground()) { if (currentOnly) SelectionTrace("reject=foreground"); return; }
+            if (!(repeat || overview || stop || previous || next || browseRepeat || activate)) return;
+            if (activate) SelectionTrace("selection_key_received");
+            if (!Foreground()) { if (activate) SelectionTrace("reject=foreground"); return; }
             // Stop is checked first, then selection. Browse repeat and select share the backslash
             // key.
-            var key = stop ? KeyCode.F7 : currentOnly ? KeyCode.Backslash : previous ? KeyCode.LeftBracket : next ? KeyCode.RightBracket : selectedContext ? KeyCode.Backslash : overview ? KeyCode.F6 : KeyCode.R;
+            var key = stop ? KeyCode.F7 : activate ? KeyCode.Backslash : previous ? KeyCode.LeftBracket : next ? KeyCode.RightBracket : browseRepeat ? KeyCode.Backslash : overview ? KeyCode.F6 : KeyCode.R;
             handled = true;
             // A key the game reserves for itself is still marked handled so it is not passed on
             // elsewhere, but nothing is done with it.
-            if (Reserved(key)) { if (currentOnly) SelectionTrace("reject=native_key_reserved"); return; }
+            if (Reserved(key)) { if (activate) SelectionTrace("reject=native_key_reserved"); return; }
             if (stop) { Stop(); return; }
-            if (!currentOnly) _selectionReadOwner = IntPtr.Zero;
-            _stopped = false; _repeat = repeat; _overview = overview; _browse = previous ? -1 : next ? 1 : 0; _browseRepeat = selectedContext; _activate = currentOnly;
-            if (currentOnly) SelectionTrace("selection_scheduled");
+            if (!activate) _selectionReadOwner = IntPtr.Zero;
+            _stopped = false; _repeat = repeat; _overview = overview; _browse = previous ? -1 : next ? 1 : 0; _browseRepeat = browseRepeat; _activate = activate;
+            if (activate) SelectionTrace("selection_scheduled");
             Request();
         });
         return handled;
