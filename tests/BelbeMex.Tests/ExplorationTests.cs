@@ -234,7 +234,7 @@ internal sealed class Screens : IDisposable
         internal readonly Slider Progress;
         internal readonly Il2CppSystem.Collections.Generic.List<Object> Areas = new();
 
-        internal SearchPage()
+        internal SearchPage(string sprite = "StandInPicture")
         {
             var data = Model("HotFix_Project.LittleGameXianChangKanChaData", ("HotAreas", Areas));
             data.Type.Method("InRange", 2, (_, args) =>
@@ -251,7 +251,7 @@ internal sealed class Screens : IDisposable
             Page = World.View("LittleGameNewKanChaManager", model);
             var picture = World.Add<Image>("ContentImage", Page.transform);
             picture.rectTransform.sizeDelta = new Vector2(800, 600);
-            picture.sprite = new Sprite { name = "StandInPicture" };
+            picture.sprite = new Sprite { name = sprite };
             Cursor = World.Add<RectTransform>("GamePadCursor", Page.transform);
             Progress = World.Add<Slider>("ProcessSlider", World.Node("ShowProcess", Page.transform).transform);
             model.Type.Method("OnVirtualCursorPositionChangeEvent", 1, (_, args) =>
@@ -463,15 +463,18 @@ internal sealed class Screens : IDisposable
         internal readonly RectTransform Cursor, Confirm;
         internal bool KeyboardMode = true;
 
-        internal PointPage()
+        /// <summary>A stand-in picture, or the named one as the game's atlas holds it: its whole 1516 × 801 texture.</summary>
+        internal PointPage(string? name = null)
         {
             Model = Model("HotFix_Project.LittleGameGuanJianWeiZhi_ManagerVM", ("gameState", Box(0)), ("m_answerPos", Box(Vector2.zero)),
                 ("indicatorController", Model("HotFix_Project.MiniGameIndicatorController", ("virtualMousePosition", null))));
-            Model.Type.Method("get_IsKeyCtrl", 0, (_, _) => Box(KeyboardMode));
+            Model.Type.Method("get_IsKeyCtrl", 0, (_, _) => Box(KeyboardMode))
+                .Method("OnVirtualCursorPositionChangeEvent", 1, (_, args) => { Cursor.anchoredPosition = args[0]!.Unbox<Vector3>(); return Box(true); });
             Page = World.View("LittleGameGuanJianWeiZhi_Manager", Model);
             var picture = World.Add<Image>("ContentImage", Page.transform);
-            picture.rectTransform.sizeDelta = new Vector2(800, 600);
-            picture.sprite = new Sprite { name = "StandInPicture" };
+            picture.rectTransform.sizeDelta = name is null ? new Vector2(800, 600) : new Vector2(1516, 801);
+            picture.sprite = name is null ? new Sprite { name = "StandInPicture" }
+                : new Sprite { name = name, rect = new Rect(0, 0, 1516, 801), texture = new Texture2D { name = name, width = 1516, height = 801 } };
             Cursor = World.Add<RectTransform>("GamePadCursor", Page.transform, new Vector2(0, 150));
             var caption = World.Add<UiAutoBgText>("titleText", Page.transform);
             caption.textMesh = World.Text("Text", "找出凶器藏匿的位置", caption.transform);
@@ -490,6 +493,51 @@ internal sealed class Screens : IDisposable
             var button = World.Add<Button>(caption, Confirm.transform);
             World.Text("Text", caption, button.transform);
             return button;
+        }
+
+        public void Dispose() => World.Dispose();
+    }
+
+    /// <summary>
+    /// The clue board in its one flow: clues under the nodes root, the info panel holding the two
+    /// selections and their names, and the drawn links.
+    /// </summary>
+    internal sealed class ClueBoard : IDisposable
+    {
+        internal readonly Screens World = new();
+        internal readonly BaseView Page;
+        internal readonly ILTypeInstance Info, Flow;
+        internal readonly UILineRenderer Links;
+        internal readonly TMPro.TextMeshProUGUI First, Second;
+        private readonly RectTransform _clues;
+
+        internal ClueBoard()
+        {
+            Flow = Model("HotFix_Project.VisualStateMachine", ("path", (Il2CppSystem.String)"Chapter_5_2/四推"), ("name", (Il2CppSystem.String)"线索关联小游戏"));
+            var model = Model("HotFix_Project.MiniGames.LittleGame_ClueRelevance",
+                ("<CurState>k__BackingField", Model("HotFix_Project.VisualState", ("GUID", (Il2CppSystem.String)"8"), ("ParentVSM", Flow))));
+            model.Type.Method("get_IsGamePadKeyboardMode", 0, (_, _) => Box(false));
+            Page = World.View("MiniGames.LittleGame_ClueRelevance", model);
+            Page.gameObject.name = "线索关联";
+            Info = Model("HotFix_Project.MiniGames.ClueRelevanceInfo", ("firstSelect", null), ("secondSelect", null), ("floatNode", null));
+            var info = Open(World.View("ClueRelevanceInfo", Info, Page.transform));
+            (First, Second) = (World.Text("name_1", "", info.transform), World.Text("name_2", "", info.transform));
+            info.Bind("name_1", First).Bind("name_2", Second);
+            _clues = World.Add<RectTransform>("nodesRoot", Page.transform);
+            Links = World.Add<UILineRenderer>("lineFixedRenderer", Page.transform);
+            // The board's mark, at its centre; offsets are read from it as shares of the board.
+            ((RectTransform)Page.transform).sizeDelta = new Vector2(1920, 1080);
+            Page.Bind("nodesRoot", _clues).Bind("infoPanel", info.gameObject).Bind("lineFixedRenderer", Links)
+                .Bind("selectPosMark", World.Add<RectTransform>("selectPosMark", Page.transform));
+        }
+
+        /// <summary>A revealed clue, 100 units across, at a place on the board.</summary>
+        internal ILTypeInstance Clue(string name, Vector2 at)
+        {
+            var model = Model("HotFix_Project.MiniGames.ClueRelevanceNode", ("_curState", Box(0)), ("nameText", null));
+            var view = Open(World.View("ClueRelevanceNode", model, _clues.transform, at));
+            model["nameText"] = World.Text("name", name, view.transform);
+            return model;
         }
 
         public void Dispose() => World.Dispose();
@@ -744,19 +792,37 @@ public class ExplorationTests(Host host)
     /// </summary>
     private static string Lines(params string[] lines) => string.Join("\\n", lines.Where(line => line.Length > 0));
 
+    /// <summary>The area names the add-on keeps for a verified search picture, as its check would cache them.</summary>
+    private static IDisposable SearchNames(string picture) => Checks.Cache(Host.Plugin!.Investigation!, "_names",
+        ((Dictionary<string, Investigation.InvestigationNames.Page>)HarmonyLib.AccessTools.Field(typeof(Investigation.InvestigationNames), "Pages").GetValue(null)!)
+            .Values.First(page => page.Sprite == picture));
+
     [Fact]
     public void ThePictureSearchReadsTheAreaUnderTheCursorJumpsBetweenAreasChecksWithF4AndGivesProgress()
     {
-        using var page = new Screens.SearchPage();
+        host.Describe(("InvestigationVisualTablePaper", "桌上的纸"), ("InvestigationVisualBrownBottle", "棕色药瓶"));
+        using var page = new Screens.SearchPage("C0_Icon_Game_ShiYanTai");
         page.Area(new Vector2(200, 0));
         page.Area(new Vector2(-200, 0));
         Open(page.Page);
+        using var names = SearchNames("C0_Icon_Game_ShiYanTai");
         // The page's help is empty in this build's texts (its guidance went to the help panel).
         Assert.Equal(["SPEAK  现场调查"], Frame());
+        Assert.Equal(["SPEAK! 桌上的纸"], Press(KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! 棕色药瓶"], Press(KeyCode.LeftBracket));
+        Assert.Equal(["SPEAK  棕色药瓶，已调查"], Press(KeyCode.F4));
+        Assert.Equal(["SPEAK! " + Lines("棕色药瓶，已调查。", "调查进度 50%")], Press(KeyCode.R));
+    }
+
+    [Fact]
+    public void ThePictureSearchNamesItsAreasByDirectionWhileThePictureIsNotVerified()
+    {
+        host.Describe(("InvestigationVisualTablePaper", "桌上的纸"));
+        using var page = new Screens.SearchPage("C0_Icon_Game_ShiYanTai");
+        page.Area(new Vector2(200, 0));
+        Open(page.Page);
+        host.Frame();
         Assert.Equal(["SPEAK! 右侧的区域"], Press(KeyCode.RightBracket));
-        Assert.Equal(["SPEAK! 左侧的区域"], Press(KeyCode.LeftBracket));
-        Assert.Equal(["SPEAK  左侧的区域，已调查"], Press(KeyCode.F4));
-        Assert.Equal(["SPEAK! " + Lines("左侧的区域，已调查。", "调查进度 50%")], Press(KeyCode.R));
     }
 
     [Fact]
@@ -833,17 +899,31 @@ public class ExplorationTests(Host host)
     }
 
     [Fact]
+    public void TheShrineKnobHintsGiveTheNotchItsDoorAndTheTurnsLeft()
+    {
+        host.Describe(("ItemKnobMethod", "刻口指向对应的门"));
+        using var pass = Checks.Pass(typeof(ItemInspection.ItemInspectionHandler), "VerifyGraphic");
+        using var page = new Screens.InspectionPage("HotFix_Project.ShrineSetting", "shrineBack");
+        page.Part(new Vector3(-500, 0), input: true, tag: "knob1", actors: page.Knob(0));
+        Open(page.Page);
+        Assert.Equal(["SPEAK  " + Lines("物品检查。", "整体视图。", "视角：水平 30 度，垂直 10 度。", "已发现 1/2。", "每个旋钮上有一道刻口。", "刻口指向对应的门。", Say("ItemNoHit"))], Frame());
+        // The knob rule is guidance, empty in this build's texts; the prompt to pick a knob remains.
+        Assert.Equal(["SPEAK! " + Say("ItemKnobSelect")], Press(KeyCode.F6));
+        Assert.Equal(["SPEAK! " + Lines("左上旋钮。", "左侧。", "未操作。", "旋钮角度 0 度。", "刻口朝左下。", "对应右下方的门。")], Press(KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! " + Lines("左上旋钮。", "当前 0 度。", "目标 90 度。", "还需顺时针转 1 次。")], Press(KeyCode.F6));
+    }
+
+    [Fact]
     public void TheShrineKnobHintsFallBackWhenTheKnobArtIsNotVerifiedAndBrokenProgressSwitchesTheInspectionOff()
     {
         try
         {
+            host.Describe(("ItemKnobMethod", "刻口指向对应的门"));
             using var page = new Screens.InspectionPage("HotFix_Project.ShrineSetting", "shrineBack");
             page.Part(new Vector3(-500, 0), input: true, tag: "knob1", actors: page.Knob(90));
             Open(page.Page);
             var unknown = Say("ItemKnobSourceUnknown");
             Assert.Equal(["SPEAK  " + Lines("物品检查。", "整体视图。", "视角：水平 30 度，垂直 10 度。", "已发现 1/2。", unknown, Say("ItemNoHit"))], Frame());
-            // The knob rule is guidance, empty in this build's texts; the prompt to pick a knob remains.
-            Assert.Equal(["SPEAK! " + Say("ItemKnobSelect")], Press(KeyCode.F6));
             Assert.Equal(["SPEAK! " + Lines("左上旋钮。", "左侧。", "未操作。", "旋钮角度 90 度。", unknown)], Press(KeyCode.RightBracket));
             Assert.Equal(["SPEAK! " + unknown], Press(KeyCode.F6));
 
@@ -855,36 +935,82 @@ public class ExplorationTests(Host host)
     }
 
     [Fact]
-    public void TheClueBoardSaysItCannotBeReadWhileItsSourcesAreNotVerified()
+    public void TheClueBoardReadsItsCluesTheirLinkAndTheOutcomeOfThePairChosen()
     {
-        using var world = new Screens();
-        Open(world.View("MiniGames.LittleGame_ClueRelevance", Model("HotFix_Project.MiniGames.LittleGame_ClueRelevance")));
-        Assert.Empty(Frame());
-        Assert.Equal(["SPEAK! " + Say("ClueRelevanceUnavailable")], Press(KeyCode.R));
-        Assert.Equal(["SPEAK! " + Say("ClueRelevanceUnavailable")], Press(KeyCode.F6));
-        Assert.Empty(Press(KeyCode.RightBracket));
+        using var pass = Checks.Pass(typeof(ClueRelevance.ClueRelevanceHandler), "VerifySources");
+        using var board = new Screens.ClueBoard();
+        var knife = board.Clue("带血的刀", new Vector2(-200, 100));
+        var letter = board.Clue("遗书", new Vector2(200, 100));
+        // The link drawn between the two circles' edges.
+        board.Links.Points = [new Vector2(-150, 100), new Vector2(150, 100)];
+        Open(board.Page);
+        Assert.Equal(["SPEAK  " + Lines("线索关联。", "标记下没有线索。")], Frame());
+        Assert.Equal(["SPEAK! 带血的刀。"], Press(KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! 遗书。"], Press(KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! " + Lines("尚未选择线索。", "共 2 条线索。", "带血的刀，可选，偏左 10%，偏上 9%", "遗书，可选，偏右 10%，偏上 9%", "带血的刀 与 遗书 已关联。")], Press(KeyCode.F6));
+
+        // The player picks both and confirms; the game shows their names and marks them right.
+        (board.Info["firstSelect"], board.Info["secondSelect"]) = (knife, letter);
+        (knife["_curState"], letter["_curState"]) = (Box(3), Box(3));
+        (board.First.text, board.Second.text) = ("带血的刀", "遗书");
+        Assert.Equal(["SPEAK  " + Lines("第一条：带血的刀。", "第二条：遗书。"), "SPEAK  带血的刀 与 遗书：关联正确。"], Frame());
     }
 
     [Fact]
-    public void ThePointSelectionReadsItsCaptionTheCursorSpotAsPercentagesAndTheConfirmPrompt()
+    public void TheClueBoardSaysItCannotBeReadWhileItsSourcesAreNotVerifiedOrOutsideItsFlow()
     {
-        using var page = new Screens.PointPage();
+        using (var board = new Screens.ClueBoard())
+        {
+            board.Clue("带血的刀", new Vector2(-200, 100));
+            Open(board.Page);
+            Assert.Empty(Frame());
+            Assert.Equal(["SPEAK! " + Say("ClueRelevanceUnavailable")], Press(KeyCode.R));
+            Assert.Equal(["SPEAK! " + Say("ClueRelevanceUnavailable")], Press(KeyCode.F6));
+            Assert.Empty(Press(KeyCode.RightBracket));
+        }
+        using var pass = Checks.Pass(typeof(ClueRelevance.ClueRelevanceHandler), "VerifySources");
+        using var other = new Screens.ClueBoard();
+        other.Flow["path"] = (Il2CppSystem.String)"Chapter_5_2/三推";
+        other.Clue("带血的刀", new Vector2(-200, 100));
+        Open(other.Page);
+        Assert.Empty(Frame());
+        Assert.Equal(["SPEAK! " + Say("ClueRelevanceUnavailable")], Press(KeyCode.R));
+    }
+
+    private const string MaBu = "C1_Icon_Game_MaBuTouLiHui";
+
+    [Fact]
+    public void ThePointSelectionReadsItsCaptionStepsThroughThePicturesSpotsAndReadsTheCursorSpotAndTheConfirmPrompt()
+    {
+        host.Describe(("PointImage00_00", "窗框"), ("PointImage00_14", "门闩"));
+        using var page = new Screens.PointPage(MaBu);
         using var keys = new Screens.Keys(("Down", KeyCode.DownArrow));
         Open(page.Page);
-        Assert.Equal(["SPEAK  " + Lines("找出凶器藏匿的位置。", "水平 50%，垂直 25%", Say("PointUnknownImage"))], Frame());
-        // The spots are known only for verified pictures; this one is not.
-        Assert.Equal(["SPEAK! " + Say("PointUnknownImage")], Press(KeyCode.RightBracket));
+        using var spots = Checks.Cache(Host.Plugin!.PointSelection!, "_profile", PointSelection.PointSelectionPictures.Profiles.First(p => p.Sprite == MaBu));
+        Assert.Equal(["SPEAK  " + Lines("找出凶器藏匿的位置。", "水平 50%，垂直 31%")], Frame());
+        Assert.Equal(["SPEAK! 窗框"], Press(KeyCode.RightBracket));
+        Assert.Equal(["SPEAK! 门闩"], Press(KeyCode.LeftBracket));
 
         // The game moves its cursor while Down is held; the spot is read on release.
         host.Frame(KeyCode.DownArrow);
-        page.Cursor.anchoredPosition = new Vector2(200, -150);
+        page.Cursor.anchoredPosition = new Vector2(379, -200.25f);
         Assert.Equal(["SPEAK! 水平 75%，垂直 75%"], Frame());
 
-        // Confirm: the game circles the point and asks.
+        // Confirm on the first spot: the game circles the point and asks.
         page.Model["gameState"] = Box(2);
-        page.Model["m_answerPos"] = Box(new Vector2(200, -150));
+        page.Model["m_answerPos"] = Box(new Vector2(22, 315.5f));
         page.Confirm.gameObject.SetActive(true);
-        Assert.Equal(["SPEAK  " + Lines("水平 75%，垂直 75%", "确定。", "取消。", Say("PointConfirmHelp"))], Frame());
+        Assert.Equal(["SPEAK  " + Lines("窗框。", "确定。", "取消。", Say("PointConfirmHelp"))], Frame());
+    }
+
+    [Fact]
+    public void ThePointSelectionReadsPercentagesAndNoSpotsWhileItsPictureIsNotVerified()
+    {
+        host.Describe(("PointImage00_00", "窗框"));
+        using var page = new Screens.PointPage(MaBu);
+        Open(page.Page);
+        Assert.Equal(["SPEAK  " + Lines("找出凶器藏匿的位置。", "水平 50%，垂直 31%", Say("PointUnknownImage"))], Frame());
+        Assert.Equal(["SPEAK! " + Say("PointUnknownImage")], Press(KeyCode.RightBracket));
     }
 
     [Fact]
