@@ -49,8 +49,7 @@ namespace BelbeMex.Telegraph
             "Confirm", "HintSystem", "HintSystemLB", "HintSystemRB"
         };
 
-        internal enum TweenKind { None, Motion, Submit }
-        internal readonly record struct TweenNotice(long Generation, TweenKind Kind, bool Completed);
+        internal readonly record struct TweenNotice(long Generation, int Kind, bool Completed);
         private sealed record Gear(string Id, float Angle, string Text);
 
         internal TelegraphHandler(TolkSpeech speech, Action<string> log, bool diagnostics)
@@ -177,21 +176,21 @@ namespace BelbeMex.Telegraph
 
         internal TweenNotice CaptureTween(Tween tween)
         {
-            // The default notice has kind None, which OnTweenEnded ignores. Tweens on unrelated
+            // The default notice has Kind 0, which OnTweenEnded ignores. Tweens on unrelated
             // targets and captures while inactive therefore never trigger a read.
             TweenNotice notice = default;
             Guard(() =>
             {
                 if (!Active || tween?.target is null) return;
                 var target = tween.target.Pointer;
-                var kind = TweenKind.None;
-                // Motion covers the handle, reply handle and target pointer. Submit is the submit
+                var kind = 0;
+                // Kind 1 covers the handle, reply handle and target pointer. Kind 2 is the submit
                 // button, whose completed tween marks a finished submission.
                 if (new[] { _handle, _reply, _pointer }.Any(r => r && r.Pointer == target))
-                    kind = TweenKind.Motion;
+                    kind = 1;
                 else if (_submit != null && _submit.Pointer == target)
-                    kind = TweenKind.Submit;
-                notice = new TweenNotice(_generation, kind, false);
+                    kind = 2;
+                notice = new TweenNotice(_generation, kind, tween.isComplete);
             });
             return notice;
         }
@@ -200,8 +199,8 @@ namespace BelbeMex.Telegraph
         {
             // Notices carry the generation that was current when the tween started. Reset bumps
             // _generation, so tweens begun under an earlier view are ignored here.
-            if (!Active || _stopped || notice.Kind == TweenKind.None || notice.Generation != _generation) return;
-            if (notice.Kind == TweenKind.Submit && notice.Completed) _submitFinished = true;
+            if (!Active || _stopped || notice.Kind == 0 || notice.Generation != _generation) return;
+            if (notice.Kind == 2 && notice.Completed) _submitFinished = true;
             Request();
             Trace($"TELEGRAPH_TWEEN_END kind={notice.Kind} complete={notice.Completed}");
         });

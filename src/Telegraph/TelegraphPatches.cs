@@ -36,8 +36,8 @@ internal static class TelegraphPatches
 
     private static void Ended( TelegraphHandler.TweenNotice __state )
     {
-        // A default notice has kind None, which marks tweens the telegraph handler ignored.
-        if( __state.Kind != TelegraphHandler.TweenKind.None )
+        // A default notice has Kind 0, which marks tweens the telegraph handler ignored.
+        if( __state.Kind != 0 )
             Plugin.Instance?.Telegraph?.OnTweenEnded( __state );
     }
 }

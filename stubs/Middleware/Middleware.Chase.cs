@@ -162,6 +162,8 @@ namespace DG.Tweening
         public Il2CppSystem.Object? target;
         public bool active;
         public bool isPlaying;
+        /// <summary>Set once the tween has run to its end; a tween killed before it stays incomplete.</summary>
+        public bool isComplete;
     }
 
     public static partial class DOTween
@@ -229,7 +231,15 @@ namespace StandIn
             return tween;
         }
 
-        public static void EndTween(DG.Tweening.Tween tween) => DG.Tweening.Core.TweenManager.Despawn(tween);
+        /// <summary>The tween runs to its end and, as tweens kill themselves on completion, is despawned complete.</summary>
+        public static void CompleteTween(DG.Tweening.Tween tween)
+        {
+            tween.isComplete = true;
+            DG.Tweening.Core.TweenManager.Despawn(tween);
+        }
+
+        /// <summary>The tween is killed before its end and despawned incomplete.</summary>
+        public static void KillTween(DG.Tweening.Tween tween) => DG.Tweening.Core.TweenManager.Despawn(tween);
 
         public static void UnloadCueSheet(string name) => CriWare.CriAtom.Sheets.Remove(name);
 

@@ -2,6 +2,7 @@ using BasicFunction;
 using BelbeMex.Localization;
 using BelbeMex.Story;
 using BelbeMex.SystemUi;
+using BelbeMex.Telegraph;
 using ILRuntime.CLR.TypeSystem;
 using ILRuntime.Runtime.Intepreter;
 using UnityEngine;
@@ -725,15 +726,65 @@ public class ChaseTests(Host host)
         var handle = stage.Page<BaseView>("OpHandel", "HotFix_Project.LittleGameTelegraph_OpHandelCtrl",
             ChaseStage.Model("HotFix_Project.LittleGameTelegraph_OpHandelCtrl", ("curGearName", "5"), ("alignAniming", false), ("m_isDragging", false)), page.transform);
         handle.gameObject.SetActive(true);
-        handle.Bind("optionHandelTransform", ChaseStage.Child(handle.transform, "Handle"));
+        // The handle stands on gear 5; the target pointer points at gear 1.
+        var dial = ChaseStage.Child(handle.transform, "Handle");
+        dial.localEulerAngles = new Vector3(0, 0, 102);
+        handle.Bind("optionHandelTransform", dial);
         var gears = ChaseStage.Child(page.transform, "Gears");
-        // Eleven gears round the dial, each an image named by its id.
-        for (var i = 1; i <= 11; i++) ChaseStage.Child(gears, i.ToString()).gameObject.AddComponent<Image>();
+        // Eleven gears round the dial, each an image named by its id, whose picture fills its own texture.
+        foreach (var (id, angle, x, y, width, height, _) in TelegraphDial.Gears)
+        {
+            var gear = ChaseStage.Child(gears, id, new Vector2(x, y));
+            gear.localEulerAngles = new Vector3(0, 0, angle);
+            gear.gameObject.AddComponent<Image>().sprite = PuzzleScreen.Sprite(id, width, height);
+        }
         var submit = ChaseStage.Child(page.transform, "Submit").gameObject.AddComponent<Button>();
         page.Bind("opHandelCtrlBV", handle).Bind("submitHandelRectTrans", ChaseStage.Child(page.transform, "Reply"))
             .Bind("targetGrearPointerRectTrans", ChaseStage.Child(page.transform, "Pointer")).Bind("gearContainer", gears)
             .Bind("submitButton", submit);
         return page;
+    }
+
+    private static string Format(string key, params object[] values) => string.Format(Loc.Get(key), values);
+
+    [Fact]
+    public void TheTelegraphReadsItsDialTheGearTurnedToAndTheRoundsResult()
+    {
+        using var pass = Checks.Pass(typeof(TelegraphHandler), "VerifySources");
+        using var stage = new ChaseStage();
+        stage.Keys(("Left", KeyCode.LeftArrow), ("Right", KeyCode.RightArrow));
+        var page = Telegraph(stage);
+        var (model, handle) = ((ILTypeInstance)page.viewModel!, UiAccess.Binding<BaseView>(page, "opHandelCtrlBV")!);
+        var (pointer, submit) = (UiAccess.Binding<RectTransform>(page, "targetGrearPointerRectTrans")!, UiAccess.Binding<Button>(page, "submitButton")!);
+        Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("TelegraphIntroduction"), Format("TelegraphCurrent", Loc.Get("TelegraphStandBy")), Format("TelegraphRound", 1),
+            Format("TelegraphTarget", Loc.Get("TelegraphAhead3")), Loc.Get("TelegraphNativeHelp"), Loc.Get("TelegraphRepeatHelp"), Loc.Get("TelegraphOverviewHelp"),
+            Loc.Get("TelegraphStopHelp")) }, Show(page));
+        // Right: the game turns the handle on to gear 6.
+        ((ILTypeInstance)handle.viewModel!)["curGearName"] = ChaseStage.Box("6");
+        UiAccess.Binding<RectTransform>(handle, "optionHandelTransform")!.localEulerAngles = new Vector3(0, 0, 127.6f);
+        Assert.Equal(new[] { "SPEAK! " + Said(Loc.Get("TelegraphStopEngine")) }, Press(KeyCode.RightArrow));
+        string[] Tween(Il2CppSystem.Object target, bool complete)
+        {
+            var tween = StandIn.Middleware.StartTween(target);
+            var mark = host.Mark();
+            if (complete) StandIn.Middleware.CompleteTween(tween); else StandIn.Middleware.KillTween(tween);
+            host.Frame();
+            return host.SpokenSince(mark);
+        }
+        // A submit button's tween killed before its end is no submission.
+        Assert.Empty(Tween(submit, false));
+        // The submission is answered: the button's tween runs to its end and the round stays the same.
+        Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("TelegraphNotPassed"), Format("TelegraphCurrent", Loc.Get("TelegraphStopEngine"))) }, Tween(submit, true));
+        // The round is passed: the game moves on to round 2 and turns the pointer to gear 2.
+        model["curRound"] = ChaseStage.Box(1);
+        var turning = StandIn.Middleware.StartTween(pointer);
+        Assert.Equal(new[] { "SPEAK  " + Loc.Get("TelegraphRoundPassed") }, Tween(submit, true));
+        pointer.localEulerAngles = new Vector3(0, 0, 24.7f);
+        var at = host.Mark();
+        StandIn.Middleware.CompleteTween(turning);
+        host.Frame();
+        Assert.Equal(new[] { "SPEAK  " + Said(Format("TelegraphCurrent", Loc.Get("TelegraphStopEngine")), Format("TelegraphRound", 2),
+            Format("TelegraphTarget", Loc.Get("TelegraphAhead2"))) }, host.SpokenSince(at));
     }
 
     [Fact]
