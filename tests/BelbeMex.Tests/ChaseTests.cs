@@ -2,6 +2,7 @@ using BasicFunction;
 using BelbeMex.Localization;
 using BelbeMex.Story;
 using BelbeMex.SystemUi;
+using BelbeMex.Stealth;
 using BelbeMex.Telegraph;
 using ILRuntime.CLR.TypeSystem;
 using ILRuntime.Runtime.Intepreter;
@@ -248,20 +249,24 @@ public class ChaseTests(Host host)
     [Fact]
     public void TheChaseIsIntroducedReadsLanesFallsAndThePursuerAndWarnsOfAnObstacleAhead()
     {
-        // A fresh start: the chase's footsteps go off, once, when the first chase binds its player,
-        // since the stand-in has no verified footstep source.
+        // A fresh start, whose footsteps have not gone off; the footstep map file passes its check.
         host.Restart();
+        using var footsteps = Checks.Cache(Host.Plugin!.Running!, "_footstepVerified", true);
         using var stage = new ChaseStage();
         stage.Keys(("Up", KeyCode.UpArrow), ("Down", KeyCode.DownArrow));
         var chase = Running(stage);
         // An obstacle that fells the player, ahead in the upper lane.
         var trap = chase.Obstacle(chase.Top, 300, LittleGame_Running_ColliderData.PlayerStatus.Fall);
-        Assert.Equal(new[] { "SPEAK  " + Loc.Get("RunningFootstepsUnavailable"), "SPEAK  " + Said(Loc.Get("RunningIntroduction"), Loc.Get("RunningPreStart"),
+        Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("RunningIntroduction"), Loc.Get("RunningPreStart"),
             Loc.Get("RunningEntryHelp"), Loc.Get("RunningAudioHelp")) }, Show(chase.Page));
 
-        // The chase starts: the game switches its work mode.
+        // The chase starts: the game switches its work mode. The player runs: each step sounds the
+        // stone footstep from the left of centre, where the player is.
         chase.Phase(3);
         Assert.Equal(new[] { "SILENCE", "SPEAK  " + Said(Loc.Get("RunningPlaying")) }, Raise("MiniGameWorkModeChanged"));
+        var step = Assert.Single(Step(chase));
+        Assert.Equal((0, 0.8f), (step.DataLength, step.Volume));
+        Assert.True(step.Pan < 0);
         // Up: the game sets the player heading for the upper lane; then the player gets there.
         chase.Lane(1, 0);
         Assert.Equal(new[] { "SILENCE", "SPEAK  " + Said(string.Format(Loc.Get("RunningChangingLane"), Loc.Get("RunningUpper"))) }, Press(KeyCode.UpArrow));
@@ -299,6 +304,32 @@ public class ChaseTests(Host host)
         Assert.Equal(new[] { "SPEAK! " + Said(Loc.Get("RunningUpper"), Loc.Get("RunningNormal"), Loc.Get("RunningPlaying"), Loc.Get("RunningCanOperate"),
             Loc.Get("RunningOpponentClose"), Loc.Get("RunningNativeHelp"), Loc.Get("RunningRepeatHelp"), Loc.Get("RunningOverviewHelp"),
             Loc.Get("RunningStopHelp"), Loc.Get("RunningAudioHelp")) }, Press(KeyCode.F6));
+    }
+
+    /// <summary>The player runs and its running loop reaches a step, the map's cue sheet loaded; the cues that sounded.</summary>
+    private static StandIn.Audio.Playback[] Step(Chase chase)
+    {
+        var (state, played) = (chase.PlayerArt.AnimationState!, StandIn.Audio.Played.Count);
+        StandIn.Middleware.LoadCueSheet("scene_action_com");
+        try
+        {
+            state.SetAnimation(0, "Run", true);
+            StandIn.Middleware.ReachEvent(state, 0, "run");
+        }
+        finally { StandIn.Middleware.UnloadCueSheet("scene_action_com"); }
+        return StandIn.Audio.Played.Skip(played).ToArray();
+    }
+
+    [Fact]
+    public void WithoutTheVerifiedFootstepFileTheFootstepsAreSaidToBeOffAndNoStepSounds()
+    {
+        host.Restart();
+        using var stage = new ChaseStage();
+        var chase = Running(stage);
+        Assert.Equal("SPEAK  " + Loc.Get("RunningFootstepsUnavailable"), Show(chase.Page)[0]);
+        chase.Phase(3);
+        Raise("MiniGameWorkModeChanged");
+        Assert.Empty(Step(chase));
     }
 
     [Fact]
@@ -462,6 +493,7 @@ public class ChaseTests(Host host)
     [Fact]
     public void TheSneakReadsPoseAndGuardsSaysWhatChangedAndPlaysThePlayersSteps()
     {
+        using var pass = Checks.Pass(typeof(StealthAccess), "Verify");
         using var stage = new ChaseStage();
         stage.Keys(("Left", KeyCode.LeftArrow), ("Right", KeyCode.RightArrow), ("Down", KeyCode.DownArrow));
         var sneak = Stealth(stage);
@@ -469,14 +501,18 @@ public class ChaseTests(Host host)
         try
         {
             Assert.Empty(Show(sneak.Scene).Concat(Show(sneak.Menu)));
-            Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("StealthStanding"), Guard("StealthFacingRight", "StealthGuardMoving"),
-                Guard("StealthFacingLeft", "StealthGuardSleeping"), Loc.Get("StealthTargetsUnavailable"), Loc.Get("StealthHelp")) }, Show(sneak.Entry));
+            // The scene is read first (the page's key hints follow on its first visit after a start).
+            Assert.Equal("SPEAK  " + Said(Loc.Get("StealthStanding"), Guard("StealthFacingRight", "StealthGuardMoving"),
+                Guard("StealthFacingLeft", "StealthGuardSleeping"), Loc.Get("StealthTargetsUnavailable"), Loc.Get("StealthHelp")), Show(sneak.Entry)[0]);
 
-            // The walking guard turns round: only what changed is said.
+            // The walking guard turns round to face the player, now within reach of its alert zone:
+            // only what changed is said, and the danger cue sounds.
             var mark = host.Mark();
+            var played = StandIn.Audio.Played.Count;
             Face(sneak.Guards[0], -1);
             host.Frame();
             Assert.Equal(new[] { "SPEAK  " + Guard("StealthFacingLeft", "StealthGuardMoving") }, host.SpokenSince(mark));
+            Assert.Equal((1808, 0.5f), Assert.Single(StandIn.Audio.Played.Skip(played).Select(cue => (cue.DataLength, cue.Volume))));
             // Down: the player crouches, then is down.
             var state = sneak.Player.CurrentSA!.CurState!;
             mark = host.Mark();
@@ -491,19 +527,18 @@ public class ChaseTests(Host host)
             // The player stands and walks: each step of the walk sounds on the ground's cue.
             state.SetAnimation(0, "Walk", true);
             host.Frame();
-            var played = StandIn.Audio.Played.Count;
+            played = StandIn.Audio.Played.Count;
             StandIn.Middleware.ReachEvent(state, 0, "walk");
             var step = Assert.Single(StandIn.Audio.Played.Skip(played));
             Assert.Equal(MathF.Pow(10, -0.25f), step.Volume);
             // F6: the pose and each guard with its place, then the help.
             Assert.Equal(new[] { "SPEAK! " + Said(Loc.Get("StealthStanding"), Status("DirectionRight", 3, "StealthFacingLeft", "StealthGuardMoving"),
                 Status("DirectionLeft", 4, "StealthFacingLeft", "StealthGuardSleeping"), Loc.Get("StealthTargetsUnavailable"), Loc.Get("StealthHelp")) }, Press(KeyCode.F6));
-            // The guard walks up to the player: without the verified scene files the zone is not
-            // known, so no danger cue sounds.
+            // The guard walks off, out of reach: the cue of leaving the danger sounds.
             played = StandIn.Audio.Played.Count;
-            sneak.Guards[0].Position = new Vector3(1, 0);
+            sneak.Guards[0].Position = new Vector3(9, 0);
             host.Frame();
-            Assert.Equal(played, StandIn.Audio.Played.Count);
+            Assert.Equal((1808, 0.5f), Assert.Single(StandIn.Audio.Played.Skip(played).Select(cue => (cue.DataLength, cue.Volume))));
         }
         finally { StandIn.Middleware.UnloadCueSheet("scene_action_com"); }
     }
@@ -535,7 +570,7 @@ public class ChaseTests(Host host)
     }
 
     [Fact]
-    public void ThePlayersStepReplacesTheGamesOwnAndAStepOnGroundWithoutACueIsLeftToTheGame()
+    public void ThePlayersStepReplacesTheGamesOwnAStepOnGroundWithoutACueIsLeftToTheGameAndNoDangerSoundsWithoutTheVerifiedScene()
     {
         using var stage = new ChaseStage();
         var sneak = Stealth(stage);
@@ -558,6 +593,11 @@ public class ChaseTests(Host host)
             Assert.Equal(played, StandIn.Audio.Played.Count);
             app.PlayCRIWithTranform("scene_action_com_footstep_wood", "scene_action_com", sneak.Player.transform, false);
             Assert.Equal(1f, Assert.Single(StandIn.Audio.Played.Skip(played)).Volume);
+            // The scene's files are not verified: the guard turning to the player sounds no danger cue.
+            played = StandIn.Audio.Played.Count;
+            Face(sneak.Guards[0], -1);
+            host.Frame();
+            Assert.Equal(played, StandIn.Audio.Played.Count);
         }
         finally { StandIn.Middleware.UnloadCueSheet("scene_action_com"); }
     }
@@ -605,7 +645,8 @@ public class ChaseTests(Host host)
         stage.SceneRunning();
         var panel = stage.Page<BaseView>("StealthGameFailurePanel", "HotFix_Project.StealthGameFailurePanel",
             ChaseStage.Model("HotFix_Project.StealthGameFailurePanel", ("curIndex", 0)));
-        ChaseStage.Child(panel.transform, "BG").gameObject.AddComponent<Image>();
+        // The title art: the simplified-Chinese picture, uncropped, 2048 by 922.
+        ChaseStage.Child(panel.transform, "BG").gameObject.AddComponent<Image>().sprite = PuzzleScreen.Sprite("StealthGameFailureBG", 2048, 922);
         buttons = new[] { ("retryBtn", "重试"), ("skipBtn", "跳过潜入"), ("loadBtn", "读取存档") }.Select(b =>
         {
             var button = ChaseStage.Child(panel.transform, b.Item1).gameObject.AddComponent<Button>();
@@ -619,6 +660,8 @@ public class ChaseTests(Host host)
     [Fact]
     public void TheFailedSneakReadsItsTitleAndChoicesThenTheChoiceMovedTo()
     {
+        host.Describe(("StealthFailurePicture", "暗红的底上写着潜入失败。"));
+        using var pass = Checks.Pass(typeof(StealthAccess), "Verify");
         using var stage = new ChaseStage();
         stage.Keys(("Right", KeyCode.RightArrow));
         var panel = FailurePanel(stage, out var buttons);
@@ -626,8 +669,8 @@ public class ChaseTests(Host host)
         events.SetSelectedGameObject(buttons[0].gameObject);
         try
         {
-            // Without the verified panel files the title art is not named.
-            Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("StealthFailureTitleUnavailable"), string.Format(Loc.Get("StealthFailureOptions"), "重试、跳过潜入、读取存档"),
+            // The title is named from its art, and the picture described as the user wrote it.
+            Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("StealthFailureTitleCn"), "暗红的底上写着潜入失败。", string.Format(Loc.Get("StealthFailureOptions"), "重试、跳过潜入、读取存档"),
                 string.Format(Loc.Get("StealthFailureSelected"), "重试"), Loc.Get("StealthFailureHelp")) }, Show(panel));
             // Right: the game moves the choice on to the next button.
             ((ILTypeInstance)panel.viewModel!)["curIndex"] = ChaseStage.Box(1);
@@ -647,7 +690,8 @@ public class ChaseTests(Host host)
         events.SetSelectedGameObject(buttons[0].gameObject);
         try
         {
-            // F7 pressed before the screen opens does not keep it silent.
+            // Without the verified panel files the title art is not named nor described. F7 pressed
+            // before the screen opens does not keep it silent.
             Press(KeyCode.LeftControl);
             Assert.Contains(Show(panel), line => line.StartsWith("SPEAK  " + Loc.Get("StealthFailureTitleUnavailable")));
             // Another page opens over it: F6 still reads the failure screen.
@@ -683,31 +727,62 @@ public class ChaseTests(Host host)
         return page;
     }
 
-    [Fact]
-    public void TheLockSaysItCannotBeReadWhenAskedAndSoundsNothingAsTheToolsTurn()
+    /// <summary>W held while the game turns the crowbar to the angle (about the z axis); the cues that sounded.</summary>
+    private StandIn.Audio.Playback[] Turn(MiNiGameBaseController page, float degrees)
     {
-        using var stage = new ChaseStage();
-        stage.Keys(("LeftUp", KeyCode.W), ("RightUp", KeyCode.UpArrow));
-        var page = LockPicking(stage);
+        // The lock sounds at most one cue in 0.08 seconds.
+        Thread.Sleep(100);
         var played = StandIn.Audio.Played.Count;
-        Assert.Empty(Show(page));
-        // W turns the crowbar: the game rotates it by 10 degrees while the key is held.
-        var mark = host.Mark();
         host.Frame(KeyCode.W);
-        UiAccess.Binding<RectTransform>(page, "CrowbarRt")!.localRotation = new Quaternion(0, 0, 0.0871557f, 0.9961947f);
+        UiAccess.Binding<RectTransform>(page, "CrowbarRt")!.localRotation = new Quaternion(0, 0, MathF.Sin(degrees * MathF.PI / 360), MathF.Cos(degrees * MathF.PI / 360));
+        host.Frame(KeyCode.W);
         host.Frame();
-        Assert.Empty(host.SpokenSince(mark));
-        Assert.Equal(played, StandIn.Audio.Played.Count);
-        Assert.Equal(new[] { "SPEAK! " + Loc.Get("LockPickingUnavailable") }, Press(KeyCode.R));
+        return StandIn.Audio.Played.Skip(played).ToArray();
     }
 
     [Fact]
-    public void TheLockTakesRSilentlyWhenTheGameTurnsAToolWithItAndLeavesKeysWhileAnotherPageHoldsInput()
+    public void TheLockIsIntroducedSoundsTheCrowbarTurningAndAtTheOpeningReadsTheToolsOnRAndSaysWhenItOpens()
+    {
+        host.Describe(("LockPickingPicture", "一把铜锁，锁孔里插着撬棍和小刀。"));
+        using var pass = Checks.Pass(typeof(LockPicking.LockPickingHandler), "VerifySources");
+        using var stage = new ChaseStage();
+        stage.Keys(("LeftUp", KeyCode.W));
+        var page = LockPicking(stage);
+        var model = (ILTypeInstance)page.viewModel!;
+        StandIn.Middleware.LoadCueSheet("scene_game");
+        try
+        {
+            Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("LockPickingIntroduction"), "一把铜锁，锁孔里插着撬棍和小刀。", Loc.Get("LockPickingNativeHelp")) }, Show(page));
+            // The opening lies outside the keyhole's range: turning the crowbar sounds the move cue.
+            model["KeyholeCorrectPos"] = ChaseStage.Box(30f);
+            Assert.Equal(1808, Assert.Single(Turn(page, 10)).DataLength);
+            // Within it: the cue of the lock's touch sounds instead.
+            model["KeyholeCorrectPos"] = ChaseStage.Box(0f);
+            Assert.Equal(0, Assert.Single(Turn(page, 20)).DataLength);
+            Assert.Equal(new[] { "SPEAK! " + Said(Loc.Get("LockPickingCanOperate"), Tool("LockPickingCrowbar", "LockPickingCounterclockwiseAngle", 20),
+                Tool("LockPickingKnife", "LockPickingZero", 0)) }, Press(KeyCode.R));
+            // The lock opens and the game closes its page.
+            page.Success = true;
+            var mark = host.Mark();
+            page.gameObject.SetActive(false);
+            host.Frame();
+            Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("LockPickingOpened")) }, host.SpokenSince(mark));
+        }
+        finally { StandIn.Middleware.UnloadCueSheet("scene_game"); }
+    }
+
+    private static string Tool(string tool, string angle, int degrees) =>
+        string.Format(Loc.Get("LockPickingTool"), Loc.Get(tool), string.Format(Loc.Get(angle), degrees), Loc.Get("LockPickingStill"));
+
+    [Fact]
+    public void ARefusedLockCheckSaysNothingOnEntrySoundsNoCueAndIsSaidOnF6AndTheLockLeavesKeysToTheGame()
     {
         using var stage = new ChaseStage();
-        // The game turns the crowbar with R.
-        stage.Keys(("LeftUp", KeyCode.R));
-        Show(LockPicking(stage));
+        // The game turns the crowbar with R (and W).
+        stage.Keys(("LeftUp", KeyCode.R), ("LeftUp", KeyCode.W));
+        var page = LockPicking(stage);
+        Assert.Empty(Show(page));
+        Assert.Empty(Turn(page, 10));
         Assert.Empty(Press(KeyCode.R));
         Assert.Equal(new[] { "SPEAK! " + Loc.Get("LockPickingUnavailable") }, Press(KeyCode.F6));
         // Another page holds the input: the lock is not in front and F6 is not taken.
@@ -763,48 +838,34 @@ public class ChaseTests(Host host)
         ((ILTypeInstance)handle.viewModel!)["curGearName"] = ChaseStage.Box("6");
         UiAccess.Binding<RectTransform>(handle, "optionHandelTransform")!.localEulerAngles = new Vector3(0, 0, 127.6f);
         Assert.Equal(new[] { "SPEAK! " + Said(Loc.Get("TelegraphStopEngine")) }, Press(KeyCode.RightArrow));
-        string[] Tween(Il2CppSystem.Object target, bool complete)
+        string[] End(DG.Tweening.Tween tween, bool complete)
         {
-            var tween = StandIn.Middleware.StartTween(target);
             var mark = host.Mark();
             if (complete) StandIn.Middleware.CompleteTween(tween); else StandIn.Middleware.KillTween(tween);
             host.Frame();
             return host.SpokenSince(mark);
         }
         // A submit button's tween killed before its end is no submission.
-        Assert.Empty(Tween(submit, false));
+        Assert.Empty(End(StandIn.Middleware.StartTween(submit), false));
         // The submission is answered: the button's tween runs to its end and the round stays the same.
-        Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("TelegraphNotPassed"), Format("TelegraphCurrent", Loc.Get("TelegraphStopEngine"))) }, Tween(submit, true));
+        Assert.Equal(new[] { "SPEAK  " + Said(Loc.Get("TelegraphNotPassed"), Format("TelegraphCurrent", Loc.Get("TelegraphStopEngine"))) },
+            End(StandIn.Middleware.StartTween(submit), true));
         // The round is passed: the game moves on to round 2 and turns the pointer to gear 2.
         model["curRound"] = ChaseStage.Box(1);
         var turning = StandIn.Middleware.StartTween(pointer);
-        Assert.Equal(new[] { "SPEAK  " + Loc.Get("TelegraphRoundPassed") }, Tween(submit, true));
+        Assert.Equal(new[] { "SPEAK  " + Loc.Get("TelegraphRoundPassed") }, End(StandIn.Middleware.StartTween(submit), true));
         pointer.localEulerAngles = new Vector3(0, 0, 24.7f);
-        var at = host.Mark();
-        StandIn.Middleware.CompleteTween(turning);
-        host.Frame();
         Assert.Equal(new[] { "SPEAK  " + Said(Format("TelegraphCurrent", Loc.Get("TelegraphStopEngine")), Format("TelegraphRound", 2),
-            Format("TelegraphTarget", Loc.Get("TelegraphAhead2"))) }, host.SpokenSince(at));
+            Format("TelegraphTarget", Loc.Get("TelegraphAhead2"))) }, End(turning, true));
     }
 
     [Fact]
-    public void TheTelegraphSaysOnceThatItsDialCannotBeReadAndAgainOnRepeat()
+    public void ARefusedTelegraphCheckIsSaidOnceAndAgainOnF6AndTheTelegraphLeavesRToTheGameAndF6WhileAnotherPageHoldsInput()
     {
         using var stage = new ChaseStage();
-        stage.Keys(("Left", KeyCode.LeftArrow), ("Right", KeyCode.RightArrow));
-        var page = Telegraph(stage);
-        Assert.Equal(new[] { "SPEAK  " + Loc.Get("TelegraphUnavailable") }, Show(page));
-        Assert.Empty(Press(KeyCode.RightArrow));
-        Assert.Equal(new[] { "SPEAK! " + Loc.Get("TelegraphUnavailable") }, Press(KeyCode.R));
-    }
-
-    [Fact]
-    public void TheTelegraphLeavesRToTheGameAndF6WhileAnotherPageHoldsInput()
-    {
-        using var stage = new ChaseStage();
-        // The game submits the telegraph with R.
+        // The game submits the telegraph with R: R is left to it, and the game's input does not say it again.
         stage.Keys(("Telegraph_Sure", KeyCode.R));
-        Show(Telegraph(stage));
+        Assert.Equal(new[] { "SPEAK  " + Loc.Get("TelegraphUnavailable") }, Show(Telegraph(stage)));
         Assert.Empty(Press(KeyCode.R));
         Assert.Equal(new[] { "SPEAK! " + Loc.Get("TelegraphUnavailable") }, Press(KeyCode.F6));
         stage.HoldInput(true);
