@@ -508,11 +508,12 @@ public class ChaseTests(Host host)
             // The walking guard turns round to face the player, now within reach of its alert zone:
             // only what changed is said, and the danger cue sounds.
             var mark = host.Mark();
-            var played = StandIn.Audio.Played.Count;
+            var (played, log) = (StandIn.Audio.Played.Count, host.LogMark());
             Face(sneak.Guards[0], -1);
             host.Frame();
             Assert.Equal(new[] { "SPEAK  " + Guard("StealthFacingLeft", "StealthGuardMoving") }, host.SpokenSince(mark));
             Assert.Equal((1808, 0.5f), Assert.Single(StandIn.Audio.Played.Skip(played).Select(cue => (cue.DataLength, cue.Volume))));
+            Assert.Contains(host.LogSince(log), line => line.Contains("STEALTH_DANGER_ON_AUDIO_START"));
             // Down: the player crouches, then is down.
             var state = sneak.Player.CurrentSA!.CurState!;
             mark = host.Mark();
@@ -535,10 +536,11 @@ public class ChaseTests(Host host)
             Assert.Equal(new[] { "SPEAK! " + Said(Loc.Get("StealthStanding"), Status("DirectionRight", 3, "StealthFacingLeft", "StealthGuardMoving"),
                 Status("DirectionLeft", 4, "StealthFacingLeft", "StealthGuardSleeping"), Loc.Get("StealthTargetsUnavailable"), Loc.Get("StealthHelp")) }, Press(KeyCode.F6));
             // The guard walks off, out of reach: the cue of leaving the danger sounds.
-            played = StandIn.Audio.Played.Count;
+            (played, log) = (StandIn.Audio.Played.Count, host.LogMark());
             sneak.Guards[0].Position = new Vector3(9, 0);
             host.Frame();
             Assert.Equal((1808, 0.5f), Assert.Single(StandIn.Audio.Played.Skip(played).Select(cue => (cue.DataLength, cue.Volume))));
+            Assert.Contains(host.LogSince(log), line => line.Contains("STEALTH_DANGER_OFF_AUDIO_START"));
         }
         finally { StandIn.Middleware.UnloadCueSheet("scene_action_com"); }
     }
