@@ -384,32 +384,6 @@ public class PuzzleTests(Host host)
         Assert.Equal([Said(false, L("RedBookCompleted"))], Press(KeyCode.Return));
     }
 
-    [Fact]
-    public void ARefusedAssetCheckSpeaksTheFallbackAndDescribesNothing()
-    {
-        host.Describe(("RedBookPicture", "一本摊开的红色书。"), ("ReagentRecipeText", "朱砂五钱，蒸馏水一杯。"));
-        // The red book's check guards the whole page: opening, the brackets and the overview fall back.
-        using (var screen = new PuzzleScreen())
-        {
-            BuildRedBook(screen);
-            var mark = host.Mark();
-            screen.Show();
-            host.Frame();
-            Assert.Equal([Said(false, L("RedBookUnavailable"))], host.SpokenSince(mark));
-            Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.RightBracket));
-            Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.F6));
-        }
-        // The reagent page's check guards the recipe picture alone: the opened recipe falls back.
-        using (var screen = new PuzzleScreen([("PeiYao_OpenRecipe", KeyCode.Q)]))
-        {
-            var lab = BuildLab(screen);
-            screen.OnTap(input => { if (input == "PeiYao_OpenRecipe") lab.Recipe["<IsShow>k__BackingField"] = new Il2CppSystem.BoxedValue(true); });
-            screen.Show();
-            host.Frame();
-            Assert.Equal([Said(true, L("ReagentRecipeOpened"), L("ReagentRecipeUnavailable"))], Press(KeyCode.Q));
-        }
-    }
-
     // ---- The fuse box ----
 
     /// <summary>The fuse box's points as the game places them: position and polarity.</summary>
@@ -932,10 +906,12 @@ public class PuzzleTests(Host host)
         Assert.Equal([Said(false, "擀面杖，不吻合")], Frame());
     }
 
+    // ---- The rules the jobs rest on ----
+
     [Fact]
-    public void ARefusedArtCheckIsHeardAsTheFallbackAndNothingIsDescribed()
+    public void ARefusedAssetCheckIsHeardAsTheFallbackAndNothingIsDescribed()
     {
-        host.Describe([.. BookNames, .. BookPages, ("WeaponComparisonWound", "伤口细长，边缘整齐")]);
+        host.Describe([.. BookNames, .. BookPages, ("WeaponComparisonWound", "伤口细长，边缘整齐"), ("RedBookPicture", "一本摊开的红色书。"), ("ReagentRecipeText", "朱砂五钱，蒸馏水一杯。")]);
         var played = StandIn.Audio.Played.Count;
         // The fuse box is unavailable on opening, repeat and overview; a move says nothing and sounds no link cue.
         using (var screen = new PuzzleScreen(Arrows))
@@ -982,9 +958,27 @@ public class PuzzleTests(Host host)
             host.Frame();
             Assert.Equal([Said(false, "找出与伤口吻合的凶器", L("WeaponComparisonMissingPicture"), F("WeaponComparisonSelection", "匕首"))], host.SpokenSince(mark));
         }
+        // The red book's check guards the whole page: opening, the brackets and the overview fall back.
+        using (var screen = new PuzzleScreen())
+        {
+            BuildRedBook(screen);
+            var mark = host.Mark();
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(false, L("RedBookUnavailable"))], host.SpokenSince(mark));
+            Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.RightBracket));
+            Assert.Equal([Said(true, L("RedBookUnavailable"))], Press(KeyCode.F6));
+        }
+        // The reagent page's check guards the recipe picture alone: the opened recipe falls back.
+        using (var screen = new PuzzleScreen([("PeiYao_OpenRecipe", KeyCode.Q)]))
+        {
+            var lab = BuildLab(screen);
+            screen.OnTap(input => { if (input == "PeiYao_OpenRecipe") lab.Recipe["<IsShow>k__BackingField"] = new Il2CppSystem.BoxedValue(true); });
+            screen.Show();
+            host.Frame();
+            Assert.Equal([Said(true, L("ReagentRecipeOpened"), L("ReagentRecipeUnavailable"))], Press(KeyCode.Q));
+        }
     }
-
-    // ---- The rules the jobs rest on ----
 
     private static readonly string[] BoardOpening = [L("DeductiveIntroduction"), "嫌疑人的动机", L("DeductiveUnlocked"), "他需要钱", L("DeductiveCanThink"),
         "推理", "查看现场", L("DeductiveButtonDisabled"), L("DeductiveCanClose"), F("DeductiveScale", "50")];
