@@ -137,8 +137,9 @@ internal sealed partial class CreditsHandler
         {
             if (!Ready() || _stopped || !Geometry()) return;
             // Dirty meshes are rebuilt only after geometry succeeds, so a failed geometry check
-            // keeps them dirty for the next pass.
-            foreach (var owner in _dirty.ToArray()) Prepare(owner); _dirty.Clear();
+            // keeps them dirty for the next pass. Texts that are still hidden also stay dirty.
+            foreach (var owner in _dirty.ToArray())
+            { Prepare(owner); if (!_texts.TryGetValue(owner, out var shown) || !shown || Shown(shown)) _dirty.Remove(owner); }
             var view = _scroll!.viewport!.rect;
             // A row is spoken once its whole box lies inside the viewport; Mark then keeps it from
             // being spoken again until Reset.
@@ -163,7 +164,8 @@ internal sealed partial class CreditsHandler
             if (stop) { _stopped = true; _pending = false; return; }
             _stopped = false;
             if (!Geometry()) return;
-            foreach (var owner in _dirty.ToArray()) Prepare(owner); _dirty.Clear();
+            foreach (var owner in _dirty.ToArray())
+            { Prepare(owner); if (!_texts.TryGetValue(owner, out var shown) || !shown || Shown(shown)) _dirty.Remove(owner); }
             var view = _scroll!.viewport!.rect;
             var repeated = _window.Visible(_y * _scale, view.xMin, view.yMin, view.xMax, view.yMax, true)
                 .Where(row => _lineOwners.TryGetValue(row.Key, out var owner) && _texts.TryGetValue(owner, out var text) && Shown(text)).ToArray();
