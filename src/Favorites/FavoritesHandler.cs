@@ -155,7 +155,7 @@ internal sealed partial class FavoritesHandler
         else if (UiAccess.Script(view) == "CollectionPanel")
         {
             _collection = view;
-            _collectionRoot = view.gameObject;
+            _collectionRoot = UiAccess.Binding<GameObject>(view, "favoritesPanel");
             _panel = UiAccess.Binding<BaseView>(view, "itemHistoricalFactLogPanel");
             _matrix = UiAccess.Binding<BaseView>(_panel, "parentView");
             Trace($"FAVORITES_ROOT source=collection collection={view.GetInstanceID()} panel={(bool)_panel}");
