@@ -72,7 +72,7 @@ internal sealed partial class HistoryHandler
     });
     internal void OnTextChanged(TMP_Text text) => Guard(text, () =>
     {
-        if (IsActive && text && !text.transform.IsChildOf(_page.transform) &&
+        if (IsActive && text && text.transform.IsChildOf(_page.transform) &&
             text.Pointer != UiAccess.Binding<TMP_Text>(_bag, "currentPageLabelText")?.Pointer) Schedule();
     });
     internal void OnActiveChanged(GameObject target) => Guard(() =>
