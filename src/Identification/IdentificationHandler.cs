@@ -119,7 +119,7 @@ namespace BelbeMex.Identification
             if (!IsActive) return;
             // Alpha zero on the page's own group means it was hidden without being disabled; any
             // other value brings it back like a closed modal.
-            if (ReferenceEquals(group, _page)) { if (alpha == 0f) Suspend(); else OnModalClosed(); return; }
+            if (group && group.gameObject.Pointer == _page.gameObject.Pointer) { if (alpha == 0f) Suspend(); else OnModalClosed(); return; }
             if (group && ReferenceEquals(group.gameObject, _page.gameObject) && alpha > 0f) Schedule();
         });
         internal void OnInteractableChanged(CanvasGroup group, bool value) => Guard(() =>
