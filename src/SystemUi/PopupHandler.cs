@@ -33,14 +33,16 @@ internal sealed class PopupHandler
         internal bool Automatic = true;
         internal string Content = string.Empty;
         internal string Selection = string.Empty;
-        internal Page(BaseView view) { View = view; }
+        internal readonly long Order;
+        internal Page(BaseView view, long order) { View = view; Order = order; }
     }
 
     /// <summary>
     /// Keyed by GetInstanceID, so re-enabling the same view reuses its entry. Top() relies on
-    /// enumeration order to pick the newest active page.
+    /// each page's Order to pick the newest active page.
     /// </summary>
     private readonly Dictionary<int, Page> _pages = new();
+    private long _order;
     private readonly TolkSpeech _speech;
     private readonly Action<string> _log;
     private readonly bool _diagnostics;
@@ -60,8 +62,8 @@ internal sealed class PopupHandler
 
     // Prefer the active continue page, then fall back to the newest active pop.
     private Page Top() =>
-        _pages.Values.LastOrDefault(page => UiAccess.Active(page.View) && UiAccess.Script(page.View) == "ContinuePage") ??
-        _pages.Values.LastOrDefault(page => UiAccess.Active(page.View));
+        _pages.Values.OrderBy(page => page.Order).LastOrDefault(page => UiAccess.Active(page.View) && UiAccess.Script(page.View) == "ContinuePage") ??
+        _pages.Values.OrderBy(page => page.Order).LastOrDefault(page => UiAccess.Active(page.View));
 
     /// <summary>
     /// Only NormalPop and ContinuePage are tracked; every other BaseView is ignored. A repeated
@@ -77,7 +79,7 @@ internal sealed class PopupHandler
 
         if (!_pages.ContainsKey(view.GetInstanceID()))
         {
-            _pages.Add(view.GetInstanceID(), new Page(view));
+            _pages.Add(view.GetInstanceID(), new Page(view, _order++));
         }
         Schedule(_pages[view.GetInstanceID()], automatic: true);
     });
