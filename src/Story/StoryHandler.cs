@@ -35,7 +35,8 @@ namespace BelbeMex.Story
             internal readonly string Script;
             /// <summary>
             /// Taken from _generation when the page is created, so a view disabled and enabled
-            /// again gets a higher number, which lets trace output tell the two apart.
+            /// again gets a higher number, which lets trace output tell the two apart and orders
+            /// the pages from oldest to newest.
             /// </summary>
             internal readonly long Generation;
             /// <summary>
@@ -661,7 +662,7 @@ namespace BelbeMex.Story
                 return;
             }
             ClearInput();
-            var page=_pages.Values.LastOrDefault(p => p.Standalone && p.OptionsShown && Active(p));
+            var page=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(p => p.Standalone && p.OptionsShown && Active(p));
             if(page==null || !InputAvailable())
             {
                 return;
@@ -732,7 +733,7 @@ namespace BelbeMex.Story
                 }
                 // Takes the newest active dialogue whose text effect is visible. If there is none,
                 // it falls back to bubbles.
-                var page=_pages.Values.LastOrDefault(current => current.Dialogue && Active(current)
+                var page=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(current => current.Dialogue && Active(current)
                     && current.Effect && Shown(current.Effect.transform));
                 if(page==null)
                 {
@@ -790,7 +791,7 @@ namespace BelbeMex.Story
                 // Repeat priority: coloured screen caption, then scene caption, then current
                 // media, then options, then spoken dialogue, then auto bubble, then the last page
                 // read.
-                var screen=_pages.Values.LastOrDefault(page => page.Script=="UIColoredScreenWithText" && Active(page) && DisplayStarted(page));
+                var screen=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(page => page.Script=="UIColoredScreenWithText" && Active(page) && DisplayStarted(page));
                 if(screen!=null)
                 {
                     CancelPendingSpeech();
@@ -818,9 +819,9 @@ namespace BelbeMex.Story
                 }
                 // Only dialogue that has already been spoken is a candidate, so a line that was
                 // prepared but not read is not repeated.
-                var candidate=_pages.Values.LastOrDefault(current => Active(current) && current.OptionsShown && Options(current).Count>0)
-                    ?? _pages.Values.LastOrDefault(current => Active(current) && current.Dialogue && current.Spoken==current.Prepared)
-                    ?? _pages.Values.LastOrDefault(page => page.Script=="UIAutoDialog" && Active(page))
+                var candidate=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(current => Active(current) && current.OptionsShown && Options(current).Count>0)
+                    ?? _pages.Values.OrderBy(p => p.Generation).LastOrDefault(current => Active(current) && current.Dialogue && current.Spoken==current.Prepared)
+                    ?? _pages.Values.OrderBy(p => p.Generation).LastOrDefault(page => page.Script=="UIAutoDialog" && Active(page))
                     ?? _current;
                 if(candidate==null || !Active(candidate))
                 {
