@@ -332,16 +332,20 @@ internal sealed class BagScreen : IDisposable
         public readonly BaseView Bag, Window, Log, Detail;
         public readonly List<Button> Entries = new(), Facts = new();
 
-        public FavoritesLog(BagScreen screen, (string Name, bool Locked)[] entries, (string Name, bool Locked)[] facts)
+        /// <param name="fromCollection">Reached from the collection page instead, with no bag.</param>
+        public FavoritesLog(BagScreen screen, (string Name, bool Locked)[] entries, (string Name, bool Locked)[] facts, bool fromCollection = false)
         {
-            Bag = screen.View("BagView", Model("BagView", ("isTempHidden", false)));
+            Bag = fromCollection ? screen.View("CollectionPanel", Model("CollectionPanel", ("isShowingPop", true)))
+                : screen.View("BagView", Model("BagView", ("isTempHidden", false)));
             var favorites = View(Bag.transform, "FavoritesPanel");
             Bag.Bind("favoritesPanel", favorites.gameObject);
             Window = View(favorites.transform, "HistoricalFactLogPanel", Model("HistoricalFactLogPanel", ("originalPosition", Vector3.zero), ("itemList", new List())));
+            Bag.Bind("itemHistoricalFactLogPanel", Window);
             Text(Window, "itemLogBtnText", "物品");
             Text(Window, "historicalFactLogBtnText", "史实");
             Window.Bind("fade", Window.gameObject.AddComponent<CanvasGroup>());
             Log = View(Window.transform, "ItemLogPanel", Model("ItemLogPanel", ("itemList", new List())));
+            Log.Bind("fade", Log.gameObject.AddComponent<CanvasGroup>());
             Window.Bind("parentView", Log);
             foreach (var (name, locked) in entries) Entries.Add(Entry(Log, "ItemLogItem", name, locked));
             foreach (var (name, locked) in facts) Facts.Add(Entry(Window, "HistoricalFactLogItem", name, locked));
@@ -740,6 +744,8 @@ public class BagTests(Host host) : IDisposable
         Assert.Equal("SPEAK! 苏晴：有人来过。", Press(KeyCode.K).Last());
         Assert.Equal("SILENCE", Press(KeyCode.F4).Last());
         Assert.Equal(1, replayed);
+        var line = backlog.Voices[1].transform.parent!.GetComponent<BaseView>()!.Binding<TMP_Text>("contentText")!;
+        Assert.Equal("SPEAK  苏晴：有人走了。", After(() => line.text = "有人走了").Last());
     }
 
     [Fact]
@@ -760,6 +766,15 @@ public class BagTests(Host host) : IDisposable
         Assert.Empty(After(() => log.Entries[1].Select()));
         UnityEngine.EventSystems.EventSystem.current.m_FirstSelected = null;
         Assert.Equal("SPEAK  史实。\\n旧报纸。", After(() => { log.Log.gameObject.SetActive(false); screen.Input(log.Bag, log.Window); log.Facts[0].Select(); }).Last());
+    }
+
+    [Fact]
+    public void TheFavoritesListOpenedFromTheCollectionIsRead()
+    {
+        using var screen = new BagScreen();
+        GameTexts(screen, ("8", "收藏夹"));
+        new FavoritesLog(screen, [("怀表", false)], [], fromCollection: true).Entries[0].Select();
+        Assert.Contains("SPEAK  收藏夹。\\n物品。\\n怀表。", Show(screen));
     }
 
     [Fact]
@@ -986,6 +1001,10 @@ public class BagTests(Host host) : IDisposable
         Assert.Equal("SPEAK! 赵六", Press(KeyCode.RightArrow).Last());
         lineup.Submit.interactable = true;
         Assert.Equal("SPEAK! 指认凶手。\\n赵六。\\n住在隔壁的画家。\\n指认。\\n此时不能返回。", Press(KeyCode.R).Last());
+        // The game hides the page by its group's alpha and shows it again.
+        var fade = lineup.Page.gameObject.AddComponent<CanvasGroup>();
+        Assert.Equal("SILENCE", After(() => fade.alpha = 0).Last());
+        Assert.Equal("SPEAK  赵六", After(() => fade.alpha = 1).Last());
     }
 
     [Fact]

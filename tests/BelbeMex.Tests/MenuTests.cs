@@ -460,6 +460,25 @@ public class MenuTests(Host host)
     }
 
     [Fact]
+    public void AStaffLineHiddenWhenTheRollOpensIsReadOnceItFadesIn()
+    {
+        using var s = new MenuScreen(host);
+        var view = s.View("Staffs", MenuScreen.Model("HotFix_Project.Staffs"));
+        var body = s.Add<RectTransform>("body", view.transform);
+        var scroll = s.Add<ScrollRect>("scrollRect", body.transform);
+        var viewport = s.Add<RectTransform>("viewport", scroll.transform);
+        var content = s.Add<RectTransform>("content", viewport.transform);
+        scroll.viewport = viewport;
+        scroll.content = content;
+        view.Bind("scrollRect", scroll).Bind("body", body.gameObject);
+        var fade = content.gameObject.AddComponent<CanvasGroup>();
+        fade.alpha = 0;
+        s.Staff(content, ("策划", 30));
+        Assert.Empty(s.After(() => view.gameObject.SetActive(true), 2));
+        Assert.Equal(["策划"], s.After(() => fade.alpha = 1));
+    }
+
+    [Fact]
     public void APopUpReadsItsTitleAndBodyThenItsFocusedButtonAndRestoresALostFocus()
     {
         using var s = new MenuScreen(host);
@@ -743,6 +762,11 @@ public class MenuTests(Host host)
         var mark = host.Mark();
         host.Press(KeyCode.LeftControl);
         Assert.Contains("SILENCE", host.SpokenSince(mark));
+        // A pop-up over another outlives it; the one that opens next is the newest.
+        var over = s.PopUp("NormalPop", null, "是否覆盖？", ("RightBtn", "覆盖")).View;
+        s.Show(over);
+        s.Show(pop, false);
+        Assert.Equal(["存档已覆盖。", "知道了"], s.Show(s.PopUp("NormalPop", null, "存档已覆盖", ("RightBtn", "知道了")).View).Take(2));
     }
 
     [Fact]
