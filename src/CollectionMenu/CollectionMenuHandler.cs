@@ -53,7 +53,7 @@ internal sealed partial class CollectionMenuHandler
         IsActive && _main && UiAccess.Shown(_main.transform) &&
         _children.All(child => child && !child.activeInHierarchy) &&
         UiAccess.HasInput(_page) &&
-        ((Il2CppSystem.Object?)UiAccess.Value(_page, "isShowingPop") ??
+        (UiAccess.Value(_page, "isShowingPop") ??
             throw new InvalidOperationException("Missing collection visibility state"))
             .Unbox<bool>();
 
