@@ -148,7 +148,7 @@ internal sealed partial class BookHandler(TolkSpeech speech, Action<string> log,
     private string Artwork(Image image)
     {
         var sprite = image.sprite!; var texture = sprite.texture!; var rect = sprite.rect;
-        var key = texture && VerifyArtwork() ? BookArtworkText.ResourceKey(((UnityEngine.Object)sprite).name, ((UnityEngine.Object)texture).name, rect.x, rect.y, rect.width, rect.height, texture.width, texture.height) : null;
+        var key = texture && VerifyArtwork() ? BookArtworkText.ResourceKey(sprite.name, texture.name, rect.x, rect.y, rect.width, rect.height, texture.width, texture.height) : null;
         return key == null ? Loc.Get("BookImageUnavailable") : StoryText.Paragraphs(Loc.Get(key));
     }
     private void CompleteRead()
