@@ -117,8 +117,7 @@ internal sealed class TolkSpeech : IDisposable
             interrupt = _setupOutput ||
                 _interruption.Decide(Mode, interrupt, ManualInterrupt?.Invoke() ?? true,
                     _interfaceOutput, _progressOutput, Sample());
-            var output = _output!;
-            var spoken = output(text, interrupt);
+            var spoken = _output!(text, interrupt);
             if (!spoken) _log("TOLK_OUTPUT_FAILED");
             else if (buffered) _buffer.Add(text);
             return spoken;
@@ -164,8 +163,7 @@ internal sealed class TolkSpeech : IDisposable
         if (!_loaded) return;
         try
         {
-            var silence = _silence!;
-            silence();
+            _silence!();
         }
         catch (Exception exception)
         {
