@@ -84,12 +84,12 @@ internal sealed partial class CreditsHandler
         if (MathF.Abs(up.x - zero.x) > .001f || MathF.Abs(right.y - zero.y) > .001f || up.y <= zero.y || right.x <= zero.x) return false;
         var parent = content.parent; if (!parent) return false;
 
-        var p0 = viewport.InverseTransformPoint(parent.TransformPoint(Vector3.zero));
-        var p1 = viewport.InverseTransformPoint(parent.TransformPoint(Vector3.up));
-        if (MathF.Abs(p0.x - p1.x) > .001f || p1.y <= p0.y) return false;
+        var parentZero = viewport.InverseTransformPoint(parent.TransformPoint(Vector3.zero));
+        var parentUp = viewport.InverseTransformPoint(parent.TransformPoint(Vector3.up));
+        if (MathF.Abs(parentZero.x - parentUp.x) > .001f || parentUp.y <= parentZero.y) return false;
         // _scale converts anchoredPosition units into viewport units; e.g. if the parent's unit
         // up-vector spans 0.5 viewport units, a content y of 200 shifts rows by 100.
-        _scale = p1.y - p0.y; _y = content.anchoredPosition.y; return true;
+        _scale = parentUp.y - parentZero.y; _y = content.anchoredPosition.y; return true;
     }
 
     private void Prepare(nint owner)
@@ -109,10 +109,10 @@ internal sealed partial class CreditsHandler
             {
                 var c = info.characterInfo[i]; if (c.character is not ('\n' or '\r')) builder.Append(c.character);
                 if (!c.isVisible) continue;
-                var a = viewport.InverseTransformPoint(text.transform.TransformPoint(c.bottomLeft));
-                var d = viewport.InverseTransformPoint(text.transform.TransformPoint(c.topRight));
-                left = MathF.Min(left, MathF.Min(a.x, d.x)); right = MathF.Max(right, MathF.Max(a.x, d.x));
-                bottom = MathF.Min(bottom, MathF.Min(a.y, d.y)); top = MathF.Max(top, MathF.Max(a.y, d.y));
+                var bottomLeft = viewport.InverseTransformPoint(text.transform.TransformPoint(c.bottomLeft));
+                var topRight = viewport.InverseTransformPoint(text.transform.TransformPoint(c.topRight));
+                left = MathF.Min(left, MathF.Min(bottomLeft.x, topRight.x)); right = MathF.Max(right, MathF.Max(bottomLeft.x, topRight.x));
+                bottom = MathF.Min(bottom, MathF.Min(bottomLeft.y, topRight.y)); top = MathF.Max(top, MathF.Max(bottomLeft.y, topRight.y));
             }
             var value = StoryText.Clean(builder.ToString()); if (string.IsNullOrWhiteSpace(value)) continue;
             // The key includes owner and character range, so identical text on two lines or in two
