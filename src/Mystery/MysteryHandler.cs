@@ -118,10 +118,10 @@ internal sealed class MysteryHandler(TolkSpeech speech, Action<string> log, bool
     }
 
     private BaseView? CurrentListItem() {
-        var game = UiAccess.Value(_page!, "m_gamePad") ?? throw new InvalidOperationException("Missing mystery navigation");
-        var data = UiAccess.Value(game, "m_data") ?? throw new InvalidOperationException("Missing mystery navigation data");
+        var gamePad = UiAccess.Value(_page!, "m_gamePad") ?? throw new InvalidOperationException("Missing mystery navigation");
+        var data = UiAccess.Value(gamePad, "m_data") ?? throw new InvalidOperationException("Missing mystery navigation data");
         var items = UiAccess.Members(UiAccess.Value(data, "m_items"));
-        var index = (UiAccess.Value(game, "m_currIndex") ??
+        var index = (UiAccess.Value(gamePad, "m_currIndex") ??
             throw new InvalidOperationException("Missing mystery index")).Unbox<int>();
         // An index outside the item list means nothing is selected rather than an error.
         if (index < 0 || index >= items.Count) return null;
