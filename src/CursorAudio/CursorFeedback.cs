@@ -134,8 +134,8 @@ namespace BelbeMex.CursorAudio
    // A move counts only when the owner key matches the previous one, a target was already recorded
    // and the target differs. The first focus in a new owner just records state and returns false,
    // so entering a panel is silent and only moves within it play.
-   var previous=owner==_owner&&_target.Length>0&&target!=_target;
-   _owner=owner;_target=target;return previous;
+   var moved=owner==_owner&&_target.Length>0&&target!=_target;
+   _owner=owner;_target=target;return moved;
   }
   internal void Reset()=>_owner=_target=string.Empty;
  }
