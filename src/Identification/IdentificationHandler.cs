@@ -75,8 +75,8 @@ namespace BelbeMex.Identification
                     // page never stacks a second handler.
                     Reset(); _page = view;
                     _controller = VirtualControllerManager.Ins ?? throw new InvalidOperationException("Missing identification input controller");
-                    _keep = (Il2CppSystem.Action<string>)DelegateSupport.ConvertDelegate<Il2CppSystem.Action<string>>(
-                        (Delegate)new Action<string>(OnNativeBrowse));
+                    _keep = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<string>>(
+                        new Action<string>(OnNativeBrowse));
                     _controller.EventCommonOperate += _keep;
                     Schedule(); Trace($"IDENTIFY_ENABLED owner={view.GetInstanceID()} generation={_generation}"); return;
                 }
