@@ -214,8 +214,8 @@ internal sealed partial class GameOverHandler
         // A missing _isGetNewGameEnd value throws on purpose; Guard then disables the handler
         // instead of guessing.
         return panel && panel.activeInHierarchy && UiAccess.Shown(panel.transform) && choices && !choices.activeSelf &&
-            ((Il2CppSystem.Object)(UiAccess.Value(view, "_isGetNewGameEnd") ??
-                throw new InvalidOperationException("Missing current ending notice state"))).Unbox<bool>() &&
+            (UiAccess.Value(view, "_isGetNewGameEnd") ??
+                throw new InvalidOperationException("Missing current ending notice state")).Unbox<bool>() &&
             Available(UiAccess.Binding<Button>(view, "hideBtn"));
     }
 
