@@ -336,10 +336,10 @@ internal sealed partial class HiddenEntriesHandler
             handled = true;
             // Priority is stop, then activate, then info, then repeat; e.g. stop and info together
             // count as F7.
-            var key = stop ? (int)KeyCode.F7 : activate ? (int)KeyCode.F4 : info ? (int)KeyCode.F6 : (int)KeyCode.R;
+            var key = stop ? KeyCode.F7 : activate ? KeyCode.F4 : info ? KeyCode.F6 : KeyCode.R;
             // The shortcut is still reported as handled when the key is reserved, but nothing is
             // done.
-            if (UiAccess.KeyReserved((KeyCode)key, key == (int)KeyCode.R ? PopupInputs : null))
+            if (UiAccess.KeyReserved(key, key == KeyCode.R ? PopupInputs : null))
                 return;
 
             if (stop)
