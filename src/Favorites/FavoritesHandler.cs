@@ -66,10 +66,10 @@ internal sealed partial class FavoritesHandler
             if (!_bag)
                 return UiAccess.Active(_collection) && _collectionRoot && _collectionRoot.activeInHierarchy
                     && UiAccess.Binding<GameObject>(_collection, "favoritesPanel")?.Pointer == _collectionRoot.Pointer
-                    && (bool)(UiAccess.Value(_collection, "isShowingPop") ?? throw new InvalidOperationException(
+                    && (UiAccess.Value(_collection, "isShowingPop") ?? throw new InvalidOperationException(
                         "Missing collection state")).Unbox<bool>();
             return UiAccess.Active(_bag)
-                && !(bool)(UiAccess.Value(_bag, "isTempHidden") ?? throw new InvalidOperationException(
+                && !(UiAccess.Value(_bag, "isTempHidden") ?? throw new InvalidOperationException(
                     "Missing bag hidden state")).Unbox<bool>();
         }
     }
@@ -134,10 +134,10 @@ internal sealed partial class FavoritesHandler
     {
         // Unsubscribes from the previous controller first, so re-enabling never stacks duplicate
         // handlers.
-        if ((bool)_controller && _keep is not null) _controller.EventCommonOperate -= _keep;
+        if (_controller && _keep is not null) _controller.EventCommonOperate -= _keep;
         _controller = VirtualControllerManager.Ins;
         _keep = new Action<string>(OnNativeBrowse);
-        if ((bool)_controller) _controller.EventCommonOperate += _keep;
+        if (_controller) _controller.EventCommonOperate += _keep;
         if (UiAccess.Script(view) == "BagView")
         {
             _bag = view;
@@ -259,7 +259,7 @@ internal sealed partial class FavoritesHandler
         // Schedules only once the panel lands exactly on its stored original position after a
         // fade-out.
         if (_waitingPanel && rect.transform == _panel.transform && _panel.transform.localPosition == (Vector3)value
-        && _panel.transform.localPosition == (Vector3)(UiAccess.Value(_panel, "originalPosition")
+        && _panel.transform.localPosition == (UiAccess.Value(_panel, "originalPosition")
             ?? throw new InvalidOperationException("Missing favorites panel position")).Unbox<Vector3>())
         {
             _waitingPanel = false;
@@ -341,7 +341,7 @@ internal sealed partial class FavoritesHandler
                 if (_repeat) Speak(Loc.Get("MissingFavoritesText"), false);
                 return;
             }
-            locked = (bool)(UiAccess.Value(data, "isLock")
+            locked = (UiAccess.Value(data, "isLock")
                 ?? throw new InvalidOperationException("Missing favorites lock state")).Unbox<bool>();
             spoken = FavoritesText.Name(locked, Label(item, "itemName"), locked
                 ? UiAccess.GameText("not_unlocked") : null);
@@ -379,7 +379,7 @@ internal sealed partial class FavoritesHandler
             return;
         }
         // Locked entries are never read aloud; only a repeat request says the text is missing.
-        if ((bool)(UiAccess.Value(data, "isLock") ?? throw new InvalidOperationException(
+        if ((UiAccess.Value(data, "isLock") ?? throw new InvalidOperationException(
             "Missing favorites detail lock state")).Unbox<bool>())
         {
             if (_repeat) Speak(Loc.Get("MissingFavoritesText"), false);
