@@ -301,10 +301,10 @@ internal sealed partial class UnlockingHandler(TolkSpeech speech, Action<string>
     }
     private void Missing() { if (_repeat) Speak(Loc.Get("MissingUnlockingText"), true); }
     private bool NativeSkipConfirmPressed(){
-        var key=VirtualControllerManager.Ins?.KeyConfig;
+        var config=VirtualControllerManager.Ins?.KeyConfig;
         // Returns true only while any key bound to SkipPageConfirm is held; empty, null and
         // default key entries are skipped.
-        return key && key.Params!=null && key.Params.Any(operation=>operation!=null && operation.Operate=="SkipPageConfirm" && operation.BKey?.Any(key=>key!=default && Input.GetKey(key))==true);
+        return config && config.Params!=null && config.Params.Any(operation=>operation!=null && operation.Operate=="SkipPageConfirm" && operation.BKey?.Any(key=>key!=default && Input.GetKey(key))==true);
     }
 
     // The reserved per-page action is discoverable and independent of deprecated character bindings.
