@@ -140,11 +140,11 @@ namespace BelbeMex.Identification
         /// Throws when the view model lacks the field, which Guard turns into shutting this handler
         /// down.
         /// </summary>
-        private static bool Selected(Il2CppSystem.Object model, string field) =>
+        private static bool State(Il2CppSystem.Object model, string field) =>
             (UiAccess.Value(model, field) ?? throw new InvalidOperationException("Missing identification state " + field)).Unbox<bool>();
         private string Help()
         {
-            bool cancel = Selected(_page.viewModel, "<CanCancel>k__BackingField");
+            bool cancel = State(_page.viewModel, "<CanCancel>k__BackingField");
             Button submit = UiAccess.Binding<Button>(_page, "submitBtn");
             string submitText = submit && submit.isActiveAndEnabled && UiAccess.Shown(submit.transform)
                 ? StoryText.Join(new[] { Visible(UiAccess.Binding<TMP_Text>(_page, "submitButtonText")), submit.IsInteractable() ? string.Empty : Loc.Get("Unavailable") }, "，") : string.Empty;
