@@ -108,13 +108,13 @@ internal sealed partial class StoryMediaHandler
             var signal = ScriptableObject.CreateInstance<SignalAsset>();
             var emitter = ScriptableObject.CreateInstance<SignalEmitter>();
             emitter.asset = signal;
-            var gesture = new UnityEngine.Events.UnityEvent();
+            var reaction = new UnityEngine.Events.UnityEvent();
             // Each cue gets its own signal asset and listener; the delegates and assets are kept
             // on the session so they stay alive and can be released on removal.
             var action = DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(new Action(() => Guard(() => Queue(session, cue))))
                 ?? throw new InvalidOperationException("Missing media notification delegate");
-            gesture.AddListener(action);
-            receiver.AddReaction(signal, gesture);
+            reaction.AddListener(action);
+            receiver.AddReaction(signal, reaction);
             session.Actions.Add(action);
             session.Payloads.Add(signal);
             session.Payloads.Add(emitter);
