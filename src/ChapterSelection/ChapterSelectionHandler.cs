@@ -352,8 +352,8 @@ internal sealed class ChapterSelectionHandler
         for (var i = 0; i < views.Length; i++)
         {
             if (!views[i]) continue;
-            var item = views[i]!.viewModel?.Pointer;
-            if (item == model.Pointer) return views[i];
+            var pointer = views[i]!.viewModel?.Pointer;
+            if (pointer == model.Pointer) return views[i];
         }
         return null;
     }
