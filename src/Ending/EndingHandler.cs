@@ -169,8 +169,8 @@ namespace BelbeMex.Ending
             var selection = system.currentSelectedGameObject!;
             // While a detail is open, selections are checked against it; otherwise they are
             // checked against the list.
-            var list = DetailReady ? _detail! : _list!;
-            if (selection.transform.IsChildOf(list!.transform) && !list!.IsFollower(selection)) Schedule();
+            var view = DetailReady ? _detail! : _list!;
+            if (selection.transform.IsChildOf(view!.transform) && !view!.IsFollower(selection)) Schedule();
         });
 
         private void OnNativeInput(string input) => Guard(() =>
