@@ -147,7 +147,7 @@ internal sealed partial class MainMenuHandler
             }
             // Pointer equality is used here so the reference is cleared even when the Unity object
             // is already destroyed and its instance check would fail.
-            if (_systemMenu is not null && (IntPtr)_systemMenu.Pointer == (IntPtr)page.Pointer) _systemMenu = null;
+            if (_systemMenu is not null && _systemMenu.Pointer == page.Pointer) _systemMenu = null;
             if (_title && page.GetInstanceID() == _title.GetInstanceID())
             {
                 _title = null;
@@ -178,7 +178,7 @@ internal sealed partial class MainMenuHandler
     {
         Guard(() =>
         {
-            if (_systemMenu && (IntPtr)body.Pointer == (IntPtr)_systemMenu.transform.Pointer && Visible(_systemMenu) && !Blocked)
+            if (_systemMenu && body.Pointer == _systemMenu.transform.Pointer && Visible(_systemMenu) && !Blocked)
             {
                 SetOwner(_systemMenu);
                 ScheduleInitial(_systemMenu);
@@ -195,7 +195,7 @@ internal sealed partial class MainMenuHandler
             if (value >= 1f && _title)
             {
                 var mainGroup = _titleGroup;
-                if (mainGroup is not null && (IntPtr)mainGroup.Pointer == (IntPtr)group.Pointer && Visible(_title) && !Blocked)
+                if (mainGroup is not null && mainGroup.Pointer == group.Pointer && Visible(_title) && !Blocked)
                 {
                     SetOwner(_title);
                     ScheduleInitial(_title);
@@ -204,7 +204,7 @@ internal sealed partial class MainMenuHandler
             if (value > 0f && _systemMenu)
             {
                 var fade = Binding<CanvasGroup>(_systemMenu, "fadeInTweenTarget");
-                if (fade is not null && (IntPtr)fade.Pointer == (IntPtr)group.Pointer && Visible(_systemMenu) && !Blocked)
+                if (fade is not null && fade.Pointer == group.Pointer && Visible(_systemMenu) && !Blocked)
                 {
                     SetOwner(_systemMenu);
                     ScheduleInitial(_systemMenu);
@@ -446,7 +446,7 @@ internal sealed partial class MainMenuHandler
                 foreach (var name in SystemButtons)
                 {
                     var button = UiAccess.Value(page, name)?.TryCast<Button>();
-                    if (button && (IntPtr)button.Pointer == (IntPtr)target.Pointer) return page;
+                    if (button && button.Pointer == target.Pointer) return page;
                 }
                 return null;
             }
@@ -592,7 +592,7 @@ internal sealed partial class MainMenuHandler
         {
             // Hiding the bar or one of its ancestors ends startup reading; any other activity
             // under or around it only queues a reread.
-            if (!active && (_startupBar.transform.IsChildOf(target.transform) || (IntPtr)target.Pointer == (IntPtr)_startupBar.gameObject.Pointer))
+            if (!active && (_startupBar.transform.IsChildOf(target.transform) || target.Pointer == _startupBar.gameObject.Pointer))
             {
                 StopStartup();
                 if (!IsMainPresentationReady)
