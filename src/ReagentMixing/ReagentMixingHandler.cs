@@ -438,7 +438,7 @@ internal sealed partial class ReagentMixingHandler
 
         // When the current selection is not in the list, the index is -1 and the next item is
         // picked by ExplorationText.Next from that index.
-        var index = targets.FindIndex(t => ((Il2CppObjectBase)t.Rect).Pointer == _selected);
+        var index = targets.FindIndex(t => t.Rect.Pointer == _selected);
         var next = targets[ExplorationText.Next(index, targets.Count, reverse)];
         var point = next.Rect.TransformPoint(next.Rect.rect.center);
         if (next.Drag is not null)
@@ -472,7 +472,7 @@ internal sealed partial class ReagentMixingHandler
                 return false;
             }
         }
-        else if (((Il2CppObjectBase)next.View).Pointer == _weightArea?.Pointer)
+        else if (next.View.Pointer == _weightArea?.Pointer)
         {
             // The weight rack area is refused when its centre falls inside either tray or the
             // beaker range. Placing the cursor there would hit the overlapping target instead of
