@@ -20,7 +20,7 @@ internal sealed class ModPreferences
     /// <summary>
     /// New preferences start with every command bound to its default text.
     /// </summary>
-    public Dictionary<string, string?> Bindings { get; set; } = ModCommands.All.ToDictionary(c => c.Id, c => (string?)c.Default);
+    public Dictionary<string, string?> Bindings { get; set; } = ModCommands.All.ToDictionary(c => c.Id, c => c.Default);
     /// <summary>
     /// Modes are 0 to 2; mode 2 turns automatic hints off, and out-of-range values are clamped.
     /// </summary>
