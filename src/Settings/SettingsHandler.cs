@@ -426,7 +426,7 @@ internal sealed class SettingsHandler
         var dropdown = selected ? DropdownParent(selected) : null;
         var candidates = (dropdown
             ? dropdown.GetComponentsInChildren<Toggle>(false).Select(toggle => toggle.TryCast<Selectable>())
-                .Where(Usable).Select(item => (Selectable)item).ToList()
+                .Where(Usable).ToList()
             : _items.Where(Usable).ToList());
         if (candidates.Count == 0)
         {
