@@ -461,8 +461,7 @@ namespace BelbeMex.ModInterface
             // always shows the game's actual state.
             bool next = !ModRuntime.RunningInvincibility();
             if (!ModRuntime.SetRunningInvincibility(next)) { Say("保存失败，原设置保留。"); return; }
-            int current = _model.Index;
-            Show(_page, current, announce: false);
+            Show(_page, _model.Index, announce: false);
             Say(RunningInvincibleLabel() + "。");
         }
         private string SpeechLabel() => "模组语音：" + (_store.Value.SpeechEnabled ? "开" : "关");
