@@ -347,7 +347,7 @@ namespace BelbeMex.ModInterface
             void Row(string id, string label, string description = "", Action? activate = null, Action<int>? adjust = null) => rows.Add(new PanelRow(id, label, description, activate, adjust));
             // Description prefix that tells whether a shortcut exists, shown on rows that also
             // have an in-game key.
-            string Fence(string id) => _keys.Physical(id) is null ? "该功能当前未绑定快捷键，可在快捷键设置中分配。" : "游戏中也可以随时按 " + _keys.Label(id) + " 切换。";
+            string ShortcutNote(string id) => _keys.Physical(id) is null ? "该功能当前未绑定快捷键，可在快捷键设置中分配。" : "游戏中也可以随时按 " + _keys.Label(id) + " 切换。";
             void Toggle(string id, string label, bool value, Action<ModPreferences> change) => Row(id, label + "：" + (value ? "开" : "关"),
                 "回车或左右方向键切换。", () => Change(change), adjust: _ => Change(change));
             switch (page)
@@ -375,9 +375,9 @@ namespace BelbeMex.ModInterface
                         "左右方向键每次调整5%。100%保留每个音效原有音量，0%静音；不改游戏音乐／配音。",
                         () => Change(x => x.SoundVolume = x.SoundVolume == 100 ? 0 : Math.Min(100, x.SoundVolume + 5)),
                         d => Change(x => x.SoundVolume = Math.Clamp(x.SoundVolume + d * 5, 0, 100)));
-                    Row("automatic", AutomaticLabel(), Fence("automatic") + "三档：本次游戏每个页面一次、每次切换页面、关闭。默认每个页面一次；退出游戏后重新计算。三档均可用F1查询帮助。",
+                    Row("automatic", AutomaticLabel(), ShortcutNote("automatic") + "三档：本次游戏每个页面一次、每次切换页面、关闭。默认每个页面一次；退出游戏后重新计算。三档均可用F1查询帮助。",
                         () => Change(x => x.CycleHints(1)), d => Change(x => x.CycleHints(d)));
-                    Row("voiced", VoicedLabel(), Fence("voiced") + "左右切换；无配音对白及手动重听保持全文。",
+                    Row("voiced", VoicedLabel(), ShortcutNote("voiced") + "左右切换；无配音对白及手动重听保持全文。",
                         () => Change(x => x.VoicedSubtitles = (x.VoicedSubtitles + 1) % 3),
                         d => Change(x => x.VoicedSubtitles = (x.VoicedSubtitles + d + 3) % 3));
                     Toggle("cursor", "光标移动提示音", p.CursorSound, x => x.CursorSound = !x.CursorSound);
@@ -387,7 +387,7 @@ namespace BelbeMex.ModInterface
                     Toggle("range", "地图行动、交互范围与潜行警戒提示音", p.RangeSound, x => x.RangeSound = !x.RangeSound);
                     Toggle("spatial", "探索定位与跑步音效", p.SpatialSound, x => x.SpatialSound = !x.SpatialSound);
                     Toggle("assistance", "额外无障碍辅助", p.AssistanceEnabled, x => x.AssistanceEnabled = !x.AssistanceEnabled);
-                    Row("speech", SpeechLabel(), Fence("speech") + "关闭后所有模组朗读静音，提示音保持。可以随时用此快捷键重新开启。",
+                    Row("speech", SpeechLabel(), ShortcutNote("speech") + "关闭后所有模组朗读静音，提示音保持。可以随时用此快捷键重新开启。",
                         ToggleSpeech, _ => ToggleSpeech());
                     Row("interruptMode", InterruptLabel(), "旧版按页面判断；新版只按输入与新消息时机判断，保留700毫秒延迟宽限，加载进度始终替换旧进度；不处理则交给读屏后端。Ctrl明确停读和语音开关在三档都可用。", () => Change(x => x.CycleInterruptMode(1), InterruptLabel), d => Change(x => x.CycleInterruptMode(d), InterruptLabel));
                     Row("interrupt", "游戏内手动浏览／重听打断旧朗读：" + (p.InterruptManual ? "开" : "关"),
