@@ -44,9 +44,9 @@ internal sealed class DeveloperMessageHandler
             _pending=true;
         }
     }
-    internal void OnActiveChanged(GameObject obj)
+    internal void OnActiveChanged(GameObject target)
     {
-        if(Active&&obj&&(obj.transform.IsChildOf(_view!.transform)||_view!.transform.IsChildOf(obj.transform)))_pending=true;
+        if(Active&&target&&(target.transform.IsChildOf(_view!.transform)||_view!.transform.IsChildOf(target.transform)))_pending=true;
     }
     private bool Ready()
     {
