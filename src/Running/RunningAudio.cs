@@ -114,7 +114,7 @@ internal sealed class RunningAudio : IDisposable {
                 // Pulses stay on a 200 ms grid. With Next 1000 and now 1450, the next pulse falls
                 // at 1000 + (450/200 + 1)*200 = 1600, so late ticks skip beats instead of bunching
                 // them.
-                voice.Next = voice.Next == 0 ? now + 200 : voice.Next + ((now - voice.Next) / 200 + 1) * 200;
+                voice.Next = voice.Next == 0 ? now + RunningGeometry.AudioIntervalMs : voice.Next + ((now - voice.Next) / RunningGeometry.AudioIntervalMs + 1) * RunningGeometry.AudioIntervalMs;
                 if (_diagnostics && _traces++ < 24)
                     _log(FormattableString.Invariant($"RUNNING_AUDIO_PULSE t_ms={now} object={target.Id} art={target.Key} lane={target.Lane} pitch={RunningGeometry.AudioPitch(target.Lane)} pan={pan:F3} remaining={target.Bounds.Right - _bodyLeft:F1} id={result.id}"));
             }
