@@ -476,7 +476,7 @@ internal sealed partial class RunningHandler
             var suspension = _playerArt ? _playerArt!.AnimationState?.TimeScale : float.NaN;
             var loopSpeed = _playerArt ? _playerArt!.timeScale : float.NaN;
             var status = "unknown";
-            var dialog = "unknown";
+            var canOperate = "unknown";
             if (_playerView && _playerView!.viewModel?.Pointer == _playerOwner)
             {
                 try { status = InvestigationAccess.Struct<LittleGame_Running_ColliderData.PlayerStatus>(_playerView.viewModel, "curPlayerStatus").ToString(); }
@@ -485,11 +485,11 @@ internal sealed partial class RunningHandler
                 {
                     var dialogHandler = UiAccess.Value(_view!, "m_ogbHandler");
                     if (dialogHandler is not null)
-                        dialog = InvestigationAccess.ResultBool(dialogHandler, "get_CanOperate").ToString();
+                        canOperate = InvestigationAccess.ResultBool(dialogHandler, "get_CanOperate").ToString();
                 }
                 catch { }
             }
-            _log(FormattableString.Invariant($"RUNNING_FOOTSTEP_STATE t={Time.unscaledTime:R} reason={reason} clip={entry.Animation?.Name} loop={entry.Loop} entry={entry.Pointer} track={entry.TrackTime:R} state_scale={suspension} graphic_scale={loopSpeed} listening={Listening} suspended={_suspended} stopped={_stopped} layout={_layoutReady} owner_current={_playerView?.viewModel?.Pointer == _playerOwner} native_status={status} can_operate={dialog}"));
+            _log(FormattableString.Invariant($"RUNNING_FOOTSTEP_STATE t={Time.unscaledTime:R} reason={reason} clip={entry.Animation?.Name} loop={entry.Loop} entry={entry.Pointer} track={entry.TrackTime:R} state_scale={suspension} graphic_scale={loopSpeed} listening={Listening} suspended={_suspended} stopped={_stopped} layout={_layoutReady} owner_current={_playerView?.viewModel?.Pointer == _playerOwner} native_status={status} can_operate={canOperate}"));
         }
         catch (Exception e) { _log($"RUNNING_FOOTSTEP_TRACE_FAILED {e.Message}"); }
     }
@@ -879,9 +879,9 @@ internal sealed partial class RunningHandler
             6 => "RunningWaitingClose",
             _ => "RunningStatusUnknown"
         };
-        var dialog = InvestigationAccess.ResultBool(UiAccess.Value(_view!, "m_ogbHandler") ??
+        var canOperate = InvestigationAccess.ResultBool(UiAccess.Value(_view!, "m_ogbHandler") ??
             throw new InvalidOperationException("Missing running operation owner"), "get_CanOperate");
-        _canChange = RunningGeometry.CanChangeLane(phase, _targetLane, (int)_playerStatus, dialog);
+        _canChange = RunningGeometry.CanChangeLane(phase, _targetLane, (int)_playerStatus, canOperate);
         return StoryText.Join(new[] { Lane(_currentLane),
             _targetLane is >= 0 and <= 2
                 ? string.Format(Loc.Culture, Loc.Get(phase == 3 && _playerStatus == LittleGame_Running_ColliderData.PlayerStatus.Normal ? "RunningChangingLane" : "RunningPendingLane"), Lane(_targetLane))

@@ -178,12 +178,12 @@ internal static class RunningGeometry
         float upper,float middle,float lower,bool spansGround)
     {
         if (!box.Valid) return Array.Empty<int>();
-        var bottom=FootLane(box.Bottom,upper,middle,lower);
-        if (bottom<0) return Array.Empty<int>();
+        var footLane=FootLane(box.Bottom,upper,middle,lower);
+        if (footLane<0) return Array.Empty<int>();
         var ground=new[]{upper,middle,lower};
         // The foot lane is always included. spansGround adds lanes whose ground lies inside the
         // box, bounds inclusive.
-        return Enumerable.Range(0,3).Where(l=>l==bottom ||
+        return Enumerable.Range(0,3).Where(l=>l==footLane ||
             spansGround && ground[l]>=box.Bottom && ground[l]<=box.Top);
     }
     /// <summary>
