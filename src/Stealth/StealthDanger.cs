@@ -54,9 +54,9 @@ internal sealed class StealthDangerState
         if (level == _level) return (false, false, 0f);
         // Gain follows the nonzero level of the change: level 1 gives 0.2 and level 2 gives 0.5,
         // on both entering and leaving.
-        int oldLevel = level > 0 ? level : _level;
+        int nonzeroLevel = level > 0 ? level : _level;
         _level = level;
-        return (true, level > 0, oldLevel == 1 ? 0.2f : 0.5f);
+        return (true, level > 0, nonzeroLevel == 1 ? 0.2f : 0.5f);
     }
     internal void Reset() => _level = 0;
 }
