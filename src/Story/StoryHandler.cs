@@ -1162,9 +1162,9 @@ namespace BelbeMex.Story
                         break;
                     }
                 }
-                foreach(var enableTask in _alphas.Keys.Where(key => !_textOwners.ContainsKey(key) && !_groups.ContainsKey(key)).ToArray())
+                foreach(var key in _alphas.Keys.Where(k => !_textOwners.ContainsKey(k) && !_groups.ContainsKey(k)).ToArray())
                 {
-                    _alphas.Remove(enableTask);
+                    _alphas.Remove(key);
                 }
                 foreach(var artworkGroup in _artworkGroups.Values)
                 {
