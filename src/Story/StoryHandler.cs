@@ -917,8 +917,8 @@ namespace BelbeMex.Story
         {
             Guard(() =>
             {
-                var caption=player==null ? null : StoryMediaText.ForVideo(((UnityEngine.Component)owner).gameObject.scene.name,
-                    ((UnityEngine.Object)owner).name, player.m_VideoPath, owner.OfflinePath, owner.VideoPath);
+                var caption=player==null ? null : StoryMediaText.ForVideo(owner.gameObject.scene.name,
+                    owner.name, player.m_VideoPath, owner.OfflinePath, owner.VideoPath);
                 if(caption==null)
                 {
                     return;
