@@ -394,7 +394,7 @@ internal sealed partial class ExplorationHandler
 
     internal void OnSelectionChanged(EventSystem system) => Guard(() =>
     {
-        if (TargetsReady && (nint)system.Pointer == EventSystem.current?.Pointer)
+        if (TargetsReady && system.Pointer == EventSystem.current?.Pointer)
             _pending = true;
     });
 
@@ -606,7 +606,7 @@ internal sealed partial class ExplorationHandler
             }
             var text = view ? UiAccess.Binding<TMP_Text>(view!, "text") : null;
             var name = storyPoint ? Loc.Get("StoryPoint") : text?.enabled == true
-                ? StoryText.Clean((string)text.text)
+                ? StoryText.Clean(text.text)
                 : string.Empty;
             var targetPoint = colliders.Select(collider => collider.ClosestPoint(position))
                 .OrderBy(point => (point - position).sqrMagnitude)

@@ -1,4 +1,3 @@
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BelbeMex.Localization;
@@ -38,7 +37,7 @@ internal sealed partial class AutopsyHandler
         var cells = ReportItems(report, detail is not null)
             .Select(item => (Item: item, Text: ReportText(item))).ToList();
         var selected = EventSystem.current?.currentSelectedGameObject;
-        var highlight = cells.FirstOrDefault(cell => ((Il2CppObjectBase?)UiAccess.Value(cell.Item, "m_button"))
+        var highlight = cells.FirstOrDefault(cell => UiAccess.Value(cell.Item, "m_button")
             ?.TryCast<Button>()?.gameObject.Pointer == selected?.Pointer && selected).Item?.Pointer ?? IntPtr.Zero;
         var fresh = _reportSnapshots.Count == 0;
         var lines = new List<string>();

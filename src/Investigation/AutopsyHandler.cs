@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BasicFunction;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -83,7 +82,7 @@ internal sealed partial class AutopsyHandler
         }
         // A missing dialogue flag throws instead of being treated as "not showing", so Guard shuts
         // the handler off rather than reading over a dialogue it cannot detect.
-        if (((Il2CppSystem.Object?)UiAccess.StaticValue("HotFix_Project.UIDialogBase", "<IsShowing>k__BackingField") ??
+        if ((UiAccess.StaticValue("HotFix_Project.UIDialogBase", "<IsShowing>k__BackingField") ??
             throw new InvalidOperationException("Missing autopsy dialogue state")).Unbox<bool>())
         {
             return "dialogue_visible";
@@ -99,17 +98,17 @@ internal sealed partial class AutopsyHandler
     // an absolutely positioned report panel.
     private static RectTransform? ReportPanel(Il2CppSystem.Object report)
     {
-        var name = ((Il2CppObjectBase)report).TryCast<ILRuntime.Runtime.Intepreter.ILTypeInstance>()?.Type.FullName;
+        var name = report.TryCast<ILRuntime.Runtime.Intepreter.ILTypeInstance>()?.Type.FullName;
         // Any other report type throws, which disables the handler through Guard.
         var field = name == "HotFix_Project.LittleGameKanCha_ForShiGe" ? "m_shiGePanelRT"
             : name == "HotFix_Project.LittleGameKanCha_Report" ? "m_reportPanelRectTrans"
                 : throw new InvalidOperationException("Unknown report layout");
-        return ((Il2CppObjectBase?)UiAccess.Value(report, field))?.TryCast<RectTransform>();
+        return UiAccess.Value(report, field)?.TryCast<RectTransform>();
     }
 
     private static bool ReportPresented(Il2CppSystem.Object report)
     {
-        var root = ((Il2CppObjectBase?)UiAccess.Value(report, "rootPanel"))?.TryCast<RectTransform>();
+        var root = UiAccess.Value(report, "rootPanel")?.TryCast<RectTransform>();
         var panel = ReportPanel(report);
         // A report counts as presented only once its panel sits under the root, is shown, and is
         // back at m_shiGeOriPos, which keeps reports from being read mid-slide.
@@ -405,7 +404,7 @@ internal sealed partial class AutopsyHandler
 
     private static Vector2 MagnifierCenter(Il2CppSystem.Object magnifier)
     {
-        return (Vector2)(InvestigationAccess.Invoke(magnifier, "get_centerScreenPos") ??
+        return (InvestigationAccess.Invoke(magnifier, "get_centerScreenPos") ??
             throw new InvalidOperationException("Missing autopsy lens center")).Unbox<Vector2>();
     }
 
@@ -477,46 +476,46 @@ internal sealed partial class AutopsyHandler
     // Only cells with readable text are part of the report; they are ordered by their sibling position.
     private List<Il2CppSystem.Object> ReportItems(Il2CppSystem.Object report, bool detail)
     {
-        var dictionary = ((Il2CppObjectBase)report).TryCast<ILRuntime.Runtime.Intepreter.ILTypeInstance>()?.Type.FullName switch
+        var dictionary = report.TryCast<ILRuntime.Runtime.Intepreter.ILTypeInstance>()?.Type.FullName switch
         {
             "HotFix_Project.LittleGameKanCha_ForShiGe" => UiAccess.Value(report, "m_shiGeBarDict"),
             "HotFix_Project.LittleGameKanCha_Report" => UiAccess.Value(report, "m_reportItemDict"),
             _ => throw new InvalidOperationException("Unknown report layout"),
         } ?? throw new InvalidOperationException("Missing report item dictionary");
-        var root = ((Il2CppObjectBase?)UiAccess.Value(report, "rootPanel"))?.TryCast<RectTransform>()
+        var root = UiAccess.Value(report, "rootPanel")?.TryCast<RectTransform>()
             ?? throw new InvalidOperationException("Missing report root");
         return UiAccess.DictionaryValues(dictionary)
             .Where(item =>
             {
-                var button = ((Il2CppObjectBase?)UiAccess.Value(item, "m_button"))?.TryCast<Button>();
+                var button = UiAccess.Value(item, "m_button")?.TryCast<Button>();
                 // Outside the detail panel, only cells tied to a hot area count; every cell needs
                 // an enabled button under the report root.
                 return (detail || UiAccess.Value(item, "m_hotArea") is not null)
                     && button && button!.isActiveAndEnabled && button.transform!.IsChildOf(root!.transform) && ReportText(item).Length > 0;
             })
-            .OrderBy(item => ((Il2CppObjectBase?)UiAccess.Value(item, "m_button"))!
+            .OrderBy(item => UiAccess.Value(item, "m_button")!
                 .TryCast<Button>()!.transform.GetSiblingIndex()).ToList();
     }
 
     // A cell's text counts once its backing image is filled; report cells also carry a separate title line.
     private static string ReportText(Il2CppSystem.Object item)
     {
-        if (((Il2CppObjectBase?)UiAccess.Value(item, "m_text"))?.TryCast<TMP_Text>() is not { } text)
+        if (UiAccess.Value(item, "m_text")?.TryCast<TMP_Text>() is not { } text)
         {
             return string.Empty;
         }
         // Text under a partially filled image is still being revealed and counts as empty until
         // the fill reaches 1.
-        if (((Component?)text!.transform.parent)?.GetComponent<Image>() is { } image && image!.fillAmount < 1)
+        if (text!.transform.parent?.GetComponent<Image>() is { } image && image!.fillAmount < 1)
         {
             return string.Empty;
         }
         var value = Text(text);
-        if (((Il2CppObjectBase?)item).TryCast<ILRuntime.Runtime.Intepreter.ILTypeInstance>()?.Type.FullName ==
+        if (item.TryCast<ILRuntime.Runtime.Intepreter.ILTypeInstance>()?.Type.FullName ==
             "HotFix_Project.LittleGameKanCha_ReportItemCtrl")
         {
             // Report item cells put their title line before the body text.
-            value = StoryText.Join([Text(((Il2CppObjectBase?)UiAccess.Value(item, "m_Title"))?.TryCast<TMP_Text>()), value], "\n");
+            value = StoryText.Join([Text(UiAccess.Value(item, "m_Title")?.TryCast<TMP_Text>()), value], "\n");
         }
         return StoryText.Paragraphs(value);
     }

@@ -229,7 +229,7 @@ internal sealed partial class PointSelectionHandler
         // A null camera gives screen-space coordinates, which are then mapped into the picture's
         // local space.
         Vector2 screen = RectTransformUtility.WorldToScreenPoint(null, _cursor!.position);
-        return (Vector2)_content!.InverseTransformPoint(new Vector3(screen.x, screen.y, 0f));
+        return _content!.InverseTransformPoint(new Vector3(screen.x, screen.y, 0f));
     }
 
     private string PositionText(Vector2 point)
