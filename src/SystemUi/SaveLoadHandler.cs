@@ -197,7 +197,6 @@ internal sealed partial class SaveLoadHandler
             {
                 return;
             }
-            var dynamicItem = item;
 
             var header = UiAccess.Label(_page!, "TitleText");
             // The header is spoken only when it changes and is not empty, and it is queued before
@@ -209,8 +208,8 @@ internal sealed partial class SaveLoadHandler
             }
 
             // Empty slots still have a native button and an important noSaveText label.
-            var description = Description(dynamicItem);
-            var snapshot = dynamicItem.GetInstanceID() + ":" + description;
+            var description = Description(item);
+            var snapshot = item.GetInstanceID() + ":" + description;
             // An identical slot and description is not spoken twice; shortcuts and restores clear
             // _snapshot to force a read.
             if (_snapshot == snapshot)
@@ -218,9 +217,9 @@ internal sealed partial class SaveLoadHandler
                 return;
             }
 
-            _lastButton = UiAccess.Binding<Button>(dynamicItem, "itemBtn");
+            _lastButton = UiAccess.Binding<Button>(item, "itemBtn");
             _snapshot = snapshot;
-            Trace($"SAVE_LOAD_READ owner={_page!.GetInstanceID()} item={dynamicItem.GetInstanceID()} automatic={_automatic} label_length={description.Length}");
+            Trace($"SAVE_LOAD_READ owner={_page!.GetInstanceID()} item={item.GetInstanceID()} automatic={_automatic} label_length={description.Length}");
             _speech.Speak(description, interrupt: !_automatic);
         });
     }
