@@ -614,7 +614,7 @@ internal sealed partial class ExplorationHandler
             kept.Add(new Target(view!, block, new Vector3(targetPoint.x, targetPoint.y,
                 block.transform.position.z), targetPoint - position,
                 name.Length > 0 ? name : Loc.Get("MissingControlLabel"),
-                storyPoint ? 8 : ExplorationText.Category(source is { } value ? (int?)value.type : null),
+                storyPoint ? ExplorationText.StoryCategory : ExplorationText.Category(source is { } value ? (int?)value.type : null),
                 storyPoint ? string.Empty : ExplorationStatus.Read(source, block),
                 !storyPoint && block.hasNewMessage
                    == VAction_SetNPCStatus.NPCStatusType.SHOCKED,
@@ -634,7 +634,7 @@ internal sealed partial class ExplorationHandler
             TraceStory(string.Format(CultureInfo.InvariantCulture,
                 "EXPLORATION_STORY_SCOPE scene={0} player=({1:R},{2:R}) candidates={3} kept={4} elapsed_ms={5:F3}",
                 scene.handle, position.x, position.y, storyCandidates,
-                kept.Count(target => target.Category == 8),
+                kept.Count(target => target.Category == ExplorationText.StoryCategory),
                 storyScope?.Elapsed.TotalMilliseconds ?? 0));
         }
         if (all && _scopeTraceCount++ < 16)
