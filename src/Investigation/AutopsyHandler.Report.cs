@@ -28,11 +28,11 @@ internal sealed partial class AutopsyHandler
     private void ReadReport(Il2CppSystem.Object report, BaseView? detail)
     {
         var owner = detail ?? _page!;
-        if (_reportIdentity != report.Pointer || _reportData != owner.Pointer)
+        if (_reportIdentity != report.Pointer || _reportOwner != owner.Pointer)
         {
             ClearReport();
             _reportIdentity = report.Pointer;
-            _reportData = owner.Pointer;
+            _reportOwner = owner.Pointer;
         }
         var cells = ReportItems(report, detail is not null)
             .Select(item => (Item: item, Text: ReportText(item))).ToList();

@@ -35,7 +35,7 @@ internal sealed partial class AutopsyHandler
     private IntPtr _hover;
     private IntPtr _highlight;
     private IntPtr _reportIdentity;
-    private IntPtr _reportData;
+    private IntPtr _reportOwner;
     private IntPtr _reportCursor;
     private string _snapshot = string.Empty;
     private readonly Dictionary<IntPtr, string> _reportSnapshots = [];
@@ -396,10 +396,10 @@ internal sealed partial class AutopsyHandler
         var config = UiAccess.Value(_page!, "languageConfigFileName") is { } name
             ? name.ToString()
             : throw new InvalidOperationException("Missing autopsy language file");
-        var name2 = StoryText.Clean(MainEnter.Instance.appdomain.Invoke("HotFix_Project.UIUtil", "GetMultiLanguageStr", null,
+        var localizedName = StoryText.Clean(MainEnter.Instance.appdomain.Invoke("HotFix_Project.UIUtil", "GetMultiLanguageStr", null,
             new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Il2CppSystem.Object>([(Il2CppSystem.String)config, (Il2CppSystem.String)$"{index}_Mark"]))?.ToString());
         // An empty or missing localized name falls back to a generic label.
-        return name2.Length > 0 ? name2 : Loc.Get("MissingInvestigationName");
+        return localizedName.Length > 0 ? localizedName : Loc.Get("MissingInvestigationName");
     }
 
     private static Vector2 MagnifierCenter(Il2CppSystem.Object magnifier)
@@ -447,12 +447,12 @@ internal sealed partial class AutopsyHandler
                     if (UiAccess.Value(detail, side + "Detial")?.TryCast<GameObject>() is { } panel && panel.activeInHierarchy && UiAccess.Shown(panel.transform))
                     {
                         var title = Text(UiAccess.Value(detail, side + "DetialText")?.TryCast<TMP_Text>());
-                        var reissue = Text(UiAccess.Value(detail, side + "DetialContentText")?.TryCast<TMP_Text>());
+                        var content = Text(UiAccess.Value(detail, side + "DetialContentText")?.TryCast<TMP_Text>());
                         var image = UiAccess.Value(detail, side + "DetialImg")?.TryCast<Image>();
-                        if (title.Length > 0 && reissue.Length > 0)
+                        if (title.Length > 0 && content.Length > 0)
                         {
                             // A visible sprite adds a note that images are not read.
-                            return StoryText.Paragraphs(StoryText.Join([title, reissue,
+                            return StoryText.Paragraphs(StoryText.Join([title, content,
                                 image && image!.isActiveAndEnabled && image.sprite && image.canvasRenderer.GetInheritedAlpha() > 0
                                     ? Loc.Get("ImagesNotRead") : string.Empty], "\n"));
                         }
@@ -743,8 +743,8 @@ internal sealed partial class AutopsyHandler
         // A report presented by either the page or the detail panel is only taken from the detail
         // panel while that panel is active, and the detail's own report is then returned,
         // preferring m_shiGe over m_shiGeEn.
-        if (((_page && UiAccess.Value(_page!, "m_shiGe") is { } page && ReportPresented(page)) ||
-             _detail && (UiAccess.Value(_detail!, "m_shiGe") ?? UiAccess.Value(_detail!, "m_shiGeEn")) is { } direct && ReportPresented(direct))
+        if (((_page && UiAccess.Value(_page!, "m_shiGe") is { } pageReport && ReportPresented(pageReport)) ||
+             _detail && (UiAccess.Value(_detail!, "m_shiGe") ?? UiAccess.Value(_detail!, "m_shiGeEn")) is { } detailReport && ReportPresented(detailReport))
             && UiAccess.Active(_detail))
         {
             detail = _detail;
@@ -795,7 +795,7 @@ internal sealed partial class AutopsyHandler
 
     private void ClearReport()
     {
-        _reportIdentity = _reportData = _highlight = _reportCursor = IntPtr.Zero;
+        _reportIdentity = _reportOwner = _highlight = _reportCursor = IntPtr.Zero;
         _reportSnapshots.Clear();
     }
 
