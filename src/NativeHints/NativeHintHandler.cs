@@ -201,10 +201,10 @@ internal sealed partial class NativeHintHandler
             .Select(view => view.viewModel?.Pointer.ToString()).Select(value => value!).OrderBy(value => value));
         // Privileged popups are collected only while no ContinuePage model is among the exclusive
         // listeners.
-        var exclusivePage = manager is not null && !_views.Values.Any(view => UiAccess.Script(view) == "ContinuePage"
+        var noExclusiveContinuePage = manager is not null && !_views.Values.Any(view => UiAccess.Script(view) == "ContinuePage"
             && view.viewModel is not null && exclusive.Contains(view.viewModel.Pointer));
         var privilegedPopup = new HashSet<IntPtr>();
-        if (manager is not null && exclusivePage)
+        if (manager is not null && noExclusiveContinuePage)
         {
             foreach (var listener in UiAccess.Members(UiAccess.Value(manager, "privilegeListenerList")))
             {
@@ -317,7 +317,7 @@ internal sealed partial class NativeHintHandler
         return !text.havePropertiesChanged && text.textInfo is { characterCount: > 0 }
             && text.mesh && text.mesh.vertexCount > 0;
     }
-    private static IEnumerable<(string Script, string Field)> ActionBindings(BaseView view) => UiAccess.Script(view) switch
+    private static IEnumerable<(string Button, string Field)> ActionBindings(BaseView view) => UiAccess.Script(view) switch
     {
         "SubmitCharacterPanel" => [("submitBtn", "submitBtnText")],
         "SubmitEvidencePanel" => [("submitBtn", "submitBtnText"), ("viewDetailBtn", "viewDetailBtnText")],
@@ -397,9 +397,9 @@ internal sealed partial class NativeHintHandler
     {
         // Any submit page or tab maps to its enclosing active SubmitPanel, so switching tabs keeps
         // one page identity and does not count as a new visit.
-        foreach (var script in pages.Where(view => UiAccess.Script(view) is "SubmitPanel" or "SubmitEvidencePanel"
+        foreach (var page in pages.Where(view => UiAccess.Script(view) is "SubmitPanel" or "SubmitEvidencePanel"
             or "SubmitCharacterPanel"))
-            for (var transform = script.transform; transform; transform = transform.parent)
+            for (var transform = page.transform; transform; transform = transform.parent)
             {
                 var parent = transform.GetComponent<BaseView>();
                 if (parent && UiAccess.Script(parent) == "SubmitPanel" && UiAccess.Active(parent) && parent.viewModel is not null)
@@ -675,18 +675,18 @@ internal sealed partial class NativeHintHandler
         try
         {
             var snapshot = Capture();
-            var dialectSearch = _views.Values.Any(view => UiAccess.Script(view) == "LittleGameDianXiang_Mananger"
+            var fuseGuide = _views.Values.Any(view => UiAccess.Script(view) == "LittleGameDianXiang_Mananger"
                 && Plugin.Instance?.FuseConnection?.HasControls(view) == true)
                 && snapshot.Page == "LittleGameDianXiang_Mananger"
                     ? Loc.Get("FuseGuide").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
                     : [];
-            var inlineDiagnosis = snapshot.Page == "LittleGamePeiYao"
+            var reagentTutorial = snapshot.Page == "LittleGamePeiYao"
                 ? Loc.Get("ReagentTutorial").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
                 : [];
             return snapshot.Native
                 .Concat(snapshot.Mod.Length == 0 ? [] : new[] { "模组新增按键" }.Concat(snapshot.Mod))
-                .Concat(inlineDiagnosis)
-                .Concat(dialectSearch)
+                .Concat(reagentTutorial)
+                .Concat(fuseGuide)
                 .ToArray();
         }
         catch (Exception exception) { _log("NATIVE_HELP_SNAPSHOT_FAILED " + exception); return []; }
