@@ -532,7 +532,7 @@ internal sealed partial class ExplorationHandler
             storyCandidates = points.Count;
             foreach (var point in points)
             {
-                candidates.Add((null, point.Item1, null, point.Item2));
+                candidates.Add((null, point.Block, null, point.Registration));
             }
         }
         foreach (var candidate in candidates)

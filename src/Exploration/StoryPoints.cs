@@ -45,9 +45,9 @@ internal static class StoryPoints
     /// waits in, when that state waits on an interaction block of this scene and leads into
     /// dialogue. Each point is the block with the state as its registration.
     /// </summary>
-    internal static List<(InteractionBlock, nint)> Read(Scene scene)
+    internal static List<(InteractionBlock Block, nint Registration)> Read(Scene scene)
     {
-        var points = new List<(InteractionBlock, nint)>();
+        var points = new List<(InteractionBlock Block, nint Registration)>();
         var flow = UiAccess.StaticValue("HotFix_Project.VStateMachine.SceneVStateMachinableManager", "Ins");
         if (flow is null) return points;
         foreach (var machine in UiAccess.Members(UiAccess.Value(flow, "machines")))
