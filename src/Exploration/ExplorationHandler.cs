@@ -491,9 +491,9 @@ internal sealed partial class ExplorationHandler
         var area = all ? CurrentArea(scene, position) : null;
         if (all && !area)
             return null;
-        var floor = default(Vector2);
+        var bodySize = default(Vector2);
         var floorLayer = -1;
-        HashSet<nint>? floors = all ? CurrentFloors(scene, area, out floor, out floorLayer) : null;
+        HashSet<nint>? floors = all ? CurrentFloors(scene, area, out bodySize, out floorLayer) : null;
         if (all && floors == null)
             return null;
         var members = all
@@ -581,7 +581,7 @@ internal sealed partial class ExplorationHandler
                 }
                 if (!nearArea)
                     continue;
-                if (!SharesFloor(colliders, floors!, floor, scene, floorLayer))
+                if (!SharesFloor(colliders, floors!, bodySize, scene, floorLayer))
                 {
                     TraceFloor($"EXPLORATION_FLOOR_EXCLUDED target={block.GetInstanceID()} scene={scene.handle}");
                     continue;

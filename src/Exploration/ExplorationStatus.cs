@@ -28,16 +28,16 @@ internal static class ExplorationStatus {
                 var scene = MainEnter.Instance.appdomain.Invoke("HotFix_Project.Util",
                     "GetObjScenePath", null, new Il2CppReferenceArray<Il2CppSystem.Object>([obj]))?.ToString()
                     ?? throw new InvalidOperationException("Missing native interaction log path");
-                bool rule = InvestigationAccess.Invoke(selected, "CheckDialogOptionHasBeenRead", [
+                bool wasRead = InvestigationAccess.Invoke(selected, "CheckDialogOptionHasBeenRead", [
                     (Il2CppSystem.String)SceneManager.GetActiveScene().name,
                     (Il2CppSystem.String)scene, (Il2CppSystem.String)obj.gameObject.name])?.Unbox<bool>()
                     ?? throw new InvalidOperationException("Missing native interaction read state");
                 // Dialog and investigation objects get their own wording; every other type falls
                 // back to read or unread.
                 read = Loc.Get(obj.type switch {
-                    InteractionRule_Type.Dialog => rule ? "InteractionTalked" : "InteractionNotTalked",
-                    InteractionRule_Type.Investigation => rule ? "InvestigationChecked" : "InteractionNotInvestigated",
-                    _ => rule ? "InteractionRead" : "InteractionUnread"
+                    InteractionRule_Type.Dialog => wasRead ? "InteractionTalked" : "InteractionNotTalked",
+                    InteractionRule_Type.Investigation => wasRead ? "InvestigationChecked" : "InteractionNotInvestigated",
+                    _ => wasRead ? "InteractionRead" : "InteractionUnread"
                 });
             }
         }
