@@ -204,11 +204,11 @@ internal sealed class PauseHandler
             if( _ownsGamePause && _game is not null
                 && UiAccess.StaticValue( "HotFix_Project.GameController", "Instance" )?.Pointer == _game.Pointer )
                 InvestigationAccess.Invoke( _game, "ResumeGame" );
-            foreach( var player in _pausedVideos )
-                if( player.Player && player.Player.Control?.Pointer == player.Control )
+            foreach( var state in _pausedVideos )
+                if( state.Player && state.Player.Control?.Pointer == state.Control )
                 {
-                    if( player.Playing ) player.Player.Play();
-                    else player.Player.Pause();
+                    if( state.Playing ) state.Player.Play();
+                    else state.Player.Pause();
                 }
         }
         catch( Exception ex ) { restored = false; _log( $"PAUSE_RESTORE_FAILED {ex}" ); }
