@@ -60,8 +60,8 @@ internal static class InvestigationText {
 	private static double[] Partition(double lo, double hi, IEnumerable<double> edges) {
 		// Keeps only edges strictly inside the box and removes duplicates, so no strip has zero
 		// width.
-		var c = edges.Where(v => double.IsFinite(v) && v > lo && v < hi).Append(lo).Append(hi)
+		var cuts = edges.Where(v => double.IsFinite(v) && v > lo && v < hi).Append(lo).Append(hi)
 			.Distinct().OrderBy(v => v).ToArray();
-		return c.Zip(c.Skip(1), (a, b) => (a + b) / 2).ToArray();
+		return cuts.Zip(cuts.Skip(1), (a, b) => (a + b) / 2).ToArray();
 	}
 }
