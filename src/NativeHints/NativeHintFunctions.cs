@@ -68,7 +68,7 @@ internal static class NativeHintFunctions
             // An empty target label falls back to a bare "交互" instead of "与交互".
             return target.Length > 0 ? "与" + target + "交互" : "交互";
         }
-        Dictionary<string, string> typed = script switch
+        Dictionary<string, string> objectLabels = script switch
         {
             "MiniGames.LittleGame_TrickDeductionMananger" => new() { ["ViewSceneBtn"] = "查看现场", ["ReviewProblemBtn"] = "查看题目", ["SubmitBtn"] = "提交" },
             "MiniGames.LittleGame_ClueRelevance" => new() { ["ReviewProblemBtn"] = "查看题目" },
@@ -88,7 +88,7 @@ internal static class NativeHintFunctions
         // view, so a name bound on an enclosing button also labels the inner text. The nearest
         // matching name wins.
         for (Transform current = root; current && current.IsChildOf(owner.transform); current = current.parent)
-            if (typed.TryGetValue(current.gameObject.name, out string value)) return value;
+            if (objectLabels.TryGetValue(current.gameObject.name, out string value)) return value;
         return string.Empty;
     }
 
