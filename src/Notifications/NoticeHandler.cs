@@ -571,19 +571,19 @@ internal sealed partial class NoticeHandler
             }
             // The repeat target is chosen by priority: modal pages first, then non-tutorial pages,
             // then the most recent.
-            var page2 = _pages.Values.OrderByDescending(page => page.Modal).ThenByDescending(p => !p.Tutorial)
+            var target = _pages.Values.OrderByDescending(page => page.Modal).ThenByDescending(p => !p.Tutorial)
                 .ThenByDescending(p => p.Order).FirstOrDefault(page => (!fullText || repeat || page.AgeLimit) && Ready(page));
             // In an interlude with nothing ready, a placeholder is spoken so the key press still
             // gets a reply.
-            if (page2 == null) { if (interlude) { _speech.Speak(Loc.Get("MissingNoticeText"), interrupt: true); handled = true; } return; }
-            string text = Content(page2);
-            page2.Central?.Repeat(text);
-            page2.CentralPending = false;
+            if (target == null) { if (interlude) { _speech.Speak(Loc.Get("MissingNoticeText"), interrupt: true); handled = true; } return; }
+            string text = Content(target);
+            target.Central?.Repeat(text);
+            target.CentralPending = false;
             _hasSpeech = _speech.Speak(text.Length > 0 ? text : Loc.Get("MissingNoticeText"), interrupt: true) || _hasSpeech;
-            page2.Spoken = page2.Prepared;
-            if (page2.AgeLimit) page2.LastAgeText = text;
+            target.Spoken = target.Prepared;
+            if (target.AgeLimit) target.LastAgeText = text;
             handled = true;
-            Trace($"NOTICE_READ script={page2.Script} owner={page2.View.GetInstanceID()} cue={page2.Prepared} automatic=False length={text.Length}");
+            Trace($"NOTICE_READ script={target.Script} owner={target.View.GetInstanceID()} cue={target.Prepared} automatic=False length={text.Length}");
         });
         return handled;
     }
