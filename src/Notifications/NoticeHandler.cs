@@ -436,8 +436,8 @@ internal sealed partial class NoticeHandler
             "GetExhibitPop" => Bool(page.View, "isShowingPop") && UiAccess.Value(page.View, "lastproof") != null,
             "UIGetCollectPopView" => !Bool(page.View, "_showAnimEnd"),
             "HistoryPopItem" => UiAccess.Parent(page.View, "GetHistoryItemPop") is { } owner
-                && UiAccess.Binding<RectTransform>(owner, "RootObj") is { } routing
-                && page.View.transform.IsChildOf(routing.transform),
+                && UiAccess.Binding<RectTransform>(owner, "RootObj") is { } root
+                && page.View.transform.IsChildOf(root.transform),
             _ => true
         };
     }
