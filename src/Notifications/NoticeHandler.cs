@@ -467,8 +467,8 @@ internal sealed partial class NoticeHandler
     }
     private static bool CentralLoading()
     {
-        if (((Il2CppSystem.Object?)UiAccess.StaticValue("HotFix_Project.SceneLoadingScreenManager",
-            "LoadingView"))?.TryCast<GameObject>() is { activeInHierarchy: true }) return true;
+        if (UiAccess.StaticValue("HotFix_Project.SceneLoadingScreenManager",
+            "LoadingView")?.TryCast<GameObject>() is { activeInHierarchy: true }) return true;
         // A missing scene manager counts as loading. A missing transition flag throws and disables
         // the feature.
         return UiAccess.StaticValue("HotFix_Project.SceneManager", "instance") is not { } manager
