@@ -57,10 +57,9 @@ internal static class ItemInspectionAccess
             = type.TryCast<ILRuntime.CLR.TypeSystem.ILType>()?.GetMethods();
         if (all is null) throw new InvalidOperationException("MiniGame3DUtil is not interpreted");
         ILRuntime.CLR.Method.IMethod? winner = null;
-        Il2CppSystem.Collections.Generic.List<ILRuntime.CLR.Method.IMethod> methods = all;
-        for (int index = 0; index < methods.Count; index++)
+        for (int index = 0; index < all.Count; index++)
         {
-            ILRuntime.CLR.Method.IMethod method = methods[index];
+            ILRuntime.CLR.Method.IMethod method = all[index];
             if (method.Name != "PointingHotSpot" || !method.IsStatic ||
                 method.Parameters.Count != 2 ||
                 method.Parameters[0].FullName != "HotFix_Project.FocusedHotSpot3D" ||
