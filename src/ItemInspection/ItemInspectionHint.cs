@@ -59,14 +59,13 @@ internal static class ItemInspectionHint
     /// is not a 90-degree multiple.</summary>
     internal static int? RemainingTurns(float angle, int target)
     {
-        int goal;
         // The target must be one of 0, 90, 180 or 270; anything else, or an angle outside a strip,
         // gives null instead of a turn count.
         if (target is < 0 or > 270 || target % 90 != 0 || Step(angle) is not { } current)
             return null;
         // Adding 4 keeps the difference non-negative before the modulo, so the count runs
         // clockwise only: from step 3 to goal 0 gives (0 - 3 + 4) % 4 = 1 turn, never -3.
-        return ((goal = target / 90) - current + 4) % 4;
+        return (target / 90 - current + 4) % 4;
     }
 
     private static int? Step(float angle)
