@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using BepInEx;
 using BasicFunction;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using ILRuntime.CLR.Method;
 using UnityEngine;
@@ -258,7 +257,7 @@ internal sealed partial class ItemInspectionHandler {
             angleText, angle is float actual ? KnobGraphic(hit, actual) : string.Empty }, "\n");
     }
     private string ViewAngles() {
-        var coordinates = (InvestigationAccess.Invoke(_cameraModel!, "get_CurrentPosition", Array.Empty<Object>()) as Il2CppObjectBase)
+        var coordinates = InvestigationAccess.Invoke(_cameraModel!, "get_CurrentPosition", Array.Empty<Object>())
             ?.TryCast<Il2CppStructArray<float>>() ?? throw new InvalidOperationException("Missing inspection camera position");
         // The camera position is expected to be exactly two angles. Any other length throws.
         if (coordinates.Length != 2) throw new InvalidOperationException("Inspection camera position shape changed");
@@ -276,7 +275,7 @@ internal sealed partial class ItemInspectionHandler {
         bool nested = InvestigationAccess.ResultBool(_logic!, "get_CanBackward");
         string target = nested ? StoryText.Join(new[] { Loc.Get("ItemLocalView"), Name(_root!) }, "\n") : Loc.Get("ItemWholeView");
         string progress = string.Empty;
-        var progressBar = ((Il2CppObjectBase?)UiAccess.Value(_page, "processBarObject"))?.TryCast<GameObject>();
+        var progressBar = UiAccess.Value(_page, "processBarObject")?.TryCast<GameObject>();
         if (InvestigationAccess.Bool(_page!.viewModel, "needProcessBar") && progressBar && UiAccess.Shown(progressBar!.transform)) {
             int point = InvestigationAccess.Int(_scene!, "pointedImportantHotSpotNumber");
             int total = InvestigationAccess.Int(Required(_scene!, "basicHotSpot"), "hotSpotNumber");
