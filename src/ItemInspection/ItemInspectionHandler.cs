@@ -245,15 +245,15 @@ internal sealed partial class ItemInspectionHandler {
         if (ButtonAt("InBackButton", pointer)) return Loc.Get("ItemBackButton");
         if (ButtonAt("InCloseButton", pointer)) return Loc.Get("ItemCloseButton");
         if (hit is null) return NoHitText(false);
-        bool hotspot = InvestigationAccess.ResultBool(hit, "get_BeenActivated");
-        bool operated = TypeName(hit) == "HotFix_Project.InputHotSpot3D";
+        bool activated = InvestigationAccess.ResultBool(hit, "get_BeenActivated");
+        bool operable = TypeName(hit) == "HotFix_Project.InputHotSpot3D";
         float? angle = KnobAngle(hit);
         string angleText = angle is float value
             ? string.Format(Loc.Culture, Loc.Get("ItemKnobAngle"), ExplorationText.Number(value)) : string.Empty;
         return StoryText.Join(new[] {
             Name(hit), Position(pointer),
-            operated ? Loc.Get(hotspot ? "ItemOperated" : "ItemNotOperated")
-                : Loc.Get(hotspot ? "InvestigationChecked" : "InteractionNotInvestigated"),
+            operable ? Loc.Get(activated ? "ItemOperated" : "ItemNotOperated")
+                : Loc.Get(activated ? "InvestigationChecked" : "InteractionNotInvestigated"),
             angleText, angle is float actual ? KnobGraphic(hit, actual) : string.Empty }, "\n");
     }
     private string ViewAngles() {
