@@ -56,9 +56,9 @@ internal sealed class BookCompletionAudio : IDisposable
         var resources=new[]{"BelbeMex."+_resource+".wav"};
         for(int i=0;i<resources.Length;i++)
         {
-        using Stream narration=typeof(BookCompletionAudio).Assembly.GetManifestResourceStream(resources[i])??throw new InvalidDataException("Missing embedded cursor cue");
+        using Stream stream=typeof(BookCompletionAudio).Assembly.GetManifestResourceStream(resources[i])??throw new InvalidDataException("Missing embedded cursor cue");
         using MemoryStream buffer=new();
-        narration.CopyTo(buffer);
+        stream.CopyTo(buffer);
         byte[] value=buffer.ToArray();
         if(value.Length==0){throw new InvalidDataException("Empty embedded cursor cue");}
         // The buffer stays pinned because CRI reads it by raw address after SetData; it is freed

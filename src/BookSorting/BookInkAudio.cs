@@ -45,9 +45,9 @@ internal sealed class BookInkAudio : IDisposable
         var resources=new[]{"BelbeMex.BookInk.wav"};
         for(int i=0;i<resources.Length;i++)
         {
-        using Stream narration=typeof(BookInkAudio).Assembly.GetManifestResourceStream(resources[i])??throw new InvalidDataException("Missing embedded book ink cue");
+        using Stream stream=typeof(BookInkAudio).Assembly.GetManifestResourceStream(resources[i])??throw new InvalidDataException("Missing embedded book ink cue");
         using MemoryStream buffer=new();
-        narration.CopyTo(buffer);
+        stream.CopyTo(buffer);
         byte[] value=buffer.ToArray();
         if(value.Length==0){throw new InvalidDataException("Empty embedded book ink cue");}
         _data[i]=GCHandle.Alloc(value,GCHandleType.Pinned);
