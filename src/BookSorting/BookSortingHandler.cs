@@ -187,10 +187,10 @@ internal sealed partial class BookSortingHandler
     {
         foreach (Book book in books)
         {
-            bool active = book.Model.Pointer == carried?.Model.Pointer, highlighted = book.Model.Pointer == focus?.Model.Pointer;
+            bool isCarried = book.Model.Pointer == carried?.Model.Pointer, highlighted = book.Model.Pointer == focus?.Model.Pointer;
             // Expected state is 2 for the carried book, 1 for the highlighted one and 0 otherwise;
             // the outline shows only on a highlighted book that is not carried.
-            if (Investigation.InvestigationAccess.Int(book.Model, "curBookState") != (active ? 2 : highlighted ? 1 : 0) || book.Outline.activeSelf != (!active && highlighted))
+            if (Investigation.InvestigationAccess.Int(book.Model, "curBookState") != (isCarried ? 2 : highlighted ? 1 : 0) || book.Outline.activeSelf != (!isCarried && highlighted))
                 return false;
         }
 
