@@ -549,11 +549,11 @@ internal sealed partial class EvidenceHandler
             var textArea = _detail!.Binding<RectTransform>("forTextIImgRT");
             if (textArea is not null && textArea.gameObject.activeInHierarchy)
             {
-                var voice = _detail.Binding<TMP_Text>("onlyText");
+                var onlyText = _detail.Binding<TMP_Text>("onlyText");
                 var blurb = _detail.Value("textContent")?.TryCast<TMP_Text>();
-                if (voice is not null && voice.isActiveAndEnabled)
+                if (onlyText is not null && onlyText.isActiveAndEnabled)
                 {
-                    body = Label(voice);
+                    body = Label(onlyText);
                 }
                 else
                 {
