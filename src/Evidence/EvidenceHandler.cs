@@ -569,11 +569,11 @@ internal sealed partial class EvidenceHandler
             }
             else
             {
-                var left = _detail.Binding<RectTransform>("forYanShiRT");
+                var standard = _detail.Binding<RectTransform>("forYanShiRT");
                 var english = _detail.Binding<RectTransform>("forYanShiRT_En");
                 // Either the standard or the English special layout has to be visible; otherwise
                 // nothing is read.
-                if (left is null || !left.gameObject.activeInHierarchy)
+                if (standard is null || !standard.gameObject.activeInHierarchy)
                 {
                     if (english is null || !english.gameObject.activeInHierarchy)
                         return;
