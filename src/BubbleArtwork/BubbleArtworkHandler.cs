@@ -72,9 +72,9 @@ internal sealed class BubbleArtworkHandler
             Playable timeSource = graph.GetRootPlayable(0);
             // A separate notification playable mirrors the director's time on the same graph, so
             // cue markers fire at cue.Start without editing the game's timeline asset.
-            ScriptPlayable<TimeNotificationBehaviour> declaration = TimeNotificationBehaviour.Create(graph, director.duration, director.extrapolationMode);
-            declaration.GetBehaviour().timeSource = timeSource;
-            session.Notification = declaration.GetHandle();
+            ScriptPlayable<TimeNotificationBehaviour> timeNotification = TimeNotificationBehaviour.Create(graph, director.duration, director.extrapolationMode);
+            timeNotification.GetBehaviour().timeSource = timeSource;
+            session.Notification = timeNotification.GetHandle();
             session.Notification.SetTime(director.time);
             session.Notification.SetSpeed(timeSource.GetHandle().GetSpeed());
             session.Output = ScriptPlayableOutput.Create(graph, "BelbeMex.BubbleNotifications").GetHandle();
@@ -96,7 +96,7 @@ internal sealed class BubbleArtworkHandler
                 receiver.AddReaction(marker, evt);
                 session.Payloads.Add(marker);
                 session.Payloads.Add(emitter);
-                declaration.GetBehaviour().AddNotification(cue.Start, emitter.Cast<INotification>(), NotificationFlags.None);
+                timeNotification.GetBehaviour().AddNotification(cue.Start, emitter.Cast<INotification>(), NotificationFlags.None);
             }
             session.Notification.Play();
             // Cues whose window already covers the start time would never cross their marker, so
