@@ -12,7 +12,7 @@ internal static class TelegraphDial
     /// <summary>
     /// Rows are ordered by rising angle.
     /// </summary>
-    internal static readonly (string Key, float Angle, float AtlasX, float AtlasY, int Width, int Height, string Prefab)[] Gears =
+    internal static readonly (string Key, float Angle, float AtlasX, float AtlasY, int Width, int Height, string TextKey)[] Gears =
     [
         ("1", 0, 253.6f, 5.9f, 152, 146, "TelegraphAhead3"),
         ("2", 24.7f, 229.1f, 118.2f, 181, 164, "TelegraphAhead2"),
@@ -49,5 +49,5 @@ internal static class TelegraphDial
     internal static string? TextKey(string id, float angle, float x, float y, string sprite, string texture, float rx, float ry,
         float width, float height, int textureWidth, int textureHeight) =>
         Gears.Where(g => g.Key == id && Near(g.Angle, angle) && Near(g.AtlasX, x) && Near(g.AtlasY, y) && sprite == id && texture == id &&
-            rx == 0 && ry == 0 && width == g.Width && height == g.Height && textureWidth == g.Width && textureHeight == g.Height).Select(g => g.Prefab).SingleOrDefault();
+            rx == 0 && ry == 0 && width == g.Width && height == g.Height && textureWidth == g.Width && textureHeight == g.Height).Select(g => g.TextKey).SingleOrDefault();
 }
