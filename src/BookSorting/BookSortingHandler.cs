@@ -180,7 +180,7 @@ internal sealed partial class BookSortingHandler
 
         // On an entered page, new input interrupts the completion feedback; before entry, any
         // leftover completion sound is stopped outright.
-        Guard(() => { if (_entered) _completion.InterruptForInput(true); else StopCompletionSound(); Introduce(new ItemFocusPolicy(false), PendingFocusReason(), true, false); });
+        Guard(() => { if (_entered) _completion.InterruptForInput(true); else StopCompletionSound(); ReadPage(new ItemFocusPolicy(false), PendingFocusReason(), true, false); });
     }
 
     private static bool SelectionMatches(List<Book> books, Book? focus, Book? carried)

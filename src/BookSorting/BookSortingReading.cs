@@ -94,7 +94,7 @@ internal sealed partial class BookSortingHandler
     /// (with the new order), and the solved shelf, whose completion cue plays once. A focus change
     /// by input plays the focused book's ink tone, panned by its place in the sorted order.
     /// </summary>
-    private void Introduce(ItemFocusPolicy policy, string reason, bool completion, bool forceFull)
+    private void ReadPage(ItemFocusPolicy policy, string reason, bool completion, bool forceFull)
     {
         _pending = false;
         if (_stopped) { ClearRequest(); return; }
