@@ -165,7 +165,6 @@ namespace UnityEngine
 
     public partial class Camera
     {
-        /// <summary>The pixel rectangle the camera renders into: the whole screen.</summary>
         /// <summary>A camera looking along +z from its position: x and y map one to one, z is the depth.</summary>
         public Vector3 WorldToScreenPoint(Vector3 world)
         {

@@ -1,5 +1,5 @@
 /* Stand-in for the Tolk screen-reader library: the exports TolkSpeech binds. Strings arrive as
-   UTF-16; Tolk_Output writes one UTF-8 line per call (prefixed "! " when it interrupts) to the file
+   UTF-16; Tolk_Output writes one UTF-8 line per call (prefixed "SPEAK! " when it interrupts, else "SPEAK  ") to the file
    named by TOLK_LOG, else to standard output; Tolk_Silence writes a line too. */
 #include <stdbool.h>
 #include <stdint.h>
