@@ -258,6 +258,20 @@ internal sealed class MenuScreen(Host host) : IDisposable
         return new(page, model, body, chapters, nodes, buttons.ToArray(), shop);
     }
 
+    /// <summary>The staff roll, closed: its body, and the scroll view whose content holds the names.</summary>
+    internal (BaseView View, RectTransform Content) StaffRoll()
+    {
+        var view = View("Staffs", Model("HotFix_Project.Staffs"));
+        var body = Add<RectTransform>("body", view.transform);
+        var scroll = Add<ScrollRect>("scrollRect", body.transform);
+        var viewport = Add<RectTransform>("viewport", scroll.transform);
+        var content = Add<RectTransform>("content", viewport.transform);
+        scroll.viewport = viewport;
+        scroll.content = content;
+        view.Bind("scrollRect", scroll).Bind("body", body.gameObject);
+        return (view, content);
+    }
+
     /// <summary>Lays staff names out as TextMesh Pro would: one line of glyphs 10 wide and 8 high per name, at the given heights.</summary>
     internal TMP_Text Staff(Transform content, params (string Name, float Y)[] lines)
     {
@@ -441,14 +455,7 @@ public class MenuTests(Host host)
     public void TheStaffRollReadsEachLineOnceFullyInViewRRereadsAndStopPauses()
     {
         using var s = new MenuScreen(host);
-        var view = s.View("Staffs", MenuScreen.Model("HotFix_Project.Staffs"));
-        var body = s.Add<RectTransform>("body", view.transform);
-        var scroll = s.Add<ScrollRect>("scrollRect", body.transform);
-        var viewport = s.Add<RectTransform>("viewport", scroll.transform);
-        var content = s.Add<RectTransform>("content", viewport.transform);
-        scroll.viewport = viewport;
-        scroll.content = content;
-        view.Bind("scrollRect", scroll).Bind("body", body.gameObject);
+        var (view, content) = s.StaffRoll();
         // The viewport spans -50..50; the roll scrolls up by raising its content.
         s.Staff(content, ("策划", 30), ("程序", -20), ("美术", -70), ("音乐", -100), ("鸣谢", -140));
         Assert.Equal(["策划", "程序"], s.Show(view));
@@ -463,14 +470,7 @@ public class MenuTests(Host host)
     public void AStaffLineHiddenWhenTheRollOpensIsReadOnceItFadesIn()
     {
         using var s = new MenuScreen(host);
-        var view = s.View("Staffs", MenuScreen.Model("HotFix_Project.Staffs"));
-        var body = s.Add<RectTransform>("body", view.transform);
-        var scroll = s.Add<ScrollRect>("scrollRect", body.transform);
-        var viewport = s.Add<RectTransform>("viewport", scroll.transform);
-        var content = s.Add<RectTransform>("content", viewport.transform);
-        scroll.viewport = viewport;
-        scroll.content = content;
-        view.Bind("scrollRect", scroll).Bind("body", body.gameObject);
+        var (view, content) = s.StaffRoll();
         var fade = content.gameObject.AddComponent<CanvasGroup>();
         fade.alpha = 0;
         s.Staff(content, ("策划", 30));
