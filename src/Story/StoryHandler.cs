@@ -35,8 +35,7 @@ namespace BelbeMex.Story
             internal readonly string Script;
             /// <summary>
             /// Taken from _generation when the page is created, so a view disabled and enabled
-            /// again gets a higher number, which lets trace output tell the two apart and orders
-            /// the pages from oldest to newest.
+            /// again gets a higher number, which lets trace output tell the two apart.
             /// </summary>
             internal readonly long Generation;
             /// <summary>
@@ -130,7 +129,11 @@ namespace BelbeMex.Story
         private readonly BelbeMex.Speech.TolkSpeech _speech;
         private readonly Action<string> _log;
         private readonly bool _diagnostics;
-        private readonly Dictionary<int, Page> _pages=new Dictionary<int, Page>();
+        /// <summary>
+        /// The story views in the order they opened, kept when one is removed, so the last match
+        /// is the newest page.
+        /// </summary>
+        private readonly OrderedDictionary<int, Page> _pages=new OrderedDictionary<int, Page>();
         /// <summary>
         /// Native pointers of text components, mapped to the page that owns them. These tables are
         /// filled from hooks and emptied when the owning page is disabled.
@@ -662,7 +665,7 @@ namespace BelbeMex.Story
                 return;
             }
             ClearInput();
-            var page=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(p => p.Standalone && p.OptionsShown && Active(p));
+            var page=_pages.Values.LastOrDefault(p => p.Standalone && p.OptionsShown && Active(p));
             if(page==null || !InputAvailable())
             {
                 return;
@@ -733,7 +736,7 @@ namespace BelbeMex.Story
                 }
                 // Takes the newest active dialogue whose text effect is visible. If there is none,
                 // it falls back to bubbles.
-                var page=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(current => current.Dialogue && Active(current)
+                var page=_pages.Values.LastOrDefault(current => current.Dialogue && Active(current)
                     && current.Effect && Shown(current.Effect.transform));
                 if(page==null)
                 {
@@ -791,7 +794,7 @@ namespace BelbeMex.Story
                 // Repeat priority: coloured screen caption, then scene caption, then current
                 // media, then options, then spoken dialogue, then auto bubble, then the last page
                 // read.
-                var screen=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(page => page.Script=="UIColoredScreenWithText" && Active(page) && DisplayStarted(page));
+                var screen=_pages.Values.LastOrDefault(page => page.Script=="UIColoredScreenWithText" && Active(page) && DisplayStarted(page));
                 if(screen!=null)
                 {
                     CancelPendingSpeech();
@@ -819,9 +822,9 @@ namespace BelbeMex.Story
                 }
                 // Only dialogue that has already been spoken is a candidate, so a line that was
                 // prepared but not read is not repeated.
-                var candidate=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(current => Active(current) && current.OptionsShown && Options(current).Count>0)
-                    ?? _pages.Values.OrderBy(p => p.Generation).LastOrDefault(current => Active(current) && current.Dialogue && current.Spoken==current.Prepared)
-                    ?? _pages.Values.OrderBy(p => p.Generation).LastOrDefault(page => page.Script=="UIAutoDialog" && Active(page))
+                var candidate=_pages.Values.LastOrDefault(current => Active(current) && current.OptionsShown && Options(current).Count>0)
+                    ?? _pages.Values.LastOrDefault(current => Active(current) && current.Dialogue && current.Spoken==current.Prepared)
+                    ?? _pages.Values.LastOrDefault(page => page.Script=="UIAutoDialog" && Active(page))
                     ?? _current;
                 if(candidate==null || !Active(candidate))
                 {

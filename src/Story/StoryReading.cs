@@ -244,7 +244,7 @@ namespace BelbeMex.Story
         /// </summary>
         private DialogueCaptureData CurrentDialogueCapture()
         {
-            var page=_pages.Values.OrderBy(p => p.Generation).LastOrDefault(current => current.Dialogue && Active(current) && current.Effect && Shown(current.Effect.transform));
+            var page=_pages.Values.LastOrDefault(current => current.Dialogue && Active(current) && current.Effect && Shown(current.Effect.transform));
             if(page==null)
             {
                 return null;

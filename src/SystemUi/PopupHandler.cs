@@ -33,16 +33,15 @@ internal sealed class PopupHandler
         internal bool Automatic = true;
         internal string Content = string.Empty;
         internal string Selection = string.Empty;
-        internal readonly long Order;
-        internal Page(BaseView view, long order) { View = view; Order = order; }
+        internal Page(BaseView view) { View = view; }
     }
 
     /// <summary>
     /// Keyed by GetInstanceID, so re-enabling the same view reuses its entry. Top() relies on
-    /// each page's Order to pick the newest active page.
+    /// enumeration order to pick the newest active page; an ordered dictionary keeps that order
+    /// when pages are removed.
     /// </summary>
-    private readonly Dictionary<int, Page> _pages = new();
-    private long _order;
+    private readonly OrderedDictionary<int, Page> _pages = new();
     private readonly TolkSpeech _speech;
     private readonly Action<string> _log;
     private readonly bool _diagnostics;
@@ -62,8 +61,8 @@ internal sealed class PopupHandler
 
     // Prefer the active continue page, then fall back to the newest active pop.
     private Page Top() =>
-        _pages.Values.OrderBy(page => page.Order).LastOrDefault(page => UiAccess.Active(page.View) && UiAccess.Script(page.View) == "ContinuePage") ??
-        _pages.Values.OrderBy(page => page.Order).LastOrDefault(page => UiAccess.Active(page.View));
+        _pages.Values.LastOrDefault(page => UiAccess.Active(page.View) && UiAccess.Script(page.View) == "ContinuePage") ??
+        _pages.Values.LastOrDefault(page => UiAccess.Active(page.View));
 
     /// <summary>
     /// Only NormalPop and ContinuePage are tracked; every other BaseView is ignored. A repeated
@@ -79,7 +78,7 @@ internal sealed class PopupHandler
 
         if (!_pages.ContainsKey(view.GetInstanceID()))
         {
-            _pages.Add(view.GetInstanceID(), new Page(view, _order++));
+            _pages.Add(view.GetInstanceID(), new Page(view));
         }
         Schedule(_pages[view.GetInstanceID()], automatic: true);
     });
