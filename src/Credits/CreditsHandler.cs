@@ -128,6 +128,16 @@ internal sealed partial class CreditsHandler
         _window.Replace(owner, [.. lines]); Trace("CREDITS_MESH rows=" + lines.Count);
     }
 
+    /// <summary>
+    /// Rebuilds the rows of the dirty texts. A text that is still hidden stays dirty, so its lines
+    /// are read once it shows.
+    /// </summary>
+    private void PrepareDirty()
+    {
+        foreach (var owner in _dirty.ToArray())
+        { Prepare(owner); if (!_texts.TryGetValue(owner, out var text) || !text || Shown(text)) _dirty.Remove(owner); }
+    }
+
     internal void CompletePendingRead()
     {
         // The flag is cleared before work, so a pass that bails out early waits for the next
@@ -137,9 +147,8 @@ internal sealed partial class CreditsHandler
         {
             if (!Ready() || _stopped || !Geometry()) return;
             // Dirty meshes are rebuilt only after geometry succeeds, so a failed geometry check
-            // keeps them dirty for the next pass. Texts that are still hidden also stay dirty.
-            foreach (var owner in _dirty.ToArray())
-            { Prepare(owner); if (!_texts.TryGetValue(owner, out var shown) || !shown || Shown(shown)) _dirty.Remove(owner); }
+            // keeps them dirty for the next pass.
+            PrepareDirty();
             var view = _scroll!.viewport!.rect;
             // A row is spoken once its whole box lies inside the viewport; Mark then keeps it from
             // being spoken again until Reset.
@@ -164,8 +173,7 @@ internal sealed partial class CreditsHandler
             if (stop) { _stopped = true; _pending = false; return; }
             _stopped = false;
             if (!Geometry()) return;
-            foreach (var owner in _dirty.ToArray())
-            { Prepare(owner); if (!_texts.TryGetValue(owner, out var shown) || !shown || Shown(shown)) _dirty.Remove(owner); }
+            PrepareDirty();
             var view = _scroll!.viewport!.rect;
             var repeated = _window.Visible(_y * _scale, view.xMin, view.yMin, view.xMax, view.yMax, true)
                 .Where(row => _lineOwners.TryGetValue(row.Key, out var owner) && _texts.TryGetValue(owner, out var text) && Shown(text)).ToArray();
