@@ -20,8 +20,8 @@ internal static class Loc
 
     internal static string Get(string key)
     {
-        // Legacy guidance keys, which include every instruction key, always resolve to an empty
-        // string, so callers must tolerate empty prompts.
+        // Legacy guidance keys always resolve to an empty string, so callers must tolerate empty
+        // prompts.
         if (LegacyPageGuidance.Contains(key)) return string.Empty;
         // Edited descriptions and instructions override the built-in resources only while the
         // culture is Chinese; other languages fall through to the resource lookup.
@@ -37,7 +37,7 @@ internal static class Loc
 
     internal static class LegacyPageGuidance
     {
-        internal static bool Contains(string key) => InstructionCatalog.IsInstructionKey(key) ||
+        internal static bool Contains(string key) =>
             key == "ItemCanGoBack" || key == "ItemCanClose" || key == "DeductiveCanClose" ||
             key == "TelegraphIntroduction";
     }

@@ -803,7 +803,7 @@ public class BagTests(Host host) : IDisposable
         screen.OnOperate("Down", () => { buttons[1].Select(); name.text = "信封"; description.text = "没有署名的信封"; });
         screen.Input(owner, page);
 
-        Assert.Contains("SPEAK  请出示关键证据。\\n出示：证物。\\n怀表。\\n停在三点的怀表。", Show(screen));
+        Assert.Contains("SPEAK  请出示关键证据。\\n出示：证物。\\n怀表。\\n停在三点的怀表。\\n按方向键选择，按出示键提交。\\n按切换键在证物与人物之间切换。", Show(screen));
         Assert.Equal("SPEAK! 信封", Press(KeyCode.DownArrow).Last());
         Assert.Equal("SPEAK! 信封。\\n没有署名的信封。\\n出示。\\n查看。", Press(KeyCode.R).Last());
     }
@@ -895,7 +895,7 @@ public class BagTests(Host host) : IDisposable
         using var screen = new BagScreen();
         using var pass = Checks.Cache(Host.Plugin!.HiddenEntries!, "_stampAssets", true);
         Stamped(screen, 2);
-        Assert.Equal("SPEAK! 已盖章 2 次", Press(KeyCode.F6).Last());
+        Assert.Equal("SPEAK! 按操作键盖章。\\n已盖章 2 次。", Press(KeyCode.F6).Last());
         Assert.Equal("SPEAK! 已盖章 3 次", Press(KeyCode.F4).Last());
     }
     /// <summary>The ending-obtained notice, closed, with its title and detail still to be written.</summary>
@@ -917,15 +917,15 @@ public class BagTests(Host host) : IDisposable
         var retry = Text(caseEnd, "beReButtonText", string.Empty, Button(caseEnd, "beReButton").transform);
         Show(screen);
 
-        Assert.Equal("SPEAK  获得结局：真相大白。\\n你揭开了全部真相。", After(() =>
+        Assert.Equal("SPEAK  获得结局：真相大白。\\n你揭开了全部真相。\\n按确认键继续。", After(() =>
         {
             notice.View.gameObject.SetActive(true);
             screen.Input(notice.View);
             notice.Title.text = "获得结局：真相大白";
             notice.Detail.text = "你揭开了全部真相";
         }).Last());
-        Assert.Equal("SPEAK! 获得结局：真相大白。\\n你揭开了全部真相。", Press(KeyCode.F6).Last());
-        Assert.Equal("SPEAK  重新调查", After(() =>
+        Assert.Equal("SPEAK! 获得结局：真相大白。\\n你揭开了全部真相。\\n按确认键继续。", Press(KeyCode.F6).Last());
+        Assert.Equal("SPEAK  重新调查。\\n按确认键重新挑战。", After(() =>
         {
             notice.View.gameObject.SetActive(false);
             caseEnd.gameObject.SetActive(true);
@@ -968,7 +968,7 @@ public class BagTests(Host host) : IDisposable
         screen.Input(title);
         Show(screen);
 
-        Assert.Contains("SPEAK  一封没有署名的信。\\n信里夹着一张旧照片。\\n照片背面写着日期。\\n线索。", Press(KeyCode.F4));
+        Assert.Contains("SPEAK  一封没有署名的信。\\n信里夹着一张旧照片。\\n照片背面写着日期。\\n按上下方向键选择链接，按确认键打开。\\n线索。", Press(KeyCode.F4));
         Assert.Equal("SPEAK! 提示", Press(KeyCode.DownArrow).Last());
     }
 
@@ -997,10 +997,10 @@ public class BagTests(Host host) : IDisposable
         using var screen = new BagScreen();
         var lineup = new Lineup(screen, canCancel: false);
         lineup.Submit.interactable = false;
-        Assert.Contains("SPEAK  指认凶手。\\n王五。\\n当晚在场的管家。\\n指认，不可用。\\n此时不能返回。", Show(screen));
+        Assert.Contains("SPEAK  指认凶手。\\n王五。\\n当晚在场的管家。\\n指认，不可用。\\n按左右方向键切换嫌疑人，按确认键指认。\\n此时不能返回。\\n按 R 重复朗读，按停止键停止朗读。", Show(screen));
         Assert.Equal("SPEAK! 赵六", Press(KeyCode.RightArrow).Last());
         lineup.Submit.interactable = true;
-        Assert.Equal("SPEAK! 指认凶手。\\n赵六。\\n住在隔壁的画家。\\n指认。\\n此时不能返回。", Press(KeyCode.R).Last());
+        Assert.Equal("SPEAK! 指认凶手。\\n赵六。\\n住在隔壁的画家。\\n指认。\\n按左右方向键切换嫌疑人，按确认键指认。\\n此时不能返回。\\n按 R 重复朗读，按停止键停止朗读。", Press(KeyCode.R).Last());
         // The game hides the page by its group's alpha and shows it again.
         var fade = lineup.Page.gameObject.AddComponent<CanvasGroup>();
         Assert.Equal("SILENCE", After(() => fade.alpha = 0).Last());
@@ -1027,7 +1027,7 @@ public class BagTests(Host host) : IDisposable
             Assert.Equal("SPEAK! 第 2 个锁芯，乙", Press(KeyCode.RightArrow).Last());
             Assert.True(StandIn.Audio.Played.Count > cues);
 
-            Assert.Equal("SPEAK  跳过小游戏。\\n要跳过开锁吗？\\n确认。\\n取消。", After(() => Open(screen, skip)).Last());
+            Assert.Equal("SPEAK  跳过小游戏。\\n要跳过开锁吗？\\n确认。\\n取消。\\n按住确认键 1.5 秒可跳过。", After(() => Open(screen, skip)).Last());
             var start = Time.frameCount + 1;
             foreach (var _ in Enumerable.Range(0, 3)) host.Frame(KeyCode.Return);
             host.Frame();
@@ -1261,7 +1261,7 @@ public class BagTests(Host host) : IDisposable
         }).Last());
 
         var skip = SkipPrompt(screen, 1.5f);
-        Assert.Contains("SPEAK  跳过小游戏。\\n要跳过开锁吗？\\n确认。\\n取消。", After(() => Open(screen, skip)));
+        Assert.Contains("SPEAK  跳过小游戏。\\n要跳过开锁吗？\\n确认。\\n取消。\\n按住确认键 1.5 秒可跳过。", After(() => Open(screen, skip)));
         screen.Bind(("SkipPageConfirm", KeyCode.Return));
         var heard = 0;
         Il2CppSystem.Action<string> down = new Action<string>(input => { if (input == "SkipPageConfirm") heard++; });

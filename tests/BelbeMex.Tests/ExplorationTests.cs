@@ -786,9 +786,12 @@ public class ExplorationTests(Host host)
         finally { host.Restart(); }
     }
 
+    private const string KnobRule = "每个旋钮都要把刻口转到指向它所对应的门，每次转动九十度，只能顺时针转。";
+    private const string PointHelp = "用方向键移动光标，方括号在已知位置间跳转，确认键圈选光标所在位置。";
+
     /// <summary>
-    /// Lines as the screen-reader stand-in logs them; the page guidance texts are empty in this
-    /// build (the guidance moved to the help panel), so empty ones drop out.
+    /// Lines as the screen-reader stand-in logs them; the legacy guidance texts are empty, so empty
+    /// ones drop out.
     /// </summary>
     private static string Lines(params string[] lines) => string.Join("\\n", lines.Where(line => line.Length > 0));
 
@@ -806,8 +809,7 @@ public class ExplorationTests(Host host)
         page.Area(new Vector2(-200, 0));
         Open(page.Page);
         using var names = SearchNames("C0_Icon_Game_ShiYanTai");
-        // The page's help is empty in this build's texts (its guidance went to the help panel).
-        Assert.Equal(["SPEAK  现场调查"], Frame());
+        Assert.Equal(["SPEAK  " + Lines("现场调查。", "用方向键移动光标寻找可疑之处，用方括号在可调查的区域间跳转，按 F4 调查光标所在的区域，按 R 重复当前位置和进度。")], Frame());
         Assert.Equal(["SPEAK! 桌上的纸"], Press(KeyCode.RightBracket));
         Assert.Equal(["SPEAK! 棕色药瓶"], Press(KeyCode.LeftBracket));
         Assert.Equal(["SPEAK  棕色药瓶，已调查"], Press(KeyCode.F4));
@@ -856,7 +858,7 @@ public class ExplorationTests(Host host)
         page.Cell("头部无外伤", 0);
         page.Cell("左手指甲缝里有泥", 1);
         Open(page.Page);
-        Assert.Equal(["SPEAK  " + Lines("验尸。", "头部，已调查。")], Frame());
+        Assert.Equal(["SPEAK  " + Lines("验尸。", "用方向键移动放大镜检查身体各处，用方括号切换部位，按 F4 检查放大镜下的部位；全部检查完后按 F4 结束验尸。", "头部，已调查。")], Frame());
         Assert.Equal(["SPEAK! 已移动。", "SPEAK  左手"], Press(KeyCode.RightBracket));
         Assert.Equal(["SPEAK! 正在调查。", "SPEAK  " + Lines("勒痕。", "颈部有一道细痕。", "另有图片未朗读。")], Press(KeyCode.F4));
         Assert.Equal(["SPEAK  调查完成，正在整理报告。", "SPEAK  " + Lines("勘察报告。", "头部无外伤。", "左手指甲缝里有泥。")], Press(KeyCode.F4));
@@ -906,9 +908,8 @@ public class ExplorationTests(Host host)
         using var page = new Screens.InspectionPage("HotFix_Project.ShrineSetting", "shrineBack");
         page.Part(new Vector3(-500, 0), input: true, tag: "knob1", actors: page.Knob(0));
         Open(page.Page);
-        Assert.Equal(["SPEAK  " + Lines("物品检查。", "整体视图。", "视角：水平 30 度，垂直 10 度。", "已发现 1/2。", "每个旋钮上有一道刻口。", "刻口指向对应的门。", Say("ItemNoHit"))], Frame());
-        // The knob rule is guidance, empty in this build's texts; the prompt to pick a knob remains.
-        Assert.Equal(["SPEAK! " + Say("ItemKnobSelect")], Press(KeyCode.F6));
+        Assert.Equal(["SPEAK  " + Lines("物品检查。", "整体视图。", "视角：水平 30 度，垂直 10 度。", "已发现 1/2。", "每个旋钮上有一道刻口。", "刻口指向对应的门。", KnobRule, Say("ItemNoHit"))], Frame());
+        Assert.Equal(["SPEAK! " + Lines(KnobRule, Say("ItemKnobSelect"))], Press(KeyCode.F6));
         Assert.Equal(["SPEAK! " + Lines("左上旋钮。", "左侧。", "未操作。", "旋钮角度 0 度。", "刻口朝左下。", "对应右下方的门。")], Press(KeyCode.RightBracket));
         Assert.Equal(["SPEAK! " + Lines("左上旋钮。", "当前 0 度。", "目标 90 度。", "还需顺时针转 1 次。")], Press(KeyCode.F6));
     }
@@ -923,7 +924,7 @@ public class ExplorationTests(Host host)
             page.Part(new Vector3(-500, 0), input: true, tag: "knob1", actors: page.Knob(90));
             Open(page.Page);
             var unknown = Say("ItemKnobSourceUnknown");
-            Assert.Equal(["SPEAK  " + Lines("物品检查。", "整体视图。", "视角：水平 30 度，垂直 10 度。", "已发现 1/2。", unknown, Say("ItemNoHit"))], Frame());
+            Assert.Equal(["SPEAK  " + Lines("物品检查。", "整体视图。", "视角：水平 30 度，垂直 10 度。", "已发现 1/2。", unknown, KnobRule, Say("ItemNoHit"))], Frame());
             Assert.Equal(["SPEAK! " + Lines("左上旋钮。", "左侧。", "未操作。", "旋钮角度 90 度。", unknown)], Press(KeyCode.RightBracket));
             Assert.Equal(["SPEAK! " + unknown], Press(KeyCode.F6));
 
@@ -944,10 +945,12 @@ public class ExplorationTests(Host host)
         // The link drawn between the two circles' edges.
         board.Links.Points = [new Vector2(-150, 100), new Vector2(150, 100)];
         Open(board.Page);
-        Assert.Equal(["SPEAK  " + Lines("线索关联。", "标记下没有线索。")], Frame());
+        string[] help = ["用方向键移动标记，确认键选择标记下的线索，选好两条后确认关联。", "方括号浏览已出现的线索。",
+            "反斜杠把标记移到浏览到的线索上。", "R 重复当前标记、选择和说明。", "F6 总览全部线索和关联。", "F7 停止朗读。"];
+        Assert.Equal(["SPEAK  " + Lines(["线索关联。", .. help, "标记下没有线索。"])], Frame());
         Assert.Equal(["SPEAK! 带血的刀。"], Press(KeyCode.RightBracket));
         Assert.Equal(["SPEAK! 遗书。"], Press(KeyCode.RightBracket));
-        Assert.Equal(["SPEAK! " + Lines("尚未选择线索。", "共 2 条线索。", "带血的刀，可选，偏左 10%，偏上 9%", "遗书，可选，偏右 10%，偏上 9%", "带血的刀 与 遗书 已关联。")], Press(KeyCode.F6));
+        Assert.Equal(["SPEAK! " + Lines(["尚未选择线索。", "共 2 条线索。", "带血的刀，可选，偏左 10%，偏上 9%", "遗书，可选，偏右 10%，偏上 9%", "带血的刀 与 遗书 已关联。", .. help])], Press(KeyCode.F6));
 
         // The player picks both and confirms; the game shows their names and marks them right.
         (board.Info["firstSelect"], board.Info["secondSelect"]) = (knife, letter);
@@ -987,7 +990,7 @@ public class ExplorationTests(Host host)
         using var keys = new Screens.Keys(("Down", KeyCode.DownArrow));
         Open(page.Page);
         using var spots = Checks.Cache(Host.Plugin!.PointSelection!, "_profile", PointSelection.PointSelectionPictures.Profiles.First(p => p.Sprite == MaBu));
-        Assert.Equal(["SPEAK  " + Lines("找出凶器藏匿的位置。", "水平 50%，垂直 31%")], Frame());
+        Assert.Equal(["SPEAK  " + Lines("找出凶器藏匿的位置。", "水平 50%，垂直 31%", PointHelp)], Frame());
         Assert.Equal(["SPEAK! 窗框"], Press(KeyCode.RightBracket));
         Assert.Equal(["SPEAK! 门闩"], Press(KeyCode.LeftBracket));
 
@@ -1009,7 +1012,7 @@ public class ExplorationTests(Host host)
         host.Describe(("PointImage00_00", "窗框"));
         using var page = new Screens.PointPage(MaBu);
         Open(page.Page);
-        Assert.Equal(["SPEAK  " + Lines("找出凶器藏匿的位置。", "水平 50%，垂直 31%", Say("PointUnknownImage"))], Frame());
+        Assert.Equal(["SPEAK  " + Lines("找出凶器藏匿的位置。", "水平 50%，垂直 31%", PointHelp, Say("PointUnknownImage"))], Frame());
         Assert.Equal(["SPEAK! " + Say("PointUnknownImage")], Press(KeyCode.RightBracket));
     }
 
@@ -1018,7 +1021,7 @@ public class ExplorationTests(Host host)
     {
         using var page = new Screens.DeductionPage("管家", "园丁");
         Open(page.Page);
-        Assert.Equal(["SPEAK  " + Lines("谁同时出现在两处现场？", Say("DeductionChoose"))], Frame());
+        Assert.Equal(["SPEAK  " + Lines("谁同时出现在两处现场？", Say("DeductionChoose"), "方括号在选项间移动，确认键选择，R 重复当前内容。")], Frame());
         Assert.Equal(["SPEAK! 管家"], Press(KeyCode.RightBracket));
         Assert.Equal(["SPEAK! 园丁"], Press(KeyCode.RightBracket));
         Assert.Equal(["SPEAK! 管家"], Press(KeyCode.RightBracket));

@@ -30,20 +30,22 @@ public class LocalizationTests
     }
 
     [Fact]
-    public void InstructionFileIsRejectedWhenAPlaceholderChanges()
+    public void InstructionFileEditsAreUsedAndTheFileIsRejectedWhenAPlaceholderChanges()
     {
         var path = Path.Combine(Support.TempDir(), "instructions.json");
         var log = new List<string>();
         Assert.True(Loc.InitializeInstructions(path, log.Add));
-        Assert.Contains("UnlockingSkipHelp", File.ReadAllText(path));
-        // Instruction keys are page guidance, which the code always reads as empty.
-        Assert.Equal(string.Empty, Loc.Get("UnlockingSkipHelp"));
+        var written = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))!;
+        Assert.Equal(Loc.Get("UnlockingSkipHelp"), written["UnlockingSkipHelp"]);
+        Assert.NotEmpty(written["UnlockingSkipHelp"]);
 
         File.WriteAllText(path, "{ \"UnlockingSkipHelp\": \"按住 {0} 秒\" }");
         Assert.True(Loc.InitializeInstructions(path, log.Add));
+        Assert.Equal("按住 {0} 秒", Loc.Get("UnlockingSkipHelp"));
         File.WriteAllText(path, "{ \"UnlockingSkipHelp\": \"按住 {1} 秒\" }");
         Assert.False(Loc.InitializeInstructions(path, log.Add));
         Assert.Contains(log, line => line.StartsWith("INSTRUCTION_TEXT_FAILED"));
+        Assert.NotEqual("按住 {1} 秒", Loc.Get("UnlockingSkipHelp"));
     }
 
     [Fact]

@@ -261,7 +261,7 @@ public class PuzzleTests(Host host)
         board.Cannot.SetActive(true);
         Assert.Equal(Said(true, L("DeductiveLocked"), "需要更多线索", L("DeductiveCannotThink")), Press(KeyCode.DownArrow).Last());
         board.Scene.SetActive(true);
-        Assert.Equal([Said(false, "密室的俯视图。")], Frame());
+        Assert.Equal([Said(false, "密室的俯视图。", L("DeductiveSceneHelp"), L("DeductiveRepeatHelp"), L("DeductiveStopHelp"))], Frame());
     }
 
     // ---- Trick deduction and the red book ----
@@ -342,10 +342,11 @@ public class PuzzleTests(Host host)
         string Cell(int n, string x) => StoryText.Join([F("TrickSlot", n, F("TrickPosition", x, "30")), L("TrickEmpty")]);
         string[] board = [Cell(1, "10"), L("TrickNothingCarried"), L("TrickCanOperate"), L("TrickCannotSubmit")];
         string[] question = ["哥哥的密室", "凶手怎样离开了密室？"];
-        Assert.Equal([Said(false, [L("TrickIntroduction"), .. question, .. board])], host.SpokenSince(mark));
-        Assert.Equal([Said(true, [.. question, "六个空格连成三条线。", .. new[] { "10", "26", "42", "58", "74", "90" }.Select((x, i) => Cell(i + 1, x)), .. board])],
+        string[] help = [L("TrickNativeHelp"), L("TrickRepeatHelp"), L("TrickOverviewHelp"), L("TrickStopHelp")];
+        Assert.Equal([Said(false, [L("TrickIntroduction"), .. question, .. board, .. help])], host.SpokenSince(mark));
+        Assert.Equal([Said(true, [.. question, "六个空格连成三条线。", .. new[] { "10", "26", "42", "58", "74", "90" }.Select((x, i) => Cell(i + 1, x)), .. board, .. help])],
             Press(KeyCode.F6));
-        Assert.Equal([Said(false, "密室的俯视图。")], Press(KeyCode.V));
+        Assert.Equal([Said(false, "密室的俯视图。", L("TrickPanelHelp"))], Press(KeyCode.V));
         Assert.Equal([Said(false, L("TrickSucceeded"))], Press(KeyCode.E));
     }
 
@@ -378,9 +379,10 @@ public class PuzzleTests(Host host)
         screen.Show();
         host.Frame();
         var position = F("RedBookPosition", "70", "70");
-        Assert.Equal([Said(false, L("RedBookIntroduction"), position, L("RedBookReady"), L("RedBookMiss"))], host.SpokenSince(mark));
+        string[] help = [L("RedBookNativeHelp"), L("RedBookLocateHelp"), L("RedBookRepeatHelp"), L("RedBookOverviewHelp"), L("RedBookStopHelp")];
+        Assert.Equal([Said(false, [L("RedBookIntroduction"), position, L("RedBookReady"), L("RedBookMiss"), .. help])], host.SpokenSince(mark));
         Assert.Equal([Said(true, L("RedBookReady"), L("RedBookHit"))], Press(KeyCode.RightBracket));
-        Assert.Equal([Said(true, "一本摊开的红色书。", position, L("RedBookReady"), L("RedBookHit"))], Press(KeyCode.F6));
+        Assert.Equal([Said(true, ["一本摊开的红色书。", position, L("RedBookReady"), L("RedBookHit"), .. help])], Press(KeyCode.F6));
         Assert.Equal([Said(false, L("RedBookCompleted"))], Press(KeyCode.Return));
     }
 
@@ -475,7 +477,8 @@ public class PuzzleTests(Host host)
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        Assert.Equal([Said(false, L("FuseIntroduction"), F("FuseLinkCount", 1), Name("FuseTopRight"), L("FuseNoLinks"))], host.SpokenSince(mark));
+        Assert.Equal([Said(false, L("FuseIntroduction"), F("FuseLinkCount", 1), Name("FuseTopRight"), L("FuseNoLinks"),
+            L("FuseNativeHelp"), L("FuseRepeatHelp"), L("FuseOverviewHelp"), L("FuseStopHelp"))], host.SpokenSince(mark));
         string[] spoken = [];
         Assert.Contains("FUSE_ONE_LINK_AUDIO_START", Assert.Single(Cues(() => spoken = Press(KeyCode.LeftArrow))));
         Assert.Equal([Said(true, Name("FuseTopMiddle"), F("FuseLinkedTo", 1, Name("FuseTopLeft")))], spoken);
@@ -715,9 +718,10 @@ public class PuzzleTests(Host host)
         screen.Show();
         host.Frame();
         var order = F("BookSortingOrder", string.Join(L("BookSortingSeparator"), "蓝皮账簿", "红皮日记", "黑皮诗集"));
-        Assert.Equal([Said(false, L("BookSortingIntroduction"), order, F("BookSortingPosition", 1, "蓝皮账簿"), L("BookSortingNotCarrying"))], host.SpokenSince(mark));
-        Assert.Equal([Said(true, F("BookSortingPosition", 1, "蓝皮账簿"), "封面写着甲", F("BookSortingPosition", 2, "红皮日记"), "书脊上有三道划痕",
-            F("BookSortingPosition", 3, "黑皮诗集"), "封底写着丙", F("BookSortingPosition", 1, "蓝皮账簿"), L("BookSortingNotCarrying"))], Press(KeyCode.F6));
+        string[] help = [L("BookSortingNativeHelp"), L("BookSortingRepeatHelp"), L("BookSortingOverviewHelp"), L("BookSortingStopHelp")];
+        Assert.Equal([Said(false, [L("BookSortingIntroduction"), order, F("BookSortingPosition", 1, "蓝皮账簿"), L("BookSortingNotCarrying"), .. help])], host.SpokenSince(mark));
+        Assert.Equal([Said(true, [F("BookSortingPosition", 1, "蓝皮账簿"), "封面写着甲", F("BookSortingPosition", 2, "红皮日记"), "书脊上有三道划痕",
+            F("BookSortingPosition", 3, "黑皮诗集"), "封底写着丙", F("BookSortingPosition", 1, "蓝皮账簿"), L("BookSortingNotCarrying"), .. help])], Press(KeyCode.F6));
         Assert.Equal(played, StandIn.Audio.Played.Count);
         // The highlighted book's ink tone sounds on a move: the first book in the sorted order, lowest and far left.
         Assert.Equal([Said(true, F("BookSortingPosition", 2, "红皮日记"))], Press(KeyCode.RightArrow));
@@ -794,7 +798,7 @@ public class PuzzleTests(Host host)
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        Assert.Equal([Said(false, F("BookLeftPage", "蓝布封面，题着兵器谱。"), F("BookRightPage", L("BookPageNoText")))], host.SpokenSince(mark));
+        Assert.Equal([Said(false, L("BookInstructions"), F("BookLeftPage", "蓝布封面，题着兵器谱。"), F("BookRightPage", L("BookPageNoText")))], host.SpokenSince(mark));
         Assert.Empty(Press(KeyCode.RightArrow));
         model["_curIndex"] = new Il2CppSystem.BoxedValue(2);
         book.currentLeftId = 2;
@@ -897,7 +901,7 @@ public class PuzzleTests(Host host)
         var mark = host.Mark();
         screen.Show();
         host.Frame();
-        Assert.Equal([Said(false, "找出与伤口吻合的凶器", "伤口细长，边缘整齐", F("WeaponComparisonSelection", "匕首"))], host.SpokenSince(mark));
+        Assert.Equal([Said(false, "找出与伤口吻合的凶器", "伤口细长，边缘整齐", F("WeaponComparisonSelection", "匕首"), L("WeaponComparisonHelp"))], host.SpokenSince(mark));
         Assert.Equal([Said(true, "擀面杖")], Press(KeyCode.DownArrow));
         Assert.Equal([Said(false, F("WeaponComparisonBusy", "擀面杖"))], Press(KeyCode.E));
         game.Unmatch.gameObject.SetActive(true);
@@ -937,7 +941,8 @@ public class PuzzleTests(Host host)
             host.Frame();
             var unknown = L("BookSortingUnknownBook");
             Assert.Equal([Said(false, L("BookSortingIntroduction"), L("BookSortingInkUnavailable"), F("BookSortingOrder", string.Join(L("BookSortingSeparator"), unknown, unknown, unknown)),
-                F("BookSortingPosition", 1, unknown), L("BookSortingNotCarrying"))], host.SpokenSince(mark));
+                F("BookSortingPosition", 1, unknown), L("BookSortingNotCarrying"),
+                L("BookSortingNativeHelp"), L("BookSortingRepeatHelp"), L("BookSortingOverviewHelp"), L("BookSortingStopHelp"))], host.SpokenSince(mark));
             Assert.Equal([Said(true, F("BookSortingPosition", 2, unknown))], Press(KeyCode.RightArrow));
         }
         Assert.Equal(played, StandIn.Audio.Played.Count);
@@ -948,7 +953,7 @@ public class PuzzleTests(Host host)
             var mark = host.Mark();
             screen.Show();
             host.Frame();
-            Assert.Equal([Said(false, F("BookLeftPage", L("BookImageUnavailable")), F("BookRightPage", L("BookImageUnavailable")))], host.SpokenSince(mark));
+            Assert.Equal([Said(false, L("BookInstructions"), F("BookLeftPage", L("BookImageUnavailable")), F("BookRightPage", L("BookImageUnavailable")))], host.SpokenSince(mark));
         }
         using (var screen = new PuzzleScreen())
         {
@@ -956,7 +961,7 @@ public class PuzzleTests(Host host)
             var mark = host.Mark();
             screen.Show();
             host.Frame();
-            Assert.Equal([Said(false, "找出与伤口吻合的凶器", L("WeaponComparisonMissingPicture"), F("WeaponComparisonSelection", "匕首"))], host.SpokenSince(mark));
+            Assert.Equal([Said(false, "找出与伤口吻合的凶器", L("WeaponComparisonMissingPicture"), F("WeaponComparisonSelection", "匕首"), L("WeaponComparisonHelp"))], host.SpokenSince(mark));
         }
         // The red book's check guards the whole page: opening, the brackets and the overview fall back.
         using (var screen = new PuzzleScreen())

@@ -393,8 +393,8 @@ public class StoryTests(Host host)
         var options = stage.Node("Options", view.gameObject);
         StoryStage.Add(model["optionButtons"], stage.Add<Button>("Continue", options));
         view.Bind("optionsBase", options).Bind("dialogContainer", stage.Text("Container", "黑影一闪而过。", view.gameObject));
-        // The hold help is page guidance, which the add-on no longer speaks: the prompt is the word alone.
-        Assert.Equal(["SPEAK  黑影一闪而过。", "SPEAK  " + Loc.Get("ManualTimelineContinue")], Frame(stage.Show));
+        // The prompt is the button's word, then the hold help.
+        Assert.Equal(["SPEAK  黑影一闪而过。", "SPEAK  " + Loc.Get("ManualTimelineContinue") + "。\\n按住确认键继续播放。"], Frame(stage.Show));
     }
 
     [Fact]
@@ -572,9 +572,9 @@ public class StoryTests(Host host)
         using var stage = new StoryStage();
         _ = new StoryStage.Debate(stage);
         var played = StandIn.Audio.Played.Count;
-        Assert.Equal(["SPEAK  限时选择。\\n驳斥证词。"], Frame(stage.Show));
+        Assert.Equal(["SPEAK  限时选择。\\n上下方向键切换选项，确认键选择。\\n按 F6 重复当前选项和剩余时间。\\n按 F7 停止朗读。\\n驳斥证词。"], Frame(stage.Show));
         Assert.Contains(StandIn.Audio.Played.Skip(played), cue => cue.DataLength == ChoiceCue);
-        Assert.Equal(["SPEAK! 驳斥证词。\\n剩余 8 秒。"], Press(KeyCode.F6));
+        Assert.Equal(["SPEAK! 驳斥证词。\\n剩余 8 秒。\\n上下方向键切换选项，确认键选择。\\n按 F6 重复当前选项和剩余时间。\\n按 F7 停止朗读。"], Press(KeyCode.F6));
     }
 
     [Fact]
