@@ -49,7 +49,7 @@ public class LocalizationTests
     }
 
     [Fact]
-    public void EachLanguageHoldsOnlyTheSpokenKeysOfTheNeutralFileWithTheirPlaceholdersAndLineBreaks()
+    public void EachLanguageHoldsNoDescriptionOrGuidanceKeyAndKeepsTheNeutralFilesPlaceholdersAndLineBreaks()
     {
         var resources = new ResourceManager("BelbeMex.Localization.ModText", typeof(Loc).Assembly);
         var neutral = resources.GetResourceSet(CultureInfo.InvariantCulture, true, false)!.Cast<DictionaryEntry>()
